@@ -448,7 +448,7 @@ public static class Effects
                     spawned.m_object.SetPosition(p_at.ToFloat());
                 }
 
-                spawned.m_object.Show(p_show: true);
+                spawned.m_object.Show(p_shown: true);
                 Host.Fx.BoostEffect(spawned.m_object, spawned.m_type);
                 if (spawned.m_animation != -1)
                 {
@@ -517,7 +517,7 @@ public static class Effects
                 effect.m_active = true;
                 effect.m_timeLeft = Info[11].m_duration;
                 Debris.ThrowDebrisPiece(piece);
-                @object.Show(p_show: true);
+                @object.Show(p_shown: true);
                 thrown++;
             }
         }
@@ -576,7 +576,7 @@ public static class Effects
                     Host.Fx.ReleaseEffectCamera();
                 }
 
-                effect.m_object?.Show(p_show: false);
+                effect.m_object?.Show(p_shown: false);
                 // Released only when greater than zero, while spawn plays it when not -1.
                 if (effect.m_animation > 0)
                 {

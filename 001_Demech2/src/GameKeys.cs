@@ -87,10 +87,10 @@ namespace Demech2
                     Eyepoint.SetViewMode(ViewMode.FreeWatchingTarget);
                     break;
                 case 12:
-                    Eyepoint.CycleTrackedPlayer(forward: true);
+                    Eyepoint.CycleTrackedPlayer(true, false);
                     break;
                 case 13:
-                    Eyepoint.CycleTrackedPlayer(forward: false);
+                    Eyepoint.CycleTrackedPlayer(false, false);
                     break;
             }
         }
@@ -116,7 +116,7 @@ namespace Demech2
                 // over the regenerate offer.
                 if (action == 79 && Eyepoint.g_spectating)
                 {
-                    Eyepoint.CycleTrackedPlayer(forward: true);
+                    Eyepoint.CycleTrackedPlayer(true, false);
                     return;
                 }
                 // Regenerate
@@ -296,9 +296,8 @@ namespace Demech2
                         else
                         {
                             Eyepoint.SetViewMode(ViewMode.FixedWatchingTarget);
-                            // The false argument and onlyIfWatching are passed as given; the
-                            // camera moves to a target only when one is being watched.
-                            Eyepoint.CycleTrackedPlayer(forward: false, onlyIfWatching: true);
+                            // Watching starts at the local player's own mech.
+                            Eyepoint.CycleTrackedPlayer(false, true);
                         }
                     }
                     break;

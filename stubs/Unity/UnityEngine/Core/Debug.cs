@@ -1,0 +1,28 @@
+// Stand-in for Unity: UnityEngine.Debug, logging to the console (warnings and errors to stderr).
+using System;
+
+namespace UnityEngine
+{
+    public partial class Debug
+    {
+        public static void Log(object message)
+        {
+            Console.Out.WriteLine(message);
+        }
+
+        public static void LogWarning(object message)
+        {
+            Console.Error.WriteLine("Warning: " + message);
+        }
+
+        public static void LogError(object message)
+        {
+            Console.Error.WriteLine("Error: " + message);
+        }
+
+        public static void LogException(Exception exception)
+        {
+            Console.Error.WriteLine("Exception: " + exception);
+        }
+    }
+}
