@@ -26,12 +26,11 @@ namespace MWImporter.BWD
                 trackNameIndex++;
             }
 
-            // Checks the upper-cased key but adds and reads the original-case key.
             if (!tree.State.bwdContainer.ContainsKey(tree.FileReference.FullName.ToUpper()))
             {
-                tree.State.bwdContainer.Add(tree.FileReference.FullName, new());
+                tree.State.bwdContainer.Add(tree.FileReference.FullName.ToUpper(), new());
             }
-            tree.State.bwdContainer[tree.FileReference.FullName].musi = this;
+            tree.State.bwdContainer[tree.FileReference.FullName.ToUpper()].musi = this;
 
             parent.Children.Add(this);
         }

@@ -33,15 +33,16 @@ namespace MWImporter.BWD
                 }
                 // Rewinds over the peeked header so the handler reads its own tag and size.
                 br.BaseStream.Seek(-8, SeekOrigin.Current);
+                var start = br.BaseStream.Position;
                 try
                 {
                     ((BWDNode)Activator.CreateInstance(_handlers[tag])).Load(br, Tree.Current, Tree);
                 }
                 catch (KeyNotFoundException)
                 {
-                    br.BaseStream.Seek(size, SeekOrigin.Current);
                 }
-                // Advances by the declared size whether or not a handler read the whole chunk.
+                // Goes on from the chunk's end, whether its handler read all of it, less or more.
+                br.BaseStream.Seek(start + size, SeekOrigin.Begin);
                 i += size;
             }
         }
