@@ -2,6 +2,7 @@ using System;
 using Demech2;
 using MWImporter;
 using UnityEngine;
+using SoundConfig = Demech2.Audio;
 
 public sealed class SceneAnimation : IAnimHost
 {

@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.Audio;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using SoundConfig = Demech2.Audio;
 
 /// <summary>
 /// Shows one campaign's archive in an ArchiveReader with looping ambience, and hands control back

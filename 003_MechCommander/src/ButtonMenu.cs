@@ -11,7 +11,7 @@ public readonly struct MenuButton
     public readonly int TextX;
     public readonly int TextY;
     public readonly string Text;
-    public MenuButton( int left, int top, int right, int bottom, int textX, int textY, string text )
+    public MenuButton( int left, int top, int right, int bottom, int textX, int textY, string text = "" )
     {
         Left = left;
         Top = top;

@@ -18,7 +18,7 @@ internal sealed class CockpitHooks : ICockpitHost
     // The PRJ stream carries shapes as indexes and the renderer owns the tables they name.
     public HudShape ShapeOf(int p_id) => HudArt.ShapeOf(p_id);
     public HudShape Shape11(int p_id11) => HudArt.Shape11(p_id11);
-    public VfxFont FontOf(int p_id) => HudArt.FontOf(p_id);
+    public Demech2.VfxFont FontOf(int p_id) => HudArt.FontOf(p_id);
     public Color32 PaletteColor(int p_index) => HudArt.Palette[p_index];
 
     // Both clocks are the game's own: the sim steps and the per-frame delta.

@@ -1,5 +1,7 @@
 using UnityEngine;
 using UnityEngine.InputSystem;
+using I76ListPopup = NitroListPopup;
+using I76TutorialPopup = NitroTutorialPopup;
 
 public sealed class I76ControlConfig : I76Pad
 {

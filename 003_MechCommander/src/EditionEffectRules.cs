@@ -1,6 +1,6 @@
 using Demech2;
 using static Demech2.Effects;
-using Demech2.Host;
+using static Demech2.Host;
 using UnityEngine;
 
 /* The around-scene effect rules per edition: effects that follow a
@@ -134,7 +134,7 @@ public sealed class EditionEffectRules : EffectRules
         bool t_nuke = t_mercs ? effect.m_type == 35 : (effect.m_type == 22 || effect.m_type == 35);
         bool t_warMist = t_nuke || (t_mercs && effect.m_type == 22);
         long t_radius = 0;
-        bool t_hasRadius = Demech2.Effects.DamageRadius(effect, ref t_radius);
+        bool t_hasRadius = Demech2.Effects.DamageRadius(effect, out t_radius);
         if (info.m_damages && (t_nuke || t_hasRadius))
         {
             // The nuke rings grow with age: elapsed ticks times 28 (type 22) or 24 (type 35)

@@ -1,5 +1,5 @@
 using Demech2;
-using Demech2.Host;
+using static Demech2.Host;
 
 /* Titanium / Mercs / GBL mech damage: critical slot destruction and
  * damage to every mech inside a radius. */
@@ -194,7 +194,7 @@ public static class EditionMechDamage
                     Shape t_shape = p_mech.m_host.PartOf(t_marker);
                     if (t_shape != null)
                     {
-                        Effects.SpawnExplosion(p_attacker, 7, t_shape.FxCenter, t_shape.FxCenter);
+                        Demech2.Effects.SpawnExplosion(p_attacker, 7, t_shape.FxCenter, t_shape.FxCenter);
                     }
                     t_section.m_internal -= t_bin.m_shots * t_bin.m_damageFx;
                     if (t_section.m_internal < 0)

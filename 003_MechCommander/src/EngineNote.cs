@@ -1,6 +1,6 @@
 using UnityEngine;
 using Demech2;
-using Demech2.Audio;
+using static Demech2.Audio;
 
 /// <summary>
 /// Player mech engine drone played over MIDI.

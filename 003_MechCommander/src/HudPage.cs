@@ -55,7 +55,7 @@ public sealed class HudPage : MonoBehaviour, ICockpitSurface
 
     private struct AtlasRect { public int X, Y, Width, Height; }
     private readonly Dictionary<(int, int, int), AtlasRect> shapeRects = new Dictionary<(int, int, int), AtlasRect>();
-    private readonly Dictionary<(VfxFont, int, int), AtlasRect> glyphRects = new Dictionary<(VfxFont, int, int), AtlasRect>();
+    private readonly Dictionary<(Demech2.VfxFont, int, int), AtlasRect> glyphRects = new Dictionary<(Demech2.VfxFont, int, int), AtlasRect>();
 
     private const int ArtType = 0, FillType = 1, LineType = 2, EllipseType = 3, FilledEllipseType = 4, ViewType = 5;
 
@@ -656,7 +656,7 @@ public sealed class HudPage : MonoBehaviour, ICockpitSurface
             cx - p_width - margin, cy - p_height - margin, cx + p_width + margin, cy + p_height + margin);
     }
 
-    public int Character(Pane p_pane, int p_x, int p_y, VfxFont p_font, char p_char, int[] p_colors)
+    public int Character(Pane p_pane, int p_x, int p_y, Demech2.VfxFont p_font, char p_char, int[] p_colors)
     {
         Place(p_pane);
         if (p_font == null) return 0;
@@ -671,7 +671,7 @@ public sealed class HudPage : MonoBehaviour, ICockpitSurface
             byte[] colors = new byte[256];
             // p_colors must hold at least 256 entries; each one is narrowed to a byte.
             for (int i = 0; i < 256; i++) colors[i] = (byte)p_colors[i];
-            p_font.Draw(image, 0, 0, p_char, colors);
+            ((VfxFont)p_font).Draw(image, 0, 0, p_char, colors);
             rect = Allocate(width, p_font.Height);
             if (rect.Width < 0)
             {
@@ -686,7 +686,7 @@ public sealed class HudPage : MonoBehaviour, ICockpitSurface
         return width;
     }
 
-    public void String(Pane p_pane, int p_x, int p_y, VfxFont p_font, string p_text, int[] p_colors)
+    public void String(Pane p_pane, int p_x, int p_y, Demech2.VfxFont p_font, string p_text, int[] p_colors)
     {
         if (p_font == null) return;
         int i = 0;

@@ -1,4 +1,5 @@
 using UnityEngine;
+using SoundConfig = Demech2.Audio;
 
 // The game's ripped CD tracks: the shell's music and the mission runs. §4.11, §4.13.
 public static class I76Music

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using UnityEngine;
+using I76ListPopup = NitroListPopup;
 
 /// <summary>
 /// Auto-Melee options: scenario, car, variant and driver name. The choices are kept in user.mel and

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using SoundConfig = Demech2.Audio;
 
 public sealed class I76GameMenu : MonoBehaviour
 {

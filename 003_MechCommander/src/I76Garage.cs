@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
+using I76CheatWarningAsk = NitroCheatWarningAsk;
+using I76ListPopup = NitroListPopup;
+using I76TutorialPopup = NitroTutorialPopup;
 
 /// <summary>The I76 garage, in both tunes: the car building page and the trip's
 /// garage. The two tunes share the layout and the part, weapon and special lists,

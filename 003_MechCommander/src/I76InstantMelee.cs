@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using I76ListPopup = NitroListPopup;
 
 public sealed class I76InstantMelee : IShellScreen
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using I76TutorialPopup = NitroTutorialPopup;
 
 public sealed class I76MainMenu : IShellScreen
 {

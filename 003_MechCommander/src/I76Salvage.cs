@@ -1,6 +1,4 @@
 using System;
-using Mechanetics.Formats;
-using Mechanetics.Formats.I76;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

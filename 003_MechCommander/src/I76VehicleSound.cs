@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
+using SoundConfig = Demech2.Audio;
 
 // Per-vehicle engine and surface sound. A revable engine loop is pitched with
 // the rpm the sim computed; non-revable ones play at their source rate.

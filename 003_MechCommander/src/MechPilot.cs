@@ -682,22 +682,22 @@ public sealed class MechPilot : MonoBehaviour, ICockpitMech, IMechHost
     {
         switch (p_command)
         {
-            case PilotCommand.PowerOn:
+            case PilotCommand.PowerUp:
                 Sim.m_powerRequest = 1;
                 break;
-            case PilotCommand.PowerOff:
+            case PilotCommand.PowerDown:
                 Sim.m_powerRequest = -1;
                 break;
             case PilotCommand.Jettison:
                 Sim.m_jettisonAmmoRequested = true;
                 break;
-            case PilotCommand.Masc:
+            case PilotCommand.ToggleMasc:
                 Sim.m_toggleMascRequested = true;
                 break;
-            case PilotCommand.ShutdownOverride:
+            case PilotCommand.OverrideShutdown:
                 Sim.m_overrideShutdownRequested = true;
                 break;
-            case PilotCommand.PunchIn:
+            case PilotCommand.PunchInAutoHeading:
                 Sim.m_punchInRequested = true;
                 break;
             case PilotCommand.FeetToTorso:
@@ -706,17 +706,17 @@ public sealed class MechPilot : MonoBehaviour, ICockpitMech, IMechHost
             case PilotCommand.Eject:
                 Sim.EjectPlayer(true);
                 break;
-            case PilotCommand.KeepTarget:
-                // Bit 4096 on the target id marks the target as kept.
+            case PilotCommand.ResetTargeting:
+                // Bit 4096 on the target id (TargetClass.None) drops the target.
                 Sim.m_targetInfo.m_target |= 4096;
                 break;
-            case PilotCommand.SelectWeaponGroup:
+            case PilotCommand.SetWeaponGroup:
                 Mech.SetSelectedWeaponGroup(Sim, p_arg);
                 break;
             case PilotCommand.ToggleAms:
                 EditionMechWeapons.ToggleAms(Sim);
                 break;
-            case PilotCommand.SetAutoEject:
+            case PilotCommand.AutoEject:
                 // the mech's synced setting in a network match; the global
                 // setting otherwise
                 if (CombatSession.NetRules) Sim.m_autoEject = p_arg != 0;
@@ -724,7 +724,7 @@ public sealed class MechPilot : MonoBehaviour, ICockpitMech, IMechHost
                 break;
             // the squad radio orders: the low byte is the order, the high
             // byte its signed argument
-            case PilotCommand.OrderSquad:
+            case PilotCommand.StarOrder:
                 // For example, an argument of 0xFE05 runs order 5 with argument -2.
                 SquadRadio.RunOrderFor(this, p_arg & 0xff, (sbyte)(p_arg >> 8));
                 break;

@@ -1,6 +1,7 @@
 using System.Collections;
 using Demech2;
 using UnityEngine;
+using SoundConfig = Demech2.Audio;
 
 /// <summary>The mission's soundtrack: the track number comes from the mission project's
 /// "MUS" resource and plays looped while CD audio is enabled in the audio flags. Menus

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using MWImporter;
-using SceneModel;
+using static SceneModel;
 using UnityEngine;
 
 /// <summary>A match's .bwd files, laid for the engine's own stars.</summary>

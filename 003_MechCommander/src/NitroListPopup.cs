@@ -5,6 +5,10 @@ using UnityEngine;
 // Basic listbox popups: the model boxes and the control action box.
 public sealed class NitroListPopup
 {
+    // Interstate '76 draws the same popups, from its own database items.
+    internal static int Shapes => MechWarriorGames.IsNitro ? NitroShell.PopupShapes : I76Shell.PopupShapes;
+    internal static VfxFont Font => MechWarriorGames.IsNitro ? NitroShell.Font(2) : I76Shell.Font(2);
+
     // Frame position, row origin and button boxes of one popup: button, x0, x1, y0, y1.
     public sealed class Layout
     {
@@ -89,7 +93,7 @@ public sealed class NitroListPopup
             layout.X + 6, layout.Y + layout.Height, "I76 popup shadow"));
         frame.Add(ShellImage.Add(parent, new VfxImage(6, layout.Height, 15),
             layout.X + layout.Width, layout.Y + 6, "I76 popup shadow"));
-        byte[] frameFile = shell.Database.GetItem(30);
+        byte[] frameFile = shell.Database.GetItem(Shapes);
         // The shadow strips are always drawn; the frame image is drawn only when the shape exists
         // in item 30.
         if (VfxShape.IsValid(frameFile, layout.Frame))
@@ -118,7 +122,7 @@ public sealed class NitroListPopup
             if (image != null) { UnityEngine.Object.Destroy(image.gameObject); }
         }
         rows.Clear();
-        VfxFont font = NitroShell.Font(2);
+        VfxFont font = Font;
         // Without the font, no rows are drawn, but the popup still takes clicks.
         if (font == null) { return; }
         int x = layout.X + layout.RowsX;

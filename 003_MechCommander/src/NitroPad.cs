@@ -473,7 +473,7 @@ public sealed class NitroCheatWarningAsk
     public NitroCheatWarningAsk(ShellMain shell, string text)
     {
         RectTransform overlay = shell.View.MenuScreen;
-        byte[] container = shell.Database.GetItem(30);
+        byte[] container = shell.Database.GetItem(NitroListPopup.Shapes);
         if (VfxShape.IsValid(container, DialogFrame))
         {
             images.Add(ShellImage.Add(overlay, VfxShape.Decode(container, DialogFrame,
@@ -488,7 +488,7 @@ public sealed class NitroCheatWarningAsk
         images.Add(shadow1);
         images.Add(shadow2);
 
-        VfxFont font = NitroShell.Font(2);
+        VfxFont font = NitroListPopup.Font;
         if (font == null)
         {
             return;
@@ -942,7 +942,7 @@ public sealed class NitroTutorialPopup
         boxHeight = p_boxHeight;
 
         RectTransform overlay = p_shell.View.Overlay;
-        byte[] container = p_shell.Database.GetItem(30);
+        byte[] container = p_shell.Database.GetItem(NitroListPopup.Shapes);
         if (VfxShape.IsValid(container, p_frame))
         {
             images.Add(ShellImage.Add(overlay, VfxShape.Decode(container, p_frame, out int w, out int h),
@@ -951,7 +951,7 @@ public sealed class NitroTutorialPopup
 
         if (p_text != null)
         {
-            VfxFont font = NitroShell.Font(2);
+            VfxFont font = NitroListPopup.Font;
             if (font != null)
             {
                 // Popup text starts at y 214, 20 pixels in from the left edge, with rows 18 apart.

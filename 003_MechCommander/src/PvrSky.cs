@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using MWImporter;
+using BWD = MWImporter.BWD;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -1,6 +1,5 @@
 using Demech2;
 using MWImporter;
-using MWImporter.MWArchive;
 
 /// <summary>The animation reels of the loaded animation files.</summary>
 public static class Reels {

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using UnityEngine;
+using SoundConfig = Demech2.Audio;
 
 /// <summary>
 /// Plays a file of raw PCM on a loop, without gaps. Two voices take turns playing passes through

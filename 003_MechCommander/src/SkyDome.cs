@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
 using MWImporter;
+using BWD = MWImporter.BWD;
 
 /// <summary>
 /// Mission sky. The sky shape's faces are turned into triangles and composed by a compute shader

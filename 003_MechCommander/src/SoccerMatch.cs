@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Demech2;
 using MWImporter;
 using UnityEngine;
+using SoundConfig = Demech2.Audio;
 
 // A weapons-based sports match. The host simulates the ball, the status
 // events and the announcer cues; clients mirror the host's messages and
@@ -744,7 +745,7 @@ public sealed class SoccerMatch : MonoBehaviour
         ballSource = BallSource();
         AssetScope.Mark(ball.gameObject, ballSource);
 
-        var l_prefab = Resources.Load<GameObject>("Prefabs/MeshLoader");
+        var l_prefab = LoaderPrefabs.Load("Prefabs/MeshLoader");
         if (l_prefab == null)
         {
             Debug.LogWarning("SoccerMatch: no MeshLoader prefab");

@@ -3,7 +3,7 @@ using UnityEngine;
 using Demech2;
 using MWImporter;
 using MWImporter.BWD;
-using MWImporter.MWArchive;
+using static MWImporter.MWArchive;
 
 public abstract class TransparentFaceRules {
   public abstract bool IsTransparent(int p_materialId);

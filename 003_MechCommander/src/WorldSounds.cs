@@ -1,6 +1,7 @@
 using Demech2;
 using MWImporter;
 using UnityEngine;
+using SoundConfig = Demech2.Audio;
 
 /// <summary>
 /// The sim's positioned one-shot sounds, placed in the world at their

@@ -15,7 +15,6 @@ namespace TMPro
 
     public class TMP_TextElement
     {
-        public uint unicode { get; set; }
         public Glyph glyph { get; set; }
     }
 
@@ -40,7 +39,6 @@ namespace TMPro
     public abstract class TMP_Text : MaskableGraphic
     {
         public string text { get; set; } = "";
-        public float fontSize { get; set; } = 36f;
         public TMP_FontAsset font { get; set; }
     }
 

@@ -45,9 +45,6 @@ namespace Unity.Entities
         public Type Type;
 
         public static implicit operator ComponentType(Type type) => new ComponentType { Type = type };
-
-        public static ComponentType ReadWrite<T>() => typeof(T);
-        public static ComponentType ReadOnly<T>() => typeof(T);
     }
 
     public struct LinkedEntityGroup : IBufferElementData
@@ -67,19 +64,7 @@ namespace Unity.Entities
             m_list = p_list;
         }
 
-        public bool IsCreated => m_list != null;
-
-        public int Length
-        {
-            get => m_list.Count;
-            set
-            {
-                while (m_list.Count > value)
-                    m_list.RemoveAt(m_list.Count - 1);
-                while (m_list.Count < value)
-                    m_list.Add(default);
-            }
-        }
+        public int Length => m_list.Count;
 
         public T this[int index]
         {
@@ -93,8 +78,6 @@ namespace Unity.Entities
             return m_list.Count - 1;
         }
 
-        public void RemoveAt(int index) => m_list.RemoveAt(index);
-        public void Clear() => m_list.Clear();
         public List<T>.Enumerator GetEnumerator() => m_list.GetEnumerator();
     }
 
@@ -106,8 +89,6 @@ namespace Unity.Entities
     public abstract class SystemBase : ComponentSystemBase
     {
         protected abstract void OnUpdate();
-
-        public void Update() => OnUpdate();
     }
 
     public class World : IDisposable

@@ -15,8 +15,6 @@ namespace Unity.Mathematics
             this.z = z;
         }
 
-        public static float3 zero => default;
-
         public static float3 operator +(float3 a, float3 b) => new float3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static float3 operator -(float3 a, float3 b) => new float3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static float3 operator -(float3 a) => new float3(-a.x, -a.y, -a.z);
@@ -27,8 +25,6 @@ namespace Unity.Mathematics
 
         public static implicit operator float3(Vector3 v) => new float3(v.x, v.y, v.z);
         public static implicit operator Vector3(float3 v) => new Vector3(v.x, v.y, v.z);
-
-        public override string ToString() => $"float3({x}f, {y}f, {z}f)";
     }
 
     public struct float4
@@ -58,12 +54,6 @@ namespace Unity.Mathematics
             }
         }
 
-        public static float4 operator *(float4 a, float b) => new float4(a.x * b, a.y * b, a.z * b, a.w * b);
-
-        public static implicit operator float4(Vector4 v) => new float4(v.x, v.y, v.z, v.w);
-        public static implicit operator Vector4(float4 v) => new Vector4(v.x, v.y, v.z, v.w);
-
-        public override string ToString() => $"float4({x}f, {y}f, {z}f, {w}f)";
     }
 
     public struct quaternion
@@ -94,23 +84,10 @@ namespace Unity.Mathematics
             this.c3 = c3;
         }
 
-        public static readonly float4x4 identity = new float4x4(new float4(1f, 0f, 0f, 0f), new float4(0f, 1f, 0f, 0f),
-            new float4(0f, 0f, 1f, 0f), new float4(0f, 0f, 0f, 1f));
-
         public static float4x4 Scale(float3 scales) => new float4x4(new float4(scales.x, 0f, 0f, 0f), new float4(0f, scales.y, 0f, 0f),
             new float4(0f, 0f, scales.z, 0f), new float4(0f, 0f, 0f, 1f));
 
-        public static implicit operator float4x4(Matrix4x4 m) => new float4x4(m.GetColumn(0), m.GetColumn(1), m.GetColumn(2), m.GetColumn(3));
-
-        public static implicit operator Matrix4x4(float4x4 m)
-        {
-            return new Matrix4x4
-            {
-                m00 = m.c0.x, m10 = m.c0.y, m20 = m.c0.z, m30 = m.c0.w,
-                m01 = m.c1.x, m11 = m.c1.y, m21 = m.c1.z, m31 = m.c1.w,
-                m02 = m.c2.x, m12 = m.c2.y, m22 = m.c2.z, m32 = m.c2.w,
-                m03 = m.c3.x, m13 = m.c3.y, m23 = m.c3.z, m33 = m.c3.w
-            };
-        }
+        public static implicit operator float4x4(Matrix4x4 m) => new float4x4(new float4(m.m00, m.m10, m.m20, m.m30),
+            new float4(m.m01, m.m11, m.m21, m.m31), new float4(m.m02, m.m12, m.m22, m.m32), new float4(m.m03, m.m13, m.m23, m.m33));
     }
 }

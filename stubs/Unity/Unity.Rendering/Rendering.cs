@@ -83,10 +83,6 @@ namespace Unity.Rendering
 
         public void UnregisterMesh(BatchMeshID mesh) => m_meshes.Remove(mesh.value);
 
-        public Material GetMaterial(BatchMaterialID material) => m_materials.TryGetValue(material.value, out Material found) ? found : null;
-
-        public Mesh GetMesh(BatchMeshID mesh) => m_meshes.TryGetValue(mesh.value, out Mesh found) ? found : null;
-
         protected override void OnUpdate()
         {
         }

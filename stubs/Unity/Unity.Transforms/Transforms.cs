@@ -12,16 +12,9 @@ namespace Unity.Transforms
 
         public static readonly LocalTransform Identity = new LocalTransform { Scale = 1f, Rotation = quaternion.identity };
 
-        public static LocalTransform FromPosition(float3 position) => new LocalTransform { Position = position, Scale = 1f, Rotation = quaternion.identity };
-
         public static LocalTransform FromPositionRotation(float3 position, quaternion rotation)
         {
             return new LocalTransform { Position = position, Scale = 1f, Rotation = rotation };
-        }
-
-        public static LocalTransform FromPositionRotationScale(float3 position, quaternion rotation, float scale)
-        {
-            return new LocalTransform { Position = position, Scale = scale, Rotation = rotation };
         }
     }
 

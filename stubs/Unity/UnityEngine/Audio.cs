@@ -30,7 +30,6 @@ namespace UnityEngine
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool preloadAudioData => true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -64,8 +63,6 @@ namespace UnityEngine
         }
 
         public bool LoadAudioData() => true;
-
-        public bool UnloadAudioData() => true;
 
         /// <summary>Interleaved samples from a frame on, wrapping round to the start past the end.</summary>
         public bool GetData(float[] data, int offsetSamples)
@@ -142,7 +139,6 @@ namespace UnityEngine
         public AudioClip clip { get; set; }
         public bool playOnAwake { get; set; } = true;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool ignoreListenerPause { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
@@ -152,7 +148,6 @@ namespace UnityEngine
         public float dopplerLevel { get; set; } = 1f;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public int priority { get; set; } = 128;
         public AudioRolloffMode rolloffMode { get; set; }
 
         public bool isPlaying
@@ -235,8 +230,6 @@ namespace UnityEngine
                 m_rolloff = curve;
         }
 
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => type == AudioSourceCurveType.CustomRolloff ? m_rolloff : null;
-
         private bool ListenerPaused => AudioListener.pause && !ignoreListenerPause;
 
         // Moves the play position on by the time passed since it was last looked at.
@@ -267,7 +260,6 @@ namespace UnityEngine
     public class AudioListener : Behaviour
     {
         public static bool pause { get; set; }
-        public static float volume { get; set; } = 1f;
     }
 
     public static class AudioSettings
@@ -275,7 +267,5 @@ namespace UnityEngine
         /// <summary>The audio clock, in seconds: here the frame clock, unscaled.</summary>
         public static double dspTime => Time.unscaledTimeAsDouble;
         public static int outputSampleRate => 48000;
-        public static AudioSpeakerMode speakerMode => AudioSpeakerMode.Stereo;
-        public static AudioSpeakerMode driverCapabilities => AudioSpeakerMode.Stereo;
     }
 }

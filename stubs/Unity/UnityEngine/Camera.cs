@@ -42,9 +42,6 @@ namespace UnityEngine
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public bool usePhysicalProperties { get; set; }
         public bool allowDynamicResolution { get; set; }
-        public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
-        public bool layerCullSpherical { get; set; }
         public CameraType cameraType { get; set; } = CameraType.Game;
 
         public float[] layerCullDistances
@@ -70,12 +67,6 @@ namespace UnityEngine
                 float x1 = Mathf.Clamp01(r.x + r.width), y1 = Mathf.Clamp01(r.y + r.height);
                 return new Rect(x0 * width, y0 * height, (x1 - x0) * width, (y1 - y0) * height);
             }
-            set
-            {
-                float width = targetTexture != null ? targetTexture.width : Screen.width;
-                float height = targetTexture != null ? targetTexture.height : Screen.height;
-                rect = new Rect(value.x / width, value.y / height, value.width / width, value.height / height);
-            }
         }
 
         public int pixelWidth => (int)pixelRect.width;
@@ -93,18 +84,12 @@ namespace UnityEngine
             set => m_aspect = value;
         }
 
-        public void ResetAspect() => m_aspect = -1f;
-
         /// <summary>World to camera space: the transform's inverse, z flipped (a camera looks down -z).</summary>
         public Matrix4x4 worldToCameraMatrix
         {
             get => m_worldToCamera ?? Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
             set => m_worldToCamera = value;
         }
-
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-
-        public void ResetWorldToCameraMatrix() => m_worldToCamera = null;
 
         public Matrix4x4 projectionMatrix
         {
@@ -122,8 +107,6 @@ namespace UnityEngine
             set => m_projection = value;
         }
 
-        public void ResetProjectionMatrix() => m_projection = null;
-
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
             Vector3 view = worldToCameraMatrix.MultiplyPoint3x4(position);
@@ -133,29 +116,6 @@ namespace UnityEngine
                 return new Vector3(pixels.x, pixels.y, -view.z);
             float x = (clip.x / clip.w + 1f) * 0.5f, y = (clip.y / clip.w + 1f) * 0.5f;
             return new Vector3(pixels.x + x * pixels.width, pixels.y + y * pixels.height, -view.z);
-        }
-
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            Vector3 screen = WorldToScreenPoint(position);
-            Rect pixels = pixelRect;
-            return new Vector3((screen.x - pixels.x) / pixels.width, (screen.y - pixels.y) / pixels.height, screen.z);
-        }
-
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            Vector4 near = projectionMatrix.inverse * new Vector4(position.x * 2f - 1f, position.y * 2f - 1f, -1f, 1f);
-            Vector3 direction = new Vector3(near.x / near.w, near.y / near.w, near.z / near.w);
-            Vector3 view = orthographic
-                ? new Vector3(direction.x, direction.y, -position.z)
-                : direction * (position.z / -direction.z);
-            return cameraToWorldMatrix.MultiplyPoint3x4(view);
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-        {
-            Rect pixels = pixelRect;
-            return ViewportToWorldPoint(new Vector3((position.x - pixels.x) / pixels.width, (position.y - pixels.y) / pixels.height, position.z));
         }
 
         public void CopyFrom(Camera other)
@@ -190,11 +150,6 @@ namespace UnityEngine
         public static float HorizontalToVerticalFieldOfView(float horizontalFieldOfView, float aspectRatio)
         {
             return 2f * Mathf.Atan(Mathf.Tan(horizontalFieldOfView * Mathf.Deg2Rad * 0.5f) / aspectRatio) * Mathf.Rad2Deg;
-        }
-
-        public static float VerticalToHorizontalFieldOfView(float verticalFieldOfView, float aspectRatio)
-        {
-            return 2f * Mathf.Atan(Mathf.Tan(verticalFieldOfView * Mathf.Deg2Rad * 0.5f) * aspectRatio) * Mathf.Rad2Deg;
         }
 
         // OpenGL-style perspective, as Matrix4x4.Perspective.

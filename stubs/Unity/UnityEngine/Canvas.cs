@@ -19,13 +19,6 @@ namespace UnityEngine
         public Vector4 uv1;
         public Vector4 uv2;
         public Vector4 uv3;
-
-        public static UIVertex simpleVert = new UIVertex
-        {
-            normal = new Vector3(0f, 0f, -1f),
-            tangent = new Vector4(1f, 0f, 0f, -1f),
-            color = new Color32(255, 255, 255, 255)
-        };
     }
 
     public sealed class Canvas : Behaviour
@@ -34,10 +27,6 @@ namespace UnityEngine
 
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
-        public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100f;
         public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
 
         /// <summary>The scale its CanvasScaler works out for the screen, or the one set.</summary>
@@ -50,28 +39,10 @@ namespace UnityEngine
             }
             set => m_scaleFactor = value;
         }
-
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
-
-        public Rect pixelRect => new Rect(0f, 0f, Screen.width, Screen.height);
     }
 
     public sealed class CanvasRenderer : Component
     {
-        public bool cull { get; set; }
-        public int materialCount { get; set; }
-
-        public void Clear()
-        {
-        }
-
-        public void SetMesh(Mesh mesh)
-        {
-        }
-
-        public void SetMaterial(Material material, Texture texture)
-        {
-        }
     }
 
     public sealed class RectTransform : Transform
@@ -126,18 +97,5 @@ namespace UnityEngine
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
         }
-
-        public void SetSizeWithCurrentAnchors(RectTransform.Axis axis, float size)
-        {
-            Vector2 parentSize = parent is RectTransform area ? area.rect.size : Vector2.zero;
-            Vector2 delta = sizeDelta;
-            if (axis == Axis.Horizontal)
-                delta.x = size - parentSize.x * (anchorMax.x - anchorMin.x);
-            else
-                delta.y = size - parentSize.y * (anchorMax.y - anchorMin.y);
-            sizeDelta = delta;
-        }
-
-        public enum Axis { Horizontal, Vertical }
     }
 }

@@ -13,13 +13,9 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
         public LightUnit lightUnit { get; set; } = LightUnit.Lumen;
         public bool useColorTemperature { get; set; }
         public float colorTemperature { get; set; } = 6570f;
-        public int cullingMask { get; set; } = -1;
-        public uint renderingLayerMask { get; set; } = 1;
     }
 }

@@ -72,18 +72,6 @@ namespace UnityEngine
             set => SetTexture("_MainTex", value);
         }
 
-        public Vector2 mainTextureOffset
-        {
-            get => GetTextureOffset("_MainTex");
-            set => SetTextureOffset("_MainTex", value);
-        }
-
-        public Vector2 mainTextureScale
-        {
-            get => GetTextureScale("_MainTex");
-            set => SetTextureScale("_MainTex", value);
-        }
-
         public Color color
         {
             get => GetColor("_Color");
@@ -95,41 +83,18 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => Set(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => Set(nameID, value);
-        public void SetInt(string name, int value) => Set(Shader.PropertyToID(name), (float)value);
-        public void SetInt(int nameID, int value) => Set(nameID, (float)value);
-        public void SetInteger(string name, int value) => Set(Shader.PropertyToID(name), (float)value);
         public void SetColor(string name, Color value) => Set(Shader.PropertyToID(name), (Vector4)value);
-        public void SetColor(int nameID, Color value) => Set(nameID, (Vector4)value);
         public void SetVector(string name, Vector4 value) => Set(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => Set(nameID, value);
-        public void SetMatrix(string name, Matrix4x4 value) => Set(Shader.PropertyToID(name), value);
         public void SetTexture(string name, Texture value) => Set(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => Set(nameID, value);
         public void SetTextureOffset(string name, Vector2 value) => Set(Shader.PropertyToID(name + "_ST.offset"), value);
-        public void SetTextureScale(string name, Vector2 value) => Set(Shader.PropertyToID(name + "_ST.scale"), value);
 
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => m_values.TryGetValue(nameID, out object value) && value is float f ? f : 0f;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInteger(string name) => (int)GetFloat(name);
+        public float GetFloat(string name) => m_values.TryGetValue(Shader.PropertyToID(name), out object value) && value is float f ? f : 0f;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => m_values.TryGetValue(nameID, out object value) && value is Vector4 v ? new Color(v.x, v.y, v.z, v.w) : default;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => m_values.TryGetValue(nameID, out object value) && value is Vector4 v ? v : default;
-        public Matrix4x4 GetMatrix(string name) => m_values.TryGetValue(Shader.PropertyToID(name), out object value) && value is Matrix4x4 m ? m : default;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => m_values.TryGetValue(nameID, out object value) ? value as Texture : null;
-        public Vector2 GetTextureOffset(string name) => m_values.TryGetValue(Shader.PropertyToID(name + "_ST.offset"), out object value) && value is Vector2 v ? v : Vector2.zero;
         public Vector2 GetTextureScale(string name) => m_values.TryGetValue(Shader.PropertyToID(name + "_ST.scale"), out object value) && value is Vector2 v ? v : Vector2.one;
-
-        public void EnableKeyword(string keyword)
-        {
-            if (!m_keywords.Contains(keyword))
-                m_keywords.Add(keyword);
-        }
-
-        public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
 
         public void SetShaderPassEnabled(string passName, bool enabled)
         {
@@ -137,14 +102,6 @@ namespace UnityEngine
                 m_disabledPasses.Remove(passName);
             else
                 m_disabledPasses.Add(passName);
-        }
-
-        public bool GetShaderPassEnabled(string passName) => !m_disabledPasses.Contains(passName);
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            foreach (KeyValuePair<int, object> pair in mat.m_values)
-                Set(pair.Key, pair.Value);
         }
 
         private void Set(int p_id, object p_value)
@@ -159,24 +116,8 @@ namespace UnityEngine
     {
         internal readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
 
-        public bool isEmpty => m_values.Count == 0;
-
-        public void Clear() => m_values.Clear();
-
-        public void SetFloat(string name, float value) => m_values[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int nameID, float value) => m_values[nameID] = value;
-        public void SetColor(string name, Color value) => m_values[Shader.PropertyToID(name)] = (Vector4)value;
         public void SetColor(int nameID, Color value) => m_values[nameID] = (Vector4)value;
-        public void SetVector(string name, Vector4 value) => m_values[Shader.PropertyToID(name)] = value;
-        public void SetVector(int nameID, Vector4 value) => m_values[nameID] = value;
-        public void SetTexture(string name, Texture value) => m_values[Shader.PropertyToID(name)] = value;
         public void SetTexture(int nameID, Texture value) => m_values[nameID] = value;
-
-        public bool HasProperty(int nameID) => m_values.ContainsKey(nameID);
-        public float GetFloat(int nameID) => m_values.TryGetValue(nameID, out object value) && value is float f ? f : 0f;
-        public Color GetColor(int nameID) => m_values.TryGetValue(nameID, out object value) && value is Vector4 v ? new Color(v.x, v.y, v.z, v.w) : default;
-        public Vector4 GetVector(int nameID) => m_values.TryGetValue(nameID, out object value) && value is Vector4 v ? v : default;
-        public Texture GetTexture(int nameID) => m_values.TryGetValue(nameID, out object value) ? value as Texture : null;
 
         internal void CopyFrom(MaterialPropertyBlock p_source)
         {

@@ -54,12 +54,6 @@ namespace UnityEngine
             set => m_colors = value != null ? (Color[])value.Clone() : new Color[0];
         }
 
-        public Color32[] colors32
-        {
-            get => Array.ConvertAll(m_colors, c => (Color32)c);
-            set => m_colors = value != null ? Array.ConvertAll(value, c => (Color)c) : new Color[0];
-        }
-
         public Vector2[] uv { get => GetUV2(0); set => SetUV2(0, value); }
         public Vector2[] uv2 { get => GetUV2(1); set => SetUV2(1, value); }
         public Vector2[] uv3 { get => GetUV2(2); set => SetUV2(2, value); }
@@ -114,26 +108,10 @@ namespace UnityEngine
         public void SetVertices(List<Vector3> inVertices) => m_vertices = inVertices.ToArray();
         public void SetNormals(List<Vector3> inNormals) => m_normals = inNormals.ToArray();
         public void SetTangents(List<Vector4> inTangents) => m_tangents = inTangents.ToArray();
-        public void SetColors(List<Color> inColors) => m_colors = inColors.ToArray();
         public void SetColors(List<Color32> inColors) => m_colors = inColors.ConvertAll(c => (Color)c).ToArray();
 
         public void SetUVs(int channel, List<Vector2> uvs) => SetUV(channel, uvs.ConvertAll(u => new Vector4(u.x, u.y, 0f, 0f)).ToArray());
-        public void SetUVs(int channel, List<Vector3> uvs) => SetUV(channel, uvs.ConvertAll(u => new Vector4(u.x, u.y, u.z, 0f)).ToArray());
         public void SetUVs(int channel, List<Vector4> uvs) => SetUV(channel, uvs.ToArray());
-        public void SetUVs(int channel, Vector2[] uvs) => SetUV2(channel, uvs);
-
-        public void GetUVs(int channel, List<Vector2> uvs)
-        {
-            uvs.Clear();
-            uvs.AddRange(GetUV2(channel));
-        }
-
-        public void GetUVs(int channel, List<Vector4> uvs)
-        {
-            uvs.Clear();
-            if (m_uvs[channel] != null)
-                uvs.AddRange(m_uvs[channel]);
-        }
 
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
 
@@ -152,15 +130,6 @@ namespace UnityEngine
         }
 
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh, true);
-
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
-
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true)
-        {
-            SetTriangles(indices, submesh, calculateBounds);
-        }
-
-        public int[] GetTriangles(int submesh) => (int[])m_subMeshes[submesh].Clone();
 
         public int[] GetIndices(int submesh) => (int[])m_subMeshes[submesh].Clone();
 
@@ -240,10 +209,6 @@ namespace UnityEngine
             m_tangents = tangents;
         }
 
-        public void UploadMeshData(bool markNoLongerReadable)
-        {
-        }
-
         private Vector2[] GetUV2(int p_channel)
         {
             Vector4[] uvs = m_uvs[p_channel];
@@ -262,6 +227,4 @@ namespace UnityEngine
             m_uvs = uvs;
         }
     }
-
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 }

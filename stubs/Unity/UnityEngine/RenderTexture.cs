@@ -93,10 +93,6 @@ namespace UnityEngine
 
         public Color[] GetPixels(CubemapFace face) => (Color[])m_faces[(int)face].Clone();
 
-        public void SetPixel(CubemapFace face, int x, int y, Color color) => m_faces[(int)face][y * m_width + x] = color;
-
-        public Color GetPixel(CubemapFace face, int x, int y) => m_faces[(int)face][y * m_width + x];
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             if (makeNoLongerReadable)
@@ -125,19 +121,15 @@ namespace UnityEngine
             m_height = height;
             this.depth = depth;
             this.format = format;
-            sRGB = readWrite == RenderTextureReadWrite.sRGB;
         }
 
         public static RenderTexture active { get; set; }
 
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public bool sRGB { get; }
         public TextureDimension dimension { get; set; } = TextureDimension.Tex2D;
         public bool enableRandomWrite { get; set; }
         public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public int antiAliasing { get; set; } = 1;
 
         public int volumeDepth
         {

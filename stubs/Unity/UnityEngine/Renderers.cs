@@ -18,10 +18,7 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public RayTracingMode rayTracingMode { get; set; } = RayTracingMode.DynamicTransform;
         public uint renderingLayerMask { get; set; } = 1;
-        public int sortingOrder { get; set; }
-        public bool isVisible => false;
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
         public Material[] sharedMaterials
         {
@@ -39,36 +36,22 @@ namespace UnityEngine
             set => sharedMaterials = new[] { value };
         }
 
-        /// <summary>This renderer's own copies of its materials, made on first use.</summary>
-        public Material[] materials
-        {
-            get
-            {
-                if (!m_instanced)
-                {
-                    for (int i = 0; i < m_materials.Length; i++)
-                    {
-                        if (m_materials[i] != null)
-                            m_materials[i] = new Material(m_materials[i]) { name = m_materials[i].name + " (Instance)" };
-                    }
-                    m_instanced = true;
-                }
-                return (Material[])m_materials.Clone();
-            }
-            set => sharedMaterials = value;
-        }
-
+        /// <summary>This renderer's own copy of its material, made on first use.</summary>
         public Material material
         {
             get
             {
-                Material[] own = materials;
-                return own.Length > 0 ? own[0] : null;
+                if (!m_instanced && m_materials.Length > 0 && m_materials[0] != null)
+                {
+                    m_materials[0] = new Material(m_materials[0]) { name = m_materials[0].name + " (Instance)" };
+                    m_instanced = true;
+                }
+                return m_materials.Length > 0 ? m_materials[0] : null;
             }
             set => sharedMaterial = value;
         }
 
-        public virtual Bounds localBounds => default;
+        internal virtual Bounds localBounds => default;
 
         /// <summary>The world-space box round the local bounds.</summary>
         public Bounds bounds
@@ -90,15 +73,12 @@ namespace UnityEngine
             }
         }
 
-        public bool HasPropertyBlock() => m_blocks.Count > 0;
-
         internal override void ResetCopy()
         {
+            base.ResetCopy();
             m_materials = (Material[])m_materials.Clone();
             m_blocks = new Dictionary<int, MaterialPropertyBlock>(m_blocks);
         }
-
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => SetPropertyBlock(properties, -1);
 
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
         {
@@ -112,8 +92,6 @@ namespace UnityEngine
             m_blocks[materialIndex] = copy;
         }
 
-        public void GetPropertyBlock(MaterialPropertyBlock properties) => GetPropertyBlock(properties, -1);
-
         public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
         {
             m_blocks.TryGetValue(materialIndex, out MaterialPropertyBlock block);
@@ -123,7 +101,7 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public override Bounds localBounds
+        internal override Bounds localBounds
         {
             get
             {
@@ -133,26 +111,12 @@ namespace UnityEngine
         }
     }
 
-    public class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
-
-        public override Bounds localBounds => sharedMesh != null ? sharedMesh.bounds : default;
-    }
-
     public class LineRenderer : Renderer
     {
         private Vector3[] m_positions = new Vector3[2];
 
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public float widthMultiplier { get; set; } = 1f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
 
         public int positionCount
         {
@@ -167,55 +131,15 @@ namespace UnityEngine
             base.ResetCopy();
             m_positions = (Vector3[])m_positions.Clone();
         }
-        public Vector3 GetPosition(int index) => m_positions[index];
-
-        public void SetPositions(Vector3[] positions)
-        {
-            for (int i = 0; i < positions.Length && i < m_positions.Length; i++)
-                m_positions[i] = positions[i];
-        }
     }
 
     public sealed class MeshFilter : Component
     {
-        private Mesh m_mesh;
-        private bool m_own;
-
-        public Mesh sharedMesh
-        {
-            get => m_mesh;
-            set
-            {
-                m_mesh = value;
-                m_own = false;
-            }
-        }
-
-        /// <summary>This filter's own copy of its mesh, made on first use.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (!m_own && m_mesh != null)
-                {
-                    m_mesh = Instantiate(m_mesh);
-                    m_own = true;
-                }
-                return m_mesh;
-            }
-            set => sharedMesh = value;
-        }
+        public Mesh sharedMesh { get; set; }
     }
 
     public class TextMesh : Component
     {
         public string text { get; set; } = "";
-        public Color color { get; set; } = Color.white;
-        public int fontSize { get; set; }
-        public float characterSize { get; set; } = 1f;
-        public TextAnchor anchor { get; set; }
-        public TextAlignment alignment { get; set; }
     }
-
-    public enum TextAlignment { Left, Center, Right }
 }

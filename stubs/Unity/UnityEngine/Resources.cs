@@ -12,8 +12,6 @@ namespace UnityEngine
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
 
-        public static Object Load(string path) => Load(path, typeof(Object));
-
         public static Object Load(string path, Type systemTypeInstance)
         {
             if (s_loaded.TryGetValue((systemTypeInstance, path), out Object loaded) && loaded != null)
@@ -26,8 +24,6 @@ namespace UnityEngine
         }
 
         public static T[] LoadAll<T>(string path) where T : Object => new T[0];
-
-        public static Object[] LoadAll(string path) => new Object[0];
 
         /// <summary>Unity's built-in assets: "Quad.fbx" is a unit quad facing -z; any other a placeholder.</summary>
         public static T GetBuiltinResource<T>(string path) where T : Object
@@ -42,10 +38,6 @@ namespace UnityEngine
                 return (T)(Object)quad;
             }
             return (T)Placeholder(typeof(T), path);
-        }
-
-        public static void UnloadAsset(Object assetToUnload)
-        {
         }
 
         public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation { isDone = true };

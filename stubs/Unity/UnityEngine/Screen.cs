@@ -9,38 +9,20 @@ namespace UnityEngine
     {
         public int width { get; set; }
         public int height { get; set; }
-        public int refreshRate { get; set; }
-
-        public override string ToString() => $"{width} x {height} @ {refreshRate}Hz";
     }
 
     public static class Screen
     {
-        private static Resolution s_current = new Resolution { width = 1920, height = 1080, refreshRate = 60 };
-
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        public static float dpi => 96f;
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-        public static bool fullScreen
-        {
-            get => fullScreenMode != FullScreenMode.Windowed;
-            set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed;
-        }
 
-        public static Resolution currentResolution => s_current;
-        public static Resolution[] resolutions => new[] { s_current };
+        public static Resolution currentResolution => new Resolution { width = 1920, height = 1080 };
+        public static Resolution[] resolutions => new[] { currentResolution };
 
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
         {
             Screen.width = width;
             Screen.height = height;
-            fullScreenMode = fullscreenMode;
-        }
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
         }
     }
 
@@ -53,25 +35,16 @@ namespace UnityEngine
     public static class QualitySettings
     {
         public static int vSyncCount { get; set; } = 1;
-        public static int antiAliasing { get; set; }
-        public static float lodBias { get; set; } = 1f;
     }
 
     public static class SystemInfo
     {
         public static bool supportsComputeShaders => false;
-        public static string graphicsDeviceName => "None";
-        public static string operatingSystem => System.Runtime.InteropServices.RuntimeInformation.OSDescription;
-        public static int processorCount => System.Environment.ProcessorCount;
     }
 
     public static class ScreenCapture
     {
         public static void CaptureScreenshot(string filename)
-        {
-        }
-
-        public static void CaptureScreenshot(string filename, int superSize)
         {
         }
     }
@@ -81,7 +54,7 @@ namespace UnityEngine
         public static HDROutputSettings main { get; } = new HDROutputSettings();
 
         public bool available => false;
-        public bool active { get; private set; }
+        public bool active => false;
 
         public void RequestHDRModeChange(bool enabled)
         {

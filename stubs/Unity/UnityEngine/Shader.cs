@@ -11,7 +11,6 @@ namespace UnityEngine
         private static readonly List<string> s_names = new List<string>();
         private static readonly Dictionary<string, Shader> s_found = new Dictionary<string, Shader>();
         private static readonly Dictionary<int, object> s_globals = new Dictionary<int, object>();
-        private static readonly HashSet<string> s_globalKeywords = new HashSet<string>();
         private readonly List<int> m_properties = new List<int>();
 
         private Shader()
@@ -23,7 +22,6 @@ namespace UnityEngine
             name = p_name;
         }
 
-        public bool isSupported => true;
         public int renderQueue => 2000;
 
         /// <summary>A stable id for a property name, the same for every call with that name.</summary>
@@ -65,29 +63,10 @@ namespace UnityEngine
         }
 
         public int FindPropertyIndex(string propertyName) => m_properties.IndexOf(PropertyToID(propertyName));
-        public int GetPropertyCount() => m_properties.Count;
-        public string GetPropertyName(int propertyIndex) => NameOfID(m_properties[propertyIndex]);
-        public int GetPropertyNameId(int propertyIndex) => m_properties[propertyIndex];
 
         public static void SetGlobalFloat(string name, float value) => s_globals[PropertyToID(name)] = value;
-        public static void SetGlobalFloat(int nameID, float value) => s_globals[nameID] = value;
-        public static void SetGlobalInt(string name, int value) => s_globals[PropertyToID(name)] = (float)value;
-        public static void SetGlobalVector(string name, Vector4 value) => s_globals[PropertyToID(name)] = value;
         public static void SetGlobalVector(int nameID, Vector4 value) => s_globals[nameID] = value;
-        public static void SetGlobalColor(string name, Color value) => s_globals[PropertyToID(name)] = (Vector4)value;
-        public static void SetGlobalColor(int nameID, Color value) => s_globals[nameID] = (Vector4)value;
-        public static void SetGlobalTexture(string name, Texture value) => s_globals[PropertyToID(name)] = value;
-        public static void SetGlobalTexture(int nameID, Texture value) => s_globals[nameID] = value;
-
-        public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
-        public static float GetGlobalFloat(int nameID) => s_globals.TryGetValue(nameID, out object value) && value is float f ? f : 0f;
-        public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
-        public static Vector4 GetGlobalVector(int nameID) => s_globals.TryGetValue(nameID, out object value) && value is Vector4 v ? v : default;
-        public static Texture GetGlobalTexture(string name) => s_globals.TryGetValue(PropertyToID(name), out object value) ? value as Texture : null;
-
-        public static void EnableKeyword(string keyword) => s_globalKeywords.Add(keyword);
-        public static void DisableKeyword(string keyword) => s_globalKeywords.Remove(keyword);
-        public static bool IsKeywordEnabled(string keyword) => s_globalKeywords.Contains(keyword);
+        public static float GetGlobalFloat(string name) => s_globals.TryGetValue(PropertyToID(name), out object value) && value is float f ? f : 0f;
     }
 
     /// <summary>A compute shader: it has no kernels here, and nothing is dispatched.</summary>
@@ -107,31 +86,18 @@ namespace UnityEngine
         public bool IsSupported(int kernelIndex) => false;
 
         public void SetFloat(string name, float val) { }
-        public void SetFloat(int nameID, float val) { }
         public void SetInt(string name, int val) { }
-        public void SetInt(int nameID, int val) { }
-        public void SetBool(string name, bool val) { }
         public void SetVector(string name, Vector4 val) { }
-        public void SetVector(int nameID, Vector4 val) { }
-        public void SetMatrix(string name, Matrix4x4 val) { }
         public void SetTexture(int kernelIndex, string name, Texture texture) { }
-        public void SetTexture(int kernelIndex, int nameID, Texture texture) { }
         public void SetBuffer(int kernelIndex, string name, ComputeBuffer buffer) { }
-        public void SetBuffer(int kernelIndex, int nameID, ComputeBuffer buffer) { }
         public void Dispatch(int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) { }
     }
 
-    public sealed class ComputeBuffer : IDisposable
+    public sealed class ComputeBuffer
     {
         public ComputeBuffer(int count, int stride)
         {
-            this.count = count;
-            this.stride = stride;
         }
-
-        public int count { get; }
-        public int stride { get; }
-        public bool IsValid() => count > 0;
 
         public void SetData(Array data)
         {
@@ -141,14 +107,8 @@ namespace UnityEngine
         {
         }
 
-        public void SetData<T>(T[] data) where T : struct
-        {
-        }
-
         public void Release()
         {
         }
-
-        public void Dispose() => Release();
     }
 }

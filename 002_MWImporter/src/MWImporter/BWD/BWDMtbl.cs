@@ -111,7 +111,32 @@ namespace MWImporter.BWD
             ObjSucceed = 1 << 20,
             MsnReset = 1 << 21,
             ObjReset = 1 << 22,
-            All = (1 << 20) - 1
+            All = (1 << 20) - 1,
+
+            // The action ids that MissionTracker tells apart; nothing in the tree gives their values,
+            // so they are numbered in the order it names them.
+            ACTION_UNLOCK_NEW_OBJ = 1,
+            ACTION_UNLOCK_OPTONLY_OBJ = 2,
+            ACTION_UNLOCK_SECONLY_OBJ = 3,
+            ACTION_COMPLETE_OBJ = 4,
+            ACTION_ORX_16 = 5,
+            ACTION_TIME_PROTECT_GIVEN_MISSION = 6,
+            ACTION_COMPLETE_ENTITY_GROUP = 7,
+            ACTION_MARK_ENTITY_GROUP_AS_COMPLETE = 8,
+            ACTION_LEAVE_LEVEL = 9,
+            ACTION_FAIL_TIMEOUT = 10,
+            ACTION_SET_OBJ_COMPLETE = 11,
+            ACTION_SET_OBJ_FAILED = 12,
+            ACTION_SET_OBJ_SUCCEEDED = 13,
+            ACTION_TOGGLE_VISIBLE = 14,
+            ACTION_KILL_OBJ = 15,
+            ACTION_PROTECT_TARGET = 16,
+            ACTION_PROTECT_ZONE = 17,
+            ACTION_ANDX_256 = 18,
+            ACTION_ORX_256 = 19,
+            ACTION_REACH_ENTITY_GROUP = 20,
+            ACTION_INSPECTION = 21,
+            ACTION_ORX_4096 = 22
         }
 
         public class MissionObjective

@@ -32,7 +32,14 @@ namespace MWImporter.BWD
             BLACK,
             RED,
             COCKPIT,
-            ALTERNATE
+            ALTERNATE,
+
+            // The names the sky and the viewers use: each phase's standard palette.
+            DefaultPalette = DAY_STANDARD,
+            pal_grndtm = DAY_STANDARD,
+            pal_desert = DUSK_STANDARD,
+            pal_night = NIGHT_STANDARD,
+            pal_ir = IR_STANDARD
         }
 
         /// <summary>

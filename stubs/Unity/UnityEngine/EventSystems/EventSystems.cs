@@ -3,6 +3,8 @@ namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour
     {
-        public virtual bool IsActive() => isActiveAndEnabled;
+        protected virtual void OnDestroy()
+        {
+        }
     }
 }

@@ -24,12 +24,9 @@ namespace UnityEngine.InputSystem
 
         public string name { get; }
         public string layout { get; }
-        public string displayName { get; internal set; }
-        public string shortDisplayName => displayName;
-        public InputControl parent => m_parent;
+        public string displayName { get; }
         public InputDevice device => this as InputDevice ?? m_parent?.device;
         public string path => (m_parent == null ? "" : m_parent.path) + "/" + name;
-        public IReadOnlyList<InputControl> children => m_children;
 
         public InputControl TryGetChildControl(string p_path)
         {
@@ -56,8 +53,6 @@ namespace UnityEngine.InputSystem
             foreach (InputControl child in m_children)
                 child.Latch();
         }
-
-        public override string ToString() => path;
     }
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct
@@ -77,14 +72,13 @@ namespace UnityEngine.InputSystem
         }
 
         public bool added { get; internal set; }
-        public int deviceId { get; internal set; }
     }
 
     public class Keyboard : InputDevice
     {
         private readonly KeyControl[] m_keys;
 
-        public static Keyboard current { get; } = new Keyboard { added = true, deviceId = 1 };
+        public static Keyboard current { get; } = new Keyboard { added = true };
 
         internal Keyboard() : base("Keyboard")
         {
@@ -147,7 +141,6 @@ namespace UnityEngine.InputSystem
         public KeyControl f9Key => this[Key.F9];
         public KeyControl f10Key => this[Key.F10];
         public KeyControl f11Key => this[Key.F11];
-        public KeyControl f12Key => this[Key.F12];
 
         /// <summary>Holds or lets go of a key; seen from the next InputSystem.Update().</summary>
         public void SetKey(Key p_key, bool p_down)
@@ -234,7 +227,7 @@ namespace UnityEngine.InputSystem
 
     public class Mouse : Pointer
     {
-        public static Mouse current { get; } = new Mouse { added = true, deviceId = 2 };
+        public static Mouse current { get; } = new Mouse { added = true };
 
         internal Mouse() : base("Mouse")
         {

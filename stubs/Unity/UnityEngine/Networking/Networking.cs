@@ -8,7 +8,6 @@ namespace UnityEngine.Networking
 {
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        public UnityWebRequest webRequest { get; internal set; }
     }
 
     public class UnityWebRequest : IDisposable
@@ -26,10 +25,7 @@ namespace UnityEngine.Networking
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public long responseCode { get; private set; }
         public bool isDone { get; private set; }
-        public float downloadProgress => isDone ? 1f : 0f;
-        public ulong downloadedBytes { get; private set; }
 
         public static UnityWebRequest Get(string uri)
         {
@@ -64,17 +60,11 @@ namespace UnityEngine.Networking
                 }
                 else
                 {
-                    downloadedBytes = (ulong)bytes.Length;
-                    responseCode = 200;
                     string failed = downloadHandler?.Receive(bytes, Path.GetFileNameWithoutExtension(path));
                     Finish(failed == null ? Result.Success : Result.DataProcessingError, failed);
                 }
             }
-            return new UnityWebRequestAsyncOperation { webRequest = this, isDone = true };
-        }
-
-        public void Abort()
-        {
+            return new UnityWebRequestAsyncOperation { isDone = true };
         }
 
         public void Dispose()

@@ -207,7 +207,6 @@ namespace UnityEngine.Rendering.HighDefinition
         public CompareFunction depthCompareFunction = CompareFunction.LessEqual;
         public bool depthWrite = true;
         public OverrideMaterialMode overrideMode = OverrideMaterialMode.Material;
-        public Material overrideMaterial;
         public Shader overrideShader;
         public string overrideShaderPassName = "Forward";
 
@@ -225,6 +224,7 @@ namespace UnityEngine.Rendering.HighDefinition
 
         internal override void ResetCopy()
         {
+            base.ResetCopy();
             customPasses = new List<CustomPass>(customPasses);
         }
 

@@ -30,22 +30,14 @@ namespace UnityEngine.Rendering
     {
     }
 
-    public struct BatchMaterialID : IEquatable<BatchMaterialID>
+    public struct BatchMaterialID
     {
         public uint value;
-
-        public bool Equals(BatchMaterialID other) => value == other.value;
-        public override bool Equals(object obj) => obj is BatchMaterialID other && Equals(other);
-        public override int GetHashCode() => (int)value;
     }
 
-    public struct BatchMeshID : IEquatable<BatchMeshID>
+    public struct BatchMeshID
     {
         public uint value;
-
-        public bool Equals(BatchMeshID other) => value == other.value;
-        public override bool Equals(object obj) => obj is BatchMeshID other && Equals(other);
-        public override int GetHashCode() => (int)value;
     }
 
     public struct RenderTargetIdentifier
@@ -58,12 +50,10 @@ namespace UnityEngine.Rendering
         }
 
         public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
-        public static implicit operator RenderTargetIdentifier(RTHandle handle) => new RenderTargetIdentifier(handle?.rt);
     }
 
     public class RTHandle
     {
-        public RenderTexture rt { get; internal set; }
     }
 
     public static class RenderPipelineManager
@@ -73,7 +63,7 @@ namespace UnityEngine.Rendering
         public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
     }
 
-    public class CommandBuffer : IDisposable
+    public class CommandBuffer
     {
         public string name { get; set; }
 
@@ -99,10 +89,6 @@ namespace UnityEngine.Rendering
         }
 
         public void Release()
-        {
-        }
-
-        public void Dispose()
         {
         }
     }
@@ -159,9 +145,6 @@ namespace UnityEngine.Rendering
         public float zeroValue { get; }
         public bool loop { get; }
         public Vector2 bounds { get; }
-        public int length => m_curve?.length ?? 0;
-
-        public float Evaluate(float time) => m_curve != null ? m_curve.Evaluate(time) : zeroValue;
     }
 
     public abstract class VolumeParameter
@@ -174,10 +157,6 @@ namespace UnityEngine.Rendering
     public class VolumeParameter<T> : VolumeParameter
     {
         protected T m_Value;
-
-        public VolumeParameter() : this(default, false)
-        {
-        }
 
         protected VolumeParameter(T value, bool overrideState)
         {
@@ -201,10 +180,6 @@ namespace UnityEngine.Rendering
         {
             m_Value = ((VolumeParameter<T>)parameter).m_Value;
         }
-
-        public static implicit operator T(VolumeParameter<T> prop) => prop.m_Value;
-
-        public override string ToString() => $"{value} ({overrideState})";
     }
 
     public class BoolParameter : VolumeParameter<bool>
@@ -341,9 +316,6 @@ namespace UnityEngine.Rendering
 
     public class ColorParameter : VolumeParameter<Color>
     {
-        public bool hdr;
-        public bool showAlpha = true;
-
         public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState)
         {
         }
@@ -351,21 +323,12 @@ namespace UnityEngine.Rendering
         public ColorParameter(Color value, bool hdr, bool showAlpha, bool showEyeDropper, bool overrideState = false)
             : base(value, overrideState)
         {
-            this.hdr = hdr;
-            this.showAlpha = showAlpha;
         }
     }
 
     public class LayerMaskParameter : VolumeParameter<LayerMask>
     {
         public LayerMaskParameter(LayerMask value, bool overrideState = false) : base(value, overrideState)
-        {
-        }
-    }
-
-    public class TextureParameter : VolumeParameter<Texture>
-    {
-        public TextureParameter(Texture value, bool overrideState = false) : base(value, overrideState)
         {
         }
     }
@@ -388,8 +351,6 @@ namespace UnityEngine.Rendering
     public class VolumeComponent : ScriptableObject
     {
         public bool active = true;
-
-        public string displayName { get; protected set; } = "";
 
         public ReadOnlyCollection<VolumeParameter> parameters
         {
@@ -437,7 +398,6 @@ namespace UnityEngine.Rendering
     public sealed class VolumeProfile : ScriptableObject
     {
         public List<VolumeComponent> components = new List<VolumeComponent>();
-        public bool isDirty = true;
 
         public T Add<T>(bool overrides = false) where T : VolumeComponent
         {
@@ -451,22 +411,8 @@ namespace UnityEngine.Rendering
             VolumeComponent component = (VolumeComponent)CreateInstance(type);
             component.SetAllOverridesTo(overrides);
             components.Add(component);
-            isDirty = true;
             return component;
         }
-
-        public void Remove<T>() where T : VolumeComponent
-        {
-            Remove(typeof(T));
-        }
-
-        public void Remove(Type type)
-        {
-            components.RemoveAll(c => c != null && c.GetType() == type);
-            isDirty = true;
-        }
-
-        public bool Has<T>() where T : VolumeComponent => Has(typeof(T));
 
         public bool Has(Type type) => components.Exists(c => c != null && c.GetType() == type);
 
@@ -489,8 +435,6 @@ namespace UnityEngine.Rendering
     {
         public bool isGlobal = true;
         public float priority;
-        public float weight = 1f;
-        public float blendDistance;
         public VolumeProfile sharedProfile;
 
         public VolumeProfile profile

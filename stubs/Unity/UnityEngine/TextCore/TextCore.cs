@@ -3,14 +3,6 @@ namespace UnityEngine.TextCore
 {
     public struct GlyphRect
     {
-        public GlyphRect(int x, int y, int width, int height)
-        {
-            this.x = x;
-            this.y = y;
-            this.width = width;
-            this.height = height;
-        }
-
         public int x { get; set; }
         public int y { get; set; }
         public int width { get; set; }
@@ -19,8 +11,6 @@ namespace UnityEngine.TextCore
 
     public struct GlyphMetrics
     {
-        public float width { get; set; }
-        public float height { get; set; }
         public float horizontalBearingX { get; set; }
         public float horizontalBearingY { get; set; }
         public float horizontalAdvance { get; set; }
@@ -28,16 +18,12 @@ namespace UnityEngine.TextCore
 
     public struct FaceInfo
     {
-        public string familyName { get; set; }
-        public int pointSize { get; set; }
-        public float lineHeight { get; set; }
         public float ascentLine { get; set; }
         public float descentLine { get; set; }
     }
 
     public class Glyph
     {
-        public uint index { get; set; }
         public GlyphMetrics metrics { get; set; }
         public GlyphRect glyphRect { get; set; }
         public int atlasIndex { get; set; }

@@ -11,22 +11,10 @@ namespace UnityEngine.UI
         private readonly List<UIVertex> m_vertices = new List<UIVertex>();
         private readonly List<int> m_indices = new List<int>();
 
-        public int currentVertCount => m_vertices.Count;
-        public int currentIndexCount => m_indices.Count;
-
         public void Clear()
         {
             m_vertices.Clear();
             m_indices.Clear();
-        }
-
-        public void AddVert(UIVertex v) => m_vertices.Add(v);
-
-        public void AddTriangle(int idx0, int idx1, int idx2)
-        {
-            m_indices.Add(idx0);
-            m_indices.Add(idx1);
-            m_indices.Add(idx2);
         }
 
         public void AddUIVertexStream(List<UIVertex> verts, List<int> indices)
@@ -74,16 +62,12 @@ namespace UnityEngine.UI
 
         public static Material defaultGraphicMaterial { get; } = new Material(Shader.Find("UI/Default")) { name = "Default UI Material" };
 
-        public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
         public virtual Texture mainTexture => Texture2D.whiteTexture;
-        public virtual Material defaultMaterial => defaultGraphicMaterial;
-        public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
 
         public virtual Material material
         {
-            get => m_material != null ? m_material : defaultMaterial;
+            get => m_material != null ? m_material : defaultGraphicMaterial;
             set
             {
                 if (m_material == value)
@@ -102,12 +86,6 @@ namespace UnityEngine.UI
         {
         }
 
-        public virtual void SetAllDirty()
-        {
-            SetMaterialDirty();
-            SetVerticesDirty();
-        }
-
         protected virtual void OnPopulateMesh(VertexHelper vh)
         {
             vh.Clear();
@@ -116,7 +94,6 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class CanvasScaler : UIBehaviour
@@ -127,11 +104,9 @@ namespace UnityEngine.UI
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public ScreenMatchMode screenMatchMode { get; set; }
-        public float matchWidthOrHeight { get; set; }
         public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
 
-        // The canvas scale for a screen size, as Unity's scaler works it out.
+        // The canvas scale for a screen size, as Unity's scaler works it out (matching on width).
         internal float ScaleFor(Vector2 p_screen)
         {
             if (uiScaleMode != ScaleMode.ScaleWithScreenSize)
@@ -142,9 +117,7 @@ namespace UnityEngine.UI
             {
                 case ScreenMatchMode.Expand: return Mathf.Min(wide, high);
                 case ScreenMatchMode.Shrink: return Mathf.Max(wide, high);
-                default:
-                    float log = Mathf.Lerp(Mathf.Log(wide, 2f), Mathf.Log(high, 2f), matchWidthOrHeight);
-                    return Mathf.Pow(2f, log);
+                default: return wide;
             }
         }
     }

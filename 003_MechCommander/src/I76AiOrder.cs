@@ -1,0 +1,12 @@
+/// <summary>What a mission script orders a computer driver to do.</summary>
+public enum I76AiOrder
+{
+    Attack,
+    Sit,
+    Goto,
+    Guard,
+    Follow,
+    Evade,
+    Race,
+    Hide,
+}

@@ -1,0 +1,5 @@
+/// <summary>Textures written out for inspection go to GameFiles.TextureDumpFolder; kept across
+/// games (GameReset).</summary>
+public static class TextureDump
+{
+}

@@ -1,0 +1,104 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using MWImporter;
+using UnityEngine;
+
+/// <summary>
+/// A mod's extra maps for a cel: a normal map put down as <c>MW2.PRJ/CEL/&lt;cel&gt;_NormalMap.CEL</c>
+/// (a 16-bit cel) is laid over the world materials that show that cel.
+/// </summary>
+public static class TextureOverrides
+{
+	public sealed class Entry
+	{
+		public Texture2D Normal;
+	}
+
+	private const string BaseMap = "_BaseColorMap";
+	private const string NormalMap = "_NormalMap";
+	private static readonly string[] s_worldMaps = { BaseMap, NormalMap };
+	private static readonly string[] s_celForms = { ".CEL" };
+
+	private static readonly ConditionalWeakTable<Material, Entry> s_applied = new ConditionalWeakTable<Material, Entry>();
+	private static readonly Dictionary<string, Entry> s_byCel = new Dictionary<string, Entry>(System.StringComparer.OrdinalIgnoreCase);
+
+	[RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+	private static void ResetStatics()
+	{
+		s_byCel.Clear();
+	}
+
+	/// <summary>The maps a world material's ground offsets apply to.</summary>
+	public static IEnumerable<string> WorldMaps => s_worldMaps;
+
+	/// <summary>The mods' maps for a cel; null when no mod has any.</summary>
+	public static Entry For(string p_cel)
+	{
+		if (string.IsNullOrEmpty(p_cel))
+			return null;
+		string stem = Path.GetFileNameWithoutExtension(p_cel);
+		if (s_byCel.TryGetValue(stem, out Entry entry))
+			return entry;
+		string file = Mods.Replacement(Mods.PrjRoot, "CEL/" + stem + NormalMap, s_celForms);
+		Color32[] pixels = CelPixels.Decode(file == null ? null : File.ReadAllBytes(file), MWArchive.ArchiveVersion.Card, null,
+			out int width, out int height, out bool[] clear, out _);
+		if (pixels != null)
+			entry = new Entry { Normal = CelPixels.Texture(pixels, clear, width, height, false, stem + NormalMap) };
+		return s_byCel[stem] = entry;
+	}
+
+	public static Entry Of(Material p_material)
+	{
+		return p_material != null && s_applied.TryGetValue(p_material, out Entry entry) ? entry : null;
+	}
+
+	public static Material NewWorldMaterial(Material p_template)
+	{
+		return p_template != null ? new Material(p_template) : new Material(Shader.Find("HDRP/Lit"));
+	}
+
+	/// <summary>Takes a material's extra maps off.</summary>
+	public static void ResetWorld(Material p_material)
+	{
+		p_material.SetTexture(NormalMap, null);
+		s_applied.Remove(p_material);
+	}
+
+	public static void ApplyWorld(Material p_material, Entry p_entry, Texture2D p_texture)
+	{
+		ResetWorld(p_material);
+		p_material.SetTexture(BaseMap, p_texture);
+		if (p_entry == null)
+			return;
+		s_applied.Add(p_material, p_entry);
+		p_material.SetTexture(NormalMap, p_entry.Normal);
+	}
+
+	/// <summary>An animation frame on a material that has extra maps: the maps stay.</summary>
+	public static void ShowFrame(Material p_material, Entry p_entry, Texture2D p_frame)
+	{
+		p_material.SetTexture(BaseMap, p_frame);
+		p_material.SetTexture(NormalMap, p_entry.Normal);
+	}
+
+	/// <summary>The ground's tile length in metres. The normal map repeats with the colour map, so
+	/// nothing depends on it.</summary>
+	public static void NoteGroundPeriod(float p_period)
+	{
+	}
+
+	/// <summary>Tiles the ground's normal map once per ground tile, as its colour map.</summary>
+	public static void GroundFrost(Material p_material, float p_period)
+	{
+		if (Of(p_material) != null)
+			p_material.SetTextureScale(NormalMap, p_material.GetTextureScale(BaseMap));
+	}
+
+	/// <summary>The normal map's offset for the colour map's offset: the same, as both tile
+	/// alike.</summary>
+	public static Vector2 GroundNormalOffset(Material p_material, Vector2 p_offset)
+	{
+		return p_offset;
+	}
+}

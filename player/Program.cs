@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using UnityEngine;
+
+namespace Player
+{
+    /// <summary>
+    /// The program's start, in the place of Unity's player: sets the application's folders, runs the
+    /// load-time initialisers, builds the first scene and runs frames until the program quits.
+    /// dotnet run --project player -- [--scene NAME] [--frames N] [--input FILE] [--data DIR] [program arguments]
+    /// </summary>
+    public static class Program
+    {
+        const string ChildVariable = "MEKENGINE_PLAYER";
+
+        public static int Main(string[] p_args)
+        {
+            string options = Environment.GetEnvironmentVariable(ChildVariable);
+            if (options == null)
+                return Relaunch(p_args);
+
+            var settings = new Dictionary<string, string>();
+            foreach (string f_line in options.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+            {
+                int eq = f_line.IndexOf('=');
+                settings[f_line.Substring(0, eq)] = f_line.Substring(eq + 1);
+            }
+            string data = Path.GetFullPath(settings.GetValueOrDefault("data", Environment.CurrentDirectory));
+            string dataPath = Path.Combine(data, "MekEngine_Data");
+            PlayerHost.SetPaths(dataPath, Path.Combine(data, "persistent"), Path.Combine(dataPath, "StreamingAssets"));
+            Directory.CreateDirectory(Application.persistentDataPath);
+
+            InputScript input = settings.TryGetValue("input", out string script) ? InputScript.Read(script) : new InputScript();
+            int frames = settings.TryGetValue("frames", out string count) ? int.Parse(count) : -1;
+
+            PlayerHost.SetScenes(Scenes.Names, Scenes.Build);
+            PlayerHost.LoadFirstScene(settings.GetValueOrDefault("scene", ShellMain.Scene),
+                typeof(Demech2.Host).Assembly, typeof(MWImporter.MWArchive).Assembly, typeof(ShellMain).Assembly);
+            for (int frame = 0; frames < 0 || frame < frames; frame++)
+            {
+                input.Apply(frame);
+                if (!PlayerHost.RunFrame())
+                    break;
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// Runs this program again with only the program's own arguments on its command line, which
+        /// the game reads as the process's (SimCommandLine); the player's options travel in the environment.
+        /// </summary>
+        static int Relaunch(string[] p_args)
+        {
+            var options = new List<string>();
+            var info = new ProcessStartInfo(Environment.ProcessPath) { UseShellExecute = false };
+            string self = Assembly.GetEntryAssembly().Location;
+            if (!Path.GetFileNameWithoutExtension(Environment.ProcessPath).Equals("player", StringComparison.OrdinalIgnoreCase))
+                info.ArgumentList.Add(self);
+            for (int i = 0; i < p_args.Length; i++)
+            {
+                string name = p_args[i];
+                if ((name == "--scene" || name == "--frames" || name == "--input" || name == "--data") && i + 1 < p_args.Length)
+                {
+                    string value = p_args[++i];
+                    options.Add(name.Substring(2) + "=" + (name == "--scene" || name == "--frames" ? value : Path.GetFullPath(value)));
+                }
+                else
+                    info.ArgumentList.Add(name);
+            }
+            info.Environment[ChildVariable] = string.Join("\n", options) + "\n";
+            using Process child = Process.Start(info);
+            child.WaitForExit();
+            return child.ExitCode;
+        }
+    }
+}

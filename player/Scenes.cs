@@ -1,0 +1,79 @@
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.Rendering;
+
+namespace Player
+{
+    /// <summary>
+    /// What each scene of the Unity project holds, built in code. A field that the scene wires in the
+    /// inspector is set here, in its plainest working form.
+    /// </summary>
+    public static class Scenes
+    {
+        public static readonly string[] Names =
+        {
+            ShellMain.Scene, WorldScene.Scene, I76WorldScene.Scene, "MechViewer", "TextureViewer", "MeshPreview", "I76WorldViewer",
+        };
+
+        public static void Build(string p_scene)
+        {
+            switch (p_scene)
+            {
+                case ShellMain.Scene:
+                    new GameObject("ShellMain").AddComponent<ShellMain>();
+                    break;
+                case WorldScene.Scene:
+                    var world = new GameObject("World").AddComponent<WorldScene>();
+                    Wire(world, "environment", world.gameObject.AddComponent<WorldEnvironment>());
+                    Wire(world, "freeCamera", NewCamera().gameObject.AddComponent<FreeCamera>());
+                    break;
+                case I76WorldScene.Scene:
+                    Wire(new GameObject("I76World").AddComponent<I76WorldScene>(), "view", NewCamera());
+                    break;
+                case "MechViewer":
+                    NewCamera();
+                    var viewer = new GameObject("MechViewer").AddComponent<MechViewer>();
+                    Wire(viewer, "groundMaterial", new Material(Shader.Find("HDRP/Lit")));
+                    Wire(viewer, "skyProfile", ScriptableObject.CreateInstance<VolumeProfile>());
+                    break;
+                case "TextureViewer":
+                    NewCamera();
+                    var textures = new GameObject("TextureViewer").AddComponent<TextureViewer>();
+                    textures.quad = new GameObject("Quad").AddComponent<MeshRenderer>();
+                    textures.text = new GameObject("Text").AddComponent<TextMesh>();
+                    textures.baseMat = new Material(Shader.Find("HDRP/Lit"));
+                    textures.transparentMat = new Material(textures.baseMat);
+                    textures.windowMat = new Material(textures.baseMat);
+                    break;
+                case "MeshPreview":
+                    NewCamera();
+                    new GameObject("MWOVisualizer").AddComponent<MWOVisualizer>();
+                    var preview = new GameObject("MeshPreview", typeof(AudioSource)).AddComponent<MeshPreview>();
+                    Wire(preview, "text", new GameObject("Text").AddComponent<TextMesh>());
+                    var mesh = new GameObject("Mesh");
+                    mesh.AddComponent<MeshFilter>();
+                    mesh.AddComponent<MeshRenderer>();
+                    mesh.SetActive(false);
+                    Wire(preview, "meshPrefab", mesh);
+                    break;
+                case "I76WorldViewer":
+                    Wire(new GameObject("I76WorldViewer").AddComponent<I76WorldViewer>(), "freeCamera",
+                        NewCamera().gameObject.AddComponent<FreeCamera>());
+                    break;
+            }
+        }
+
+        static Camera NewCamera()
+        {
+            var camera = new GameObject("Main Camera").AddComponent<Camera>();
+            camera.tag = "MainCamera";
+            return camera;
+        }
+
+        static void Wire(object p_component, string p_field, object p_value)
+        {
+            p_component.GetType().GetField(p_field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+                .SetValue(p_component, p_value);
+        }
+    }
+}
