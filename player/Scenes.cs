@@ -66,7 +66,7 @@ namespace Player
         static Camera NewCamera()
         {
             var camera = new GameObject("Main Camera").AddComponent<Camera>();
-            camera.tag = "MainCamera";
+            camera.gameObject.tag = "MainCamera";
             return camera;
         }
 

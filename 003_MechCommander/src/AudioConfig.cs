@@ -16,7 +16,7 @@ public static class AudioConfig
         public float effects = 1f;
         public float cockpit = 1f;
         public float ui = 1f;
-        /// <summary>An AudioSpeakerMode; 0 asks for the device's own.</summary>
+        /// <summary>An AudioSpeakerMode; 0 asks for stereo.</summary>
         public int speakerMode;
 
         public void CopyTo(Settings p_to)
@@ -70,7 +70,7 @@ public static class AudioConfig
     {
         s_saved = new Settings();
         Live.CopyTo(s_saved);
-        PlayerPrefs.SetString(PrefsKey, JsonUtility.ToJson(s_saved));
+        PlayerPrefs.SetString(PrefsKey, JsonUtility.ToJson(s_saved, false));
         PlayerPrefs.Save();
         Apply();
     }
@@ -96,10 +96,7 @@ public static class AudioConfig
         }
     }
 
-    /// <summary>
-    /// A changed speaker setup restarts the output. The stand-in device keeps its own mode, so
-    /// only the listeners hear of it.
-    /// </summary>
+    /// <summary>A changed speaker setup restarts the output, and whatever plays starts again.</summary>
     private static void Apply()
     {
         AudioSpeakerMode mode = Wanted(Live);
@@ -109,23 +106,18 @@ public static class AudioConfig
         Restarted?.Invoke();
     }
 
-    /// <summary>The speaker setups the device can play, fewest speakers first.</summary>
+    /// <summary>The speaker setups offered, fewest speakers first.</summary>
     public static List<AudioSpeakerMode> AvailableModes()
     {
-        List<AudioSpeakerMode> modes = new List<AudioSpeakerMode>();
-        AudioSpeakerMode most = AudioSettings.driverCapabilities;
-        foreach (AudioSpeakerMode mode in new[] { AudioSpeakerMode.Mono, AudioSpeakerMode.Stereo, AudioSpeakerMode.Quad,
-            AudioSpeakerMode.Surround, AudioSpeakerMode.Mode5point1, AudioSpeakerMode.Mode7point1 })
-            if (mode <= most)
-                modes.Add(mode);
-        return modes;
+        return new List<AudioSpeakerMode> { AudioSpeakerMode.Mono, AudioSpeakerMode.Stereo, AudioSpeakerMode.Quad,
+            AudioSpeakerMode.Surround, AudioSpeakerMode.Mode5point1, AudioSpeakerMode.Mode7point1 };
     }
 
-    /// <summary>The setup the settings ask for when the device has it, else the device's own.</summary>
+    /// <summary>The setup the settings ask for, stereo when they ask for none that is offered.</summary>
     public static AudioSpeakerMode Wanted(Settings p_settings)
     {
         AudioSpeakerMode mode = (AudioSpeakerMode)p_settings.speakerMode;
-        return AvailableModes().Contains(mode) ? mode : AudioSettings.driverCapabilities;
+        return AvailableModes().Contains(mode) ? mode : AudioSpeakerMode.Stereo;
     }
 
     public static string Name(AudioSpeakerMode p_mode)

@@ -551,7 +551,7 @@ public static class CockpitSamples {
         l_marker.Value = p_flags;
         l_marker.Voice = CockpitBus.Play(l_clip,
             Mathf.Clamp01(p_volume / 100f) * p_master,
-            Mathf.Clamp((p_pan - 64) / 64f, -1f, 1f), loop: true);
+            Mathf.Clamp((p_pan - 64) / 64f, -1f, 1f));
         // This registers the sound's object with SoundLimits, after MayStart has passed.
         SoundLimits.Started(p_id, l_object);
     }

@@ -434,7 +434,7 @@ public static class ShapeRegistry
         // A zero-length segment cannot be raycast, so it falls back to a point test at the start.
         if (length <= 0.0f)
         {
-            return ShapeCollision.TestPointCollision(p_ray.Start, ref p_hit);
+            return ShapeCollision.TestPointCollision(p_ray.Start, out p_hit);
         }
         // Transforms moved this frame must be pushed into physics before the raycast, or it would
         // hit stale collider positions.

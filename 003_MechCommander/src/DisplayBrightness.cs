@@ -148,7 +148,7 @@ public static class DisplayBrightness
 		l_master.master.Override(new TextureCurve(l_curve, 0f, false, new Vector2(0f, 1f)));
 
 		//Priority 1000, above the other volumes.
-		SharedVolume.Add(s_profile, 1000f, overrideExisting: true);
+		SharedVolume.Add(s_profile, 1000f, true);
 		SharedVolume.Commit(s_profile);
 	}
 }

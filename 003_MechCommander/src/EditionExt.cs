@@ -277,7 +277,7 @@ public static class EditionMechAi
         int unusedA = 0;
         int unusedB = 0;
         int pitch = default;
-        Targeting.GetBearingAndRange(new Vector3Int((int)(mech.ObjectPosition.x + (v.x * (long)flightTime >> 16)), (int)(mech.ObjectPosition.y + (v.y * (long)flightTime >> 16)), (int)(mech.ObjectPosition.z + (v.z * (long)flightTime >> 16))) - p_mech.ObjectPosition, ref bearing, ref unusedA, ref unusedB, ref pitch);
+        Targeting.GetBearingAndRange(new Vector3Int((int)(mech.ObjectPosition.x + (v.x * (long)flightTime >> 16)), (int)(mech.ObjectPosition.y + (v.y * (long)flightTime >> 16)), (int)(mech.ObjectPosition.z + (v.z * (long)flightTime >> 16))) - p_mech.ObjectPosition, out bearing, out unusedA, out unusedB, out pitch);
         int relativeBearing = bearing - p_mech.m_heading;
         // Wraps the bearing into ±half a turn (11796480) so the yaw error takes the short way
         // round.

@@ -35,6 +35,74 @@ public static class EnhancedView
         SharedVolume.SetEnabled(s_profile, false);
     }
 
+    /// <summary>
+    /// Turns enhanced vision on or off. Wireframe level 2 outlines the world as drawn; level 1
+    /// hides it, with the sky, the camera's effects and its clear colour turned to black.
+    /// </summary>
+    public static void Apply(bool p_on)
+    {
+        SceneModel l_world = CombatSession.World;
+        WorldEntities l_entities = l_world != null ? l_world.GetComponent<WorldEntities>() : null;
+        Camera l_camera = Camera.main;
+        if (!p_on)
+        {
+            ShowHiddenShapes(true);
+            if (s_hiddenSky != null)
+                s_hiddenSky.SetActive(true);
+            if (s_staticsWereEntities && l_entities != null)
+                l_entities.SetStatics(true);
+            // The camera was only changed while the profile was on.
+            if (SharedVolume.IsEnabled(s_profile) && l_camera != null
+                && l_camera.TryGetComponent(out HDAdditionalCameraData l_saved))
+            {
+                l_saved.clearColorMode = s_clearMode;
+                l_saved.backgroundColorHDR = s_clearColor;
+                l_saved.customRenderingSettings = s_customSettings;
+                l_saved.renderingPathCustomFrameSettings = s_frameSettings;
+                l_saved.renderingPathCustomFrameSettingsOverrideMask = s_frameMask;
+            }
+            Reset();
+            // Settings changed meanwhile were left to the enhanced view.
+            GraphicsConfig.ApplyCamera(l_camera);
+            return;
+        }
+
+        Outlining = SystemSettings.Wireframe == 2;
+        // Statics drawn as entities have no enabled renderer, so they are drawn per renderer again.
+        s_staticsWereEntities = l_entities != null && l_entities.Converted && WorldEntities.StaticsAsEntities;
+        if (s_staticsWereEntities)
+            l_entities.SetStatics(false);
+        BandRenderer.Hidden = true;
+        if (!Outlining && l_world != null && l_world.Sky != null && l_world.Sky.gameObject.activeSelf)
+        {
+            s_hiddenSky = l_world.Sky.gameObject;
+            s_hiddenSky.SetActive(false);
+        }
+        if (ShapeCollision.AllShapes != null)
+            foreach (CollisionShape l_shape in ShapeCollision.AllShapes)
+                AddEnhancedShape(l_shape);
+        if (Outlining || l_camera == null)
+            return;
+
+        if (!l_camera.TryGetComponent(out HDAdditionalCameraData l_data))
+            l_data = l_camera.gameObject.AddComponent<HDAdditionalCameraData>();
+        s_clearMode = l_data.clearColorMode;
+        s_clearColor = l_data.backgroundColorHDR;
+        s_customSettings = l_data.customRenderingSettings;
+        s_frameSettings = l_data.renderingPathCustomFrameSettings;
+        s_frameMask = l_data.renderingPathCustomFrameSettingsOverrideMask;
+        l_data.clearColorMode = HDAdditionalCameraData.ClearColorMode.Color;
+        l_data.backgroundColorHDR = Color.black;
+        l_data.customRenderingSettings = true;
+        foreach (FrameSettingsField l_field in s_offFeatures)
+        {
+            // The override mask bit must be set, or the camera ignores the field.
+            l_data.renderingPathCustomFrameSettingsOverrideMask.mask[(uint)l_field] = true;
+            l_data.renderingPathCustomFrameSettings.SetEnabled(l_field, false);
+        }
+        SharedVolume.SetEnabled(EnhancedProfile(), true);
+    }
+
     public static void ShowHiddenShapes(bool p_shown)
     {
         foreach (Renderer r in s_hidden)

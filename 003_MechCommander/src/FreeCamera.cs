@@ -70,7 +70,7 @@ public sealed class FreeCamera : MonoBehaviour
         if (keyboard[Key.W].isPressed) move += Vector3.forward;
         if (keyboard[Key.S].isPressed) move += Vector3.back;
         if (keyboard[Key.D].isPressed) move += Vector3.right;
-        if (keyboard[Key.A].isPressed) move += Vector3.left;
+        if (keyboard[Key.A].isPressed) move -= Vector3.right;
         if (keyboard[Key.E].isPressed) move += Vector3.up;
         if (keyboard[Key.Q].isPressed) move += Vector3.down;
         float speed = keyboard[Key.LeftShift].isPressed ? Speed * 4f : Speed;

@@ -556,7 +556,7 @@ public sealed class HudPage : MonoBehaviour, ICockpitSurface
         // even when nothing is drawn.
         Place(p_pane, p_shape != null ? p_shape.Id : -1);
         if (p_shape == null) return;
-        HudArt.Frame frame = p_shape.Get(p_frame);
+        HudArt.Frame frame = ((HudArt.Shape)p_shape).Get(p_frame);
         if (frame == null || frame.Image.Width <= 0 || frame.Image.Height <= 0) return;
         var key = (p_shape.Id, p_frame, p_remap6);
         if (!shapeRects.TryGetValue(key, out AtlasRect rect))

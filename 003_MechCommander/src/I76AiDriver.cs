@@ -27,6 +27,8 @@ public sealed class I76AiDriver
     private const float FollowReach = 10f;
     /// <summary>An evader runs at full speed with its threat this near.</summary>
     private const float EvadeRange = 60f;
+    /// <summary>The slowest a driver takes a bend, m/s.</summary>
+    private const float BendSpeed = 8f;
     /// <summary>Cruising speed, m/s; a gunner adds to it by aggression.</summary>
     private const float Cruise = 25f;
     /// <summary>Below this speed with the throttle open the car counts as stuck...</summary>
@@ -34,6 +36,8 @@ public sealed class I76AiDriver
     private const float StuckTime = 3f;
     /// <summary>...and backs out this long.</summary>
     private const float BackTime = 1.5f;
+    /// <summary>Seconds without orders after which the driver's controls are let go.</summary>
+    private const float Orphaned = 1f;
     /// <summary>The steering's full lock, in radians off the nose.</summary>
     private const float FullLock = 0.7853982f;
 
@@ -87,12 +91,36 @@ public sealed class I76AiDriver
     private float stuckFor;
     private float backFor;
     private Vector3? guardAt;
+    private float drivenAt;
+    private float wroteThrottle = float.NaN, wroteSteer = float.NaN;
 
     public I76AiDriver(I76Combat p_car, int p_team)
     {
         Car = p_car;
         Team = p_team;
         SetSkill(3, 3);
+        // A car without a brain is held on the brakes; a computer car's brain keeps the controls
+        // its driver set.
+        if (p_car != null && !p_car.IsPlayer && p_car.Body != null && p_car.Body.Brain == null)
+            p_car.Body.Brain = Hold;
+    }
+
+    /// <summary>The car's brain: the controls set in the last AI step stand, whether this driver
+    /// or the script's control queue set them. Once the driver has had no orders for a second,
+    /// controls it left brake the car, as a car without a brain does.</summary>
+    private void Hold(I76VehicleSim p_sim, float p_dt)
+    {
+        if (I76SimClock.MissionClock - drivenAt > Orphaned && p_sim.Throttle == wroteThrottle && p_sim.Steer == wroteSteer)
+        {
+            p_sim.Throttle = -1f;
+            p_sim.Steer = 0f;
+        }
+    }
+
+    private void Wrote(I76VehicleSim p_sim)
+    {
+        wroteThrottle = p_sim.Throttle;
+        wroteSteer = p_sim.Steer;
     }
 
     /// <summary>Fire and aim skills, 1 to 5.</summary>
@@ -131,6 +159,7 @@ public sealed class I76AiDriver
         Target = p_target;
         if (Car == null || Car.Body == null || Car.Dead || Car.Destroyed)
             return;
+        drivenAt = I76SimClock.MissionClock;
         if (p_tactic != Tactic.Gunner)
             Attacking = null;
         switch (p_tactic)
@@ -272,7 +301,16 @@ public sealed class I76AiDriver
             while (routeAt < route.Count && Flat(RoutePoint(routeAt) - Sim.Position).sqrMagnitude < PointReach * PointReach)
                 routeAt++;
             if (routeAt < route.Count)
+            {
                 l_toward = RoutePoint(routeAt);
+                // Into a bend of the route: slower for a sharper one, from three seconds out.
+                if (routeAt + 1 < route.Count)
+                {
+                    Vector3 l_in = Flat(l_toward - Sim.Position), l_out = Flat(RoutePoint(routeAt + 1) - l_toward);
+                    if (l_in.magnitude < Sim.Speed * 3f && l_out.sqrMagnitude > 1e-4f)
+                        p_speed = Mathf.Min(p_speed, Mathf.Max(BendSpeed, p_speed * Vector3.Dot(l_in.normalized, l_out.normalized)));
+                }
+            }
         }
         SteerTo(l_toward, p_speed, p_dt);
     }
@@ -317,6 +355,7 @@ public sealed class I76AiDriver
             l_sim.Direction = -1f;
             l_sim.Steer = -Mathf.Sign(l_angle);
             l_sim.Throttle = 0.6f;
+            Wrote(l_sim);
             return;
         }
         l_sim.Direction = 1f;
@@ -327,10 +366,12 @@ public sealed class I76AiDriver
         {
             l_sim.Throttle = Mathf.Clamp(l_local.z * 0.05f, -1f, 1f);
             l_sim.Steer = Mathf.Clamp(l_local.x * 0.05f, -1f, 1f);
+            Wrote(l_sim);
             return;
         }
         l_sim.Throttle = l_sim.Speed < l_want ? Mathf.Clamp01((l_want - l_sim.Speed) * 0.25f + 0.3f)
-            : l_sim.Speed > l_want + 3f ? -0.5f : 0f;
+            : l_sim.Speed > l_want + 2f ? -1f : 0f;
+        Wrote(l_sim);
         stuckFor = l_sim.Throttle > 0f && l_sim.Speed < StuckSpeed ? stuckFor + p_dt : 0f;
         if (stuckFor > StuckTime)
         {
@@ -369,6 +410,7 @@ public sealed class I76AiDriver
         l_sim.Steer = 0f;
         l_sim.Throttle = l_sim.Speed > 1f ? -1f : 0f;
         l_sim.Handbrake = l_sim.Speed <= 1f;
+        Wrote(l_sim);
         stuckFor = 0f;
     }
 

@@ -161,8 +161,11 @@ public sealed class I76CombatWorld : MonoBehaviour
             l_sim.SetTimed(I76VehicleSim.Wrecked8000, WreckTime);
         p_car.LightsOff();
         I76Lights.SetLit(p_car.Body.transform, false);
-        p_car.Look?.Wreck();
-        p_car.GetComponent<I76VehicleChunks>()?.Explode(World.Root != null ? World.Root.transform : transform);
+        if (p_car.Look != null)
+            p_car.Look.Wreck();
+        I76VehicleChunks l_chunks = p_car.GetComponent<I76VehicleChunks>();
+        if (l_chunks != null)
+            l_chunks.Explode(World.Root != null ? World.Root.transform : transform);
         Smoke.Stop(p_car);
         Smoke.Start(p_car, 0f, 0.2f);
         Smoke.SetLevel(p_car, 3);
@@ -437,7 +440,8 @@ public sealed class I76CombatWorld : MonoBehaviour
             l_wreck.transform.localRotation = l_intact.transform.localRotation;
         }
         l_intact.SetActive(false);
-        vehicles?.RemoveObstacles(l_intact.transform, l_wreck != null ? l_wreck.transform : null);
+        if (vehicles != null)
+            vehicles.RemoveObstacles(l_intact.transform, l_wreck != null ? l_wreck.transform : null);
         ObjectDestroyed?.Invoke(p_structure.Placed, p_by);
     }
 

@@ -267,7 +267,7 @@ public sealed class I76InstantMelee : IShellScreen
     {
         if(!VfxShape.IsValid(pictures,frame)) return;
         int width,height;
-        byte[] rgba=VfxShape.Decode(pictures,frame,out width,out height);
+        VfxImage rgba=VfxShape.Decode(pictures,frame,out width,out height);
         Region("vehicle").Add(ShellImage.Add(shell.View.Glyphs,rgba,x,y,string.Format("I76 car {0}",frame),null));
     }
 

@@ -354,7 +354,7 @@ public sealed class I76WorldBuilder
       {
         p_width = p_height = 0;
         string l_file = Resolve(p_name);
-        return l_file == null ? null : I76Texture.Decode(resources, resources.Read(l_file), l_file, ref p_width, ref p_height);
+        return l_file == null ? null : I76Texture.Decode(resources, resources.Read(l_file), l_file, out p_width, out p_height);
       }
 
     private string Resolve(string name)

@@ -98,7 +98,7 @@ public static class Lockstep
     }
 
     // ---- start / stop ----
-    public static void Begin(Mode p_mode, int[] p_slotPlayers, int p_localSlot, int p_delay)
+    public static void Begin(Mode p_mode, int[] p_slotPlayers, int p_localSlot = 0, int p_delay = 0)
     {
         // Reset runs before Current changes, so bundles or input left from the previous session
         // never reach the new one.

@@ -245,7 +245,7 @@ public sealed class MapGround : TerrainHeight
                 test = shape.BoxMax.Y;
                 hitNormal = Up;
             }
-            else if (!GetQuadtreeTop(shape, shape.Root, p_at.X, p_at.Z, ref test))
+            else if (!GetQuadtreeTop(shape, shape.Root, p_at.X, p_at.Z, out test))
             {
                 continue;
             }

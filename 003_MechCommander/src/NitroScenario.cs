@@ -964,7 +964,7 @@ public sealed class NitroScenario : IShellScreen
             byte[] panels = form.shell.Database.GetItem(PanelShapes);
             if (VfxShape.IsValid(panels, Panel))
             {
-                Texture2D texture = VfxShape.Decode(panels, Panel, out int width, out int height);
+                VfxImage texture = VfxShape.Decode(panels, Panel, out int width, out int height);
                 frame.Add(ShellImage.Add(Layer, texture, X, Y, $"Nitro popup {Panel}"));
             }
         }

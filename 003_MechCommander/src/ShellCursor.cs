@@ -19,7 +19,7 @@ public sealed class ShellCursor : MonoBehaviour
     public static ShellCursor Create(ShellView view, MW2Database database, bool mercs = false)
     {
         var shape = database.GetItem(mercs ? MercsShapeItem : (MechWarriorGames.IsGhostBearsLegacy ? GblShapeItem : ShapeItem));
-        if (!VfxShape.IsValid(shape)) return null;
+        if (!VfxShape.IsValid(shape, 0)) return null;
         int u, v;
         var bitmap = VfxShape.Decode(shape, 0, out u, out v);
         // The decoded offsets u, v are kept as the shape's hotspot offset from the pointer

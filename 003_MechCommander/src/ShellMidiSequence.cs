@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using SoundConfig = Demech2.Audio;
 
 /// <summary>
 /// A standard MIDI file of the shell's database, played to MidiOut on a loop: its tracks merged

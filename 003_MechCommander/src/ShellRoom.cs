@@ -9,10 +9,10 @@ using UnityEngine;
 public sealed class ShellRoom : IShellScreen
 {
     /// <summary>The campaigns' backgrounds (Wolf, Jade Falcon, the Ghost Bears): the ones their
-    /// training and briefing screens show.</summary>
+    /// briefings show.</summary>
     static readonly int[] Backgrounds =
     {
-        (int)ArchivedBackgrounds.IBelieveYouHaveAQueryForMe, (int)ArchivedBackgrounds.SayNoMore,
+        (int)ArchivedBackgrounds.WeNeedMasakasWhereverHeIs, (int)ArchivedBackgrounds.StraightSensorSweepMoveOut,
         (int)ArchivedBackgrounds.FinalBriefingOrderlyMovementWestward
     };
     const int ButtonLeft = 220, ButtonRight = 420, FirstTop = 150, Pitch = 36, ButtonHeight = 26;

@@ -19,6 +19,8 @@ public static class ShellVideo
         public AudioSource sound;
         public ShellImage shown;
         public int flags;
+        /// <summary>How long a frame shows, from the file's header.</summary>
+        public float frameSeconds;
     }
 
     static readonly Clip[] clips = new Clip[Slots];
@@ -45,8 +47,8 @@ public static class ShellVideo
             Debug.LogWarning("ShellVideo: " + path + " could not be played: " + ex.Message);
             return slot;
         }
-        var clip = new Clip { path = path, movie = movie, flags = flags };
-        clip.shown = ShellImage.AddTexture(ShellView.Current.Glyphs, movie.Texture, x, y, movie.Width, movie.Height, "Video " + name);
+        var clip = new Clip { path = path, movie = movie, flags = flags, frameSeconds = FrameSeconds(path) };
+        clip.shown = ShellImage.AddTexture(ShellView.Current.Glyphs, movie.Texture, x, y, movie.Texture.width, movie.Texture.height, "Video " + name);
         clip.shown.gameObject.SetActive((flags & Hidden) == 0);
         clip.sound = ShellMain.Instance.gameObject.AddComponent<AudioSource>();
         clip.sound.spatialBlend = 0f;
@@ -70,16 +72,25 @@ public static class ShellVideo
         return clip != null && (clip.flags & Held) == 0 && !clip.movie.IsFinished;
     }
 
-    /// <summary>Turns the clip to a frame: it starts over and is stepped on to it.</summary>
+    /// <summary>The frame time a Smacker file's header gives at 16: milliseconds when positive,
+    /// tens of microseconds when negative, a tenth of a second when 0.</summary>
+    static float FrameSeconds(string path)
+    {
+        var header = new byte[20];
+        using (var file = GameFs.OpenRead(path)) file.ReadAtLeast(header, header.Length, false);
+        int rate = System.BitConverter.ToInt32(header, 16);
+        return rate > 0 ? rate / 1000f : rate < 0 ? -rate / 100000f : 0.1f;
+    }
+
+    /// <summary>Turns the clip to a frame: it starts over and runs on to the frame's middle.</summary>
     public static void SetFrame(int slot, int frame)
     {
         var clip = At(slot);
-        if (clip == null || clip.movie.Frame == frame) return;
+        if (clip == null) return;
         clip.movie.Dispose();
         clip.movie = new SmackerPlayer(clip.path, false, true);
         clip.movie.PlayAudio(clip.sound);
-        // Small steps, so no frame is stepped over; a frame past the end leaves it at its last.
-        while (clip.movie.Frame < frame && !clip.movie.IsFinished) clip.movie.Tick(0.005f);
+        if (frame > 0) clip.movie.Tick((frame + 0.5f) * clip.frameSeconds);
         clip.shown.Show(clip.movie.Texture);
     }
 

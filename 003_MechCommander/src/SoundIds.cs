@@ -16,9 +16,9 @@ public static class SoundIds
     }
 
     /// <summary>
-    /// The archive's id of one of the sim's sound numbers. The sim counts the sound table from 0
-    /// and the archive from 1 (PrjFile.FindResourceIdByName answers r + 1), so this is taken to
-    /// be the next number; a negative number is no sound.
+    /// The archive's id of one of the sim's sound numbers. The sim counts its sounds from 0, -1
+    /// being none (GPAnim), and the archive from 1 (PrjFile.FindResourceIdByName answers r + 1),
+    /// so the two are taken to count the same table; a negative number is no sound.
     /// </summary>
     public static int Of(int p_dosId)
     {

@@ -44,7 +44,7 @@ public static class VoiceConfig
 
     public static void Save()
     {
-        PlayerPrefs.SetString(PrefsKey, JsonUtility.ToJson(Live));
+        PlayerPrefs.SetString(PrefsKey, JsonUtility.ToJson(Live, false));
         PlayerPrefs.Save();
         VoiceBus.Apply(Live);
     }

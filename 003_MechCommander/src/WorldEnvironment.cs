@@ -19,7 +19,7 @@ public sealed class WorldEnvironment : MonoBehaviour
             return;
         }
         profile = SharedVolume.Copy(skyProfile);
-        SharedVolume.Add(profile, 0f, shared: true);
+        SharedVolume.Add(profile, 0f, true);
     }
 
     public static WorldEnvironment Current { get; private set; }

@@ -65,7 +65,7 @@ public class I76WorldTests : IDisposable
 	{
 		var chunks = new List<byte[]>
 		{
-			Chunk("WRLD", Ints(320, (0, -1))),
+			Chunk("WRLD", World()),
 			Object("player", p_player, 270f, 0x10),
 			Object("aicar", p_ai, p_aiHeading, 1 << 16),
 			Road(),
@@ -184,6 +184,15 @@ public class I76WorldTests : IDisposable
 		BitConverter.GetBytes(p_v.z).CopyTo(p_data, p_at + 8);
 	}
 
+	/// <summary>No music, and every ground surface's grip 1 (the five fields a surface from offset 151).</summary>
+	private static byte[] World()
+	{
+		byte[] wrld = Ints(320, (0, -1));
+		for (int surface = 0; surface < 8; surface++)
+			BitConverter.GetBytes(1f).CopyTo(wrld, 151 + surface * 20);
+		return wrld;
+	}
+
 	/// <summary>The car: car.vdf, tires on the front and rear axles, 100 on every defence.</summary>
 	private static byte[] Vcf()
 	{
@@ -198,12 +207,13 @@ public class I76WorldTests : IDisposable
 		return Chunk("VCFC", vcfc);
 	}
 
-	/// <summary>1500 kg, and the four corner wheels (slots 0, 1, 4, 5) 1 m out and 1.5 m ahead and back.</summary>
+	/// <summary>1500 kg, and the four corner wheels 1 m out and 1.5 m ahead and back: slots 0 and 1
+	/// the front right and left, 4 and 5 the rear right and left.</summary>
 	private static byte[] Vdf()
 	{
 		byte[] wloc = new byte[6 * 56];
-		foreach ((int slot, Vector3 at) in new[] { (0, new Vector3(-1, 0.4f, -1.5f)), (1, new Vector3(-1, 0.4f, 1.5f)),
-			(4, new Vector3(1, 0.4f, -1.5f)), (5, new Vector3(1, 0.4f, 1.5f)) })
+		foreach ((int slot, Vector3 at) in new[] { (0, new Vector3(1, 0.4f, 1.5f)), (1, new Vector3(-1, 0.4f, 1.5f)),
+			(4, new Vector3(1, 0.4f, -1.5f)), (5, new Vector3(-1, 0.4f, -1.5f)) })
 		{
 			BitConverter.GetBytes(1).CopyTo(wloc, slot * 56);
 			Vec(wloc, slot * 56 + 40, at);

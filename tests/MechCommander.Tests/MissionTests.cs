@@ -34,8 +34,9 @@ public class MissionTests : IDisposable
 		typeof(SimCommandLine).GetField("s_parsed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
 		PlayerHost.SetPaths(Path.Combine(app, "Data"), Path.Combine(app, "persistent"), assets);
 		PlayerHost.SetScenes(new[] { ShellMain.Scene, WorldScene.Scene }, BuildScene);
-		SimHandoff.Write("TESTMSN");
 		PlayerHost.LoadFirstScene(WorldScene.Scene, typeof(WorldScene).Assembly, typeof(Host).Assembly, typeof(GameFs).Assembly);
+		// Written once the game's statics are fresh; the scene starts on the first frame.
+		SimHandoff.Write("TESTMSN");
 		for (int i = 0; i < 600 && (CombatSession.World == null || SimLoop.Loading); i++)
 			Frames(1);
 	}
@@ -45,7 +46,8 @@ public class MissionTests : IDisposable
 		try { Directory.Delete(app, true); } catch (IOException) { }
 	}
 
-	/// <summary>The World scene as the Unity project holds it: WorldScene, and the camera it flies.</summary>
+	/// <summary>The World scene as the Unity project holds it: WorldScene, and the camera it flies
+	/// (the cockpit's camera once the mech is built).</summary>
 	private static void BuildScene(string p_name)
 	{
 		if (p_name != WorldScene.Scene)
@@ -53,7 +55,6 @@ public class MissionTests : IDisposable
 		GameObject eye = new GameObject("Main Camera") { tag = "MainCamera" };
 		eye.AddComponent<Camera>();
 		FreeCamera free = eye.AddComponent<FreeCamera>();
-		eye.AddComponent<CockpitCamera>();
 		WorldScene scene = new GameObject("World").AddComponent<WorldScene>();
 		typeof(WorldScene).GetField("freeCamera", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(scene, free);
 	}

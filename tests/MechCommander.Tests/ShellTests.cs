@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -17,6 +18,8 @@ public class ShellTests : IDisposable
 		string nitro = Install("nitro", "nitro.zfs", "database.tvf");
 		Directory.CreateDirectory(Path.Combine(app, "Data"));
 		File.WriteAllText(GameFolderTxt, "i76=" + i76 + "\r\nnitro=" + nitro + "\r\n");
+		// The test runner's arguments aren't a mission to run.
+		typeof(SimCommandLine).GetField("s_parsed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
 		PlayerHost.SetPaths(Path.Combine(app, "Data"), Path.Combine(app, "persistent"), Path.Combine(app, "Data", "StreamingAssets"));
 		PlayerHost.SetScenes(new[] { ShellMain.Scene, WorldScene.Scene, I76WorldScene.Scene },
 			name => { if (name == ShellMain.Scene) new GameObject("Shell").AddComponent<ShellMain>(); });

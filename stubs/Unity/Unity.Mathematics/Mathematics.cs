@@ -43,6 +43,9 @@ namespace Unity.Mathematics
         {
         }
 
+        public static implicit operator float4(Vector4 v) => new float4(v.x, v.y, v.z, v.w);
+        public static implicit operator Vector4(float4 v) => new Vector4(v.x, v.y, v.z, v.w);
+
         public float3 xyz
         {
             get => new float3(x, y, z);

@@ -267,5 +267,6 @@ namespace UnityEngine
         /// <summary>The audio clock, in seconds: here the frame clock, unscaled.</summary>
         public static double dspTime => Time.unscaledTimeAsDouble;
         public static int outputSampleRate => 48000;
+        public static AudioSpeakerMode driverCapabilities => AudioSpeakerMode.Stereo;
     }
 }

@@ -88,6 +88,7 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => Set(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => Set(nameID, value);
         public void SetTextureOffset(string name, Vector2 value) => Set(Shader.PropertyToID(name + "_ST.offset"), value);
+        public void SetTextureScale(string name, Vector2 value) => Set(Shader.PropertyToID(name + "_ST.scale"), value);
 
         public float GetFloat(string name) => m_values.TryGetValue(Shader.PropertyToID(name), out object value) && value is float f ? f : 0f;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));

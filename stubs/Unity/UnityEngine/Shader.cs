@@ -93,7 +93,7 @@ namespace UnityEngine
         public void Dispatch(int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) { }
     }
 
-    public sealed class ComputeBuffer
+    public sealed class ComputeBuffer : IDisposable
     {
         public ComputeBuffer(int count, int stride)
         {
@@ -110,5 +110,7 @@ namespace UnityEngine
         public void Release()
         {
         }
+
+        public void Dispose() => Release();
     }
 }

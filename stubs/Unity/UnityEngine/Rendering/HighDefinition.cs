@@ -121,6 +121,19 @@ namespace UnityEngine.Rendering.HighDefinition
         public LayerMask volumeLayerMask = 1;
         public bool clearDepth = true;
         public bool stopNaNs;
+
+        public void CopyTo(HDAdditionalCameraData data)
+        {
+            data.customRenderingSettings = customRenderingSettings;
+            data.renderingPathCustomFrameSettingsOverrideMask = renderingPathCustomFrameSettingsOverrideMask;
+            data.renderingPathCustomFrameSettings = renderingPathCustomFrameSettings;
+            data.antialiasing = antialiasing;
+            data.clearColorMode = clearColorMode;
+            data.backgroundColorHDR = backgroundColorHDR;
+            data.volumeLayerMask = volumeLayerMask;
+            data.clearDepth = clearDepth;
+            data.stopNaNs = stopNaNs;
+        }
     }
 
     public class HDAdditionalLightData : MonoBehaviour
