@@ -368,7 +368,7 @@ public sealed class NetLobby
         MatchMap = null;
         MapPending = false;
         MapProgress = 0f;
-        if (!Hosting && !string.IsNullOrEmpty(p_mapName))
+        if (!Hosting && !string.IsNullOrEmpty(p_mapName) && p_mapSize > 0)
         {
             string folder = Path.Combine(Application.persistentDataPath, "NetMaps");
             Directory.CreateDirectory(folder);

@@ -270,7 +270,8 @@ public class MissionTests : IDisposable
 		return data;
 	}
 
-	/// <summary>The sim's tables, empty but for the voice pitches and the command computer's texts.</summary>
+	/// <summary>The sim's tables, empty but for the voice pitches, the loading palette's 16 colours and
+	/// the command computer's texts.</summary>
 	private static void WriteTables(string p_folder)
 	{
 		Directory.CreateDirectory(p_folder);
@@ -283,7 +284,7 @@ public class MissionTests : IDisposable
 			["BlastKinds"] = "{\"kinds\":[]}", ["VoicePitches"] = "{\"hz\":[11025,11025,11025,11025,11025,11025,11025,11025,11025,11025]}",
 			["SoundCaps"] = "{\"caps\":[]}", ["CritCallouts"] = "{\"lines\":[]}", ["PilotProbeRays"] = "{\"rays\":[]}",
 			["PilotManeuvers"] = "{\"standard\":[],\"featherweight\":[],\"plain\":[],\"orbiting\":[],\"flanking\":[]}",
-			["ScriptPicks"] = "{\"picks\":[]}", ["LoadingPalette"] = "{\"colors\":[]}", ["CreditPages"] = "{\"pages\":[]}",
+			["ScriptPicks"] = "{\"picks\":[]}", ["LoadingPalette"] = "{\"colors\":[" + string.Join(",", Array.ConvertAll(new int[16], c => "{\"r\":0,\"g\":0,\"b\":0}")) + "]}", ["CreditPages"] = "{\"pages\":[]}",
 			["LanceMenuTexts"] = "{\"formations\":" + list + ",\"orders\":" + list + ",\"slotStates\":" + list
 				+ ",\"startingOrders\":[0,0,0,0,0,0,0,0]}",
 			["CommandKeys"] = "{\"commands\":[]}", ["LegacyMapNames"] = "{\"commandKeys\":[],\"channels\":[]}",

@@ -67,6 +67,17 @@ public class NetMatchTests : IDisposable
 		Lockstep.StepChecksum += (p_step, p_hash, p_parts) => ran.Add(p_step);
 
 		Dictionary<int, PilotInput> inputs = new Dictionary<int, PilotInput>();
+		void HostTakes()
+		{
+			while (host.TryReceive(out int from, out NetProtocol.Reader r))
+			{
+				NetProtocol.PeerMsg kind = (NetProtocol.PeerMsg)r.U8();
+				if (kind == NetProtocol.PeerMsg.Loaded)
+					host.Broadcast(new NetProtocol.Writer(NetProtocol.PeerMsg.Go).ToArray());
+				else if (kind == NetProtocol.PeerMsg.Input && from == 1)
+					inputs[(int)r.U32()] = PilotInput.Read(r);
+			}
+		}
 		List<int> built = new List<int>();
 		for (int frame = 0; frame < 100 && ran.Count < 10; frame++)
 		{
@@ -74,17 +85,7 @@ public class NetMatchTests : IDisposable
 			PlayerHost.RunFrame();
 			// The world's SimLoop would run lockstep's frame.
 			Lockstep.Frame();
-			while (host.TryReceive(out int from, out NetProtocol.Reader r))
-			{
-				NetProtocol.PeerMsg kind = (NetProtocol.PeerMsg)r.U8();
-				if (kind == NetProtocol.PeerMsg.Loaded)
-					host.Broadcast(new NetProtocol.Writer(NetProtocol.PeerMsg.Go).ToArray());
-				else if (kind == NetProtocol.PeerMsg.Input && from == 1)
-				{
-					int step = (int)r.U32();
-					inputs[step] = PilotInput.Read(r);
-				}
-			}
+			HostTakes();
 			if (!driver.Begun || built.Count >= 10)
 				continue;
 			Bundle bundle = new Bundle { Step = built.Count, Inputs = new[] { PilotInput.Empty, inputs.GetValueOrDefault(built.Count) ?? PilotInput.Empty } };
@@ -97,7 +98,7 @@ public class NetMatchTests : IDisposable
 		// The joiner ran the host's steps in order, and sent its own input for each step two
 		// steps on, for the host's bundles.
 		Assert.Equal(built, ran);
-		for (int step = 0; step < 10; step++)
-			Assert.True(inputs.ContainsKey(step + 2), "no input for step " + (step + 2));
+		Assert.True(Until(() => { HostTakes(); return inputs.Count == 10; }));
+		Assert.Equal(new[] { 2, 3, 4, 5, 6, 7, 8, 9, 10, 11 }, new SortedSet<int>(inputs.Keys));
 	}
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -60,7 +61,8 @@ public class ScreensTests : IDisposable
 	/// <summary>The MainMenu scene; p_choose runs after the start-up resets, as the shell is made.</summary>
 	private void Start(Action p_choose)
 	{
-		typeof(SimCommandLine).GetField("s_parsed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, true); // DEBUGHACK
+		// The test runner's arguments aren't a mission to run.
+		typeof(SimCommandLine).GetField("s_parsed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
 		Directory.CreateDirectory(Path.Combine(app, "Data", "StreamingAssets", "Tables"));
 		PlayerHost.SetPaths(Path.Combine(app, "Data"), Path.Combine(app, "persistent"), Path.Combine(app, "Data", "StreamingAssets"));
 		PlayerHost.SetScenes(new[] { ShellMain.Scene, WorldScene.Scene, I76WorldScene.Scene }, name =>

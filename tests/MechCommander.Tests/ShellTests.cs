@@ -29,6 +29,11 @@ public class ShellTests : IDisposable
 
 	public void Dispose()
 	{
+		if (ShellMain.Instance != null) UnityEngine.Object.DestroyImmediate(ShellMain.Instance.gameObject);
+		// A quit ends the frame loop for good; the next test's player starts afresh.
+		const BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
+		typeof(PlayerHost).GetProperty("IsQuitting", flags).SetValue(null, false);
+		typeof(Application).GetProperty("QuitRequested", flags).SetValue(null, false);
 		try { Directory.Delete(app, true); } catch (IOException) { }
 	}
 
