@@ -16,7 +16,7 @@ public static class AudioConfig
         public float effects = 1f;
         public float cockpit = 1f;
         public float ui = 1f;
-        /// <summary>An AudioSpeakerMode; 0 asks for stereo.</summary>
+        /// <summary>An AudioSpeakerMode; 0 asks for the device's own.</summary>
         public int speakerMode;
 
         public void CopyTo(Settings p_to)
@@ -106,18 +106,22 @@ public static class AudioConfig
         Restarted?.Invoke();
     }
 
-    /// <summary>The speaker setups offered, fewest speakers first.</summary>
+    /// <summary>The speaker setups the device can play, fewest speakers first.</summary>
     public static List<AudioSpeakerMode> AvailableModes()
     {
-        return new List<AudioSpeakerMode> { AudioSpeakerMode.Mono, AudioSpeakerMode.Stereo, AudioSpeakerMode.Quad,
-            AudioSpeakerMode.Surround, AudioSpeakerMode.Mode5point1, AudioSpeakerMode.Mode7point1 };
+        List<AudioSpeakerMode> modes = new List<AudioSpeakerMode>();
+        foreach (AudioSpeakerMode mode in new[] { AudioSpeakerMode.Mono, AudioSpeakerMode.Stereo, AudioSpeakerMode.Quad,
+            AudioSpeakerMode.Surround, AudioSpeakerMode.Mode5point1, AudioSpeakerMode.Mode7point1 })
+            if (mode <= AudioSettings.driverCapabilities)
+                modes.Add(mode);
+        return modes;
     }
 
-    /// <summary>The setup the settings ask for, stereo when they ask for none that is offered.</summary>
+    /// <summary>The setup the settings ask for when the device has it, else the device's own.</summary>
     public static AudioSpeakerMode Wanted(Settings p_settings)
     {
         AudioSpeakerMode mode = (AudioSpeakerMode)p_settings.speakerMode;
-        return AvailableModes().Contains(mode) ? mode : AudioSpeakerMode.Stereo;
+        return AvailableModes().Contains(mode) ? mode : AudioSettings.driverCapabilities;
     }
 
     public static string Name(AudioSpeakerMode p_mode)

@@ -15,6 +15,15 @@ public static class ShellFullscreenVideo
     [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
     static void ResetStatics() { current = null; }
 
+    /// <summary>Ends the movie with nothing posted.</summary>
+    internal static void Stop()
+    {
+        if (current == null) return;
+        current.shell = null;
+        Object.Destroy(current.gameObject);
+        current = null;
+    }
+
     /// <summary>False, with nothing posted, when the movie can't be played.</summary>
     public static bool Play(ShellMain shell, string smkName, ShellMessage whenDone, ShellMessage whenSkipped)
     {

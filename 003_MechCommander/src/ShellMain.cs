@@ -143,11 +143,11 @@ public sealed class ShellMain : MonoBehaviour
     {
         if (IsI76) I76Shell.Boot(this);
         else if (MechWarriorGames.IsNitro) NitroShell.Boot(this);
-        else if (IsMercs) MercsShell.Boot(this);
         else
         {
             StartMusic();
-            PostMessage(ShellMessage.MainMenu, ShellMessage.None);
+            if (IsMercs) MercsShell.Boot(this);
+            else PostMessage(ShellMessage.MainMenu, ShellMessage.None);
         }
     }
 
@@ -155,8 +155,9 @@ public sealed class ShellMain : MonoBehaviour
     ShellMessage MainMenuMessage => MechWarriorGames.IsInterstate76(MechWarriorGames.Current)
         ? I76Shell.Message(I76Shell.MainMenu) : ShellMessage.MainMenu;
 
-    /// <summary>Ghost Bears' Legacy's and MechWarrior 2's way back from a mission: training goes
-    /// back to training, a mission to its debrief (after the movies it earned).</summary>
+    /// <summary>The way back from a mission: Mercenaries' to its shell's start, MechWarrior 2's
+    /// and Ghost Bears' Legacy's training to training, a campaign mission to its debrief (after
+    /// the movies it earned).</summary>
     void AfterSim()
     {
         StartMusic();
@@ -509,6 +510,7 @@ public sealed class ShellMain : MonoBehaviour
         blockWhile = null;
         blockThen = null;
         while (ShellDialog.Current != null) ShellDialog.Current.End(-1);
+        ShellFullscreenVideo.Stop();
         ShellVideo.CloseAll();
         music?.Dispose();
         music = null;
@@ -542,6 +544,8 @@ public sealed class ShellMain : MonoBehaviour
 
     void OnDestroy()
     {
+        // The pads close without a screen to redraw under them.
+        CurrentScreen = null;
         foreach (var frame in menuFunctions.ToArray()) frame(false);
         menuFunctions.Clear();
         music?.Dispose();

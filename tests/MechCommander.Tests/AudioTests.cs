@@ -45,12 +45,12 @@ public class AudioTests : IDisposable
 	public void AudioSettingsSavedAreReadBack()
 	{
 		AudioConfig.Live.effects = 0.25f;
-		AudioConfig.Live.speakerMode = (int)AudioSpeakerMode.Quad;
+		AudioConfig.Live.speakerMode = (int)AudioSpeakerMode.Mono;
 		AudioConfig.Save();
 		AudioConfig.Live.effects = 0.75f;
-		AudioConfig.Live.speakerMode = (int)AudioSpeakerMode.Mono;
+		AudioConfig.Live.speakerMode = (int)AudioSpeakerMode.Stereo;
 		AudioConfig.Restore();
 		Assert.Equal(0.25f, AudioConfig.Live.effects);
-		Assert.Equal(AudioSpeakerMode.Quad, AudioConfig.Wanted(AudioConfig.Live));
+		Assert.Equal(AudioSpeakerMode.Mono, AudioConfig.Wanted(AudioConfig.Live));
 	}
 }

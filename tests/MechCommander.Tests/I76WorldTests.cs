@@ -75,14 +75,7 @@ public class I76WorldTests : IDisposable
 		File.WriteAllBytes(Path.Combine(install, "miss16", Mission), Concat(chunks));
 		I76WorldScene.Launch(0, Mission, Vcf(), "player", "TESTER");
 		Frames(3);
-		var found = UnityEngine.Object.FindObjectsByType<I76WorldScene>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
-		if (found.Length == 0)
-		{
-			string roots = "";
-			foreach (var tr in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)) if (tr.parent == null) roots += tr.name + ";";
-			throw new Exception("active " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name + " quitting " + PlayerHost.IsQuitting + " roots " + roots + " game " + MechWarriorGames.Current + " inst " + I76Files.Install);
-		}
-		return found[0];
+		return UnityEngine.Object.FindObjectsByType<I76WorldScene>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)[0];
 	}
 
 	private static float Flat(Vector3 p_a, Vector3 p_b) => new Vector2(p_a.x - p_b.x, p_a.z - p_b.z).magnitude;

@@ -270,8 +270,8 @@ public class MissionTests : IDisposable
 		return data;
 	}
 
-	/// <summary>The sim's tables, empty but for the voice pitches, the loading palette's 16 colours and
-	/// the command computer's texts.</summary>
+	/// <summary>The sim's tables, empty but for the voice pitches, the loading palette's 16 colours,
+	/// the 23 slot worths a config's value is counted over and the command computer's texts.</summary>
 	private static void WriteTables(string p_folder)
 	{
 		Directory.CreateDirectory(p_folder);
@@ -280,7 +280,7 @@ public class MissionTests : IDisposable
 		string list = "[" + string.Join(",", texts) + "]";
 		var tables = new Dictionary<string, string>
 		{
-			["Armament"] = "{\"weapons\":[]}", ["ArmamentWorth"] = "{\"worth\":[]}", ["SlotWorth"] = "{\"slots\":[]}",
+			["Armament"] = "{\"weapons\":[]}", ["ArmamentWorth"] = "{\"worth\":[]}", ["SlotWorth"] = "{\"slots\":[" + string.Join(",", Array.ConvertAll(new int[23], c => "{\"code\":60000,\"weight\":0,\"startCount\":0}")) + "]}",
 			["BlastKinds"] = "{\"kinds\":[]}", ["VoicePitches"] = "{\"hz\":[11025,11025,11025,11025,11025,11025,11025,11025,11025,11025]}",
 			["SoundCaps"] = "{\"caps\":[]}", ["CritCallouts"] = "{\"lines\":[]}", ["PilotProbeRays"] = "{\"rays\":[]}",
 			["PilotManeuvers"] = "{\"standard\":[],\"featherweight\":[],\"plain\":[],\"orbiting\":[],\"flanking\":[]}",
