@@ -38,7 +38,11 @@ public class MissionTests : IDisposable
 		// Written once the game's statics are fresh; the scene starts on the first frame.
 		SimHandoff.Write("TESTMSN");
 		for (int i = 0; i < 600 && (CombatSession.World == null || SimLoop.Loading); i++)
-			Frames(1);
+		{
+			if (!Frames(1)) throw new Exception("DEBUG quit " + MissionEnd.FledToWindows + " " + SimCommandLine.Active + " " + SimCommandLine.CmdLine);
+			Console.Error.WriteLine("DEBUG frame " + i + " " + (CombatSession.World != null) + " " + SimLoop.Loading);
+		}
+		Console.Error.WriteLine("DEBUG end " + (CombatSession.World != null) + " " + SimLoop.Loading);
 	}
 
 	public void Dispose()
@@ -263,15 +267,16 @@ public class MissionTests : IDisposable
 		BitConverter.GetBytes(50).CopyTo(data, 0);
 		for (int i = 0; i < 8; i++)
 		{
-			BitConverter.GetBytes(20 << 16).CopyTo(data, 24 + i * 40);
-			BitConverter.GetBytes(20 << 16).CopyTo(data, 24 + i * 40 + 4);
-			BitConverter.GetBytes(10 << 16).CopyTo(data, 24 + i * 40 + 8);
+			BitConverter.GetBytes(20).CopyTo(data, 24 + i * 40);
+			BitConverter.GetBytes(20).CopyTo(data, 24 + i * 40 + 4);
+			BitConverter.GetBytes(10).CopyTo(data, 24 + i * 40 + 8);
 		}
 		return data;
 	}
 
 	/// <summary>The sim's tables, empty but for the voice pitches, the loading palette's 16 colours,
-	/// the 23 slot worths a config's value is counted over and the command computer's texts.</summary>
+	/// the 23 slot worths a config's value is counted over, blank effect kinds and the command
+	/// computer's texts.</summary>
 	private static void WriteTables(string p_folder)
 	{
 		Directory.CreateDirectory(p_folder);
@@ -281,7 +286,7 @@ public class MissionTests : IDisposable
 		var tables = new Dictionary<string, string>
 		{
 			["Armament"] = "{\"weapons\":[]}", ["ArmamentWorth"] = "{\"worth\":[]}", ["SlotWorth"] = "{\"slots\":[" + string.Join(",", Array.ConvertAll(new int[23], c => "{\"code\":60000,\"weight\":0,\"startCount\":0}")) + "]}",
-			["BlastKinds"] = "{\"kinds\":[]}", ["VoicePitches"] = "{\"hz\":[11025,11025,11025,11025,11025,11025,11025,11025,11025,11025]}",
+			["BlastKinds"] = "{\"kinds\":[" + string.Join(",", Array.ConvertAll(new int[40], c => "{}")) + "]}", ["VoicePitches"] = "{\"hz\":[11025,11025,11025,11025,11025,11025,11025,11025,11025,11025]}",
 			["SoundCaps"] = "{\"caps\":[]}", ["CritCallouts"] = "{\"lines\":[]}", ["PilotProbeRays"] = "{\"rays\":[]}",
 			["PilotManeuvers"] = "{\"standard\":[],\"featherweight\":[],\"plain\":[],\"orbiting\":[],\"flanking\":[]}",
 			["ScriptPicks"] = "{\"picks\":[]}", ["LoadingPalette"] = "{\"colors\":[" + string.Join(",", Array.ConvertAll(new int[16], c => "{\"r\":0,\"g\":0,\"b\":0}")) + "]}", ["CreditPages"] = "{\"pages\":[]}",
