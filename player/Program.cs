@@ -30,7 +30,8 @@ namespace Player
             }
             string data = Path.GetFullPath(settings.GetValueOrDefault("data", Environment.CurrentDirectory));
             string dataPath = Path.Combine(data, "MekEngine_Data");
-            PlayerHost.SetPaths(dataPath, Path.Combine(data, "persistent"), Path.Combine(dataPath, "StreamingAssets"));
+            // The shipped StreamingAssets (the game's tables) sit beside the player.
+            PlayerHost.SetPaths(dataPath, Path.Combine(data, "persistent"), Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
             Directory.CreateDirectory(Application.persistentDataPath);
 
             InputScript input = settings.TryGetValue("input", out string script) ? InputScript.Read(script) : new InputScript();

@@ -38,11 +38,7 @@ public class MissionTests : IDisposable
 		// Written once the game's statics are fresh; the scene starts on the first frame.
 		SimHandoff.Write("TESTMSN");
 		for (int i = 0; i < 600 && (CombatSession.World == null || SimLoop.Loading); i++)
-		{
-			if (!Frames(1)) throw new Exception("DEBUG quit " + MissionEnd.FledToWindows + " " + SimCommandLine.Active + " " + SimCommandLine.CmdLine);
-			Console.Error.WriteLine("DEBUG frame " + i + " " + (CombatSession.World != null) + " " + SimLoop.Loading);
-		}
-		Console.Error.WriteLine("DEBUG end " + (CombatSession.World != null) + " " + SimLoop.Loading);
+			Frames(1);
 	}
 
 	public void Dispose()
@@ -103,7 +99,8 @@ public class MissionTests : IDisposable
 		shot.m_damage = 2 << 16;
 		shot.m_lifetime = 181;
 		shot.m_position = FixVec.FromUnits(enemy.ObjectPosition);
-		Frames(2);
+		// A step of the sim comes round every few frames.
+		Frames(12);
 		Assert.Equal(armor - (2 << 16), enemy.m_config.m_sections[1].m_armor[0]);
 	}
 
@@ -114,6 +111,8 @@ public class MissionTests : IDisposable
 		// The end waits out its delay, then writes the result and returns to the shell.
 		for (int i = 0; i < 1200 && SimHandoff.MissionResults == null; i++)
 			Frames(1);
+		// The shell's scene, asked for on the way out, comes in here rather than in the next test.
+		Frames(1);
 		byte[] result = SimHandoff.MissionResults;
 		Assert.NotNull(result);
 		Assert.Equal(2, BitConverter.ToInt32(result, 16));
