@@ -5,7 +5,7 @@ using System.IO;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-namespace Player
+namespace MekEngine.Player
 {
     /// <summary>
     /// A run driven without a person: one step a line, "FRAME key NAME", "FRAME hold NAME FRAMES",

@@ -5,7 +5,7 @@ using System.IO;
 using System.Reflection;
 using UnityEngine;
 
-namespace Player
+namespace MekEngine.Player
 {
     /// <summary>
     /// The program's start, in the place of Unity's player: sets the application's folders, runs the
@@ -28,25 +28,38 @@ namespace Player
                 int eq = f_line.IndexOf('=');
                 settings[f_line.Substring(0, eq)] = f_line.Substring(eq + 1);
             }
-            string data = Path.GetFullPath(settings.GetValueOrDefault("data", Environment.CurrentDirectory));
+            InputScript input = settings.TryGetValue("input", out string script) ? InputScript.Read(script) : new InputScript();
+            int frames = settings.TryGetValue("frames", out string count) ? int.Parse(count) : -1;
+            Start(settings.GetValueOrDefault("data", Environment.CurrentDirectory), settings.GetValueOrDefault("scene", ShellMain.Scene));
+            for (int frame = 0; frames < 0 || frame < frames; frame++)
+            {
+                if (!Frame(input, frame))
+                    break;
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// Points the application at its folders (p_data is the app folder, where gamefolder.txt lives),
+        /// runs the load-time initialisers and builds the first scene.
+        /// </summary>
+        public static void Start(string p_data, string p_scene)
+        {
+            string data = Path.GetFullPath(p_data);
             string dataPath = Path.Combine(data, "MekEngine_Data");
             // The shipped StreamingAssets (the game's tables) sit beside the player.
             PlayerHost.SetPaths(dataPath, Path.Combine(data, "persistent"), Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
             Directory.CreateDirectory(Application.persistentDataPath);
-
-            InputScript input = settings.TryGetValue("input", out string script) ? InputScript.Read(script) : new InputScript();
-            int frames = settings.TryGetValue("frames", out string count) ? int.Parse(count) : -1;
-
             PlayerHost.SetScenes(Scenes.Names, Scenes.Build);
-            PlayerHost.LoadFirstScene(settings.GetValueOrDefault("scene", ShellMain.Scene),
+            PlayerHost.LoadFirstScene(p_scene,
                 typeof(Demech2.Host).Assembly, typeof(MWImporter.MWArchive).Assembly, typeof(ShellMain).Assembly);
-            for (int frame = 0; frames < 0 || frame < frames; frame++)
-            {
-                input.Apply(frame);
-                if (!PlayerHost.RunFrame())
-                    break;
-            }
-            return 0;
+        }
+
+        /// <summary>One frame with the input script's devices; false once the program has quit.</summary>
+        public static bool Frame(InputScript p_input, int p_frame)
+        {
+            p_input.Apply(p_frame);
+            return PlayerHost.RunFrame();
         }
 
         /// <summary>

@@ -2,7 +2,7 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.Rendering;
 
-namespace Player
+namespace MekEngine.Player
 {
     /// <summary>
     /// What each scene of the Unity project holds, built in code. A field that the scene wires in the
