@@ -32,28 +32,34 @@ namespace MekEngine.Player
                     break;
                 case "MechViewer":
                     NewCamera();
-                    var viewer = new GameObject("MechViewer").AddComponent<MechViewer>();
+                    var viewer = Unwired<MechViewer>("MechViewer");
                     Wire(viewer, "groundMaterial", new Material(Shader.Find("HDRP/Lit")));
                     Wire(viewer, "skyProfile", ScriptableObject.CreateInstance<VolumeProfile>());
+                    viewer.gameObject.SetActive(true);
                     break;
                 case "TextureViewer":
                     NewCamera();
-                    var textures = new GameObject("TextureViewer").AddComponent<TextureViewer>();
+                    var textures = Unwired<TextureViewer>("TextureViewer");
                     textures.quad = new GameObject("Quad").AddComponent<MeshRenderer>();
                     textures.text = new GameObject("Text").AddComponent<TextMesh>();
                     textures.baseMat = new Material(Shader.Find("HDRP/Lit"));
+                    textures.quad.sharedMaterial = new Material(textures.baseMat);
                     textures.transparentMat = new Material(textures.baseMat);
                     textures.windowMat = new Material(textures.baseMat);
+                    textures.gameObject.SetActive(true);
                     break;
                 case "MeshPreview":
                     NewCamera();
                     new GameObject("MWOVisualizer").AddComponent<MWOVisualizer>();
                     var preview = new GameObject("MeshPreview", typeof(AudioSource)).AddComponent<MeshPreview>();
                     Wire(preview, "text", new GameObject("Text").AddComponent<TextMesh>());
+                    // The prefab: active itself, kept out of the scene under an inactive holder.
+                    var prefabs = new GameObject("Prefabs");
+                    prefabs.SetActive(false);
                     var mesh = new GameObject("Mesh");
+                    mesh.transform.SetParent(prefabs.transform, false);
                     mesh.AddComponent<MeshFilter>();
                     mesh.AddComponent<MeshRenderer>();
-                    mesh.SetActive(false);
                     Wire(preview, "meshPrefab", mesh);
                     break;
                 case "I76WorldViewer":
@@ -61,6 +67,14 @@ namespace MekEngine.Player
                         NewCamera().gameObject.AddComponent<FreeCamera>());
                     break;
             }
+        }
+
+        // A component whose object wakes once its fields are set, as a scene's are before Awake.
+        static T Unwired<T>(string p_name) where T : Component
+        {
+            var holder = new GameObject(p_name);
+            holder.SetActive(false);
+            return holder.AddComponent<T>();
         }
 
         static Camera NewCamera()

@@ -151,7 +151,7 @@ public static class SimState
 	/// One entry per <see cref="Opaque"/>, <see cref="Shallow"/>,
 	/// <see cref="FreshOnRead"/>, <see cref="Excluded"/> and
 	/// <see cref="WorldFields"/> member that names no loaded type or field.
-	/// Lookup runs over both game assemblies, by type key.
+	/// Lookup runs over the game's assemblies and the importer's, by type key.
 	/// </summary>
 	private static List<string> UnresolvedKeys()
 	{
@@ -172,7 +172,7 @@ public static class SimState
 			return false;
 		}
 
-		foreach (System.Reflection.Assembly assembly in new[] { typeof(SimState).Assembly, typeof(Mech).Assembly })
+		foreach (System.Reflection.Assembly assembly in new[] { typeof(SimState).Assembly, typeof(Mech).Assembly, typeof(MWImporter.PrjFile).Assembly })
 		{
 			Type[] loaded;
 			// If some types fail to load, the ones that did load are still used; the null entries

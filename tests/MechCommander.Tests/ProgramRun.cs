@@ -3,6 +3,8 @@ using System.IO;
 using System.Reflection;
 using MekEngine.Player;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 
 /// <summary>
 /// The program as the player starts it, over an app folder made for one test: the folder's
@@ -24,6 +26,10 @@ public sealed class ProgramRun : IDisposable
 		const BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
 		typeof(PlayerHost).GetProperty("IsQuitting", flags).SetValue(null, false);
 		typeof(Application).GetProperty("QuitRequested", flags).SetValue(null, false);
+		// The devices are the process's: nothing is held when a run starts.
+		foreach (KeyControl key in Keyboard.current.allKeys) Keyboard.current.SetKey(key.keyCode, false);
+		for (int button = 0; button < 3; button++) Mouse.current.SetButton(button, false);
+		InputSystem.Update();
 	}
 
 	public string GameFolderTxt => Path.Combine(App, "gamefolder.txt");

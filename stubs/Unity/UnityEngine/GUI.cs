@@ -1,8 +1,11 @@
 // Stand-in for Unity: IMGUI. Nothing is drawn and no control is ever clicked: each control gives
-// back the value it was handed. Event.current is a repaint unless the player sets another event
-// for the frame.
+// back the value it was handed, but for the text field with the keyboard's focus, which takes the
+// character typed. Event.current is a repaint unless the player sets another event for the frame,
+// or the keyboard's KeyDown when a key went down this frame.
 using System;
 using System.Collections.Generic;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine
 {
@@ -32,16 +35,37 @@ namespace UnityEngine
             }
         }
 
-        // Before the frame's OnGUI: a repaint unless the player set an event since the last frame.
+        // Before the frame's OnGUI: a repaint unless the player set an event since the last frame
+        // or a key went down.
         internal static void NextFrame()
         {
             if (!s_set)
-                s_current = new Event { type = EventType.Repaint };
+                s_current = KeyDown() ?? new Event { type = EventType.Repaint };
             s_set = false;
+        }
+
+        // The first key that went down this frame, as IMGUI's KeyDown: its code where KeyCode has
+        // one, and the letter, digit or space it types.
+        private static Event KeyDown()
+        {
+            Keyboard keyboard = Keyboard.current;
+            foreach (KeyControl key in keyboard.allKeys)
+            {
+                if (!key.wasPressedThisFrame)
+                    continue;
+                Key k = key.keyCode;
+                KeyCode code = k == Key.Enter ? KeyCode.Return : k == Key.NumpadEnter ? KeyCode.KeypadEnter
+                    : Enum.TryParse(k.ToString(), out KeyCode named) ? named : KeyCode.None;
+                char typed = k >= Key.A && k <= Key.Z ? (char)((keyboard.shiftKey.isPressed ? 'A' : 'a') + (k - Key.A))
+                    : k >= Key.Digit1 && k <= Key.Digit0 ? "1234567890"[k - Key.Digit1] : k == Key.Space ? ' ' : '\0';
+                return new Event { type = EventType.KeyDown, keyCode = code, character = typed };
+            }
+            return null;
         }
 
         public EventType type { get; set; }
         public KeyCode keyCode { get; set; }
+        public char character { get; set; }
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
         public int button { get; set; }
@@ -125,6 +149,7 @@ namespace UnityEngine
 
         private static GUISkin s_skin;
         private static string s_focused = "";
+        private static string s_next = "";
 
         public static Color color { get; set; } = Color.white;
         public static int depth { get; set; }
@@ -137,7 +162,16 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text) { }
         public static void Label(Rect position, string text, GUIStyle style) { }
-        public static string TextField(Rect position, string text) => text;
+        public static string TextField(Rect position, string text)
+        {
+            bool focused = s_next.Length > 0 && s_next == s_focused;
+            s_next = "";
+            Event key = Event.current;
+            if (!focused || key.type != EventType.KeyDown || key.character == '\0')
+                return text;
+            key.Use();
+            return text + key.character;
+        }
         public static string TextArea(Rect position, string text, GUIStyle style) => text;
 
         public static void DrawTexture(Rect position, Texture image) { }
@@ -148,7 +182,7 @@ namespace UnityEngine
         public static void EndGroup() { }
         public static void DragWindow() { }
 
-        public static void SetNextControlName(string name) { }
+        public static void SetNextControlName(string name) => s_next = name ?? "";
         public static string GetNameOfFocusedControl() => s_focused;
         public static void FocusControl(string name) => s_focused = name ?? "";
     }

@@ -25,6 +25,7 @@ namespace UnityEngine
             Application.dataPath = p_dataPath;
             Application.persistentDataPath = p_persistentDataPath;
             Application.streamingAssetsPath = p_streamingAssetsPath;
+            PlayerPrefs.Reload();
         }
 
         public static void SetScenes(IEnumerable<string> p_names, Action<string> p_build)

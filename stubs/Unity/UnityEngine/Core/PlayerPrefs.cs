@@ -16,6 +16,9 @@ namespace UnityEngine
 
         static Store s_store;
 
+        // Read anew from the next persistentDataPath.
+        internal static void Reload() => s_store = null;
+
         static string FilePath => Path.Combine(Application.persistentDataPath, "PlayerPrefs.json");
 
         static Store Current

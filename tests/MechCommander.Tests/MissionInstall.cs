@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using MWImporter;
+
+/// <summary>
+/// A tiny MechWarrior 2 install holding one mission, TESTMSN: the player's mech, a nav point and
+/// star 0's table (destroy what EN01STAR places, mandatory); EN01STAR stands the enemy's mech.
+/// Both mechs are TESTMECH: one box part (section 2, the BODY shape) and TESTMK, a config without
+/// weapons.
+/// </summary>
+internal static class MissionInstall
+{
+	/// <summary>Builds the install in p_app/mw2, its catalogue holding the mission's records and
+	/// p_more, and names it in p_app's gamefolder.txt. Returns the install's folder.</summary>
+	internal static string Build(string p_app, params (string Tag, int Table, (string Name, byte[] Data)[] Files)[] p_more)
+	{
+		var types = new List<(string Tag, int Table, (string Name, byte[] Data)[] Files)>
+		{
+			("BWD", 14, new[] { ("TESTMSN.BWD", Mission()), ("EN01STAR.BWD", Bwd(Gps(1, false))), ("TESTMECH.BWD", Mech()) }),
+			("POLY", 1, new[] { ("BODY.WTB", Box()) }),
+			("MEK", 6, new[] { ("TESTMK.MEK", Config()) })
+		};
+		types.AddRange(p_more);
+		string install = Mw2Install.Build(Path.Combine(p_app, "mw2"), MechWarriorGame.MW2, types.ToArray());
+		File.WriteAllText(Path.Combine(p_app, "gamefolder.txt"), "last=Classic\r\n" + Mw2Install.Section(MechWarriorGame.MW2, install));
+		return install;
+	}
+
+	private static byte[] Mission()
+	{
+		return Bwd(
+			Chunk("INCL", 20, w => { w.Write((short)-1); w.Write(Field("EN01STAR", 10)); }),
+			Chunk("STAR", 56, w =>
+			{
+				w.Write(0); w.Write(0); w.Write(Field("WEDGE", 16));
+				w.Write(1); w.Write(1); w.Write(Field("WEDGE", 16));
+			}),
+			Gps(0, true),
+			Chunk("NAVP", 60, w =>
+			{
+				w.Write(0); w.Write(0); w.Write(50000);
+				w.Write(Bytes(new short[] { 0, 0, 0, 0, 0, 0, 50, 0 }));
+				w.Write(Field("NAV ALPHA", 20));
+			}),
+			// Last, as its size, 38 and a 151-byte objective, isn't a multiple of 4.
+			Chunk("MTBL", 189, w =>
+			{
+				w.Write(0); w.Write(-1);
+				w.Write((short)-1); w.Write(new byte[9]);
+				w.Write((short)-1); w.Write(new byte[9]);
+				w.Write(2); w.Write((short)'V'); w.Write(1);
+				for (int i = 0; i < 8; i++)
+					w.Write(new byte[] { 255, 0, 0, 0 });
+				w.Write(-1);
+				w.Write(new byte[] { 1, (byte)'M', 0, 0 });
+				w.Write((short)-1); w.Write(new byte[9]);
+				w.Write((short)-1); w.Write(new byte[9]);
+				w.Write((short)-1); w.Write(Field("EN01STAR", 9));
+				w.Write((short)0); w.Write((short)0);
+				w.Write(Field("Destroy the enemy", 64));
+			}));
+	}
+
+	/// <summary>A unit of TESTMECH with TESTMK; the local player drives his own (AI 0), the enemy's AI is off (1).</summary>
+	private static byte[] Gps(int p_team, bool p_player)
+	{
+		return Chunk("GPS", 100, w =>
+		{
+			w.Write((short)-1); w.Write((short)1);
+			w.Write(new byte[] { (byte)p_team, 1, (byte)(p_player ? 0 : 1), 0 });
+			w.Write(new byte[16]);
+			w.Write((short)6); w.Write((short)0);
+			w.Write(Field("TESTMECH", 9)); w.Write(Field("TESTMK", 9));
+			w.Write(Field(p_player ? "PLAYER" : "ENEMY", 22)); w.Write(Field("", 22));
+		});
+	}
+
+	/// <summary>The chassis: its body is object 1, a mech (type 1); object 1 is part 2, the BODY
+	/// shape; then p_more records.</summary>
+	internal static byte[] Mech(params byte[][] p_more)
+	{
+		return Bwd(new[] {
+			Chunk("GP", 12, w => { w.Write((short)1); w.Write((short)1); }),
+			Chunk("OBJL", 12, w => { w.Write((short)1); w.Write((short)2); }),
+			Chunk("OBJ", 60, w =>
+			{
+				w.Write((short)1); w.Write((short)0); w.Write((short)0);
+				w.Write(Bytes(new int[9]));
+				w.Write((short)0); w.Write(0); w.Write(1);
+			}) }.Concat(p_more).ToArray());
+	}
+
+	/// <summary>A 2 x 4 x 2 m box, in centimetres.</summary>
+	internal static byte[] Box()
+	{
+		using MemoryStream data = new MemoryStream();
+		using BinaryWriter w = new BinaryWriter(data);
+		w.Write(8); w.Write(6);
+		for (int i = 0; i < 8; i++)
+		{
+			w.Write((i & 1) != 0 ? 100 : -100); w.Write((i & 2) != 0 ? 400 : 0); w.Write((i & 4) != 0 ? 100 : -100);
+			w.Write((short)0); w.Write((short)0);
+		}
+		ushort[][] faces = { new ushort[] { 0, 1, 3, 2 }, new ushort[] { 4, 6, 7, 5 }, new ushort[] { 0, 4, 5, 1 },
+			new ushort[] { 2, 3, 7, 6 }, new ushort[] { 0, 2, 6, 4 }, new ushort[] { 1, 5, 7, 3 } };
+		foreach (ushort[] face in faces)
+		{
+			w.Write((ushort)0); w.Write((ushort)4);
+			foreach (ushort corner in face)
+				w.Write(corner);
+			w.Write((ushort)0);
+		}
+		return data.ToArray();
+	}
+
+	/// <summary>50 tons, no weapons or ammo; each section 20 points of armour front and back and 10 of structure.</summary>
+	private static byte[] Config()
+	{
+		byte[] data = new byte[24 + 8 * 40];
+		BitConverter.GetBytes(50).CopyTo(data, 0);
+		for (int i = 0; i < 8; i++)
+		{
+			BitConverter.GetBytes(20).CopyTo(data, 24 + i * 40);
+			BitConverter.GetBytes(20).CopyTo(data, 24 + i * 40 + 4);
+			BitConverter.GetBytes(10).CopyTo(data, 24 + i * 40 + 8);
+		}
+		return data;
+	}
+
+	// ---- BWD writing ----------------------------------------------------------------------------
+
+	internal static byte[] Bwd(params byte[][] p_chunks)
+	{
+		using MemoryStream file = new MemoryStream();
+		using BinaryWriter w = new BinaryWriter(file);
+		int length = 12;
+		foreach (byte[] chunk in p_chunks)
+			length += chunk.Length;
+		w.Write(Field("BWD", 4));
+		w.Write(length);
+		w.Write(0);
+		foreach (byte[] chunk in p_chunks)
+			w.Write(chunk);
+		return file.ToArray();
+	}
+
+	internal static byte[] Chunk(string p_tag, int p_size, Action<BinaryWriter> p_fields)
+	{
+		byte[] chunk = new byte[p_size];
+		using MemoryStream data = new MemoryStream(chunk);
+		using BinaryWriter w = new BinaryWriter(data);
+		w.Write(Field(p_tag, 4));
+		w.Write(p_size);
+		p_fields(w);
+		return chunk;
+	}
+
+	internal static byte[] Field(string p_text, int p_length)
+	{
+		byte[] field = new byte[p_length];
+		Encoding.ASCII.GetBytes(p_text).CopyTo(field, 0);
+		return field;
+	}
+
+	private static byte[] Bytes(Array p_values)
+	{
+		byte[] bytes = new byte[Buffer.ByteLength(p_values)];
+		Buffer.BlockCopy(p_values, 0, bytes, 0, bytes.Length);
+		return bytes;
+	}
+}

@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using System.Text;
+using MekEngine.Player;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// Mods as the game reads them, from the Mods folder beside the game's: loadorder.txt enables
+/// mod A, whose MW2.PRJ/SNDS holds a wave of a catalogue sound's name; mod B, not listed, holds
+/// one too. The mission (MissionInstall, with sounds S1.SFL...) plays A's wave in the sound's stead.
+/// </summary>
+[Collection("PlayerHost")]
+public class ModsTests : IDisposable
+{
+	private readonly ProgramRun run = new ProgramRun();
+
+	public void Dispose() => run.Dispose();
+
+	[Fact]
+	public void ListedModsFileIsPlayedInPlaceOfTheArchives()
+	{
+		// The sounds up to the mech's power-up sound (the sim's 247, the catalogue's 248), each one
+		// 8-bit sample at 11025 Hz.
+		var sounds = new (string Name, byte[] Data)[248];
+		for (int i = 0; i < sounds.Length; i++)
+			sounds[i] = ("S" + (i + 1) + ".SFL", new byte[] { 128 });
+		string game = Path.Combine(run.App, "game");
+		MissionInstall.Build(game, ("SNDS", 11, sounds));
+		string mods = Path.Combine(run.App, "Mods");
+		foreach ((string mod, int rate) in new[] { ("A", 22050), ("B", 8000) })
+		{
+			Directory.CreateDirectory(Path.Combine(mods, mod, "MW2.PRJ", "SNDS"));
+			File.WriteAllBytes(Path.Combine(mods, mod, "MW2.PRJ", "SNDS", "S248.wav"), Wave(rate));
+		}
+		File.WriteAllText(Path.Combine(mods, "loadorder.txt"), "A\r\n");
+		// The game's folder is the app's "game", so the Mods folder beside it is the app's.
+		Program.Start(game, WorldScene.Scene);
+		SimHandoff.Write("TESTMSN");
+		// The mech powers up as the mission starts.
+		Assert.True(run.Until(() => GameObject.Find("Effect sound 248") != null, 6000));
+		Assert.Equal(22050, GameObject.Find("Effect sound 248").GetComponent<AudioSource>().clip.frequency);
+	}
+
+	/// <summary>A wave of one 8-bit sample at p_rate.</summary>
+	private static byte[] Wave(int p_rate)
+	{
+		using MemoryStream file = new MemoryStream();
+		using BinaryWriter w = new BinaryWriter(file);
+		w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(37); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+		w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(p_rate); w.Write(p_rate); w.Write((short)1); w.Write((short)8);
+		w.Write(Encoding.ASCII.GetBytes("data")); w.Write(1); w.Write((byte)128);
+		return file.ToArray();
+	}
+}
