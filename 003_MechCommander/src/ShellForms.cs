@@ -404,6 +404,8 @@ public static class I76Catalog {
 	/// <summary>Build the catalogue: an empty record per type, then the archive's wheels, weapons,
 	/// paints and components, then the specials.</summary>
 	private static void Build() {
+		// The archive is opened first: opening it on a newly selected game drops the catalogue.
+		var zfs = Archive;
 		// Records are appended in a fixed order: EMPTY records, wheels, weapons, paints,
 		// components, specials. Empty(type) finds the EMPTY record first because of this.
 		records = new List<Record>();
@@ -411,7 +413,6 @@ public static class I76Catalog {
 		foreach (int type in new[] { Engine, Suspension, Brake, Wheel, Weapon, Dropper, Handgun,
 				10, TopOnly, Special })
 			records.Add(new Record { Name = I76Catalog.EmptyName, Type = type });
-		var zfs = Archive;
 		if (zfs == null) return;
 		// Wheels, weapons and paints from the archive's .WDF, .GDF and .VTF files, by name.
 		var names = new List<string>(zfs.Names);

@@ -56,8 +56,14 @@ public sealed class ShellGamePicker : IShellScreen
     static List<Choice> Find()
     {
         var found = new List<Choice>();
+        var current = MechWarriorGames.Current;
         foreach (var (game, edition, folder) in GameFiles.SavedInstalls())
+        {
+            // Each install is checked for its own game's files.
+            MechWarriorGames.Current = game;
             if (GameFiles.Check(folder, edition).Count == 0) found.Add(new Choice(game, edition, folder));
+        }
+        MechWarriorGames.Current = current;
         string i76 = GameFiles.I76Folder;
         if (I76Files.Check(i76).Count == 0) found.Add(new Choice(MechWarriorGame.Interstate76, GameFiles.Edition, i76));
         else if (OperatingSystem.IsWindows() && I76Files.Valid) found.Add(new Choice(MechWarriorGame.Interstate76, GameFiles.Edition, null));
@@ -130,7 +136,7 @@ public sealed class ShellGamePicker : IShellScreen
     }
 
     /// <summary>The game in use from now on, remembered as the last one played.</summary>
-    void Choose(Choice choice)
+    internal void Choose(Choice choice)
     {
         Close();
         MechWarriorGames.Current = choice.Game;

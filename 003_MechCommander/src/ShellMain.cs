@@ -101,8 +101,15 @@ public sealed class ShellMain : MonoBehaviour
             Leave(WorldScene.Scene);
             return;
         }
-        if (GameFiles.EditionChosen) StartGame();
-        else Register(ShellGamePicker.Open(this));
+        if (GameFiles.EditionChosen)
+        {
+            StartGame();
+            return;
+        }
+        var picker = ShellGamePicker.Open(this);
+        Register(picker);
+        // gamefolder.txt naming one install: that game, without asking.
+        if (picker.Choices.Count == 1) picker.Choose(picker.Choices[0]);
     }
 
     // --- The game in use ------------------------------------------------------------------

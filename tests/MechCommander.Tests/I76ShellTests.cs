@@ -1,0 +1,169 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+using static I76Install;
+
+/// <summary>
+/// The Interstate '76 shell as the player meets it: the program started on an app whose
+/// gamefolder.txt names one install made here, driven by clicks on the menus' hotspots.
+/// </summary>
+[Collection("PlayerHost")]
+public class I76ShellTests : IDisposable
+{
+	private readonly ProgramRun run = new ProgramRun();
+
+	public void Dispose() => run.Dispose();
+
+	private string Folder => Path.Combine(run.App, "i76");
+
+	private string Saved(string p_file) => Path.Combine(run.App, "persistent", "I76", p_file);
+
+	private static IShellScreen Screen => ShellMain.Instance.CurrentScreen;
+
+	private void Click(int p_x, int p_y) => Mw2Install.Click(run, p_x, p_y);
+
+	[Fact]
+	public void IntroPlaysThenAMissingCreditsMovieGoesOnToTheMainMenu()
+	{
+		Play(run, Build(Folder, ("smk/introf01.smk", Smk(10))));
+		// The movie runs its second through, then the menu comes.
+		run.Frames(40);
+		Assert.True(ShellFullscreenVideo.Playing);
+		Assert.Null(Screen);
+		Assert.True(run.Until(() => Screen is I76MainMenu, 30));
+	}
+
+	[Fact]
+	public void NewTripLaunchesTheFirstMissionWithTheTripsCar()
+	{
+		Play(run, Build(Folder, ("miss16/t01.msn", Mission(new Vector3(0, 0, 50)))));
+		Click(217, 311);	// TRIP opens its row
+		Click(185, 351);	// NEW
+		Assert.True(run.Until(() => Level()?.GetComponent<I76CombatWorld>()?.Player != null, 60));
+		Assert.Equal("t01.msn", I76WorldHandoff.Mission);
+		Assert.Equal(I76WorldHandoff.ShellTrip, I76WorldHandoff.ShellResult);
+		Assert.True(Vector3.Distance(Level().GetComponent<I76CombatWorld>().Player.Body.Sim.Position, new Vector3(0, 0, 50)) < 2f);
+	}
+
+	[Fact]
+	public void LoadedBookmarkResumesTheTripAndASaveAddsOne()
+	{
+		// savegame.dir: one entry, mission 12 failed, in save001.cmp (a blank car and no parts).
+		byte[] directory = Ints(64, (0, 1), (4, 12), (56, I76Trip.Failed));
+		Text(directory, 8, "old");
+		Text(directory, 40, "save001");
+		Directory.CreateDirectory(Saved(""));
+		File.WriteAllBytes(Saved("savegame.dir"), directory);
+		File.WriteAllBytes(Saved("save001.cmp"), new byte[2244 + 8]);
+		Play(run, Build(Folder));
+		Click(217, 311);	// TRIP
+		Click(276, 351);	// LOAD
+		Click(300, 190);	// the first bookmark
+		Click(335, 424);	// Load
+		run.Frames(2);
+		Assert.IsType<I76NextMission>(Screen);
+		Assert.Equal(12, I76Trip.Mission);
+		Click(378, 282);	// the statistics' save
+		Click(300, 138);	// the name line
+		Mw2Install.Keys(run, "N", "E", "W", "Enter");
+		Click(335, 424);	// Save
+		Assert.Equal(new[] { "old", "new" }, I76Trip.Bookmarks().ConvertAll(b => b.Description));
+		Assert.Equal(12, I76Trip.Bookmarks()[1].Mission);
+	}
+
+	/// <summary>MELEE, AUTO, then INSTANT: the instant melee screen.</summary>
+	private void InstantMelee(params (string Path, byte[] Data)[] p_files)
+	{
+		// i76car.def: the one car, its three variants.
+		byte[] cars = Ints(32, (0, 1), (8, 3), (12, 3));
+		Text(cars, 16, "valepre");
+		Directory.CreateDirectory(Saved(""));
+		File.WriteAllBytes(Saved("i76car.def"), cars);
+		Play(run, Build(Folder, p_files));
+		Click(447, 311);	// MELEE
+		Click(490, 351);	// AUTO
+		Click(531, 379);	// INSTANT
+		Assert.IsType<I76InstantMelee>(Screen);
+	}
+
+	/// <summary>The first arena: the player's start and a spawn point for the opponent.</summary>
+	private static (string, byte[]) Arena() => ("miss16/m01.msn", Mission(Vector3.zero, Object("spawn", new Vector3(0, 0, 80), 180f, 0)));
+
+	[Fact]
+	public void InstantMeleeEntersTheArenaWithTheChosenCarAndAnOpponent()
+	{
+		InstantMelee(Arena());
+		Click(299, 462);	// GO
+		Assert.True(run.Until(() => Level()?.GetComponent<I76CombatWorld>()?.Player != null, 60));
+		Assert.Equal("m01.msn", I76WorldHandoff.Mission);
+		Assert.Equal(2, Level().GetComponent<I76CombatWorld>().Cars.Count);
+		Assert.Equal(1, BitConverter.ToInt32(File.ReadAllBytes(Saved("multicar.def")), 0));
+	}
+
+	[Fact]
+	public void GarageSavesARenamedVariantAsANewOne()
+	{
+		InstantMelee();
+		Click(536, 428);	// GARAGE
+		Assert.IsType<I76Garage>(Screen);
+		Click(334, 26);		// the variant's name
+		Mw2Install.Keys(run, "N", "E", "W", "Enter");
+		Click(400, 460);	// DONE
+		Mw2Install.Keys(run, "Enter");	// Yes, save the new variant
+		Assert.Equal("testcarnew", I76VehicleDef.Read(File.ReadAllBytes(Saved("addon/valepre4.vcf"))).Variant);
+		Assert.IsType<I76InstantMelee>(Screen);
+	}
+
+	[Fact]
+	public void PartsCatalogOpensFromTheGarageAndGoesBackToIt()
+	{
+		InstantMelee();
+		Click(536, 428);	// GARAGE
+		Click(240, 460);	// the parts catalog
+		Assert.IsType<I76PartsCatalog>(Screen);
+		Click(318, 460);	// BACK
+		Assert.IsType<I76Garage>(Screen);
+	}
+
+	[Fact]
+	public void MeleeAbortedFromTheLevelMenuShowsItsScore()
+	{
+		InstantMelee(Arena());
+		Click(299, 462);	// GO
+		Assert.True(run.Until(() => Level()?.GetComponent<I76CombatWorld>()?.Player != null, 60));
+		// The level's menu: Abort Mission, its third row (Abort Mission), then Yes.
+		Mw2Install.Keys(run, "Escape", "Enter", "DownArrow", "DownArrow", "Enter", "Enter");
+		Assert.True(run.Until(() => ShellMain.Instance?.CurrentScreen is I76MeleeScores, 60));
+		byte[] scores = File.ReadAllBytes(Saved("NSCR.DAT"));
+		Assert.Equal(1, BitConverter.ToInt32(scores, 0));
+		Assert.Equal("Unnamed", I76Catalog.Text(scores, 8, 32));
+	}
+
+	[Fact]
+	public void ScenarioStartsThePickedScenario()
+	{
+		Play(run, Build(Folder, ("miss16/s02.msn", Mission(Vector3.zero))));
+		Click(447, 311);	// MELEE
+		Click(490, 351);	// AUTO
+		Click(437, 379);	// SCENARIO
+		Click(100, 173);	// the second scenario, Mondo Burger
+		Click(299, 462);	// START
+		Assert.True(run.Until(() => Level()?.GetComponent<I76CombatWorld>()?.Player != null, 60));
+		Assert.Equal("s02.msn", I76WorldHandoff.Mission);
+		Assert.Equal(1, BitConverter.ToInt32(File.ReadAllBytes(Saved("user.mel")), 0));
+	}
+
+	[Fact]
+	public void ControlConfigurationSavesAReboundKey()
+	{
+		Play(run, Build(Folder));
+		Click(71, 40);		// OPTIONS
+		Click(210, 214);	// Control Configuration
+		Click(250, 55);		// the first row, throttle up
+		Mw2Install.Keys(run, "Q");
+		Click(400, 460);	// Save
+		string map = File.ReadAllText(Saved("input.map"));
+		Assert.Matches(@"throttle_up \{\n   \+ keyboard\s+Q\n", map);
+	}
+}
