@@ -9,7 +9,7 @@ namespace MekEngine.Player
 {
     /// <summary>
     /// A run driven without a person: one step a line, "FRAME key NAME", "FRAME hold NAME FRAMES",
-    /// "FRAME click X Y", "FRAME move X Y" or "FRAME type TEXT"; key names are the Key enum's.
+    /// "FRAME click X Y [BUTTON]", "FRAME move X Y" or "FRAME type TEXT"; key names are the Key enum's.
     /// Each step becomes the device changes of the frames it covers.
     /// </summary>
     public sealed class InputScript
@@ -39,8 +39,10 @@ namespace MekEngine.Player
                         script.At(frame, () => Mouse.current.SetPosition(at));
                         if (words[1] == "click")
                         {
-                            script.At(frame, () => Mouse.current.SetButton(0, true));
-                            script.At(frame + 1, () => Mouse.current.SetButton(0, false));
+                            // An optional fourth word names the button: 0 left (the default), 1 right, 2 middle.
+                            int button = rest.Length > 2 ? int.Parse(rest[2], CultureInfo.InvariantCulture) : 0;
+                            script.At(frame, () => Mouse.current.SetButton(button, true));
+                            script.At(frame + 1, () => Mouse.current.SetButton(button, false));
                         }
                         break;
                     case "type":

@@ -34,6 +34,12 @@ public sealed class ArchiveReader : IDisposable
         this.links = links;
         this.banner = banner;
         menu = new ButtonMenu(font, buttons, count);
+        // The buttons past count come up only when there is a page or an entry to go back to.
+        for (int i = count; i < buttons.Length; i++)
+        {
+            menu.AddButton(buttons[i], i);
+            menu.DisableButton(i);
+        }
         if (!string.IsNullOrEmpty(archiveFile) && firstItem >= 0)
         {
             archive = new MW2Database(GameFiles.Locate(archiveFile));
@@ -58,6 +64,7 @@ public sealed class ArchiveReader : IDisposable
         if (banner != null) foreach (var each in made) each.SetBanner(banner);
         pages = made;
         page = -1;
+        if (followed.Count > 0) menu.EnableButton(BackButton);
         ShowPage(0);
     }
 

@@ -8,7 +8,7 @@ using UnityEngine.SceneManagement;
 /// <summary>
 /// The Mercenaries shell: the career its screens work on, the screens by their ids, and the
 /// fonts and colours they draw with. A screen's message is the id of the screen to go to, with
-/// the sender's id beside it; an id with no screen here goes back to the sender.
+/// the sender's id beside it; an id with no screen here goes to the office.
 /// </summary>
 public static class MercsShell
 {
@@ -17,6 +17,8 @@ public static class MercsShell
     public const int Registration = 0xC013;
     public const int ArmsDealer = 0xC01E;
     public const int Inventory = 0xC01F;
+    /// <summary>The office the contracts and the inventory leave to.</summary>
+    public const int Office = 0xC021;
     public const int Contracts = 0xC024;
     public const int News = 0xC026;
     public const int InstantAction = 0xC029;
@@ -59,6 +61,8 @@ public static class MercsShell
             MercsGame.Current = File.Exists(MercsGame.SaveFile) ? MercsGame.Load(MercsGame.SaveFile) : null;
         if (MercsGame.Current == null)
             MercsGame.Current = new MercsGame();
+        // The last mission's wrecks are salvaged.
+        if (MercsSalvage.Take(MercsGame.Current) > 0) Save();
         shell.PostMessage(Message(MercsGame.Current.Registered ? News : Registration), ShellMessage.None);
     }
 
@@ -89,9 +93,9 @@ public static class MercsShell
                 SceneManager.LoadScene(WorldScene.Scene);
                 return;
         }
-        Debug.Log(string.Format("MercsShell: 0x{0:x} isn't ported yet; back to 0x{1:x}", id, back));
-        // Back to the sender, unless there is none or it is the message itself.
-        shell.PostMessage(back != 0 && back != id ? wParam : ShellMessage.MainMenu, message);
+        if (id != Office) Debug.Log(string.Format("MercsShell: 0x{0:x} isn't ported yet; to the office", id));
+        MercsGame.Current.PreviousScreen = back;
+        shell.Register(ShellRoom.Open(shell, Message(Office)));
     }
 
     static void Save()

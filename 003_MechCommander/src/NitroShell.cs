@@ -90,9 +90,11 @@ public static class NitroShell
     /// </summary>
     public static void Boot(ShellMain shell)
     {
-        // The credits movie message is posted whether the intro movie finishes or is cut short.
-        ShellFullscreenVideo.Play(shell, "introf01",
-            Message(CreditsMovie), Message(CreditsMovie));
+        // The credits movie message is posted whether the intro movie finishes, is cut short or
+        // can't be played.
+        if (!ShellFullscreenVideo.Play(shell, "introf01",
+            Message(CreditsMovie), Message(CreditsMovie)))
+            shell.PostMessage(Message(CreditsMovie), ShellMessage.None);
     }
 
     /// <summary>Voice samples, cached per database item for the current shell.</summary>

@@ -301,6 +301,8 @@ public sealed class ShellPage : IDisposable
 				case Token.Link:
 				case Token.BackUp:
 				case Token.GoTo:
+				// The last word comes with End and is appended after the loop.
+				case Token.End:
 					break;
 				default:
 					word = "";

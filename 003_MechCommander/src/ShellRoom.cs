@@ -3,8 +3,9 @@ using UnityEngine;
 
 /// <summary>
 /// A room of the MechWarrior 2 and Ghost Bears' Legacy shell that no screen of the program draws
-/// (the main menu, the clan hall, the ready room), in its plainest form: a column of buttons on
-/// the campaign's background, each posting the message the screen beyond it expects.
+/// (the main menu, the clan hall, the ready room), or the Mercenaries' office, in its plainest
+/// form: a column of buttons on the campaign's background, each posting the message the screen
+/// beyond it expects.
 /// </summary>
 public sealed class ShellRoom : IShellScreen
 {
@@ -15,6 +16,8 @@ public sealed class ShellRoom : IShellScreen
         (int)ArchivedBackgrounds.WeNeedMasakasWhereverHeIs, (int)ArchivedBackgrounds.StraightSensorSweepMoveOut,
         (int)ArchivedBackgrounds.FinalBriefingOrderlyMovementWestward
     };
+    /// <summary>The Mercenaries' office: the background the inventory shows there.</summary>
+    const int MercsOffice = 31;
     const int ButtonLeft = 220, ButtonRight = 420, FirstTop = 150, Pitch = 36, ButtonHeight = 26;
 
     /// <summary>A button: where it leads, and the campaign it picks (-1 for none).</summary>
@@ -65,12 +68,21 @@ public sealed class ShellRoom : IShellScreen
                 screen.doors.Add(new Door("READY ROOM", ShellMessage.ReadyRoom));
                 screen.doors.Add(new Door("MAIN MENU", ShellMessage.MainMenu));
                 break;
-            default:
+            case ShellMessage.ReadyRoom:
                 screen.doors.Add(new Door("BRIEFING", ShellMessage.Briefing));
                 screen.doors.Add(new Door("CLAN HALL", ShellMessage.ClanHall));
                 break;
+            default:
+                screen.doors.Add(new Door("CONTRACTS", MercsShell.Message(MercsShell.Contracts)));
+                screen.doors.Add(new Door("ARMS DEALER", MercsShell.Message(MercsShell.ArmsDealer)));
+                screen.doors.Add(new Door("INVENTORY", MercsShell.Message(MercsShell.Inventory)));
+                screen.doors.Add(new Door("INSTANT ACTION", MercsShell.Message(MercsShell.InstantAction)));
+                screen.doors.Add(new Door("NEWS", MercsShell.Message(MercsShell.News)));
+                screen.doors.Add(new Door("QUIT", MercsShell.Message(MercsShell.Quit)));
+                break;
         }
-        shell.View.LoadBackground(shell.Database, Backgrounds[Mathf.Clamp(campaign, 0, Backgrounds.Length - 1)]);
+        shell.View.LoadBackground(shell.Database, MechWarriorGames.Current == MechWarriorGame.Mercs
+            ? MercsOffice : Backgrounds[Mathf.Clamp(campaign, 0, Backgrounds.Length - 1)]);
         var buttons = new MenuButton[screen.doors.Count];
         for (int i = 0; i < buttons.Length; i++)
         {

@@ -1,22 +1,21 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
+using System.Linq;
 using System.Text;
 using Demech2;
 using MWImporter;
 using MWImporter.BWD;
-using UnityEngine;
 using Xunit;
 
-/// <summary>A Mercenaries career over an app folder made here: Tables/Mercs.json with one
-/// chassis, two weapons, a hireable pilot, the dealer's stock and a planet, and the factory's
-/// one mech as a user variant in the app's mek folder.</summary>
-[Collection("Mercs")]
-public class MercsCareerTests : IDisposable
+/// <summary>A Mercenaries career through its shell as the player starts it, over a tiny install
+/// with a 50-ton chassis's stock mech in its catalogue, the factory's one mech in its MEK folder
+/// and Tables/Mercs.json with that chassis, two
+/// weapons, a hireable pilot, the dealer's stock and a planet; a career saved before the start
+/// is taken up where it was.</summary>
+[Collection("PlayerHost")]
+public class MercsCareerTests
 {
-	private readonly string app = Path.Combine(Path.GetTempPath(), "mercs-" + Guid.NewGuid().ToString("N"));
-
 	private const string Tables = @"{
 		""Chassis"": [ { ""Code"": ""tst"", ""Name"": ""TESTER"", ""Bwd"": ""TESTER"", ""Tons"": 50, ""Type"": 1, ""Price"": 1000000 } ],
 		""Weapons"": [ { ""Name"": ""LASER"", ""Mass"": 100, ""Criticals"": 1, ""Price"": 20000 },
@@ -27,25 +26,6 @@ public class MercsCareerTests : IDisposable
 		""DealerStock"": [ { ""Id"": 0, ""Kind"": 0, ""Count"": 1 }, { ""Id"": 1, ""Kind"": 1, ""Count"": 3 } ],
 		""Planets"": [ { ""Name"": ""Testworld"", ""Scenario"": ""TESTSCN1"" } ]
 	}";
-
-	public MercsCareerTests()
-	{
-		string tables = Path.Combine(app, "Data", "StreamingAssets", "Tables");
-		Directory.CreateDirectory(tables);
-		Directory.CreateDirectory(Path.Combine(app, "mek"));
-		PlayerHost.SetPaths(Path.Combine(app, "Data"), Path.Combine(app, "persistent"), Path.Combine(app, "Data", "StreamingAssets"));
-		PlayerHost.RunInitializers(RuntimeInitializeLoadType.SubsystemRegistration, typeof(MercsGame).Assembly, typeof(GameFs).Assembly);
-		MechWarriorGames.Current = MechWarriorGame.Mercenaries;
-		File.WriteAllText(Path.Combine(tables, "Mercs.json"), Tables);
-		File.WriteAllBytes(Path.Combine(app, "mek", "tst01usr.mek"), Mek());
-		MercsGame.Current = new MercsGame { Funds = 100000 };
-	}
-
-	public void Dispose()
-	{
-		MercsGame.Current = null;
-		try { Directory.Delete(app, true); } catch (IOException) { }
-	}
 
 	/// <summary>A 50-ton mech at 81 kph (a 250 engine) with ten front, five rear and eight
 	/// internal points a location, and an autocannon (code 101) in slot 0 of location 2.</summary>
@@ -61,23 +41,50 @@ public class MercsCareerTests : IDisposable
 		return b;
 	}
 
+	/// <summary>The shell over the install, with p_saved the career saved before, if any.</summary>
+	private static ProgramRun Start(MercsGame p_saved = null, params (string Name, byte[] Data)[] p_missions)
+	{
+		var run = new ProgramRun();
+		string folder = Mw2Install.Build(Path.Combine(run.App, "mercs"), MechWarriorGame.Mercs, ("MEK", 6, new[] { ("tst00std.mek", Mek()) }));
+		File.WriteAllBytes(Path.Combine(folder, "MEK", "tst01usr.mek"), Mek());
+		foreach (var mission in p_missions) File.WriteAllBytes(Path.Combine(folder, "MISSIONS", mission.Name + ".BWD"), mission.Data);
+		if (p_saved != null)
+		{
+			Directory.CreateDirectory(Path.Combine(run.App, "persistent", "Mercs"));
+			p_saved.Save(Path.Combine(run.App, "persistent", "Mercs", "MERCS.SAV"));
+		}
+		Mw2Install.Play(run, MechWarriorGame.Mercs, folder, ("Mercs", Tables));
+		return run;
+	}
+
+	/// <summary>A registered unit's career, at its newspaper.</summary>
+	private static MercsGame Registered() => new MercsGame { Mode = 1, Registered = true, Funds = 100000, UnitName = "THE TESTERS" };
+
+	/// <summary>From the newspaper to the office, then one of its doors.</summary>
+	private static void ToOffice(ProgramRun p_run, int p_door)
+	{
+		Assert.IsType<MechCommander.MercsNews>(ShellMain.Instance.CurrentScreen);
+		Mw2Install.Click(p_run, 560, 450);	// the newspaper's exit
+		Assert.IsType<ShellRoom>(ShellMain.Instance.CurrentScreen);
+		Mw2Install.Door(p_run, p_door);
+	}
+
 	[Fact]
 	public void RegistrationMakesACareerThatIsSavedAndReadBack()
 	{
-		// What the registration screen's accept does for a novice
-		MercsGame game = MercsGame.Current;
-		game.Registered = game.InProgress = true;
-		game.Pilots.Add(new MercsPilot { Name = "ACE", Mech = -1, Id = MercsMechs.NextId(), IsPlayer = true });
-		game.UnitName = "THE TESTERS";
-		game.TakeFactoryMechs();
-		game.HireEveryone();
-		game.TakeDealerStock();
-		game.Save(MercsGame.SaveFile);
+		using var run = Start();
+		Assert.IsType<MechCommander.MercsRegistration>(ShellMain.Instance.CurrentScreen);
+		Mw2Install.Keys(run, "A", "C", "E", "Enter");
+		// The unit's name (the novice unit's, offered) is confirmed with the pointer on ACCEPT.
+		Mw2Install.Move(run, 550, 450);
+		Mw2Install.Keys(run, "Enter");
+		Assert.Equal("ACE of HANSON'S ROUGHRIDERS", MercsText.Expand("\\P of \\M"));
+		Assert.Equal(MercsShell.Registration, MercsGame.Current.PreviousScreen);
+		ToOffice(run, 5);	// QUIT, which saves the career
+		Assert.False(run.Frames(2));
 
-		MercsGame.Current = MercsGame.Load(MercsGame.SaveFile);
-
-		MercsGame back = MercsGame.Current;
-		Assert.Equal("ACE of THE TESTERS", MercsText.Expand("\\P of \\M"));
+		MercsGame back = MercsGame.Load(Path.Combine(run.App, "persistent", "Mercs", "MERCS.SAV"));
+		Assert.True(back.Registered);
 		Assert.Equal(new[] { "ACE", "WINGMAN" }, back.Pilots.ConvertAll(p => p.Name));
 		MercsMech mech = Assert.Single(back.Mechs);
 		Assert.Equal(new[] { 1, 3 }, back.Pilots.ConvertAll(p => p.Id));
@@ -89,48 +96,84 @@ public class MercsCareerTests : IDisposable
 		Assert.Equal(3, back.AmmoForSale.Count);
 	}
 
+	/// <summary>A contract: its briefing in a CTNT chunk.</summary>
+	private static byte[] Contract(string p_text)
+	{
+		byte[] text = Encoding.ASCII.GetBytes(p_text + "\0");
+		byte[] bwd = new byte[20 + text.Length];
+		Encoding.ASCII.GetBytes("BWD").CopyTo(bwd, 0);
+		BitConverter.GetBytes(bwd.Length).CopyTo(bwd, 4);
+		Encoding.ASCII.GetBytes("CTNT").CopyTo(bwd, 12);
+		BitConverter.GetBytes(8 + text.Length).CopyTo(bwd, 16);
+		text.CopyTo(bwd, 20);
+		return bwd;
+	}
+
+	[Fact]
+	public void ContractTurnedToAndAcceptedIsTheNextMission()
+	{
+		MercsGame saved = Registered();
+		saved.NewCampaign = saved.UseSuccessList = true;
+		saved.SuccessMissions.AddRange(new[] { "CNT1", "CNT2" });
+		using var run = Start(saved, ("CNT1", Contract("GUARD")), ("CNT2", Contract("RAID A DEPOT")));
+		ToOffice(run, 0);	// CONTRACTS
+		run.Frames(20);
+		Assert.Equal(new[] { 5 * 6 }, Mw2Install.Lines());
+		Mw2Install.Click(run, 180, 400);	// the next contract
+		run.Frames(20);
+		Assert.Equal(new[] { 12 * 6 }, Mw2Install.Lines());
+		Mw2Install.Click(run, 450, 450);	// ACCEPT
+		Assert.IsType<ShellRoom>(ShellMain.Instance.CurrentScreen);
+		Assert.Equal(1, MercsGame.Current.NextMission);
+		Assert.False(MercsGame.Current.NewCampaign);
+	}
+
 	[Fact]
 	public void BuyingAndSellingAtTheDealerMovesFundsAndStock()
 	{
-		MercsGame game = MercsGame.Current;
-		game.TakeDealerStock();
-		game.Weapons.Add(MercsItems.Make(1, MercsItem.Weapon));
-		// The dealer's own steps, without its pictures: split, pick a row, buy or sell, close. Each
-		// deal takes the last copy of its row, so no price box is drawn.
-		const BindingFlags Own = BindingFlags.Instance | BindingFlags.NonPublic;
-		MercsArmsDealer dealer = (MercsArmsDealer)Activator.CreateInstance(typeof(MercsArmsDealer), Own, null, new object[] { null }, null);
-		object Call(string p_name, params object[] p_args) => typeof(MercsArmsDealer).GetMethod(p_name, Own).Invoke(dealer, p_args);
-		List<MercsItem> Category(string p_side) => ((List<MercsItem>[])typeof(MercsArmsDealer).GetField(p_side, Own).GetValue(dealer))[0];
-		Call("Split", game);
-		MercsItemList owned = new MercsItemList(null, Category("inventory"), MercsItemList.Inventory, "", false, false);
-		MercsItemList shelf = new MercsItemList(null, Category("sale"), MercsItemList.Sale, "", false, false);
-		typeof(MercsArmsDealer).GetField("left", Own).SetValue(dealer, owned);
-		typeof(MercsArmsDealer).GetField("right", Own).SetValue(dealer, shelf);
-
-		shelf.Select(0);
-		Call("Buy", game);
-		owned.Select(owned.Rows.FindIndex(r => r.Id == 1));
-		Call("Sell", game);
-		Call("OnClose");
+		MercsGame saved = Registered();
+		saved.Weapons.Add(new MercsItem { Id = 1, Price = 90000 });
+		saved.ItemsForSale.Add(new MercsItem { Id = 0, Price = 20000 });
+		using var run = Start(saved);
+		ToOffice(run, 1);	// ARMS DEALER
+		Mw2Install.Click(run, 300, 118);	// the laser for sale
+		Mw2Install.Click(run, 330, 396);	// BUY
+		Mw2Install.Click(run, 500, 118);	// the autocannon owned
+		Mw2Install.Click(run, 530, 396);	// SELL
+		Mw2Install.Click(run, 550, 450);	// EXIT
+		Assert.IsType<ShellRoom>(ShellMain.Instance.CurrentScreen);
 
 		// A laser bought at 10% over its 20,000, an autocannon sold at its 90,000
+		MercsGame game = MercsGame.Current;
 		Assert.Equal(100000 - 22000 + 90000, game.Funds);
 		Assert.Equal(new[] { 0 }, game.Weapons.ConvertAll(i => i.Id));
 		Assert.Equal(new[] { 1 }, game.ItemsForSale.ConvertAll(i => i.Id));
 	}
 
 	[Fact]
-	public void RandomMissionIsWrittenAsABwdTheReadersReadBack()
+	public void InventoryVisitedKeepsTheUnitsItems()
 	{
-		// What the instant action screen asks for as it opens
-		MercsRandomMissions.Config config = MercsRandomMissions.Current;
-		config.Clear();
-		MercsRandom.Seed(7);
-		MercsRandomMissions.ShowError(MercsRandomMissions.Generate(config));
-		MercsRandomMissions.PrepareWorld("RAN0");
+		MercsGame saved = Registered();
+		saved.Weapons.Add(new MercsItem { Id = 1, Price = 90000 });
+		saved.Weapons.Add(new MercsItem { Id = 21, Price = 20000 });
+		using var run = Start(saved);
+		ToOffice(run, 2);	// INVENTORY
+		Assert.IsType<MercsInventory>(ShellMain.Instance.CurrentScreen);
+		Mw2Install.Click(run, 550, 450);	// the exit
+		Assert.IsType<ShellRoom>(ShellMain.Instance.CurrentScreen);
+		Assert.Equal(new[] { 1, 21 }, MercsGame.Current.Weapons.ConvertAll(i => i.Id).OrderBy(i => i));
+	}
 
-		Assert.Equal("Testworld", config.Planet);
-		Assert.Equal("tst00std", config.EnemyMek(2));
+	[Fact]
+	public void InstantActionMissionIsWrittenAndItsSalvageLandsInTheInventory()
+	{
+		using var run = Start(Registered());
+		ToOffice(run, 3);	// INSTANT ACTION
+		Mw2Install.Keys(run, "Enter");	// no random mission settings saved yet
+		Mw2Install.Click(run, 500, 405);	// LAUNCH
+		Assert.Equal("RAN0", File.ReadAllText(GameFiles.SimFile(SimHandoff.FileName)).TrimEnd('\0'));
+		Assert.Equal("Testworld", MercsRandomMissions.Current.Planet);
+		Assert.Equal("tst00std", MercsRandomMissions.Current.EnemyMek(2));
 		BwdLoadState.Current.Reset();
 		MWBWDFile file = new MWBWDFile();
 		using (BinaryReader r = new BinaryReader(File.OpenRead(GameFiles.SimFile("RAN0.BWD"))))
@@ -139,31 +182,38 @@ public class MercsCareerTests : IDisposable
 		Assert.Equal("NAV ALPHA", nav.targetText);
 		Assert.InRange(nav.coords.x, -1000f, 1000f);
 		Assert.StartsWith("Destroy all enemy mechs.", Assert.Single(file.Tree.GetTags<BWDOrdr>()).briefing);
-	}
 
-	[Fact]
-	public void SalvageAfterAMissionLandsInTheInventory()
-	{
+		// The mission's end: two wrecks, the second's location 2 (the autocannon's) without its
+		// internal structure, and rolls that salvage whatever is left.
 		MechConfig wreck = new MechConfig();
 		foreach (MechSection section in wreck.m_sections)
 		{
 			section.m_internal = 8 << 16;
 			section.m_armor[0] = 3 << 16;
 		}
-		// Location 2, which holds the autocannon, lost its internal structure on the second wreck
-		MechConfig gutted = new MechConfig();
 		MercsSalvageCapture.Add(new Player { m_config = "tst01usr" }, wreck);
-		MercsSalvageCapture.Add(new Player { m_config = "tst01usr" }, gutted);
-		MercsSalvageCapture.Write();
+		MercsSalvageCapture.Add(new Player { m_config = "tst01usr" }, new MechConfig());
+		MissionEnd.Quit();
 		foreach (MercsSalvageRecord record in MercsSalvage.FromSim)
 			Array.Clear(record.Rolls, 0, record.Rolls.Length);
-
-		Assert.Equal(1, MercsSalvage.Take(MercsGame.Current));
+		run.Frames(10);
 
 		MercsItem item = Assert.Single(MercsGame.Current.Weapons);
 		Assert.Equal(1, item.Id);
-		Assert.Equal(MercsItem.Weapon, item.Kind);
 		Assert.Equal(90000, item.Price);
 		Assert.Null(MercsSalvage.FromSim);
+	}
+
+	[Fact]
+	public void MechLabTakesACopyOfThePointsMech()
+	{
+		using var run = Start(Registered());
+		ToOffice(run, 3);	// INSTANT ACTION
+		Mw2Install.Keys(run, "Enter");	// no random mission settings saved yet
+		Mw2Install.Click(run, 60, 450);	// MECH LAB
+		MercsMech copy = MercsCustomize.InstantMech;
+		Assert.Equal("tst00usr.mek", copy.File);
+		Assert.Equal("Tester TST-1 #1", copy.Variant.VariantName);
+		Assert.Equal("tst00usr", StarState.PlayerStar.Mechs[0].Variant);
 	}
 }

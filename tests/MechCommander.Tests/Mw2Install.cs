@@ -3,13 +3,15 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using MWImporter;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
 /// <summary>Tiny MechWarrior 2, Ghost Bear's Legacy and Mercenaries installs (the Classic
 /// layout): the folders and files a complete copy is checked for, a catalogue padded to the
-/// 1 MiB the check asks, and a database whose first item is a font.</summary>
+/// 1 MiB the check asks and a database of the shell's fonts; and the player's steps on the
+/// shell started over one (clicks and keys at view positions).</summary>
 internal static class Mw2Install
 {
 	/// <summary>Fills p_folder with a complete copy of p_game; p_prj are the catalogue's types
@@ -19,8 +21,8 @@ internal static class Mw2Install
 		string[] folders = p_game == MechWarriorGame.GBL ? new[] { "MEK", "SMK", "VFX", "LAUNCH", "GIDDIWIN" }
 			: p_game == MechWarriorGame.Mercs ? new[] { "MEK", "SMK", "RMG", "MISSIONS", "GIDDIWIN" }
 			: new[] { "KEATING", "MEK", "SMK" };
-		string[] files = p_game == MechWarriorGame.GBL ? new[] { "DBSOUND.MW2", "INPUTW.MAP", "GAMEKEY.MAP", "MW2DIF.CFG", "MW2SND.CFG" }
-			: p_game == MechWarriorGame.Mercs ? new[] { "MW2DIF.CFG" }
+		string[] files = p_game == MechWarriorGame.GBL ? new[] { "DBSOUND.MW2", "INPUTW.MAP", "GAMEKEY.MAP", "MW2SND.CFG" }
+			: p_game == MechWarriorGame.Mercs ? new string[0]
 			: new[] { "ARCHWO.MW2", "ARCHJF.MW2" };
 		foreach (string folder in folders) Directory.CreateDirectory(Path.Combine(p_folder, folder));
 		foreach (string file in files) File.WriteAllBytes(Path.Combine(p_folder, file), new byte[4]);
@@ -98,12 +100,12 @@ internal static class Mw2Install
 	/// <summary>A BWD holding one ORDR node of p_text: a mission's briefing.</summary>
 	internal static byte[] Briefing(string p_text)
 	{
-		byte[] text = System.Text.Encoding.ASCII.GetBytes(p_text + "\0");
+		byte[] text = Encoding.ASCII.GetBytes(p_text + "\0");
 		int node = (8 + text.Length + 3) & ~3;
 		byte[] bwd = new byte[12 + node];
-		System.Text.Encoding.ASCII.GetBytes("BWD").CopyTo(bwd, 0);
+		Encoding.ASCII.GetBytes("BWD").CopyTo(bwd, 0);
 		BitConverter.GetBytes(bwd.Length).CopyTo(bwd, 4);
-		System.Text.Encoding.ASCII.GetBytes("ORDR").CopyTo(bwd, 12);
+		Encoding.ASCII.GetBytes("ORDR").CopyTo(bwd, 12);
 		BitConverter.GetBytes(node).CopyTo(bwd, 16);
 		text.CopyTo(bwd, 20);
 		return bwd;

@@ -1,121 +1,106 @@
-using System;
 using System.IO;
-using System.Reflection;
+using System.Linq;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 
-/// <summary>The shell as the player starts it: the MainMenu scene's one object with ShellMain,
-/// over an app folder whose gamefolder.txt names an Interstate '76 and a Nitro Riders install
-/// made here (the files the installs are checked for, and empty databases).</summary>
-public class ShellTests : IDisposable
+/// <summary>The shell as the player starts it, over installs made here: the game picker, the
+/// right-click menu's Change Game, Quit and settings dialogs, and a message one screen posts
+/// reaching the next.</summary>
+[Collection("PlayerHost")]
+public class ShellTests
 {
-	private readonly string app = Path.Combine(Path.GetTempPath(), "shell-" + Guid.NewGuid().ToString("N"));
-
-	public ShellTests()
+	/// <summary>The shell over one MechWarrior 2 install.</summary>
+	private static ProgramRun Mw2()
 	{
-		string i76 = Install("i76", "I76.ZFS", "DATABASE.MW2");
-		string nitro = Install("nitro", "nitro.zfs", "database.tvf");
-		Directory.CreateDirectory(Path.Combine(app, "Data"));
-		File.WriteAllText(GameFolderTxt, "i76=" + i76 + "\r\nnitro=" + nitro + "\r\n");
-		// The test runner's arguments aren't a mission to run.
-		typeof(SimCommandLine).GetField("s_parsed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
-		PlayerHost.SetPaths(Path.Combine(app, "Data"), Path.Combine(app, "persistent"), Path.Combine(app, "Data", "StreamingAssets"));
-		PlayerHost.SetScenes(new[] { ShellMain.Scene, WorldScene.Scene, I76WorldScene.Scene },
-			name => { if (name == ShellMain.Scene) new GameObject("Shell").AddComponent<ShellMain>(); });
-		PlayerHost.LoadFirstScene(ShellMain.Scene, typeof(ShellMain).Assembly, typeof(Demech2.Host).Assembly, typeof(GameFs).Assembly);
-		Frames(2);
+		var run = new ProgramRun();
+		Mw2Install.Play(run, MechWarriorGame.MW2, Mw2Install.Build(Path.Combine(run.App, "mw2"), MechWarriorGame.MW2));
+		return run;
 	}
 
-	public void Dispose()
+	/// <summary>The shell over one Interstate '76 install.</summary>
+	internal static ProgramRun I76()
 	{
-		if (ShellMain.Instance != null) UnityEngine.Object.DestroyImmediate(ShellMain.Instance.gameObject);
-		// A quit ends the frame loop for good; the next test's player starts afresh.
-		const BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
-		typeof(PlayerHost).GetProperty("IsQuitting", flags).SetValue(null, false);
-		typeof(Application).GetProperty("QuitRequested", flags).SetValue(null, false);
-		try { Directory.Delete(app, true); } catch (IOException) { }
-	}
-
-	private string GameFolderTxt => Path.Combine(app, "gamefolder.txt");
-
-	private string Install(string p_name, string p_archive, string p_database)
-	{
-		string folder = Path.Combine(app, p_name);
-		Directory.CreateDirectory(Path.Combine(folder, "miss16"));
-		Directory.CreateDirectory(Path.Combine(folder, "smk"));
-		File.WriteAllBytes(Path.Combine(folder, p_archive), new byte[16]);
-		// A database of no items: its item count, 0.
-		File.WriteAllBytes(Path.Combine(folder, p_database), new byte[4]);
-		return folder;
-	}
-
-	private static bool Frames(int p_count)
-	{
-		for (int i = 0; i < p_count; i++)
-		{
-			InputSystem.Update();
-			if (!PlayerHost.RunFrame()) return false;
-		}
-		return true;
-	}
-
-	private static void Click(int p_x, int p_y)
-	{
-		Mouse.current.SetPosition(ShellView.Current.ToScreen(p_x, p_y));
-		Mouse.current.SetButton(0, true);
-		Frames(1);
-		Mouse.current.SetButton(0, false);
-		Frames(2);
-	}
-
-	private static void Pick(int p_row)
-	{
-		Vector2Int row = ShellGamePicker.RowCentre(p_row);
-		Click(row.x, row.y);
-		// The game's shell starts over a few frames.
-		Frames(10);
+		var run = new ProgramRun();
+		I76Install.Play(run, I76Install.Build(Path.Combine(run.App, "i76")));
+		return run;
 	}
 
 	[Fact]
-	public void PickerListsTheInstallsAndRemembersTheOneChosen()
+	public void PickerListsTheInstallsAndChangeGameAsksAgain()
 	{
+		using var run = new ProgramRun();
+		string text = "i76=" + I76Install.Build(Path.Combine(run.App, "i76")) + "\r\nnitro=" + NitroInstall.Build(Path.Combine(run.App, "nitro")) + "\r\n";
+		foreach (MechWarriorGame game in new[] { MechWarriorGame.MW2, MechWarriorGame.GBL, MechWarriorGame.Mercs })
+			text += Mw2Install.Section(game, Mw2Install.Build(Path.Combine(run.App, game.ToString()), game));
+		File.WriteAllText(run.GameFolderTxt, text);
+		run.Start();
+		run.Frames(2);
+
 		var picker = Assert.IsType<ShellGamePicker>(ShellMain.Instance.CurrentScreen);
-		Assert.Equal(2, picker.Choices.Count);
-		Pick(1);
+		Assert.Equal(new[] { MechWarriorGame.MW2, MechWarriorGame.GBL, MechWarriorGame.Mercs, MechWarriorGame.Interstate76, MechWarriorGame.Interstate76Nitro },
+			picker.Choices.Select(c => c.Game));
+		Mw2Install.Pick(run, MechWarriorGame.GBL);
+		Assert.IsType<ShellRoom>(ShellMain.Instance.CurrentScreen);
+		Assert.Contains("lastgame=GBL", File.ReadAllText(run.GameFolderTxt));
+
+		Mw2Install.RightClick(run);
+		Mw2Install.Keys(run, "C", "G");	// Clan, Change Game...
+		Mw2Install.Pick(run, MechWarriorGame.Interstate76Nitro);
 		Assert.Equal(MechWarriorGame.Interstate76Nitro, MechWarriorGames.Current);
-		Assert.Contains("lastgame=Interstate76Nitro", File.ReadAllText(GameFolderTxt));
+		Assert.Contains("lastgame=Interstate76Nitro", File.ReadAllText(run.GameFolderTxt));
+	}
+
+	[Fact]
+	public void QuitFromTheMenuEndsTheProgram()
+	{
+		using var run = Mw2();
+		Mw2Install.RightClick(run);
+		Mw2Install.Keys(run, "C", "F");	// Clan, Flee to Windows
+		Assert.False(run.Frames(3));
+	}
+
+	[Fact]
+	public void AudioSettingChangedIsKept()
+	{
+		using var run = Mw2();
+		Mw2Install.RightClick(run);
+		Mw2Install.Keys(run, "O", "A");	// Options, Audio...
+		Mw2Install.Click(run, 424, 159);	// the music volume's "<"
+		Mw2Install.Keys(run, "Enter");	// OK
+		Assert.Equal(0.98f, JsonUtility.FromJson<AudioConfig.Settings>(PlayerPrefs.GetString("AudioConfig", "")).redbook, 3);
+	}
+
+	[Fact]
+	public void VoiceSettingChangedIsKept()
+	{
+		using var run = Mw2();
+		Mw2Install.RightClick(run);
+		Mw2Install.Keys(run, "V", "S");	// Voice, Voice Settings...
+		Mw2Install.Click(run, 424, 257);	// the squelch volume's "<"
+		Mw2Install.Keys(run, "Enter");	// OK
+		Assert.Equal(0.45f, JsonUtility.FromJson<VoiceConfig.Settings>(PlayerPrefs.GetString("VoiceConfig", "")).squelchVolume, 3);
+	}
+
+	[Fact]
+	public void I76GameplaySettingChangedIsKept()
+	{
+		using var run = I76();
+		Mw2Install.RightClick(run);
+		Mw2Install.Keys(run, "G", "G", "Enter");	// past Change Game to Gameplay...
+		Mw2Install.Click(run, 200, 186);	// the check box
+		Mw2Install.Keys(run, "Enter");	// OK
+		Assert.Equal(1, PlayerPrefs.GetInt("I76.FixRepairOverflow", 0));
 	}
 
 	[Fact]
 	public void MessagePostedByAScreenReachesTheNextScreen()
 	{
-		Pick(0);
+		using var run = I76();
 		// No intro movie: the shell goes on to the main menu.
 		var menu = Assert.IsType<I76MainMenu>(ShellMain.Instance.CurrentScreen);
-		Click(200, 300);	// TRIP opens its row
-		Click(110, 350);	// TRAINING: no trip yet, so the launch goes back to the main menu
+		Mw2Install.Click(run, 200, 300);	// TRIP opens its row
+		Mw2Install.Click(run, 110, 350);	// TRAINING: no trip yet, so the launch goes back to the main menu
 		Assert.IsType<I76MainMenu>(ShellMain.Instance.CurrentScreen);
 		Assert.NotSame(menu, ShellMain.Instance.CurrentScreen);
-	}
-
-	[Fact]
-	public void QuitEndsTheProgram()
-	{
-		Pick(0);
-		ShellMain.Instance.PostMessage(I76Shell.Message(I76Shell.Quit), I76Shell.Message(I76Shell.MainMenu));
-		Assert.False(Frames(3));
-	}
-
-	[Fact]
-	public void DialogButtonResultReachesItsCallback()
-	{
-		int result = -2;
-		var template = new ShellDialog.Template { caption = "TEST", x = 100, y = 100, width = 100, height = 60 }
-			.Button(7, "Go", 0, 0, 100, 60, true);
-		ShellDialog.Open(template, null, (dialog, id) => false, r => result = r);
-		Click(225, 220);
-		Assert.Equal(7, result);
-		Assert.Null(ShellDialog.Current);
 	}
 }

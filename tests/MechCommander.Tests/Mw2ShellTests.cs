@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using System.Text;
+using Xunit;
+
+/// <summary>The MechWarrior 2 family's shell as the player starts it: each game from a tiny
+/// install, the Wolf's training, briefing and archive, and the Ghost Bears' debrief.</summary>
+[Collection("PlayerHost")]
+public class Mw2ShellTests
+{
+	[Theory]
+	[InlineData(MechWarriorGame.MW2)]
+	[InlineData(MechWarriorGame.GBL)]
+	[InlineData(MechWarriorGame.Mercs)]
+	public void EachGameStartsAtItsFirstScreen(MechWarriorGame p_game)
+	{
+		using var run = new ProgramRun();
+		Mw2Install.Play(run, p_game, Mw2Install.Build(Path.Combine(run.App, "game"), p_game));
+		Assert.Equal(p_game, MechWarriorGames.Current);
+		if (p_game == MechWarriorGame.Mercs) Assert.IsType<MechCommander.MercsRegistration>(ShellMain.Instance.CurrentScreen);
+		else Assert.IsType<ShellRoom>(ShellMain.Instance.CurrentScreen);
+	}
+
+	/// <summary>The launch's hand-off to the sim: its command line.</summary>
+	private static string Launched(ProgramRun p_run) =>
+		File.ReadAllText(Path.Combine(p_run.App, "persistent", "Classic", SimHandoff.FileName)).TrimEnd('\0');
+
+	[Fact]
+	public void TrainingMissionPickedIsLaunched()
+	{
+		using var run = new ProgramRun();
+		Mw2Install.Play(run, MechWarriorGame.MW2, Mw2Install.Build(Path.Combine(run.App, "mw2"), MechWarriorGame.MW2));
+		Mw2Install.Door(run, 0);	// WOLF
+		Mw2Install.Door(run, 0);	// TRAINING
+		Assert.IsType<CadetTrainingScreen>(ShellMain.Instance.CurrentScreen);
+		run.Frames(2);
+		Mw2Install.Keys(run, "Enter");	// the QuickTips
+		Mw2Install.Click(run, 540, 25);	// NAV COMPUTER
+		run.Frames(2);
+		Assert.Equal("tnw1SCN1", Launched(run));
+	}
+
+	[Fact]
+	public void BriefingShowsTheMissionsTextAndLaunchesIt()
+	{
+		using var run = new ProgramRun();
+		string folder = Mw2Install.Build(Path.Combine(run.App, "mw2"), MechWarriorGame.MW2);
+		Mw2Install.Prj(folder, ("BWD", ShellBwd.TableBwd, new[] { ("WO01BRF1.BWD", Mw2Install.Briefing("MOVE OUT")) }));
+		Mw2Install.Play(run, MechWarriorGame.MW2, folder);
+		Mw2Install.Door(run, 0);	// WOLF
+		Mw2Install.Door(run, 2);	// READY ROOM
+		// The campaign's next mission, which no screen of the program picks yet.
+		ShellMain.Instance.Scenario = "wo01SCN1";
+		Mw2Install.Door(run, 0);	// BRIEFING
+		run.Frames(5);
+		Assert.IsType<CampaignBriefingScreen>(ShellMain.Instance.CurrentScreen);
+		Assert.Equal(new[] { 8 * 6 }, Mw2Install.Lines());
+		Mw2Install.Click(run, 320, 460);	// LAUNCH
+		Assert.Equal("wo01SCN1", Launched(run));
+	}
+
+	[Fact]
+	public void ArchivePagesTurnAndExitToTheClanHall()
+	{
+		using var run = new ProgramRun();
+		string folder = Mw2Install.Build(Path.Combine(run.App, "mw2"), MechWarriorGame.MW2);
+		Mw2Install.Database(Path.Combine(folder, "ARCHWO.MW2"), (1, Encoding.ASCII.GetBytes("ONE\\n\\sTHE SECOND\0")));
+		Mw2Install.Play(run, MechWarriorGame.MW2, folder);
+		Mw2Install.Door(run, 0);	// WOLF
+		Mw2Install.Door(run, 1);	// ARCHIVE
+		Assert.IsType<ArchiveScreen>(ShellMain.Instance.CurrentScreen);
+		Assert.Equal(new[] { 3 * 6 }, Mw2Install.Lines());
+		Mw2Install.Click(run, 518, 388);	// NEXT PAGE
+		Assert.Equal(new[] { 10 * 6 }, Mw2Install.Lines());
+		Mw2Install.Click(run, 320, 460);	// EXIT
+		Assert.IsType<ShellRoom>(ShellMain.Instance.CurrentScreen);
+	}
+
+	[Fact]
+	public void DebriefAfterAMissionWonSettlesThePilotsCareer()
+	{
+		using var run = new ProgramRun();
+		Mw2Install.Play(run, MechWarriorGame.GBL, Mw2Install.Build(Path.Combine(run.App, "gbl"), MechWarriorGame.GBL));
+		// The campaign's pilot, whom no screen of the program enrols yet.
+		var pilot = new GblPilot { Name = "ACE" };
+		GblPilots.Current = pilot;
+		GblPilots.All.Add(pilot);
+		Mw2Install.Door(run, 0);	// GHOST BEAR
+		Mw2Install.Door(run, 0);	// READY ROOM
+		Mw2Install.Door(run, 0);	// BRIEFING: none on file, so the mission launches
+		run.Frames(5);
+		// The sim's end: a mission won, its one primary objective met.
+		byte[] results = new byte[2516];
+		BitConverter.GetBytes(1).CopyTo(results, 4);
+		BitConverter.GetBytes(2).CopyTo(results, 16);
+		BitConverter.GetBytes(1).CopyTo(results, 20);
+		BitConverter.GetBytes(1).CopyTo(results, 24);
+		SimHandoff.WriteMissionResults(results);
+		MissionEnd.Quit();
+		run.Frames(10);
+		Assert.IsType<GblDebriefScreen>(ShellMain.Instance.CurrentScreen);
+		Assert.StartsWith("ACE|1|", File.ReadAllText(Path.Combine(run.App, "persistent", "GBL", "gblpilots.txt")));
+		Assert.True(pilot.Honor > 0);
+		Mw2Install.Click(run, 40, 300);	// the exit
+		Assert.IsType<ShellRoom>(ShellMain.Instance.CurrentScreen);
+	}
+}
