@@ -1,7 +1,8 @@
-// Stand-in for Unity: IMGUI. Nothing is drawn and no control is ever clicked: each control gives
-// back the value it was handed, but for the text field with the keyboard's focus, which takes the
-// character typed. Event.current is a repaint unless the player sets another event for the frame,
-// or the keyboard's KeyDown when a key went down this frame.
+// Stand-in for Unity: IMGUI. Nothing is drawn: each control gives back the value it was handed,
+// but for the text field with the keyboard's focus, which takes the character typed, and the
+// GUILayout controls a mouse press lands on (GUILayout.cs). Event.current is a repaint unless the
+// player sets another event for the frame, or the keyboard's KeyDown when a key went down this
+// frame, else the mouse's MouseDown or MouseUp when a button went down or up.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem;
@@ -40,7 +41,12 @@ namespace UnityEngine
         internal static void NextFrame()
         {
             if (!s_set)
-                s_current = KeyDown() ?? new Event { type = EventType.Repaint };
+            {
+                s_current = KeyDown() ?? MouseButton() ?? new Event { type = EventType.Repaint };
+                // GUI coordinates: origin top left, y down.
+                Vector2 pointer = Mouse.current.position.ReadValue();
+                s_current.mousePosition = new Vector2(pointer.x, Screen.height - pointer.y);
+            }
             s_set = false;
         }
 
@@ -60,6 +66,17 @@ namespace UnityEngine
                     : k >= Key.Digit1 && k <= Key.Digit0 ? "1234567890"[k - Key.Digit1] : k == Key.Space ? ' ' : '\0';
                 return new Event { type = EventType.KeyDown, keyCode = code, character = typed };
             }
+            return null;
+        }
+
+        // The first mouse button (left, right, middle) that went down, else up, this frame.
+        private static Event MouseButton()
+        {
+            Mouse mouse = Mouse.current;
+            ButtonControl[] buttons = { mouse.leftButton, mouse.rightButton, mouse.middleButton };
+            for (int i = 0; i < buttons.Length; i++)
+                if (buttons[i].wasPressedThisFrame || buttons[i].wasReleasedThisFrame)
+                    return new Event { type = buttons[i].wasPressedThisFrame ? EventType.MouseDown : EventType.MouseUp, button = i };
             return null;
         }
 
@@ -111,13 +128,6 @@ namespace UnityEngine
         public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true };
         public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
         public GUIStyle box { get; set; } = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter };
-    }
-
-    public sealed class GUILayoutOption
-    {
-        internal GUILayoutOption()
-        {
-        }
     }
 
     public class TextEditor
@@ -187,38 +197,12 @@ namespace UnityEngine
         public static void FocusControl(string name) => s_focused = name ?? "";
     }
 
-    public static class GUILayout
-    {
-        public static GUILayoutOption Width(float width) => new GUILayoutOption();
-        public static GUILayoutOption Height(float height) => new GUILayoutOption();
-
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => value;
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
-
-        public static void BeginArea(Rect screenRect, GUIStyle style) { }
-        public static void EndArea() { }
-        public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void EndHorizontal() { }
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
-        public static void EndScrollView() { }
-
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options) => screenRect;
-    }
-
-    public static class GUILayoutUtility
-    {
-        public static Rect GetRect(float width, float height) => new Rect(0f, 0f, width, height);
-    }
-
     public static partial class PlayerHost
     {
         static partial void BeforeOnGUI()
         {
             Event.NextFrame();
+            GUILayout.NextFrame();
         }
     }
 }
