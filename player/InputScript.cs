@@ -59,6 +59,10 @@ namespace MekEngine.Player
         static Key KeyOf(char p_char)
         {
             if (p_char == ' ') return Key.Space;
+            if (p_char == '.') return Key.Period;
+            if (p_char == '/') return Key.Slash;
+            if (p_char == '\\') return Key.Backslash;
+            if (p_char == '-') return Key.Minus;
             if (char.IsDigit(p_char)) return Enum.Parse<Key>("Digit" + p_char);
             return Enum.Parse<Key>(char.ToUpperInvariant(p_char).ToString());
         }

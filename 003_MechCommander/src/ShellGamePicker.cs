@@ -6,8 +6,10 @@ using UnityEngine;
 /// <summary>
 /// The game picker, on the first start and after Change Game: one button for each install the
 /// program finds (the MechWarrior 2 games' remembered folders that hold a complete copy, and the
-/// Interstate '76 and Nitro Riders installs), then Quit, in the shell's grey chrome. The one
-/// clicked becomes the game in use, remembered in gamefolder.txt, and the shell starts it.
+/// Interstate '76 and Nitro Riders installs), then Install from disc and Quit, in the shell's
+/// grey chrome. The one clicked becomes the game in use, remembered in gamefolder.txt, and the
+/// shell starts it. Installing asks for the disc (a drive, a folder or an .iso/.cue image),
+/// copies the game it holds beside the program, rips its audio tracks and starts that game.
 /// </summary>
 public sealed class ShellGamePicker : IShellScreen
 {
@@ -25,7 +27,7 @@ public sealed class ShellGamePicker : IShellScreen
     readonly ShellMain shell;
     readonly List<Choice> choices;
     VfxFont font;
-    ShellImage shown;
+    ShellImage shown, status;
     bool closed;
 
     ShellGamePicker(ShellMain shell, List<Choice> choices)
@@ -36,8 +38,8 @@ public sealed class ShellGamePicker : IShellScreen
 
     public IReadOnlyList<Choice> Choices => choices;
 
-    /// <summary>The view position of a row's middle: choice <paramref name="row"/>, or Quit
-    /// after the last.</summary>
+    /// <summary>The view position of a row's middle: choice <paramref name="row"/>, then
+    /// Install from disc, then Quit.</summary>
     public static Vector2Int RowCentre(int row)
     {
         return new Vector2Int(Left + Width / 2, Top + TitleHeight + row * RowHeight + RowHeight / 2);
@@ -106,17 +108,17 @@ public sealed class ShellGamePicker : IShellScreen
 
     void Draw()
     {
-        int height = TitleHeight + (choices.Count + 1) * RowHeight + Margin;
+        int height = TitleHeight + (choices.Count + 2) * RowHeight + Margin;
         var image = new VfxImage(Width, height, ShellChrome.Face);
         ShellChrome.Bevel(image, 0, 0, Width, height);
         if (font != null)
             ShellChrome.Label(image, font, choices.Count > 0 ? "CHOOSE A GAME" : "NO GAME FOUND (GAMEFOLDER.TXT)", Margin, (TitleHeight - font.Height) / 2, ShellChrome.Text, true);
-        for (int row = 0; row <= choices.Count; row++)
+        for (int row = 0; row <= choices.Count + 1; row++)
         {
             int y = TitleHeight + row * RowHeight;
             ShellChrome.Fill(image, Margin, y + 2, Width - Margin * 2, RowHeight - 4, ShellChrome.ButtonFace);
             ShellChrome.Bevel(image, Margin, y + 2, Width - Margin * 2, RowHeight - 4);
-            string text = row < choices.Count ? Label(choices[row]) : "&Quit";
+            string text = row < choices.Count ? Label(choices[row]) : row == choices.Count ? "&Install from disc..." : "&Quit";
             if (font != null) ShellChrome.Label(image, font, text, Margin + 8, y + (RowHeight - font.Height) / 2, ShellChrome.Text, true);
         }
         shown = ShellImage.Add(shell.View.Overlay, image, Left, Top, "Game picker");
@@ -129,6 +131,8 @@ public sealed class ShellGamePicker : IShellScreen
         int row = (mouse.Y - Top - TitleHeight) / RowHeight;
         if (row < choices.Count) Choose(choices[row]);
         else if (row == choices.Count)
+            ShellTextEdit.Begin(shell, font, Left, StatusTop, "", ShellText.DefaultColors, 260, 640 - Left, (result, text) => { if (result == 1 && text.Trim().Length > 0) Install(text.Trim()); });
+        else if (row == choices.Count + 1)
         {
             Close();
             shell.PostMessage(ShellMessage.Quit, ShellMessage.None);
@@ -153,6 +157,69 @@ public sealed class ShellGamePicker : IShellScreen
         shell.StartGame();
     }
 
+    /// <summary>The line under the picker where the disc's path is typed and what went wrong is said.</summary>
+    int StatusTop => Top + TitleHeight + (choices.Count + 2) * RowHeight + Margin + 4;
+
+    void Say(string text)
+    {
+        if (status != null) UnityEngine.Object.Destroy(status.gameObject);
+        status = ShellText.AddOverlayText(font, Left, StatusTop, text, ShellText.DefaultColors);
+    }
+
+    /// <summary>Copies the game on <paramref name="disc"/> into the app folder, its cabinets
+    /// unpacked and its CD audio ripped to the game's music folder, and starts it.</summary>
+    void Install(string disc)
+    {
+        // The disc's edition: the first game and edition it is a complete copy of.
+        var current = MechWarriorGames.Current;
+        Choice? found = null;
+        foreach (MechWarriorGame game in MechWarriorGames.All)
+            foreach (GameEdition edition in GameEditions.All)
+            {
+                if (found != null || !MechWarriorGames.OnEdition(game, edition)) continue;
+                MechWarriorGames.Current = game;
+                if (GameFiles.Check(disc, edition).Count == 0) found = new Choice(game, edition, Path.Combine(GameFiles.AppFolder, DiscInstaller.DefaultFolderName(edition)));
+            }
+        MechWarriorGames.Current = current;
+        if (found == null) { Say("NO GAME FOUND ON " + disc.ToUpperInvariant()); return; }
+        var choice = found.Value;
+        MechWarriorGames.Current = choice.Game;
+        try
+        {
+            var files = DiscInstaller.Files(disc, choice.Edition);
+            if (DiscInstaller.Size(disc, files) > DiscInstaller.FreeSpace(choice.Folder)) throw new IOException("Not enough space for " + choice.Folder);
+            var copied = new DiscInstaller.Counter();
+            foreach (string file in files)
+                DiscInstaller.Copy(Path.Combine(disc, file), Path.Combine(choice.Folder, file), copied, () => false);
+            string staging = Path.Combine(Path.GetTempPath(), "MekEngine-cabinets");
+            foreach (string first in DiscInstaller.Cabinets(disc))
+            {
+                var (cabinet, inside) = DiscInstaller.OpenCabinet(disc, first, staging);
+                if (cabinet == null) continue;
+                foreach (var file in inside) DiscInstaller.Extract(cabinet, file, Path.Combine(choice.Folder, file.path), copied);
+            }
+            if (Directory.Exists(staging)) Directory.Delete(staging, true);
+            // A drive's audio tracks become the numbered files the game's music is played from.
+            var tracks = GameFs.ImageOf(disc) == null ? CdAudio.AudioTracks(disc) : new List<CdAudio.Track>();
+            if (tracks.Count > 0)
+            {
+                string redbook = GameFiles.RedbookFolder.Length > 0 ? GameFiles.RedbookFolder : Path.Combine(choice.Folder, "redbook");
+                Directory.CreateDirectory(redbook);
+                foreach (var track in tracks) CdAudio.Rip(disc, track, Path.Combine(redbook, "Track" + track.number.ToString("00") + ".wav"), copied, () => false);
+                GameFiles.RedbookFolder = redbook;
+            }
+        }
+        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+        {
+            MechWarriorGames.Current = current;
+            Say(e.Message.ToUpperInvariant());
+            return;
+        }
+        GameFiles.SelectEdition(choice.Edition);
+        GameFiles.SetRoot(choice.Folder);
+        Choose(choice);
+    }
+
     public void Interrupt(ShellMessage message) { Close(); }
 
     void Close()
@@ -160,6 +227,7 @@ public sealed class ShellGamePicker : IShellScreen
         if (closed) return;
         closed = true;
         if (shown != null) UnityEngine.Object.Destroy(shown.gameObject);
+        if (status != null) UnityEngine.Object.Destroy(status.gameObject);
         shell.Unregister(this);
     }
 }

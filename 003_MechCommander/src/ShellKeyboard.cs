@@ -30,6 +30,10 @@ public static class ShellKeyboard
         if (keyboard[Key.Space].wasPressedThisFrame) typed.Enqueue(' ');
         if (keyboard[Key.Minus].wasPressedThisFrame) typed.Enqueue(shift ? '_' : '-');
         if (keyboard[Key.Period].wasPressedThisFrame) typed.Enqueue('.');
+        // A path: its folders' slashes and a drive's colon.
+        if (keyboard[Key.Slash].wasPressedThisFrame) typed.Enqueue('/');
+        if (keyboard[Key.Backslash].wasPressedThisFrame) typed.Enqueue('\\');
+        if (keyboard[Key.Semicolon].wasPressedThisFrame && shift) typed.Enqueue(':');
         if (keyboard[Key.Backspace].wasPressedThisFrame) typed.Enqueue(Backspace);
         if (keyboard[Key.Enter].wasPressedThisFrame || keyboard[Key.NumpadEnter].wasPressedThisFrame) typed.Enqueue(Enter);
         if (keyboard[Key.Escape].wasPressedThisFrame) typed.Enqueue(Escape);
