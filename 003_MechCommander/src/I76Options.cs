@@ -2,6 +2,12 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
+using I76AudioControl = NitroAudioControl;
+using I76Credits = NitroCredits;
+using I76ExitConfirm = NitroExitConfirm;
+using I76GraphicDetail = NitroGraphicDetail;
+using I76OptionsMenu = NitroOptionsMenu;
+using I76PlayOptions = NitroPlayOptions;
 
 // The pop-up menus the shell shows over its screens, and which one to open.
 public static class I76Options

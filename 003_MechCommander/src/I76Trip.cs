@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using UnityEngine;
+using I76Credits = NitroCredits;
 
 /// <summary>
 /// The campaign between missions: mission progress, save bookmarks (files

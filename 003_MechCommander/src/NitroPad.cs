@@ -54,6 +54,18 @@ public abstract class NitroPad
     {
         Shell = shell;
         this.picture = picture;
+        // Interstate '76 has the same pictures two items on, the credits' four (inferred from the
+        // items both games name).
+        if (!MechWarriorGames.IsNitro) this.picture = picture + (picture < 10 ? 2 : 4);
+    }
+
+    /// <summary>The edition's shell font.</summary>
+    protected static VfxFont Font(int index) => MechWarriorGames.IsNitro ? NitroShell.Font(index) : I76Shell.Font(index);
+
+    /// <summary>Each edition keeps its options under its own keys.</summary>
+    protected static void SaveSettings()
+    {
+        if (MechWarriorGames.IsNitro) NitroSettings.Save(); else I76Settings.Save();
     }
 
     protected abstract void Build();
@@ -101,7 +113,7 @@ public abstract class NitroPad
             }
             entry.Glyph = null;
             string text = entry.Text?.Invoke();
-            VfxFont font = NitroShell.Font(entry.Font);
+            VfxFont font = Font(entry.Font);
             if (font != null && !string.IsNullOrEmpty(text))
             {
                 entry.Glyph = ShellText.AddTo(Shell.View.MenuScreen, font, entry.X, entry.Y, text, entry.Colors);
@@ -138,7 +150,7 @@ public abstract class NitroPad
 
     protected void AddText(int font, int x, int y, string text, byte[] colors)
     {
-        VfxFont fontObject = NitroShell.Font(font);
+        VfxFont fontObject = Font(font);
         if (fontObject != null && !string.IsNullOrEmpty(text))
         {
             extras.Add(ShellText.AddTo(Shell.View.MenuScreen, fontObject, x, y, text, colors));
@@ -213,6 +225,7 @@ public abstract class NitroPad
         if (toScreen)
         {
             NitroOptions.RedrawScreen(Shell);
+            I76Options.RedrawScreen(Shell);
         }
     }
 
@@ -221,6 +234,14 @@ public abstract class NitroPad
     /// <summary>Change pad.</summary>
     protected void Go(int menu)
     {
+        // Interstate '76 numbers the same pads one on, past its save-bookmark pad, and closes only
+        // its own.
+        if (!MechWarriorGames.IsNitro)
+        {
+            Close(false);
+            I76Options.Go(Shell, menu == NitroOptions.OptionsMenu ? I76Options.OptionsMenu : menu + 1);
+            return;
+        }
         NitroOptions.Go(Shell, menu);
     }
 
@@ -257,8 +278,8 @@ public abstract class NitroPad
 /// </summary>
 public sealed class NitroOptionsMenu : NitroPad
 {
-    // The sound played when the menu opens.
-    private const int OpenSound = 65;
+    // The sound played when the menu opens; Interstate '76's is seven items on (inferred).
+    private static int OpenSound => MechWarriorGames.IsNitro ? 65 : 72;
 
     private ShellSample sound;
     private int result;
@@ -267,7 +288,7 @@ public sealed class NitroOptionsMenu : NitroPad
 
     protected override void Build()
     {
-        NitroSettings.Load();
+        if (MechWarriorGames.IsNitro) NitroSettings.Load(); else I76Settings.Load();
         Option(202, 119, "Play Options", 1);
         Option(202, 142, "Graphic Detail", 2);
         Option(202, 165, "Audio Control", 3);
@@ -359,6 +380,13 @@ public sealed class NitroPlayOptions : NitroPad
     {
         Check(139, "Arcade Phys.", 1);
         Check(185, "Unlim. Wiper Fluid", 32);
+        if (!MechWarriorGames.IsNitro)
+        {
+            Check(162, "No Salvage Mgmt.", I76Settings.NoSalvageManagement);
+            Check(208, "Unlim. Ammo", I76Settings.UnlimitedAmmo);
+            Check(231, "Unlim. Armor", I76Settings.UnlimitedArmor);
+            Check(254, "Unlim. Chassis Reinf.", I76Settings.UnlimitedChassisReinforcement);
+        }
         Label(222, 323, 3, "Difficulty Level");
         Add(205, 323, 4, () => "", () =>
         {
@@ -453,7 +481,7 @@ public sealed class NitroPlayOptions : NitroPad
 
     private void Done()
     {
-        NitroSettings.Save();
+        SaveSettings();
         Go(0);
     }
 }
@@ -575,7 +603,7 @@ public sealed class NitroGraphicDetail : NitroPad
         Row(256, "Terrain Textures", 11, OffOn);
         Row(279, "Terrain Resolution", 7, LowMediumHigh);
         Row(302, "Terrain Detail", 2, LowHigh);
-        Row(325, "Smoke", 16, OffOn);
+        if (MechWarriorGames.IsNitro) Row(325, "Smoke", 16, OffOn);
         Row(348, "Object Detail", 9, LowHigh);
         Row(371, "Shadow Detail", 6, OffLowHigh);
         Row(394, "Ext. Instrum. Disp", 14, OffOn);
@@ -619,7 +647,7 @@ public sealed class NitroGraphicDetail : NitroPad
             }
             else if (result == 2)
             {
-                NitroSettings.Save();
+                SaveSettings();
                 Go(0);
             }
             else if (result == 3)
@@ -713,7 +741,7 @@ public sealed class NitroAudioControl : NitroPad
             Redraw();
             if (result == 1)
             {
-                NitroSettings.Save();
+                SaveSettings();
                 Go(0);
             }
             else if (result == 2)
@@ -749,7 +777,7 @@ public sealed class NitroExitConfirm : NitroPad
 
     protected override void Build()
     {
-        VfxFont font = NitroShell.Font(3);
+        VfxFont font = Font(3);
         // Without the font the question is shown unwrapped. Only the first two wrapped lines are
         // placed.
         List<string> lines = font == null ? new List<string> { Question } : Wrap(font, Question, 258);
@@ -798,20 +826,28 @@ public sealed class NitroExitConfirm : NitroPad
 /// </summary>
 public sealed class NitroCredits : NitroPad
 {
-    private const int Text = 0x4C;
+    // Interstate '76's text is seven items on (inferred).
+    private static int Text => MechWarriorGames.IsNitro ? 0x4C : 83;
     private const int StepMilliseconds = 30;
 
     private readonly List<Line> lines = new List<Line>();
     private int step;
     private float clock;
+    // Interstate '76's credits at the end of a trip end the trip instead.
+    private readonly bool endOfTrip;
 
     public NitroCredits(ShellMain shell) : base(shell, 10) { }
+
+    public NitroCredits(ShellMain shell, bool endOfTrip) : this(shell)
+    {
+        this.endOfTrip = endOfTrip;
+    }
 
     protected override void Build()
     {
         byte[] blob = Shell.Database.GetItem(Text);
-        VfxFont red = NitroShell.Font(3);
-        VfxFont dashboard = NitroShell.Font(1);
+        VfxFont red = Font(3);
+        VfxFont dashboard = Font(1);
         if (blob == null || dashboard == null || red == null)
         {
             return;
@@ -833,7 +869,7 @@ public sealed class NitroCredits : NitroPad
     protected override void Opened()
     {
         // The credits play their own track; Closed switches the music back.
-        I76Music.Play(4, false);
+        I76Music.Play(MechWarriorGames.IsNitro ? 4 : I76Music.CreditsTrack, false);
     }
 
     protected override void Closed()
@@ -845,13 +881,19 @@ public sealed class NitroCredits : NitroPad
                 UnityEngine.Object.Destroy(line.Glyph.gameObject);
             }
         }
-        I76Music.Play(10, true);
+        I76Music.Play(MechWarriorGames.IsNitro ? 10 : I76Music.ShellTrack, true);
     }
 
     protected override void Run()
     {
         if (Shell.Mouse.LeftPressed || Escape || Scroll())
         {
+            if (endOfTrip)
+            {
+                Close(false);
+                I76Trip.CreditsEnded(Shell);
+                return;
+            }
             Go(0);
         }
     }
@@ -875,7 +917,7 @@ public sealed class NitroCredits : NitroPad
             return true;
         }
 
-        VfxFont font = NitroShell.Font(1);
+        VfxFont font = Font(1);
         for (int at = 0; at < lines.Count; at++)
         {
             Line line = lines[at];
