@@ -456,10 +456,67 @@ public sealed class ShellMain : MonoBehaviour
                 quickTips = !quickTips;
                 contextMenu.SetChecked(id, quickTips);
                 break;
+            case ShellContextMenu.VoiceEnabled:
+                VoiceConfig.Live.enabled = !VoiceConfig.Live.enabled;
+                contextMenu.SetChecked(id, VoiceConfig.Live.enabled);
+                VoiceConfig.Save();
+                break;
+            case ShellContextMenu.VoiceRadioFilter:
+                VoiceConfig.Live.radioFilter = !VoiceConfig.Live.radioFilter;
+                contextMenu.SetChecked(id, VoiceConfig.Live.radioFilter);
+                VoiceConfig.Save();
+                break;
+            case ShellContextMenu.MoviePlayback:
+                MoviePlaybackDialog();
+                break;
+            case ShellContextMenu.Graphics:
+                GraphicsDialog.Open();
+                break;
+            case ShellContextMenu.CockpitControls:
+                CockpitControlsDialog.Open();
+                break;
             default:
-                Debug.Log("ShellMain: menu command " + id + " isn't ported yet");
+                if (id >= ShellContextMenu.VoiceMic && id < ShellContextMenu.VoiceMic + ShellContextMenu.MicNames.Count) PickMicrophone(id);
+                else Debug.Log("ShellMain: menu command " + id + " isn't ported yet");
                 break;
         }
+    }
+
+    /// <summary>A Microphone row: its device is the one voice uses, the only row ticked.</summary>
+    void PickMicrophone(int id)
+    {
+        VoiceConfig.Live.inputDevice = ShellContextMenu.MicNames[id - ShellContextMenu.VoiceMic];
+        for (int i = 0; i < ShellContextMenu.MicNames.Count; i++) contextMenu.SetChecked(ShellContextMenu.VoiceMic + i, ShellContextMenu.VoiceMic + i == id);
+        VoiceConfig.Save();
+    }
+
+    /// <summary>The recorded movies, newest first, a button each: the one picked plays in the
+    /// World scene, which comes back to the shell when it ends.</summary>
+    void MoviePlaybackDialog()
+    {
+        const int idCancel = 2, idFirst = 10, most = 12;
+        var movies = Lockstep.Movies();
+        if (movies.Count > most) movies.RemoveRange(most, movies.Count - most);
+        int rows = Math.Max(1, movies.Count);
+        var template = new ShellDialog.Template { caption = "MOVIE PLAYBACK", x = 73, y = 40, width = 280, height = 32f + rows * 15f };
+        if (movies.Count == 0) template.Text(-1, "No movies recorded yet.", 10f, 8f, 260f, 12f);
+        for (int i = 0; i < movies.Count; i++)
+            template.Button(idFirst + i, System.IO.Path.GetFileNameWithoutExtension(movies[i].Name), 10f, 8f + i * 15f, 260f, 12f, false);
+        template.Button(idCancel, "&Cancel", 115f, 12f + rows * 15f, 50f, 14f, true);
+        ShellDialog.Open(template, null,
+            (dialog, id) =>
+            {
+                if (id < idFirst)
+                {
+                    dialog.End(1);
+                    return true;
+                }
+                dialog.End(0);
+                string problem;
+                if (Lockstep.LoadMovie(movies[id - idFirst].FullName, out problem)) Leave(WorldScene.Scene);
+                else ShellDialog.ShowMessage(problem, null);
+                return true;
+            }, result => { });
     }
 
     static readonly string[] GameplayLabels =
