@@ -51,6 +51,7 @@ namespace MekEngine.Player
             PlayerHost.SetPaths(dataPath, Path.Combine(data, "persistent"), Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
             Directory.CreateDirectory(Application.persistentDataPath);
             PlayerHost.SetScenes(Scenes.Names, Scenes.Build);
+            PlayerHost.SetPrefabs(Scenes.Prefab);
             PlayerHost.LoadFirstScene(p_scene,
                 typeof(Demech2.Host).Assembly, typeof(MWImporter.MWArchive).Assembly, typeof(ShellMain).Assembly);
         }

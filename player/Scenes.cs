@@ -77,6 +77,21 @@ namespace MekEngine.Player
             return holder.AddComponent<T>();
         }
 
+        /// <summary>The project's prefabs by Resources path: the loaders that build a mech or a mesh
+        /// where they are copied.</summary>
+        public static GameObject Prefab(string p_path)
+        {
+            switch (p_path)
+            {
+                case "Prefabs/MechLoader":
+                    return new GameObject("MechLoader", typeof(MechLoad));
+                case "Prefabs/MeshLoader":
+                    return new GameObject("MeshLoader", typeof(ObjectParams), typeof(UseMesh));
+                default:
+                    return null;
+            }
+        }
+
         static Camera NewCamera()
         {
             var camera = new GameObject("Main Camera").AddComponent<Camera>();

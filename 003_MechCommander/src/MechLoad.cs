@@ -13,7 +13,7 @@ public sealed class MechLoad : MonoBehaviour
 			Debug.LogWarning("MechLoad: " + p_bwdName + " isn't loaded");
 			return;
 		}
-		GameObject prefab = LoaderPrefabs.Load(LoaderPrefabs.MeshLoader);
+		GameObject prefab = Resources.Load<GameObject>("Prefabs/MeshLoader");
 		List<(BWDObj, Transform)> parts = new List<(BWDObj, Transform)>();
 		Dictionary<int, Transform> byId = new Dictionary<int, Transform>();
 		foreach (BWDObj o in bwd.obj.Values)

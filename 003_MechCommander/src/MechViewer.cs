@@ -394,7 +394,7 @@ public sealed class MechViewer : MonoBehaviour
         // that cache.
         if (!MissionData.bwdContainer.ContainsKey(name))
             MWArchive.Instance.Load<MWBWDFile>("BWD/" + name);
-        var p_model = UnityEngine.Object.Instantiate(LoaderPrefabs.Load("Prefabs/MechLoader"));
+        var p_model = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Prefabs/MechLoader"));
         p_model.name = "player " + name;
         AssetScope.Mark(p_model, AssetSource.Local);
         p_model.GetComponent<MechLoad>().Load(name);
@@ -427,7 +427,7 @@ public sealed class MechViewer : MonoBehaviour
                     parent = op.transform;
                     break;
                 }
-        var it = UnityEngine.Object.Instantiate(LoaderPrefabs.Load("Prefabs/MeshLoader"));
+        var it = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Prefabs/MeshLoader"));
         it.name = cockpit.Mesh;
         it.transform.parent = parent;
         // A parent id of -2 places the cockpit in world coordinates even though it is still

@@ -291,7 +291,7 @@ public sealed class SceneModel : MonoBehaviour, ICockpitWorld
             if (!(node is BWDObj obj) || (obj.ObjectType & 0xF0) == 0xA0)
                 continue;
             Transform block = BlockOf(obj, p_file);
-            GameObject part = Instantiate(LoaderPrefabs.Load(LoaderPrefabs.MeshLoader));
+            GameObject part = Instantiate(Resources.Load<GameObject>("Prefabs/MeshLoader"));
             part.name = obj.Mesh;
             ObjectParams op = part.GetComponent<ObjectParams>();
             op.bwdFile = obj.bwdFile;

@@ -745,7 +745,7 @@ public sealed class SoccerMatch : MonoBehaviour
         ballSource = BallSource();
         AssetScope.Mark(ball.gameObject, ballSource);
 
-        var l_prefab = LoaderPrefabs.Load("Prefabs/MeshLoader");
+        var l_prefab = Resources.Load<GameObject>("Prefabs/MeshLoader");
         if (l_prefab == null)
         {
             Debug.LogWarning("SoccerMatch: no MeshLoader prefab");

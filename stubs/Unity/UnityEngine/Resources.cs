@@ -1,6 +1,8 @@
-// Stand-in for Unity: Resources. The project's Resources folder isn't here, so a load gives a blank
-// placeholder of the asked type carrying the asset's name (a prefab: an empty GameObject of that
-// name), the same one while it lives; a folder holds nothing.
+// Stand-in for Unity: Resources. The project's Resources folder isn't here: a prefab is what the
+// player's prefab builder makes for its path, else, like any other asset, a blank placeholder of the
+// asked type carrying the asset's name (a prefab: an empty GameObject of that name), the same one
+// while it lives; a folder holds nothing. Prefabs sit, active, under an inactive holder kept across
+// scene loads, so they run no messages and their copies start active.
 using System;
 using System.Collections.Generic;
 
@@ -9,6 +11,8 @@ namespace UnityEngine
     public static class Resources
     {
         private static readonly Dictionary<(Type, string), Object> s_loaded = new Dictionary<(Type, string), Object>();
+        internal static Func<string, GameObject> s_prefabs;
+        private static GameObject s_holder;
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
 
@@ -17,7 +21,18 @@ namespace UnityEngine
             if (s_loaded.TryGetValue((systemTypeInstance, path), out Object loaded) && loaded != null)
                 return loaded;
             int slash = path.LastIndexOf('/');
-            loaded = Placeholder(systemTypeInstance, slash >= 0 ? path.Substring(slash + 1) : path);
+            loaded = (systemTypeInstance == typeof(GameObject) ? s_prefabs?.Invoke(path) : null)
+                ?? Placeholder(systemTypeInstance, slash >= 0 ? path.Substring(slash + 1) : path);
+            if (loaded is GameObject prefab)
+            {
+                if (s_holder == null)
+                {
+                    s_holder = new GameObject("Resources");
+                    s_holder.SetActive(false);
+                    Object.DontDestroyOnLoad(s_holder);
+                }
+                prefab.transform.SetParent(s_holder.transform, false);
+            }
             if ((object)loaded != null)
                 s_loaded[(systemTypeInstance, path)] = loaded;
             return loaded;

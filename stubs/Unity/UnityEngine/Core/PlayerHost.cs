@@ -33,6 +33,12 @@ namespace UnityEngine
             SceneManager.SetScenes(p_names, p_build);
         }
 
+        // The builder of the project's prefabs by Resources path; null for a path it doesn't hold.
+        public static void SetPrefabs(Func<string, GameObject> p_build)
+        {
+            Resources.s_prefabs = p_build;
+        }
+
         // Calls the [RuntimeInitializeOnLoadMethod] static methods of p_type in the assemblies.
         public static void RunInitializers(RuntimeInitializeLoadType p_type, params Assembly[] p_assemblies)
         {
