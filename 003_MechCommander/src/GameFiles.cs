@@ -941,9 +941,13 @@ public sealed class GameFormatHost : MWImporter.IFormatHost
         get { return AssetSource.World.Edition; }
     }
 
+    /// <summary>The files the shell writes (a random mission and its star files) first, as
+    /// SceneModel.ReadLooseBwd reads them, then the archive's own loose folders.</summary>
     public System.Collections.Generic.List<string> LooseFolders(string p_archivePath)
     {
-        return GameFiles.LooseFolders(p_archivePath);
+        System.Collections.Generic.List<string> folders = GameFiles.LooseFolders(p_archivePath);
+        folders.Insert(0, GameFiles.PersistentFolder);
+        return folders;
     }
 
     public byte[] ReadPackedFile(string p_fileName)

@@ -9,7 +9,7 @@ using MWImporter.BWD;
 using Xunit;
 
 /// <summary>A Mercenaries career through its shell as the player starts it, over a tiny install
-/// with a 50-ton chassis's stock mech in its catalogue, the factory's one mech in its MEK folder
+/// with a 50-ton chassis's stock mech and shape in its catalogue, the factory's one mech in its MEK folder
 /// and Tables/Mercs.json with that chassis, two
 /// weapons, a hireable pilot, the dealer's stock and a planet; a career saved before the start
 /// is taken up where it was.</summary>
@@ -26,6 +26,7 @@ public class MercsCareerTests
 		""DealerStock"": [ { ""Id"": 0, ""Kind"": 0, ""Count"": 1 }, { ""Id"": 1, ""Kind"": 1, ""Count"": 3 } ],
 		""Planets"": [ { ""Name"": ""Testworld"", ""Scenario"": ""TESTSCN1"" } ]
 	}";
+
 
 	/// <summary>A 50-ton mech at 81 kph (a 250 engine) with ten front, five rear and eight
 	/// internal points a location, and an autocannon (code 101) in slot 0 of location 2.</summary>
@@ -45,7 +46,8 @@ public class MercsCareerTests
 	private static ProgramRun Start(MercsGame p_saved = null, params (string Name, byte[] Data)[] p_missions)
 	{
 		var run = new ProgramRun();
-		string folder = Mw2Install.Build(Path.Combine(run.App, "mercs"), MechWarriorGame.Mercs, ("MEK", 6, new[] { ("tst00std.mek", Mek()) }));
+		string folder = Mw2Install.Build(Path.Combine(run.App, "mercs"), MechWarriorGame.Mercs, ("MEK", 6, new[] { ("tst00std.mek", Mek()) }),
+			("BWD", 14, new[] { ("TESTER.BWD", MissionInstall.Mech()) }), ("POLY", 1, new[] { ("BODY.WTB", MissionInstall.Box()) }));
 		File.WriteAllBytes(Path.Combine(folder, "MEK", "tst01usr.mek"), Mek());
 		foreach (var mission in p_missions) File.WriteAllBytes(Path.Combine(folder, "MISSIONS", mission.Name + ".BWD"), mission.Data);
 		if (p_saved != null)
@@ -202,6 +204,21 @@ public class MercsCareerTests
 		Assert.Equal(1, item.Id);
 		Assert.Equal(90000, item.Price);
 		Assert.Null(MercsSalvage.FromSim);
+	}
+
+	[Fact]
+	public void InstantActionMissionIsPlayedWithBothStars()
+	{
+		using var run = Start(Registered());
+		ToOffice(run, 3);	// INSTANT ACTION
+		Mw2Install.Keys(run, "Enter");	// no random mission settings saved yet
+		Mw2Install.Click(run, 500, 405);	// LAUNCH
+		Assert.True(run.Until(() => CombatSession.World != null && !SimLoop.Loading, 6000));
+		SceneModel world = CombatSession.World;
+		Assert.Same(world.Sim, SimMain.g_world);
+		// The player's star (team 0) and the enemy's (team 1), each read from its star file.
+		Assert.Equal(new[] { 0, 1 }, world.Players.Select(p => p.m_team).Distinct().OrderBy(t => t));
+		Assert.Equal(0, SimMain.g_localPlayerId);
 	}
 
 	[Fact]
