@@ -9,7 +9,7 @@ using MWImporter;
 /// A tiny MechWarrior 2 install holding one mission, TESTMSN: the player's mech, a nav point and
 /// star 0's table (destroy what EN01STAR places, mandatory); EN01STAR stands the enemy's mech.
 /// Both mechs are TESTMECH: one box part (section 2, the BODY shape) and TESTMK, a config without
-/// weapons.
+/// weapons. Its INPUT.MAP binds the throttle-up key.
 /// </summary>
 internal static class MissionInstall
 {
@@ -25,6 +25,8 @@ internal static class MissionInstall
 		};
 		types.AddRange(p_more);
 		string install = Mw2Install.Build(Path.Combine(p_app, "mw2"), MechWarriorGame.MW2, types.ToArray());
+		// The install's input map, which the default controls come from: W raises the throttle.
+		File.WriteAllText(Path.Combine(install, "INPUT.MAP"), "drive.throttle.inc {\r\n+ keyboard w\r\n}\r\n");
 		File.WriteAllText(Path.Combine(p_app, "gamefolder.txt"), "last=Classic\r\n" + Mw2Install.Section(MechWarriorGame.MW2, install));
 		return install;
 	}
@@ -116,11 +118,12 @@ internal static class MissionInstall
 		return data.ToArray();
 	}
 
-	/// <summary>50 tons, no weapons or ammo; each section 20 points of armour front and back and 10 of structure.</summary>
+	/// <summary>50 tons, 64 kph, no weapons or ammo; each section 20 points of armour front and back and 10 of structure.</summary>
 	private static byte[] Config()
 	{
 		byte[] data = new byte[24 + 8 * 40];
 		BitConverter.GetBytes(50).CopyTo(data, 0);
+		BitConverter.GetBytes(64).CopyTo(data, 4);
 		for (int i = 0; i < 8; i++)
 		{
 			BitConverter.GetBytes(20).CopyTo(data, 24 + i * 40);

@@ -78,6 +78,16 @@ public class MissionTests : IDisposable
 	}
 
 	[Fact]
+	public void ThrottleKeyHeldWalksThePlayersMech()
+	{
+		run.Until(() => SimMain.g_mechPoweredUp, 900);
+		Vector3 start = SimMain.MechOf(0).ObjectPosition;
+		run.Input("0 hold W 120");
+		run.Frames(120);
+		Assert.NotEqual(start, SimMain.MechOf(0).ObjectPosition);
+	}
+
+	[Fact]
 	public void CockpitMenuOpensOnItsKey()
 	{
 		Assert.False(SimMenus.AnyMenuOpen);
