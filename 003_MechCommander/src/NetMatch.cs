@@ -22,12 +22,16 @@ public static class NetMatch
         s_inMatch = false;
         s_pump = null;
         Map = null;
+        Results = null;
     }
 
     /// <summary>Where the lobby is hosted and joined.</summary>
     public static string Address => PlayerPrefs.GetString("Net.Address", "127.0.0.1");
 
     public static NetLobby Lobby => NetLobby.Current;
+
+    /// <summary>The last match's results, which the shell shows when it comes back.</summary>
+    public static NetResults Results { get; private set; }
 
     /// <summary>A match is being played.</summary>
     public static bool Active => Lobby != null && Lobby.State == NetLobby.Phase.InMatch;
@@ -76,14 +80,14 @@ public static class NetMatch
         return player != null ? player.m_index : -1;
     }
 
-    /// <summary>The match is over here: the results go to the log, the lobby stands again and
-    /// the shell comes back.</summary>
+    /// <summary>The match is over here: the results go to the log and the shell, the lobby stands
+    /// again and the shell comes back.</summary>
     public static void Return()
     {
         NetLobby lobby = Lobby;
         if (lobby != null)
         {
-            NetResults results = NetResults.Capture(lobby.Match, lobby.MatchTeamMode);
+            NetResults results = Results = NetResults.Capture(lobby.Match, lobby.MatchTeamMode);
             if (results != null)
             {
                 foreach (NetResults.Line line in results.Lines)

@@ -163,14 +163,19 @@ public sealed class ShellMain : MonoBehaviour
         ? I76Shell.Message(I76Shell.MainMenu) : ShellMessage.MainMenu;
 
     /// <summary>The way back from a mission: Mercenaries' to its shell's start, MechWarrior 2's
-    /// and Ghost Bears' Legacy's training to training, a campaign mission to its debrief (after
-    /// the movies it earned).</summary>
+    /// and Ghost Bears' Legacy's training to training, a match to its results and lobby, a
+    /// campaign mission to its debrief (after the movies it earned).</summary>
     void AfterSim()
     {
         StartMusic();
         if (IsMercs)
         {
             MercsShell.Boot(this);
+            return;
+        }
+        if (NetMatch.Lobby != null)
+        {
+            NetLobbyScreen.AfterMatch(this);
             return;
         }
         if (simFrom == ShellMessage.CadetTraining)

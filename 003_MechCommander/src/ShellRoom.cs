@@ -55,6 +55,8 @@ public sealed class ShellRoom : IShellScreen
                     screen.doors.Add(new Door("WOLF", ShellMessage.ClanHall, 0));
                     screen.doors.Add(new Door("JADE FALCON", ShellMessage.ClanHall, 1));
                 }
+                // The lobby is a screen of its own, no message's.
+                screen.doors.Add(new Door("MULTIPLAYER", ShellMessage.None));
                 screen.doors.Add(new Door("QUIT", ShellMessage.Quit));
                 campaign = gbl ? 2 : 0;
                 break;
@@ -108,6 +110,7 @@ public sealed class ShellRoom : IShellScreen
                 shell.Scenario = GblShell.Missions[pilot.Mission].Scenario;
         }
         Leave(door.To);
+        if (door.To == ShellMessage.None) shell.Register(NetLobbyScreen.Open(shell));
     }
 
     public void Interrupt(ShellMessage message) { Leave(message); }
