@@ -44,7 +44,7 @@ public class MissionTests : IDisposable
 	public void MechFiredOnTakesTheDamage()
 	{
 		// Damage counts once the local mech has powered up.
-		run.Until(() => SimMain.g_mechPoweredUp, 900);
+		Assert.True(run.Until(() => SimMain.g_mechPoweredUp, 900));
 		Mech enemy = SimMain.MechOf(1);
 		int armor = enemy.m_config.m_sections[1].m_armor[0];
 		// A proximity-fused shot at the enemy, in slot 0 with a plain object to show.
@@ -80,7 +80,7 @@ public class MissionTests : IDisposable
 	[Fact]
 	public void ThrottleKeyHeldWalksThePlayersMech()
 	{
-		run.Until(() => SimMain.g_mechPoweredUp, 900);
+		Assert.True(run.Until(() => SimMain.g_mechPoweredUp, 900));
 		Vector3 start = SimMain.MechOf(0).ObjectPosition;
 		run.Input("0 hold W 120");
 		run.Frames(120);

@@ -17,11 +17,9 @@ public class NetMatchTests : IDisposable
 
 	public NetMatchTests()
 	{
-		string tables = Path.Combine(app, "Data", "StreamingAssets", "Tables");
-		Directory.CreateDirectory(tables);
-		// Input capture reads the control channels; none are needed here.
-		File.WriteAllText(Path.Combine(tables, "ControlChannels.json"), "{\"channels\":[]}");
-		PlayerHost.SetPaths(Path.Combine(app, "Data"), Path.Combine(app, "persistent"), Path.Combine(app, "Data", "StreamingAssets"));
+		// Input capture reads the control channels, which the process keeps once read: the shipped
+		// tables, as the program itself reads them.
+		PlayerHost.SetPaths(Path.Combine(app, "Data"), Path.Combine(app, "persistent"), Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
 		PlayerHost.SetScenes(new[] { "Match" }, p_name => { });
 		PlayerHost.LoadFirstScene("Match", typeof(NetLobby).Assembly, typeof(Demech2.Host).Assembly);
 		host = NetLobby.Host(new NetLobby.MatchSlot { Name = "Host" }, 0);
