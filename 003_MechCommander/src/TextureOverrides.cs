@@ -5,13 +5,16 @@ using MWImporter;
 using UnityEngine;
 
 /// <summary>
-/// A mod's extra maps for a cel: a normal map put down as <c>MW2.PRJ/CEL/&lt;cel&gt;_NormalMap.CEL</c>
-/// (a 16-bit cel) is laid over the world materials that show that cel.
+/// A mod's maps for a cel: a cel put down as <c>MW2.PRJ/CEL/&lt;cel&gt;.CEL</c> is shown in the
+/// original's place, at the original's size, and a normal map put down as
+/// <c>MW2.PRJ/CEL/&lt;cel&gt;_NormalMap.CEL</c> is laid over it (both 16-bit cels) on the world
+/// materials that show that cel.
 /// </summary>
 public static class TextureOverrides
 {
 	public sealed class Entry
 	{
+		public Texture2D Base;
 		public Texture2D Normal;
 	}
 
@@ -40,12 +43,19 @@ public static class TextureOverrides
 		string stem = Path.GetFileNameWithoutExtension(p_cel);
 		if (s_byCel.TryGetValue(stem, out Entry entry))
 			return entry;
-		string file = Mods.Replacement(Mods.PrjRoot, "CEL/" + stem + NormalMap, s_celForms);
+		Texture2D color = ModCel(stem), normal = ModCel(stem + NormalMap);
+		if (color != null || normal != null)
+			entry = new Entry { Base = color, Normal = normal };
+		return s_byCel[stem] = entry;
+	}
+
+	/// <summary>The mods' 16-bit cel of that name; null when no mod has one.</summary>
+	private static Texture2D ModCel(string p_name)
+	{
+		string file = Mods.Replacement(Mods.PrjRoot, "CEL/" + p_name, s_celForms);
 		Color32[] pixels = CelPixels.Decode(file == null ? null : File.ReadAllBytes(file), MWArchive.ArchiveVersion.Card, null,
 			out int width, out int height, out bool[] clear, out _);
-		if (pixels != null)
-			entry = new Entry { Normal = CelPixels.Texture(pixels, clear, width, height, false, stem + NormalMap) };
-		return s_byCel[stem] = entry;
+		return pixels != null ? CelPixels.Texture(pixels, clear, width, height, false, p_name) : null;
 	}
 
 	public static Entry Of(Material p_material)
@@ -72,6 +82,11 @@ public static class TextureOverrides
 		if (p_entry == null)
 			return;
 		s_applied.Add(p_material, p_entry);
+		if (p_entry.Base != null)
+		{
+			TextureMods.CopyLogicalSize(p_texture, p_entry.Base);
+			p_material.SetTexture(BaseMap, p_entry.Base);
+		}
 		p_material.SetTexture(NormalMap, p_entry.Normal);
 	}
 

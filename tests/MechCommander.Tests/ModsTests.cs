@@ -42,6 +42,38 @@ public class ModsTests : IDisposable
 		Assert.Equal(22050, GameObject.Find("Effect sound 248").GetComponent<AudioSource>().clip.frequency);
 	}
 
+	[Theory]
+	[InlineData("A")]
+	[InlineData("")]
+	public void ListedModsCelIsTheGroundInTheOriginalsPlace(string p_listed)
+	{
+		// The mission is a map BWD alone, whose texture 8, the ground, is MUD: a 2 x 2 8-bit cel.
+		// Mod A holds a 4 x 4 16-bit MUD.CEL; it is listed or not.
+		string game = Path.Combine(run.App, "game");
+		string install = Mw2Install.Build(Path.Combine(game, "mw2"), MechWarriorGame.MW2,
+			("BWD", 14, new[] { ("MUD0MAP.BWD", MissionInstall.Bwd(
+				MissionInstall.Chunk("BMPJ", 20, w => { w.Write((short)1); w.Write(MissionInstall.Field("MUD", 10)); }),
+				MissionInstall.Chunk("BMID", 12, w => w.Write((short)8)))) }),
+			("CEL", 7, new[] { ("MUD.CEL", new byte[] { 2, 0, 2, 0, 0, 0, 0, 0, 1, 2, 3, 4 }) }));
+		File.WriteAllText(Path.Combine(game, "gamefolder.txt"), Mw2Install.Section(MechWarriorGame.MW2, install));
+		string cel = Path.Combine(run.App, "Mods", "A", "MW2.PRJ", "CEL");
+		Directory.CreateDirectory(cel);
+		using (BinaryWriter w = new BinaryWriter(File.Create(Path.Combine(cel, "MUD.CEL"))))
+		{
+			w.Write((short)4); w.Write((short)4);
+			for (int i = 0; i < 16; i++)
+				w.Write((ushort)0xF800);
+		}
+		File.WriteAllText(Path.Combine(run.App, "Mods", "loadorder.txt"), p_listed + "\r\n");
+		Program.Start(game, WorldScene.Scene);
+		SimHandoff.Write("MUD0MAP");
+		Texture2D ground = null;
+		Assert.True(run.Until(() => (ground = GameObject.Find("Ground")?.GetComponent<MeshRenderer>()
+			.sharedMaterial.GetTexture("_BaseColorMap") as Texture2D) != null, 6000));
+		Assert.Equal(new Vector2Int(2, 2), TextureMods.LogicalSize(ground));
+		Assert.Equal(p_listed == "A" ? 4 : 2, ground.width);
+	}
+
 	/// <summary>A wave of one 8-bit sample at p_rate.</summary>
 	private static byte[] Wave(int p_rate)
 	{
