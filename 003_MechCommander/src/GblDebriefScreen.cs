@@ -417,6 +417,8 @@ public sealed class GblDebriefScreen : IShellScreen
                 // After any failed mission, a win that takes the pilot past mission 16 jumps
                 // straight to mission 22.
                 if (pilot.FailedMissions != 0 && pilot.Mission > 16) { pilot.Mission = 22; }
+                // A clan's pilot of the roster moves on along the trek.
+                if (PilotRoster.CurrentPilot != null) { PilotRoster.CurrentPilot.Mission++; PilotRoster.Save(); }
             }
             else if (outcome == 3)
             {

@@ -485,6 +485,22 @@ public static class PilotRoster
         }
     }
 
+    /// <summary>
+    /// Loads the roster when a clan is chosen; the clan's active pilot becomes the current one. A
+    /// roster with no pilot of the clan (a new install's) enrols the clan's first free record at
+    /// the trek's start, as no New Allegiance screen is there to do it.
+    /// </summary>
+    public static void ChooseClan(int clan)
+    {
+        Load();
+        CurrentPilot = Array.Find(Pilots, p => p.InUse != 0 && p.Active != 0 && p.Clan == clan);
+        if (CurrentPilot != null) return;
+        CurrentPilot = Array.Find(Pilots, p => p.InUse == 0 && p.Clan == clan);
+        if (CurrentPilot == null) return;
+        CurrentPilot.InUse = CurrentPilot.Active = 1;
+        CurrentPilot.Mission = 0;
+    }
+
     private static byte[] ReadFile(string path)
     {
         try

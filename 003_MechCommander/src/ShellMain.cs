@@ -362,6 +362,12 @@ public sealed class ShellMain : MonoBehaviour
                 Register(ArchiveScreen.Draw(this, SelectedCampaign, wParam));
                 break;
             case ShellMessage.Briefing:
+                if (string.IsNullOrEmpty(Scenario))
+                {
+                    Debug.Log("ShellMain: no mission is known for the pilot (none in the table, or retired); nothing is launched");
+                    PostMessage(ShellMessage.ReadyRoom, message);
+                    break;
+                }
                 // A briefing with no text launches the mission itself and opens no screen.
                 var briefing = CampaignBriefingScreen.Draw(this, Scenario, SelectedCampaign);
                 if (briefing != null) Register(briefing);

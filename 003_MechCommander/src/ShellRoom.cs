@@ -102,12 +102,21 @@ public sealed class ShellRoom : IShellScreen
         if (hit < 0 || !mouse.LeftPressed) return;
         var door = doors[hit];
         if (door.Campaign >= 0) shell.SelectedCampaign = door.Campaign;
-        // The Ghost Bears' next mission is the pilot's.
+        // A clan chosen brings its pilot from the roster (the Ghost Bears' pilots are their own).
+        if (door.Campaign >= 0 && !MechWarriorGames.IsGhostBearsLegacy) PilotRoster.ChooseClan(door.Campaign);
+        // The next mission is the pilot's: none when it isn't known, or the trek ended in "Retired".
+        if (door.To == ShellMessage.Briefing) shell.Scenario = null;
         if (door.To == ShellMessage.Briefing && MechWarriorGames.IsGhostBearsLegacy)
         {
             var pilot = GblPilots.Current;
             if (pilot != null && pilot.Mission >= 0 && pilot.Mission < GblShell.Missions.Length)
                 shell.Scenario = GblShell.Missions[pilot.Mission].Scenario;
+        }
+        else if (door.To == ShellMessage.Briefing)
+        {
+            var pilot = PilotRoster.CurrentPilot;
+            var trek = PilotRoster.CampaignMissions[shell.SelectedCampaign];
+            if (pilot != null && pilot.Mission >= 0 && pilot.Mission < trek.Length) shell.Scenario = trek[pilot.Mission].Scenario;
         }
         Leave(door.To);
         if (door.To == ShellMessage.None) shell.Register(NetLobbyScreen.Open(shell));

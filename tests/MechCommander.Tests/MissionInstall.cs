@@ -31,6 +31,17 @@ internal static class MissionInstall
 		return install;
 	}
 
+	/// <summary>As Build, the mission going by p_names too, and p_bwd beside its records in the BWD
+	/// table (the catalogue looks a name up in a table's first type only): briefings, say.</summary>
+	internal static string BuildWith(string p_app, string[] p_names, params (string Name, byte[] Data)[] p_bwd)
+	{
+		string install = Build(p_app);
+		var bwd = new[] { ("TESTMSN.BWD", Mission()), ("EN01STAR.BWD", Bwd(Gps(1, false))), ("TESTMECH.BWD", Mech()) }
+			.Concat(p_names.Select(name => (name + ".BWD", Mission()))).Concat(p_bwd).ToArray();
+		Mw2Install.Prj(install, ("BWD", 14, bwd), ("POLY", 1, new[] { ("BODY.WTB", Box()) }), ("MEK", 6, new[] { ("TESTMK.MEK", Config()) }));
+		return install;
+	}
+
 	private static byte[] Mission()
 	{
 		return Bwd(

@@ -40,23 +40,112 @@ public class Mw2ShellTests
 		Assert.Equal("tnw1SCN1", Launched(run));
 	}
 
+	/// <summary>The roster file the clans' pilots are kept in.</summary>
+	private static string Roster(ProgramRun p_run) => Path.Combine(p_run.App, "persistent", "Classic", "MW2REG.CFG");
+
 	[Fact]
-	public void BriefingShowsTheMissionsTextAndLaunchesIt()
+	public void ClanPilotWinsHisMissionAndIsBriefedOnTheNextAfterARestartToo()
+	{
+		using var run = new ProgramRun();
+		MissionInstall.BuildWith(run.App, new[] { "YELLSCN1" }, ("YELLBRF1.BWD", Mw2Install.Briefing("PYRE LIGHT")),
+			("ORANBRF1.BWD", Mw2Install.Briefing("FLAME TONGUE")), ("PINKBRF1.BWD", Mw2Install.Briefing("SILENT THUNDER")));
+		run.Start();
+		run.Frames(10);
+		Mw2Install.Door(run, 0);	// WOLF: a new install's roster, no pilot yet
+		Mw2Install.Door(run, 2);	// READY ROOM
+		Mw2Install.Door(run, 0);	// BRIEFING
+		run.Frames(5);
+		Assert.Equal(new[] { 10 * 6 }, Mw2Install.Lines());
+		Mw2Install.Click(run, 320, 460);	// LAUNCH
+		Assert.Equal("yellSCN1", Launched(run));
+		// Won through the sim's own end: the enemy destroyed meets the objective.
+		Assert.True(run.Until(() => CombatSession.World != null && !SimLoop.Loading, 6000));
+		Demech2.SimMain.MechOf(1).KillMech(0);
+		Assert.True(run.Until(() => ShellMain.Instance?.CurrentScreen is GblDebriefScreen, 1500));
+		Mw2Install.Click(run, 40, 300);	// the exit: to the ready room
+		Mw2Install.Door(run, 0);	// BRIEFING
+		run.Frames(5);
+		Assert.Equal(new[] { 12 * 6 }, Mw2Install.Lines());
+		Assert.Equal(1, BitConverter.ToInt32(File.ReadAllBytes(Roster(run)), 12));
+
+		// Started again: the Wolf's pilot is on his second mission, the Jade Falcon's on his first.
+		run.Start();
+		run.Frames(10);
+		Mw2Install.Door(run, 0);	// WOLF
+		Mw2Install.Door(run, 2);	// READY ROOM
+		Mw2Install.Door(run, 0);	// BRIEFING
+		run.Frames(5);
+		Assert.Equal(new[] { 12 * 6 }, Mw2Install.Lines());
+		Mw2Install.Click(run, 480, 460);	// ABORT
+		Mw2Install.Door(run, 1);	// CLAN HALL
+		Mw2Install.Door(run, 3);	// MAIN MENU
+		Mw2Install.Door(run, 1);	// JADE FALCON
+		Mw2Install.Door(run, 2);	// READY ROOM
+		Mw2Install.Door(run, 0);	// BRIEFING
+		run.Frames(5);
+		Assert.Equal(new[] { 14 * 6 }, Mw2Install.Lines());
+		Mw2Install.Click(run, 320, 460);	// LAUNCH
+		Assert.Equal("pinkSCN1", Launched(run));
+	}
+
+	[Fact]
+	public void LostMissionIsBriefedAgain()
 	{
 		using var run = new ProgramRun();
 		string folder = Mw2Install.Build(Path.Combine(run.App, "mw2"), MechWarriorGame.MW2);
-		Mw2Install.Prj(folder, ("BWD", ShellBwd.TableBwd, new[] { ("WO01BRF1.BWD", Mw2Install.Briefing("MOVE OUT")) }));
+		Mw2Install.Prj(folder, ("BWD", ShellBwd.TableBwd, new[] { ("YELLBRF1.BWD", Mw2Install.Briefing("PYRE LIGHT")) }));
 		Mw2Install.Play(run, MechWarriorGame.MW2, folder);
 		Mw2Install.Door(run, 0);	// WOLF
 		Mw2Install.Door(run, 2);	// READY ROOM
-		// The campaign's next mission, which no screen of the program picks yet.
-		ShellMain.Instance.Scenario = "wo01SCN1";
 		Mw2Install.Door(run, 0);	// BRIEFING
 		run.Frames(5);
-		Assert.IsType<CampaignBriefingScreen>(ShellMain.Instance.CurrentScreen);
-		Assert.Equal(new[] { 8 * 6 }, Mw2Install.Lines());
 		Mw2Install.Click(run, 320, 460);	// LAUNCH
-		Assert.Equal("wo01SCN1", Launched(run));
+		// The sim's end: the mission failed.
+		byte[] results = new byte[2516];
+		BitConverter.GetBytes(3).CopyTo(results, 16);
+		SimHandoff.WriteMissionResults(results);
+		MissionEnd.Quit();
+		run.Frames(10);
+		Assert.IsType<GblDebriefScreen>(ShellMain.Instance.CurrentScreen);
+		Mw2Install.Click(run, 40, 300);	// the exit
+		Mw2Install.Door(run, 0);	// BRIEFING
+		run.Frames(5);
+		Assert.Equal(new[] { 10 * 6 }, Mw2Install.Lines());
+		Assert.Equal(0, PilotRoster.CurrentPilot.Mission);
+	}
+
+	[Fact]
+	public void RetiredPilotIsLaunchedNowhere()
+	{
+		using var run = new ProgramRun();
+		byte[] roster = new byte[20 * 60];
+		int[] record = { 1, 1, 0, 16 };	// in use, active, the Wolf, mission 16: "Retired"
+		for (int i = 0; i < record.Length; i++) BitConverter.GetBytes(record[i]).CopyTo(roster, i * 4);
+		Directory.CreateDirectory(Path.GetDirectoryName(Roster(run)));
+		File.WriteAllBytes(Roster(run), roster);
+		Mw2Install.Play(run, MechWarriorGame.MW2, Mw2Install.Build(Path.Combine(run.App, "mw2"), MechWarriorGame.MW2));
+		Mw2Install.Door(run, 0);	// WOLF
+		Mw2Install.Door(run, 2);	// READY ROOM
+		Mw2Install.Door(run, 0);	// BRIEFING
+		run.Frames(5);
+		Assert.IsType<ShellRoom>(ShellMain.Instance.CurrentScreen);
+		Assert.False(File.Exists(Path.Combine(run.App, "persistent", "Classic", SimHandoff.FileName)));
+	}
+
+	[Fact]
+	public void GhostBearBriefingWithNoKnownMissionLaunchesNothing()
+	{
+		using var run = new ProgramRun();
+		Mw2Install.Play(run, MechWarriorGame.GBL, Mw2Install.Build(Path.Combine(run.App, "gbl"), MechWarriorGame.GBL));
+		var pilot = new GblPilot { Name = "ACE" };
+		GblPilots.Current = pilot;
+		GblPilots.All.Add(pilot);
+		Mw2Install.Door(run, 0);	// GHOST BEAR
+		Mw2Install.Door(run, 0);	// READY ROOM
+		Mw2Install.Door(run, 0);	// BRIEFING: the shipped table names no mission
+		run.Frames(5);
+		Assert.IsType<ShellRoom>(ShellMain.Instance.CurrentScreen);
+		Assert.False(File.Exists(Path.Combine(run.App, "persistent", "GBL", SimHandoff.FileName)));
 	}
 
 	[Fact]
@@ -80,7 +169,8 @@ public class Mw2ShellTests
 	public void DebriefAfterAMissionWonSettlesThePilotsCareer()
 	{
 		using var run = new ProgramRun();
-		Mw2Install.Play(run, MechWarriorGame.GBL, Mw2Install.Build(Path.Combine(run.App, "gbl"), MechWarriorGame.GBL));
+		Mw2Install.Play(run, MechWarriorGame.GBL, Mw2Install.Build(Path.Combine(run.App, "gbl"), MechWarriorGame.GBL),
+			("Gbl", "{\"Missions\": [{\"Scenario\": \"gb01SCN1\"}]}"));
 		// The campaign's pilot, whom no screen of the program enrols yet.
 		var pilot = new GblPilot { Name = "ACE" };
 		GblPilots.Current = pilot;
