@@ -110,6 +110,9 @@ public sealed class I76CarDamage
             }
         }
 
+        // The player's wheels, engine, suspension and brakes hold four times the shell's health:
+        // the trip hands it in multiplied and takes it back divided (I76WorldHandoff).
+        int scale = p_player ? I76WorldHandoff.PlayerPartDivisor : 1;
         // Which zone each wheel is in.
         var wheelZone = new I76Component[6];
         for (int i = 0; i < 4; i++)
@@ -119,19 +122,19 @@ public sealed class I76CarDamage
                 continue;
             }
             int s = I76VehicleSetup.WheelSlots[i];
-            wheelZone[s] = Add(new I76Component(I76Component.Part.Wheel, TireHealth(p_def, s), i, null, s));
+            wheelZone[s] = Add(new I76Component(I76Component.Part.Wheel, TireHealth(p_def, s) * scale, i, null, s));
         }
         for (int i = 0; i < 2; i++)
         {
             if (p_sim.Middle[i] != null)
             {
-                wheelZone[2 + i] = Add(new I76Component(I76Component.Part.Wheel, TireHealth(p_def, 2 + i), -1, null, 2 + i));
+                wheelZone[2 + i] = Add(new I76Component(I76Component.Part.Wheel, TireHealth(p_def, 2 + i) * scale, -1, null, 2 + i));
             }
         }
 
-        var engine = Add(new I76Component(I76Component.Part.Engine, Health(p_def != null ? p_def.Engine : null, 300), -1, null, -1));
-        var suspension = Add(new I76Component(I76Component.Part.Suspension, Health(p_def != null ? p_def.Suspension : null, 200), -1, null, -1));
-        var brakes = Add(new I76Component(I76Component.Part.Brakes, Health(p_def != null ? p_def.Brakes : null, 150), -1, null, -1));
+        var engine = Add(new I76Component(I76Component.Part.Engine, Health(p_def != null ? p_def.Engine : null, 300) * scale, -1, null, -1));
+        var suspension = Add(new I76Component(I76Component.Part.Suspension, Health(p_def != null ? p_def.Suspension : null, 200) * scale, -1, null, -1));
+        var brakes = Add(new I76Component(I76Component.Part.Brakes, Health(p_def != null ? p_def.Brakes : null, 150) * scale, -1, null, -1));
         driver = Add(new I76Component(I76Component.Part.Driver, 400, -1, null, -1));
 
         // Each corner wheel sits in two neighbouring zones, so its zone bits must match the zone

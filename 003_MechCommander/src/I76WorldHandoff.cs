@@ -51,10 +51,11 @@ public static class I76WorldHandoff
 	public const int VsfSlots = 9;
 
 	/// <summary>
-	/// Capture stores health divided by this, so 403 becomes 100; ApplyStart writes the snapshot
-	/// back without multiplying.
+	/// The player's parts hold this many times the shell's health in the level (I76CarDamage):
+	/// Capture stores health divided by this, so 403 becomes 100, and ApplyStart multiplies the
+	/// snapshot back.
 	/// </summary>
-	private const int PlayerPartDivisor = 4;
+	public const int PlayerPartDivisor = 4;
 
 	/// <summary>Each mounted weapon's health at level exit, keyed by hardpoint id.</summary>
 	public static readonly Dictionary<int, int> WeaponHealth = new Dictionary<int, int>();
@@ -101,19 +102,19 @@ public static class I76WorldHandoff
 				case I76Component.Part.Engine:
 					// Assumes StartPartHealth has at least VsfSlots entries, in the same layout
 					// Capture produces.
-					p.Health = StartPartHealth[I76WorldHandoff.VsfEngine];
+					p.Health = StartPartHealth[I76WorldHandoff.VsfEngine] * PlayerPartDivisor;
 					break;
 				case I76Component.Part.Brakes:
-					p.Health = StartPartHealth[I76WorldHandoff.VsfBrakes];
+					p.Health = StartPartHealth[I76WorldHandoff.VsfBrakes] * PlayerPartDivisor;
 					break;
 				case I76Component.Part.Suspension:
-					p.Health = StartPartHealth[I76WorldHandoff.VsfSuspension];
+					p.Health = StartPartHealth[I76WorldHandoff.VsfSuspension] * PlayerPartDivisor;
 					break;
 				case I76Component.Part.Wheel:
 					// Wheels outside slots 0-5 have no entry in the layout and keep their health.
 					if (p.Slot >= 0 && p.Slot < 6)
 					{
-						p.Health = StartPartHealth[I76WorldHandoff.VsfTires + p.Slot];
+						p.Health = StartPartHealth[I76WorldHandoff.VsfTires + p.Slot] * PlayerPartDivisor;
 					}
 					break;
 				case I76Component.Part.Weapon:

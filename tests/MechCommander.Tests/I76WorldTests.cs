@@ -118,6 +118,54 @@ public class I76WorldTests : IDisposable
 		Assert.NotEqual(0u, scene.GetComponent<I76CombatWorld>().Player.Body.Sim.Flags & 0x10000u);
 	}
 
+	[Fact]
+	public void TripCarStartsTheNextMissionWithThePartHealthItEndedWith()
+	{
+		// An archive whose car the level reads as the trip does: its engine, brakes and suspension
+		// at 100, its tires at 80.
+		byte[] vcfc = new byte[137];
+		Array.Copy(Vcf(), 8, vcfc, 0, 129);
+		byte[] tire = Floats(68, (44, 20f), (48, 1f));
+		Text(tire, 0, "testtire");
+		BitConverter.GetBytes(80).CopyTo(tire, 40);
+		var parts = new List<byte[]>();
+		foreach ((string tag, int codeAt, string code) in new[] { ("ENGN", 12, "eng1"), ("BRAK", 12, "brk1"), ("SUSP", 16, "sus1") })
+		{
+			byte[] part = Ints(32, (0, 100));
+			Text(part, codeAt, code);
+			parts.Add(Chunk(tag, part));
+		}
+		WriteZfs(Path.Combine(install, "I76.ZFS"), new Dictionary<string, byte[]>
+		{
+			["vppt01.vcf"] = Chunk("VCFC", vcfc), ["car.vdf"] = Vdf(), ["tire.wdf"] = Chunk("WDFC", tire),
+			["compnent.cdf"] = Concat(parts),
+		});
+		File.WriteAllBytes(Path.Combine(install, "miss16", "t01.msn"), I76Install.Mission(new Vector3(0, 0, 50), WinAfterTwoSeconds()));
+		File.WriteAllBytes(Path.Combine(install, "miss16", "t02.msn"), I76Install.Mission(new Vector3(0, 0, 50)));
+		Mw2Install.Click(run, 217, 311);	// TRIP
+		Mw2Install.Click(run, 185, 351);	// NEW
+		Assert.True(run.Until(() => Level()?.GetComponent<I76CombatWorld>()?.Player != null, 60));
+		I76Component Part(I76Component.Part p_kind) => Level().GetComponent<I76CombatWorld>().Player.Damage.Components.Find(c => c.Kind == p_kind);
+		Part(I76Component.Part.Engine).Health /= 2;
+		int engine = Part(I76Component.Part.Engine).Health, wheel = Part(I76Component.Part.Wheel).Health;
+		Assert.True(run.Until(() => ShellMain.Instance?.CurrentScreen is I76Salvage, 600));
+		Mw2Install.Click(run, 400, 460);	// the salvage's garage button
+		Mw2Install.Keys(run, "Enter");		// Yes, leave the salvage
+		Assert.IsType<I76Garage>(ShellMain.Instance.CurrentScreen);
+		Mw2Install.Click(run, 400, 460);	// Done
+		Mw2Install.Click(run, 390, 258);	// Yes, leave the field salvage
+		Assert.True(run.Until(() => Level()?.GetComponent<I76CombatWorld>()?.Player != null, 120));
+		Assert.Equal("t02.msn", I76WorldHandoff.Mission);
+		Assert.Equal(engine, Part(I76Component.Part.Engine).Health);
+		Assert.Equal(wheel, Part(I76Component.Part.Wheel).Health);
+		Assert.Equal(Part(I76Component.Part.Brakes).Max, Part(I76Component.Part.Brakes).Health);
+	}
+
+	/// <summary>The FSM chunk of a script that waits two seconds, then wins.</summary>
+	internal static byte[] WinAfterTwoSeconds() => Chunk("FSM\0", Script(new[] { 0, 2, 1, 0 }, new[] { 0, 4 },
+		(13, new[] { 0 }), (28, new[] { 0, 1 }), (1, new[] { 2 }), (0, new int[0]),
+		(15, new[] { 3 }), (0, new int[0])));
+
 	// ---- the mission's own pieces ----
 
 	private static ulong Id(string p_name)
