@@ -70,6 +70,8 @@ public sealed class I76CombatWorld : MonoBehaviour
     private readonly List<Round> rounds = new List<Round>();
     private readonly List<Structure> structures = new List<Structure>();
     private readonly List<(Transform Node, Vector3 Rate)> spinners = new List<(Transform, Vector3)>();
+    /// <summary>Wrecks whose time ran out during the vehicles' step, not yet reported removed.</summary>
+    private readonly List<I76Combat> expired = new List<I76Combat>();
 
     public void Build(I76WorldBuilder p_world, I76Resources p_resources, I76VehicleWorld p_vehicles,
                       I76VehicleBody p_player, I76DriveInput p_input)
@@ -194,7 +196,9 @@ public sealed class I76CombatWorld : MonoBehaviour
             p_car.Body.Sim.Unregistered = true;
             p_car.gameObject.SetActive(false);
         }
-        WreckRemoved?.Invoke(p_car);
+        // The timer runs out inside the vehicles' step, whose lists a new melee wave adds to; the
+        // removal is reported once the step is over (UpdateWeapons).
+        expired.Add(p_car);
     }
 
     /// <summary>A helicopter shot out of the sky smokes on its way down; it dies on landing.</summary>
@@ -445,9 +449,14 @@ public sealed class I76CombatWorld : MonoBehaviour
         ObjectDestroyed?.Invoke(p_structure.Placed, p_by);
     }
 
-    /// <summary>The player's fire keys, then every rig's weapons step.</summary>
+    /// <summary>The wrecks removed since the last step are reported, then the player's fire keys, then
+    /// every rig's weapons step.</summary>
     public void UpdateWeapons(float p_dt)
     {
+        I76Combat[] l_expired = expired.ToArray();
+        expired.Clear();
+        foreach (I76Combat l_car in l_expired)
+            WreckRemoved?.Invoke(l_car);
         if (Player != null && input != null && !Player.Destroyed)
             input.ApplyWeapons(Player);
         foreach (I76Combat l_car in Cars.ToArray())

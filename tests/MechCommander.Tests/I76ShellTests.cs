@@ -155,6 +155,30 @@ public class I76ShellTests : IDisposable
 	}
 
 	[Fact]
+	public void MeleeWaveComesBackAfterTheLastWreckGoesWithoutAnException()
+	{
+		InstantMelee(Arena());
+		Click(299, 462);	// GO
+		Assert.True(run.Until(() => Level()?.GetComponent<I76CombatWorld>()?.Player != null, 60));
+		I76CombatWorld combat = Level().GetComponent<I76CombatWorld>();
+		TextWriter console = Console.Error;
+		var log = new StringWriter();
+		Console.SetError(log);
+		try
+		{
+			combat.Kill(combat.Cars.Find(c => c != combat.Player));
+			Assert.True(run.Until(() => combat.Cars.Count == 3, 1200));
+			run.Frames(10);
+		}
+		finally
+		{
+			Console.SetError(console);
+		}
+		Assert.DoesNotContain("Exception", log.ToString());
+		Assert.False(combat.Cars[2].Destroyed);
+	}
+
+	[Fact]
 	public void ControlConfigurationSavesAReboundKey()
 	{
 		Play(run, Build(Folder));
