@@ -58,6 +58,7 @@ public sealed class I76AutoMelee: IShellScreen
 		makeFirst     = 0;
 		savedVariant  = 0;
 		garageVariant = 0;
+		enteredScenario = -1;
 	}
 
 	/// <summary>Opens the garage on the car last handed over from this screen, or on the first car.
@@ -113,6 +114,8 @@ public sealed class I76AutoMelee: IShellScreen
 	private static int savedVariant;
 	private static I76Vehicles.Car garageCar;
 	private static int garageVariant;
+	// The scenario, car slot and weight that last entered the arena
+	private static int enteredScenario = -1, enteredCar, enteredWeight;
 	private float repeat;
 	private bool editing;
 	// Per scenario: the recorded car slot and its weight
@@ -195,6 +198,37 @@ public sealed class I76AutoMelee: IShellScreen
 		victories[scenario, 1] = weight;
 		BitConverter.GetBytes(carIndex).CopyTo(result, scenario * 8 + 0);
 		BitConverter.GetBytes(weight).CopyTo(result, scenario * 8 + 4);
+		Write("victory.rec", result);
+	}
+
+	/// <summary>
+	/// A scenario came back won: the car that entered it goes into victory.rec, unless a car no
+	/// heavier holds the record already.
+	/// </summary>
+	public static void RecordVictory(string mission)
+	{
+		if (enteredScenario < 0 || !string.Equals(Scenarios[enteredScenario].Mission, mission, StringComparison.OrdinalIgnoreCase)) return;
+		string file = Path.Combine(Folder, "victory.rec");
+		byte[] result = new byte[Scenarios.Length * 8];
+		for (int index = 0; index < result.Length; index++) result[index] = 0xff;
+		try
+		{
+			if (File.Exists(file))
+			{
+				byte[] data = File.ReadAllBytes(file);
+				Array.Copy(data, result, Math.Min(data.Length, result.Length));
+			}
+		}
+		catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
+		{
+			Debug.LogWarning("I76AutoMelee: " + file + " could not be read: " + exception.Message);
+			return;
+		}
+		int at = enteredScenario * 8;
+		int weight = BitConverter.ToInt32(result, at + 4);
+		if (weight != -1 && weight <= enteredWeight) return;
+		BitConverter.GetBytes(enteredCar).CopyTo(result, at);
+		BitConverter.GetBytes(enteredWeight).CopyTo(result, at + 4);
 		Write("victory.rec", result);
 	}
 
@@ -470,6 +504,10 @@ public sealed class I76AutoMelee: IShellScreen
 	private void EnterArena()
 	{
 		SaveUserMel();
+		I76ShellDef def = Car != null ? I76Vehicles.Def(Car, variantNumber) : null;
+		enteredScenario = scenario;
+		enteredCar = carIndex;
+		enteredWeight = def != null ? (int)def.TotalWeight : 0;
 		Close();
 		// The .vcf name is the car base followed by the variant number; with no car, the data is
 		// null.

@@ -141,6 +141,8 @@ public static class I76Shell
         {
             if (p_shellResult == 4)
             {
+                // A won scenario is recorded before its screen opens again.
+                if (I76WorldHandoff.Won) I76AutoMelee.RecordVictory(p_mission);
                 next = Scenario;
             }
             else if (p_shellResult == 3)

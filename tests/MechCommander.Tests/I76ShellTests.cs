@@ -155,6 +155,36 @@ public class I76ShellTests : IDisposable
 	}
 
 	[Fact]
+	public void WonScenarioIsRecordedInVictoryRecAndKeptAfterARestart()
+	{
+		byte[] cars = Ints(32, (0, 1), (8, 3), (12, 3));
+		Text(cars, 16, "valepre");
+		Directory.CreateDirectory(Saved(""));
+		File.WriteAllBytes(Saved("i76car.def"), cars);
+		string install = Build(Folder, ("miss16/s02.msn", Mission(Vector3.zero, I76WorldTests.WinAfterTwoSeconds())));
+		Play(run, install);
+		Click(447, 311);	// MELEE
+		Click(490, 351);	// AUTO
+		Click(437, 379);	// SCENARIO
+		Click(100, 173);	// the second scenario, Mondo Burger
+		Click(299, 462);	// START
+		Assert.True(run.Until(() => Level()?.GetComponent<I76CombatWorld>()?.Player != null, 60));
+		Assert.True(run.Until(() => ShellMain.Instance?.CurrentScreen is I76AutoMelee, 600));
+		byte[] won = File.ReadAllBytes(Saved("victory.rec"));
+		Assert.Equal(0, BitConverter.ToInt32(won, 8));		// Mondo Burger's car, the first
+		Assert.NotEqual(-1, BitConverter.ToInt32(won, 12));	// and its weight
+		// The program again, on the same app: the scenario screen keeps the record.
+		foreach (GameObject left in UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+			if (left != null && left.transform.parent == null) UnityEngine.Object.DestroyImmediate(left);
+		Play(run, install);
+		Click(447, 311);	// MELEE
+		Click(490, 351);	// AUTO
+		Click(437, 379);	// SCENARIO
+		Assert.IsType<I76AutoMelee>(Screen);
+		Assert.Equal(won, File.ReadAllBytes(Saved("victory.rec")));
+	}
+
+	[Fact]
 	public void MeleeWaveComesBackAfterTheLastWreckGoesWithoutAnException()
 	{
 		InstantMelee(Arena());
