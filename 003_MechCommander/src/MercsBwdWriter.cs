@@ -169,6 +169,24 @@ public sealed class MercsBwdWriter
         Advance(size);
     }
 
+    // MTBL, a star's mission table holding one mandatory, listed objective:
+    // its action on the units, buildings and nav points target places.
+
+    public void MissionTable(int star, int action, string target, string title) {
+        // A 38 byte header and one 151 byte objective; no time limits, no sounds.
+        Node(189);
+        S32(0, Tag("MTBL")); S32(4, 189);
+        S32(8, star); S32(12, -1); S16(16, -1); S16(27, -1);
+        S32(38, action); S16(42, 'V'); S32(44, 1);
+        // Its eight activation records unused.
+        for (int i = 0; i < 8; i++) buffer[used + 48 + i * 4] = 255;
+        S32(80, -1);
+        buffer[used + 84] = 1; buffer[used + 85] = (byte)'M';
+        S16(88, -1); S16(99, -1); S16(110, -1); Str(112, target, 8);
+        Str(125, title, 63);
+        Advance(189);
+    }
+
     // CPGN, the campaign header with the scenario and faction, its size
     // counting the text that follows.
 

@@ -125,11 +125,15 @@ public static class MercsRandomMissions
         if (error != null) ShellDialog.ShowMessage(error + "#Ok", null);
     }
 
-    /// <summary>Writes the current config's mission as name.BWD: the planet's scenario, both
-    /// star files, the objective's nav point and the orders.</summary>
-    public static void PrepareWorld(string name)
+    /// <summary>What the player's star is sent to do, and the objective that says so.</summary>
+    const string DestroyOrders = "Destroy all enemy mechs.";
+
+    /// <summary>Writes the mission of a config (the current one when none is given) as name.BWD:
+    /// the planet's scenario, both star files, the objective's nav point, the orders and the
+    /// player's star's objective, to destroy what the enemy star places.</summary>
+    public static void PrepareWorld(string name, Config config = null)
     {
-        Config config = Current;
+        config = config ?? Current;
         MercsData.PlanetRow planet = MercsData.FindPlanet(config.Planet);
         var w = new MercsBwdWriter();
         w.Begin();
@@ -139,7 +143,8 @@ public static class MercsRandomMissions
         w.Include(MercsStarFiles.EnemyStar, -2);
         w.NavPoint(MercsRandom.Next(2 * Spread) - Spread, 0, MercsRandom.Next(2 * Spread) - Spread,
             0, 0, 0, 0, 0, 0, 0, "NAV ALPHA");
-        w.Orders("Destroy all enemy mechs.");
+        w.Orders(DestroyOrders);
+        w.MissionTable(0, (int)MWImporter.BWD.BWDMtbl.Actions.Destroy, MercsStarFiles.EnemyStar, DestroyOrders);
         w.End(name + ".BWD");
     }
 

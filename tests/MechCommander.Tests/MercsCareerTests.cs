@@ -221,6 +221,31 @@ public class MercsCareerTests
 		Assert.Equal(0, SimMain.g_localPlayerId);
 	}
 
+	/// <summary>Kills every mech of the enemy's star (team 1), then runs until the shell is back.</summary>
+	private static void BeatEnemyStar(ProgramRun p_run)
+	{
+		foreach (Player player in CombatSession.World.Players.Where(p => p.m_team == 1).ToList())
+			SimMain.MechOf(player.m_index).KillMech(0);
+		Assert.True(p_run.Until(() => SimHandoff.MissionResults != null, 1200));
+		Assert.True(p_run.Until(() => ShellMain.Instance != null && ShellMain.Instance.CurrentScreen is MechCommander.MercsNews, 600));
+	}
+
+	[Fact]
+	public void InstantActionOnAnEmptyScenarioLastsUntilTheEnemyStarIsBeaten()
+	{
+		using var run = Start(Registered());
+		ToOffice(run, 3);	// INSTANT ACTION
+		Mw2Install.Keys(run, "Enter");	// no random mission settings saved yet
+		Mw2Install.Click(run, 500, 405);	// LAUNCH
+		Assert.True(run.Until(() => CombatSession.World != null && !SimLoop.Loading, 6000));
+		// The planet's scenario isn't in the install: the world holds the two stars alone, and
+		// the mission stays open while the enemy's star stands.
+		Assert.False(run.Until(() => MissionEnd.Resolved, 300));
+
+		BeatEnemyStar(run);
+		Assert.Equal(2, BitConverter.ToInt32(SimHandoff.MissionResults, 16));
+	}
+
 	[Fact]
 	public void MechLabTakesACopyOfThePointsMech()
 	{
