@@ -3,7 +3,8 @@ using UnityEngine;
 
 /// <summary>
 /// The Mercenaries tables: chassis, weapons, engines, hireable pilots, the factory's mechs,
-/// the dealer's opening stock and the planets random missions are fought on. They are read
+/// the dealer's opening stock, the planets random missions are fought on and a new career's
+/// contracts. They are read
 /// once from Tables/Mercs.json beside the other mission tables.
 /// </summary>
 public static class MercsData
@@ -75,6 +76,7 @@ public static class MercsData
         public string[] FactoryMechs = new string[0];
         public StockRow[] DealerStock = new StockRow[0];
         public PlanetRow[] Planets = new PlanetRow[0];
+        public string[] Contracts = new string[0];
     }
 
     static TableFile s_table;
@@ -94,6 +96,9 @@ public static class MercsData
     public static string[] FactoryMechs => Table.FactoryMechs;
     public static StockRow[] DealerStock => Table.DealerStock;
     public static PlanetRow[] Planets => Table.Planets;
+    /// <summary>The contracts a new career is offered, by the names of their .bwd; RAN and a digit
+    /// for one the generator rolls.</summary>
+    public static string[] Contracts => Table.Contracts;
 
     /// <summary>The chassis a variant name starts with, -1 when none.</summary>
     public static int FindChassis(string variant)

@@ -75,6 +75,13 @@ public sealed class MercsGame
         }
     }
 
+    /// <summary>A new campaign: the table's contracts are on offer in the contract office.</summary>
+    public void BeginCampaign()
+    {
+        NewCampaign = UseSuccessList = true;
+        SuccessMissions.AddRange(MercsData.Contracts);
+    }
+
     /// <summary>Every hireable pilot joins the unit, without a mech.</summary>
     public void HireEveryone()
     {

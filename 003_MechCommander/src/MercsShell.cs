@@ -63,6 +63,8 @@ public static class MercsShell
             MercsGame.Current = new MercsGame();
         // The last mission's wrecks are salvaged.
         if (MercsSalvage.Take(MercsGame.Current) > 0) Save();
+        // A contract flown is paid and closed.
+        if (MercsContract.Settle(MercsGame.Current)) Save();
         shell.PostMessage(Message(MercsGame.Current.Registered ? News : Registration), ShellMessage.None);
     }
 
@@ -88,8 +90,16 @@ public static class MercsShell
                 shell.PostMessage(ShellMessage.Quit, message);
                 return;
             case Launch:
+                // The instant action flies its own world; the office, the contract taken.
+                string world = back == InstantAction ? InstantActionWorld : MercsContract.Launch(MercsGame.Current);
+                if (world == null)
+                {
+                    Debug.LogWarning("MercsShell: no contract with a mission to launch; to the office");
+                    id = Office;
+                    break;
+                }
                 Save();
-                SimHandoff.Write(InstantActionWorld);
+                SimHandoff.Write(world);
                 SceneManager.LoadScene(WorldScene.Scene);
                 return;
         }

@@ -81,6 +81,8 @@ public sealed class ShellRoom : IShellScreen
                 screen.doors.Add(new Door("INSTANT ACTION", MercsShell.Message(MercsShell.InstantAction)));
                 screen.doors.Add(new Door("NEWS", MercsShell.Message(MercsShell.News)));
                 screen.doors.Add(new Door("QUIT", MercsShell.Message(MercsShell.Quit)));
+                if (MercsContract.Taken(MercsGame.Current))
+                    screen.doors.Add(new Door("LAUNCH", MercsShell.Message(MercsShell.Launch)));
                 break;
         }
         shell.View.LoadBackground(shell.Database, MechWarriorGames.Current == MechWarriorGame.Mercs

@@ -24,7 +24,8 @@ public class MercsCareerTests
 		""Pilots"": [ { ""Name"": ""WINGMAN"", ""Skills"": [ 3, 3, 3, 3, 3, 3, 3, 3 ] } ],
 		""FactoryMechs"": [ ""tst01usr"" ],
 		""DealerStock"": [ { ""Id"": 0, ""Kind"": 0, ""Count"": 1 }, { ""Id"": 1, ""Kind"": 1, ""Count"": 3 } ],
-		""Planets"": [ { ""Name"": ""Testworld"", ""Scenario"": ""TESTSCN1"" } ]
+		""Planets"": [ { ""Name"": ""Testworld"", ""Scenario"": ""TESTSCN1"" } ],
+		""Contracts"": [ ""RAN1"" ]
 	}";
 
 
@@ -96,6 +97,9 @@ public class MercsCareerTests
 		Assert.Equal(101, mech.Variant.Criticals[2, 0]);
 		Assert.Equal(new[] { 20000 }, back.ItemsForSale.ConvertAll(i => i.Price));
 		Assert.Equal(3, back.AmmoForSale.Count);
+		// The new career is offered the table's contracts.
+		Assert.True(back.NewCampaign);
+		Assert.Equal(new[] { "RAN1" }, back.SuccessMissions);
 	}
 
 	/// <summary>A contract: its briefing in a CTNT chunk.</summary>
@@ -128,6 +132,65 @@ public class MercsCareerTests
 		Assert.IsType<ShellRoom>(ShellMain.Instance.CurrentScreen);
 		Assert.Equal(1, MercsGame.Current.NextMission);
 		Assert.False(MercsGame.Current.NewCampaign);
+	}
+
+	/// <summary>A generated contract's own file: its CPGN, with its pay on success and on failure
+	/// and its employer.</summary>
+	private static byte[] Generated(int p_success, int p_fail, string p_employer)
+	{
+		byte[] bwd = new byte[12 + 160];
+		Encoding.ASCII.GetBytes("BWD").CopyTo(bwd, 0);
+		BitConverter.GetBytes(bwd.Length).CopyTo(bwd, 4);
+		Encoding.ASCII.GetBytes("CPGN").CopyTo(bwd, 12);
+		BitConverter.GetBytes(160).CopyTo(bwd, 16);
+		BitConverter.GetBytes(p_success).CopyTo(bwd, 12 + 100);
+		BitConverter.GetBytes(p_fail).CopyTo(bwd, 12 + 104);
+		Encoding.ASCII.GetBytes(p_employer).CopyTo(bwd, 12 + 144);
+		return bwd;
+	}
+
+	/// <summary>Kills every mech of the enemy's star (team 1), then runs until the shell is back.</summary>
+	private static void BeatEnemyStar(ProgramRun p_run)
+	{
+		foreach (Player player in CombatSession.World.Players.Where(p => p.m_team == 1).ToList())
+			SimMain.MechOf(player.m_index).KillMech(0);
+		Assert.True(p_run.Until(() => SimHandoff.MissionResults != null, 1200));
+		Assert.True(p_run.Until(() => ShellMain.Instance != null && ShellMain.Instance.CurrentScreen is MechCommander.MercsNews, 600));
+	}
+
+	[Fact]
+	public void ContractTakenIsLaunchedFromTheOfficeAndPaidOnItsResult()
+	{
+		MercsGame saved = Registered();
+		saved.NewCampaign = saved.UseSuccessList = true;
+		saved.SuccessMissions.Add("RAN1");
+		using var run = Start(saved, ("RAN1", Generated(50000, 10000, "FEDCOM")));
+		// The player sits in the unit's mech.
+		MercsGame game = MercsGame.Current;
+		MercsMech mech = MercsMechs.Load("tst01usr");
+		mech.Id = 2;
+		mech.Pilot = 1;
+		game.Mechs.Add(mech);
+		game.Pilots.Add(new MercsPilot { Id = 1, Name = "ACE", Mech = 2, IsPlayer = true });
+		ToOffice(run, 0);	// CONTRACTS
+		Mw2Install.Click(run, 450, 450);	// ACCEPT
+		Assert.IsType<ShellRoom>(ShellMain.Instance.CurrentScreen);
+		Mw2Install.Door(run, 6);	// LAUNCH, now that a contract is taken
+		Assert.Equal("RAN1", File.ReadAllText(GameFiles.SimFile(SimHandoff.FileName)).TrimEnd('\0'));
+		Assert.True(run.Until(() => CombatSession.World != null && !SimLoop.Loading, 6000));
+		Assert.Equal("ACE", CombatSession.World.Players.Single(p => p.m_team == 0).m_name);
+		Assert.Equal(3, CombatSession.World.Players.Count(p => p.m_team == 1));
+
+		BeatEnemyStar(run);
+		game = MercsGame.Current;
+		Assert.Equal(100000 + 50000, game.Funds);
+		Assert.Empty(game.SuccessMissions);
+		Assert.True(game.NewCampaign);
+		Assert.Contains("EMPLOYER: FEDCOM\\nMission successful", game.News);
+		Assert.Contains("Destroy all enemy mechs. completed", game.News);
+		Assert.Contains("PAY ON SUCCESS: 50,000", game.News);
+		// Saved as it stands.
+		Assert.Equal(150000, MercsGame.Load(Path.Combine(run.App, "persistent", "Mercs", "MERCS.SAV")).Funds);
 	}
 
 	[Fact]
@@ -219,15 +282,6 @@ public class MercsCareerTests
 		// The player's star (team 0) and the enemy's (team 1), each read from its star file.
 		Assert.Equal(new[] { 0, 1 }, world.Players.Select(p => p.m_team).Distinct().OrderBy(t => t));
 		Assert.Equal(0, SimMain.g_localPlayerId);
-	}
-
-	/// <summary>Kills every mech of the enemy's star (team 1), then runs until the shell is back.</summary>
-	private static void BeatEnemyStar(ProgramRun p_run)
-	{
-		foreach (Player player in CombatSession.World.Players.Where(p => p.m_team == 1).ToList())
-			SimMain.MechOf(player.m_index).KillMech(0);
-		Assert.True(p_run.Until(() => SimHandoff.MissionResults != null, 1200));
-		Assert.True(p_run.Until(() => ShellMain.Instance != null && ShellMain.Instance.CurrentScreen is MechCommander.MercsNews, 600));
 	}
 
 	[Fact]

@@ -120,6 +120,7 @@ public sealed class MercsRegistration : MercsScreen
         for (int i = 0; i < 8; i++) pilot.Skills[i] = -1;
         game.Pilots.Add(pilot);
         game.UnitName = unitName;
+        game.BeginCampaign();
         // Mode 0 stocks the unit with factory mechs, every hireable pilot and dealer stock. Mode 1
         // seats the pilot in the first mech, if there is one. Any other mode goes to a different
         // screen.
