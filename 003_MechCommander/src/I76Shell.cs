@@ -73,6 +73,7 @@ public static class I76Shell
 
     public static void Boot(ShellMain shell)
     {
+        I76Settings.Load();
         // The intro movie posts the credits movie when it ends, when it is skipped and when it
         // can't be played.
         if (!ShellFullscreenVideo.Play(shell, "introf01", Message(CreditsMovie),

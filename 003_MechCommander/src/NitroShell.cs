@@ -90,6 +90,7 @@ public static class NitroShell
     /// </summary>
     public static void Boot(ShellMain shell)
     {
+        NitroSettings.Load();
         // The credits movie message is posted whether the intro movie finishes, is cut short or
         // can't be played.
         if (!ShellFullscreenVideo.Play(shell, "introf01",

@@ -45,6 +45,20 @@ public class ContextMenuTests
 	}
 
 	[Fact]
+	public void I76GameplayOkKeepsTheOtherSettings()
+	{
+		var run = new ProgramRun();
+		Directory.CreateDirectory(Path.Combine(run.App, "persistent"));
+		File.WriteAllText(Path.Combine(run.App, "persistent", "PlayerPrefs.json"), "{\"Ints\":{\"I76.Music\":7},\"Strings\":{}}");
+		using var _ = run;
+		I76Install.Play(run, I76Install.Build(Path.Combine(run.App, "i76")));
+		Mw2Install.RightClick(run);
+		Mw2Install.Keys(run, "G", "G", "Enter");	// past Change Game to Gameplay...
+		Mw2Install.Keys(run, "Enter");	// OK
+		Assert.Equal(7, PlayerPrefs.GetInt("I76.Music", 0));
+	}
+
+	[Fact]
 	public void MoviePickedPlaysAndEndsBackInTheShell()
 	{
 		using var run = new ProgramRun();
