@@ -194,7 +194,7 @@ public sealed class I76Effects : MonoBehaviour
             }
         }
         live.Add(effect);
-        I76Lights.Add(made.transform, 0, p_light);
+        I76Lights.Add(made.transform, I76Lights.Effect, p_light);
         // Turned once now so the first drawn frame already faces the camera.
         Face(effect);
         return true;

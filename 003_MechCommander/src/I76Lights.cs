@@ -15,6 +15,8 @@ public sealed class I76Lights : MonoBehaviour
     private const int MaxShown = 24;
 
     private const int ConeType = 1;
+    // An effect's light: a point light, as any type but ConeType gives.
+    public const int Effect = 0;
     private const float MinRadius = 20f;
     /// <summary>
     /// The cone limits in radians are 10 degrees and 90 degrees.

@@ -456,7 +456,7 @@ public sealed class I76MissionScript : MonoBehaviour
         I76Combat machine = ai.EntityCar(p_entity);
         // A helicopter needs both a placed part of the helicopter kind and a car under the same
         // entity index.
-        if (placed == null || placed.Kind != 9 || machine == null)
+        if (placed == null || placed.Kind != I76WorldBuilder.PartKind.Helicopter || machine == null)
         {
             Debug.Log("I76MissionScript: FSM : setHeliHeight has been called on a non helicopter");
             return;

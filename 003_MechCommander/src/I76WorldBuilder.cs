@@ -1651,6 +1651,12 @@ public sealed class I76WorldBuilder
         return null;
       }
 
+    // The mission's object classes that are named: a helicopter is a vehicle class of its own.
+    public static class PartKind
+      {
+        public const int Helicopter = 9;
+      }
+
     public sealed class Placed
       {
         public GameObject Object;
