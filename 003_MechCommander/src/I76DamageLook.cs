@@ -11,12 +11,12 @@ public sealed class I76DamageLook : MonoBehaviour {
     /// BDYM appears twice, so SetSide with side 1 or 2 affects the same parts; only the texture
     /// lists at those indices differ.
     /// </summary>
-    private static readonly string[] SideParts = { "BDYF", "BDYM", "BDYM", "BDYB", "BDYT" };
-    private static readonly string[][] SideTextures = { new[] { "V1 FT FT", "V1 FT LF", "V1 FT RT", "V1 FT TP", "V1 FT UN", "V5 FT TP" }, new[] { "V1 MD LF" }, new[] { "V1 MD RT" }, new[] { "V1 BK BK", "V1 BK LF", "V1 BK RT", "V1 BK TP", "V1 BK UN" }, new[] { "V1 TP TP" } };
-    private static readonly string[] VtfSides = { "FT", "BK", "RT", "LF", "TP", "UN" };
-    private static readonly (string Block, int Offset)[] VtfBlocks = { ("FT", 29), ("MD", 107), ("BK", 185), ("TP", 263) };
+    private static readonly string[] SideParts = ["BDYF", "BDYM", "BDYM", "BDYB", "BDYT"];
+    private static readonly string[][] SideTextures = [["V1 FT FT", "V1 FT LF", "V1 FT RT", "V1 FT TP", "V1 FT UN", "V5 FT TP"], ["V1 MD LF"], ["V1 MD RT"], ["V1 BK BK", "V1 BK LF", "V1 BK RT", "V1 BK TP", "V1 BK UN"], ["V1 TP TP"]];
+    private static readonly string[] VtfSides = ["FT", "BK", "RT", "LF", "TP", "UN"];
+    private static readonly (string Block, int Offset)[] VtfBlocks = [("FT", 29), ("MD", 107), ("BK", 185), ("TP", 263)];
     private readonly HashSet<string>[] sideTextures = new HashSet<string>[5];
-    private readonly Dictionary<Renderer, Material[]> built = new();
+    private readonly Dictionary<Renderer, Material[]> built = [];
     private bool hidden;
     public I76CockpitDamage Cockpit;
     private I76WorldBuilder world;
@@ -43,7 +43,7 @@ public sealed class I76DamageLook : MonoBehaviour {
         List<Renderer>[] list = new List<Renderer>[pParts.Count];
 
         for (int i = 0; i < pParts.Count; i++) {
-            list[i] = new();
+            list[i] = [];
             string name = pParts[i].Name;
             while (names.Count <= i) names.Add(null);
             if (string.IsNullOrEmpty(name) || name.Equals("NULL", StringComparison.OrdinalIgnoreCase)) continue;
@@ -163,7 +163,7 @@ public sealed class I76DamageLook : MonoBehaviour {
 }
 
 public sealed class I76CockpitDamage : MonoBehaviour {
-    private readonly Dictionary<int, (Renderer Intact, bool[] Exists, Renderer[] Look)> parts = new();
+    private readonly Dictionary<int, (Renderer Intact, bool[] Exists, Renderer[] Look)> parts = [];
 
     public void Add(int pIndex, int pState, Renderer pIntact, Renderer pLook) {
         if (!parts.TryGetValue(pIndex, out (Renderer Intact, bool[] Exists, Renderer[] Look) value)) {
