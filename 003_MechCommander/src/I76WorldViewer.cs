@@ -27,7 +27,7 @@ public sealed class I76WorldViewer : MonoBehaviour
         string dir = I76Files.Missions;
         if (Directory.Exists(dir))
         {
-            missions = Directory.GetFiles(dir, "*.MSN");
+            missions = Directory.GetFiles(dir, "*.MSN", new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive });
             Array.Sort(missions, StringComparer.OrdinalIgnoreCase);
         }
         // The camera ignores input over the panel so clicks and scrolling in the list don't also

@@ -59,4 +59,17 @@ public class ViewerTests : System.IDisposable
 		run.Frames(5);
 		Assert.NotNull(GameObject.Find("BODY.WTB"));
 	}
+
+	[Fact]
+	public void I76WorldViewerListsALowerCaseMission()
+	{
+		string install = I76Install.Build(Path.Combine(run.App, "i76"), ("miss16/t01.msn", I76Install.Mission(Vector3.zero)));
+		File.WriteAllText(run.GameFolderTxt, "i76=" + install + "\r\n");
+		run.Start("I76WorldViewer");
+		run.Frames(3);
+		// The list's first row, under the transpose toggle's.
+		run.Input("0 click 100 " + (Screen.height - (10 + 22 + 10)));
+		run.Frames(3);
+		Assert.NotNull(GameObject.Find("I76 t01"));
+	}
 }
