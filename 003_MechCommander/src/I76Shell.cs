@@ -74,11 +74,9 @@ public static class I76Shell
     public static void Boot(ShellMain shell)
     {
         I76Settings.Load();
-        // The intro movie posts the credits movie when it ends, when it is skipped and when it
-        // can't be played.
-        if (!ShellFullscreenVideo.Play(shell, "introf01", Message(CreditsMovie),
-            Message(CreditsMovie)))
-            shell.PostMessage(Message(CreditsMovie), ShellMessage.None);
+        // The intro movie posts the credits movie when it ends and also when it is skipped.
+        ShellFullscreenVideo.Play(shell, "introf01", Message(CreditsMovie),
+            Message(CreditsMovie));
     }
 
     // Voice item from the shell's database, with the item's sound mods. §4.13.

@@ -91,11 +91,9 @@ public static class NitroShell
     public static void Boot(ShellMain shell)
     {
         NitroSettings.Load();
-        // The credits movie message is posted whether the intro movie finishes, is cut short or
-        // can't be played.
-        if (!ShellFullscreenVideo.Play(shell, "introf01",
-            Message(CreditsMovie), Message(CreditsMovie)))
-            shell.PostMessage(Message(CreditsMovie), ShellMessage.None);
+        // The credits movie message is posted whether the intro movie finishes or is cut short.
+        ShellFullscreenVideo.Play(shell, "introf01",
+            Message(CreditsMovie), Message(CreditsMovie));
     }
 
     /// <summary>Voice samples, cached per database item for the current shell.</summary>

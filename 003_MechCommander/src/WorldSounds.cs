@@ -41,10 +41,9 @@ public static class WorldSounds
 
     public static AudioClip Clip(int p_sound, MWArchive p_archive)
     {
-        // Sound numbers below 1 mean no sound; the archive throws for one it lacks.
-        MWSFLFile o_sound = null;
-        try { o_sound = p_sound < 1 ? null : (p_archive ?? MWArchive.Instance).Load<MWSFLFile>("SNDS", p_sound); }
-        catch (MWArchiveLoadException) { }
+        // Sound numbers below 1 mean no sound.
+        MWSFLFile o_sound = p_sound < 1 ? null
+            : (p_archive ?? MWArchive.Instance).Load<MWSFLFile>("SNDS", p_sound);
         // A modded clip for the .prj's entry takes over from the original.
         return o_sound != null
             ? SoundMods.Prj(o_sound.FullName) ?? o_sound.audioClip : null;

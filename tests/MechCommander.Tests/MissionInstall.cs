@@ -24,6 +24,9 @@ internal static class MissionInstall
 			("MEK", 6, new[] { ("TESTMK.MEK", Config()) })
 		};
 		types.AddRange(p_more);
+		// The sounds the mission plays (the catalogue's highest is 328), each one 8-bit sample, unless p_more brings its own.
+		if (!types.Exists(t => t.Tag == "SNDS"))
+			types.Add(("SNDS", 11, Enumerable.Range(1, 328).Select(i => ("S" + i + ".SFL", new byte[] { 128 })).ToArray()));
 		string install = Mw2Install.Build(Path.Combine(p_app, "mw2"), MechWarriorGame.MW2, types.ToArray());
 		// The install's input map, which the default controls come from: W raises the throttle.
 		File.WriteAllText(Path.Combine(install, "INPUT.MAP"), "drive.throttle.inc {\r\n+ keyboard w\r\n}\r\n");

@@ -31,10 +31,11 @@ public class NitroShellTests : IDisposable
 	[Fact]
 	public void IntroMoviesPlayThenTheMainMenuOpens()
 	{
-		// The intro movie is missing: the shell goes straight on to the credits.
-		File.WriteAllText(run.GameFolderTxt, "nitro=" + Build(Folder, ("smk/credf01.smk", I76Install.Smk(5))) + "\r\n");
+		// The intro movie, then the credits movie that its end posts.
+		File.WriteAllText(run.GameFolderTxt, "nitro=" + Build(Folder, ("smk/introf01.smk", I76Install.Smk(5)), ("smk/credf01.smk", I76Install.Smk(5))) + "\r\n");
 		run.Start();
-		Assert.True(run.Until(() => ShellFullscreenVideo.Playing, 30));
+		Assert.True(run.Until(() => GameObject.Find("Shell movie introf01") != null, 30));
+		Assert.True(run.Until(() => GameObject.Find("Shell movie credf01") != null, 60));
 		Assert.Null(Screen);
 		Assert.True(run.Until(() => Screen is NitroMainMenu, 60));
 	}
