@@ -111,8 +111,10 @@ public sealed class ShellGamePicker : IShellScreen
         int height = TitleHeight + (choices.Count + 2) * RowHeight + Margin;
         var image = new VfxImage(Width, height, ShellChrome.Face);
         ShellChrome.Bevel(image, 0, 0, Width, height);
+        string title = choices.Count > 0 ? "CHOOSE A GAME" : "NO GAME FOUND (GAMEFOLDER.TXT)";
         if (font != null)
-            ShellChrome.Label(image, font, choices.Count > 0 ? "CHOOSE A GAME" : "NO GAME FOUND (GAMEFOLDER.TXT)", Margin, (TitleHeight - font.Height) / 2, ShellChrome.Text, true);
+            ShellChrome.Label(image, font, title, Margin, (TitleHeight - font.Height) / 2, ShellChrome.Text, true);
+        var texts = new List<string>();
         for (int row = 0; row <= choices.Count + 1; row++)
         {
             int y = TitleHeight + row * RowHeight;
@@ -120,8 +122,14 @@ public sealed class ShellGamePicker : IShellScreen
             ShellChrome.Bevel(image, Margin, y + 2, Width - Margin * 2, RowHeight - 4);
             string text = row < choices.Count ? Label(choices[row]) : row == choices.Count ? "&Install from disc..." : "&Quit";
             if (font != null) ShellChrome.Label(image, font, text, Margin + 8, y + (RowHeight - font.Height) / 2, ShellChrome.Text, true);
+            texts.Add(text);
         }
         shown = ShellImage.Add(shell.View.Overlay, image, Left, Top, "Game picker");
+        // Without an install's font, the title and the rows are IMGUI labels.
+        if (font != null) return;
+        ShellGuiLabel.Add(shown.gameObject, Left + Margin, Top + (TitleHeight - 20) / 2, title);
+        for (int row = 0; row < texts.Count; row++)
+            ShellGuiLabel.Add(shown.gameObject, Left + Margin + 8, Top + TitleHeight + row * RowHeight + (RowHeight - 20) / 2, texts[row]);
     }
 
     public void Frame(float deltaTime)

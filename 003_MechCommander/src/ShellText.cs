@@ -33,7 +33,9 @@ public static class ShellText
         if (font != null)
             foreach (char c in text)
                 at += font.Draw(image, at, 0, c, colors ?? DefaultColors);
-        return ShellImage.Add(layer, image, x, y, text);
+        var shown = ShellImage.Add(layer, image, x, y, text);
+        if (font == null) ShellGuiLabel.Add(shown.gameObject, x, y, text);
+        return shown;
     }
 
     /// <summary>Text among the screen's art.</summary>

@@ -51,6 +51,22 @@ public class ShellTests
 	}
 
 	[Fact]
+	public void PickerWithNoInstallLabelsItsRowsAndTheTypedPath()
+	{
+		using var run = new ProgramRun();
+		run.Start();
+		run.Frames(2);
+		Assert.Equal(new[] { "NO GAME FOUND (GAMEFOLDER.TXT)", "Install from disc...", "Quit" }, Labels());
+		Mw2Install.Click(run, ShellGamePicker.RowCentre(0));	// Install from disc...
+		run.Input("0 type nodisc");
+		run.Frames(14);
+		Assert.Contains("nodisc_", Labels());
+	}
+
+	/// <summary>The IMGUI labels shown, in the order they were made.</summary>
+	private static string[] Labels() => Object.FindObjectsByType<ShellGuiLabel>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID).Select(l => l.Text).ToArray();
+
+	[Fact]
 	public void QuitFromTheMenuEndsTheProgram()
 	{
 		using var run = Mw2();
