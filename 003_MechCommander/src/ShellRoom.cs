@@ -104,7 +104,7 @@ public sealed class ShellRoom : IShellScreen
         if (hit < 0 || !mouse.LeftPressed) return;
         var door = doors[hit];
         if (door.Campaign >= 0) shell.SelectedCampaign = door.Campaign;
-        // A clan chosen brings its pilot from the roster (the Ghost Bears' pilots are their own).
+        // A clan chosen brings its pilot from the roster (GBL's pilots are its own).
         if (door.Campaign >= 0 && !MechWarriorGames.IsGhostBearsLegacy) PilotRoster.ChooseClan(door.Campaign);
         // The next mission is the pilot's: none when it isn't known, or the trek ended in "Retired".
         if (door.To == ShellMessage.Briefing) shell.Scenario = null;
