@@ -48,7 +48,7 @@ public class MercsCareerTests
 	{
 		var run = new ProgramRun();
 		string folder = Mw2Install.Build(Path.Combine(run.App, "mercs"), MechWarriorGame.Mercs, ("MEK", 6, new[] { ("tst00std.mek", Mek()) }),
-			("BWD", 14, new[] { ("TESTER.BWD", MissionInstall.Mech()) }), ("POLY", 1, new[] { ("BODY.WTB", MissionInstall.Box()) }));
+			("BWD", 14, new[] { ("TESTER.BWD", MissionInstall.Mech()) }), ("POLY", 1, new[] { ("BODY.WTB", MissionInstall.Box()) }), MissionInstall.Sounds);
 		File.WriteAllBytes(Path.Combine(folder, "MEK", "tst01usr.mek"), Mek());
 		foreach (var mission in p_missions) File.WriteAllBytes(Path.Combine(folder, "MISSIONS", mission.Name + ".BWD"), mission.Data);
 		if (p_saved != null)

@@ -24,15 +24,18 @@ internal static class MissionInstall
 			("MEK", 6, new[] { ("TESTMK.MEK", Config()) })
 		};
 		types.AddRange(p_more);
-		// The sounds the mission plays (the catalogue's highest is 328), each one 8-bit sample, unless p_more brings its own.
 		if (!types.Exists(t => t.Tag == "SNDS"))
-			types.Add(("SNDS", 11, Enumerable.Range(1, 328).Select(i => ("S" + i + ".SFL", new byte[] { 128 })).ToArray()));
+			types.Add(Sounds);
 		string install = Mw2Install.Build(Path.Combine(p_app, "mw2"), MechWarriorGame.MW2, types.ToArray());
 		// The install's input map, which the default controls come from: W raises the throttle.
 		File.WriteAllText(Path.Combine(install, "INPUT.MAP"), "drive.throttle.inc {\r\n+ keyboard w\r\n}\r\n");
 		File.WriteAllText(Path.Combine(p_app, "gamefolder.txt"), "last=Classic\r\n" + Mw2Install.Section(MechWarriorGame.MW2, install));
 		return install;
 	}
+
+	/// <summary>The sounds a mission plays (the catalogue's highest is 328), each one 8-bit sample.</summary>
+	internal static readonly (string Tag, int Table, (string Name, byte[] Data)[] Files) Sounds =
+		("SNDS", 11, Enumerable.Range(1, 328).Select(i => ("S" + i + ".SFL", new byte[] { 128 })).ToArray());
 
 	/// <summary>As Build, the mission going by p_names too, and p_bwd beside its records in the BWD
 	/// table (the catalogue looks a name up in a table's first type only): briefings, say.</summary>
@@ -41,7 +44,7 @@ internal static class MissionInstall
 		string install = Build(p_app);
 		var bwd = new[] { ("TESTMSN.BWD", Mission()), ("EN01STAR.BWD", Bwd(Gps(1, false))), ("TESTMECH.BWD", Mech()) }
 			.Concat(p_names.Select(name => (name + ".BWD", Mission()))).Concat(p_bwd).ToArray();
-		Mw2Install.Prj(install, ("BWD", 14, bwd), ("POLY", 1, new[] { ("BODY.WTB", Box()) }), ("MEK", 6, new[] { ("TESTMK.MEK", Config()) }));
+		Mw2Install.Prj(install, ("BWD", 14, bwd), ("POLY", 1, new[] { ("BODY.WTB", Box()) }), ("MEK", 6, new[] { ("TESTMK.MEK", Config()) }), Sounds);
 		return install;
 	}
 

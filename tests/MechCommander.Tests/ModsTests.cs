@@ -20,13 +20,9 @@ public class ModsTests : IDisposable
 	[Fact]
 	public void ListedModsFileIsPlayedInPlaceOfTheArchives()
 	{
-		// The sounds up to the mech's power-up sound (the sim's 247, the catalogue's 248), each one
-		// 8-bit sample at 11025 Hz.
-		var sounds = new (string Name, byte[] Data)[248];
-		for (int i = 0; i < sounds.Length; i++)
-			sounds[i] = ("S" + (i + 1) + ".SFL", new byte[] { 128 });
+		// The install's sounds hold the mech's power-up sound (the sim's 247, the catalogue's 248).
 		string game = Path.Combine(run.App, "game");
-		MissionInstall.Build(game, ("SNDS", 11, sounds));
+		MissionInstall.Build(game);
 		string mods = Path.Combine(run.App, "Mods");
 		foreach ((string mod, int rate) in new[] { ("A", 22050), ("B", 8000) })
 		{
