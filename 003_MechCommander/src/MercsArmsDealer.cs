@@ -25,7 +25,7 @@ public sealed class MercsArmsDealer : MercsScreen
 
     public static void Open(ShellMain shell, int from) {
         MercsArmsDealer d = new MercsArmsDealer(shell);
-        ((MercsScreen)d).Buttons(Buttons, -1, 7);
+        d.Buttons(Buttons, -1, 7);
         // The middle sample is not stored.
         d.click = d.Sample(52, 50, false, false); d.Sample(58, 40, true, true); d.exitSound = d.Sample(56, 40, false, false);
         d.Split(MercsGame.Current);

@@ -170,7 +170,7 @@ public sealed class MercsInstantAction : MercsScreen {
         if (points[0].Chassis >= 0) {
             ia.ShowPicture(points[0].Chassis);
         }
-        ((MercsScreen)ia).Buttons(reworked ? ReworkedButtons : Buttons, -1, 7);
+        ia.Buttons(reworked ? ReworkedButtons : Buttons, -1, 7);
         ia.font = MercsShell.Font(shell, 7);
         ia.Draw();
         ia.Register();

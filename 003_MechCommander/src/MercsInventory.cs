@@ -84,7 +84,7 @@ public sealed class MercsInventory : MercsScreen {
             510, 440, 97);
         // Starts on the mechs tab
         ShellVideo.SetFrame(screen.tabs[0], 1);
-        ((MercsScreen)screen).Buttons(Buttons, -1, 7);
+        screen.Buttons(Buttons, -1, 7);
         screen.exitSound = screen.Sample(0x38, 30, false, false);
         screen.Split(game);
         screen.DrawMechs();

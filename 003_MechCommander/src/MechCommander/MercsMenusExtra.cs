@@ -42,7 +42,7 @@ public sealed class MercsRegistration : MercsScreen
         me.Sample(62, 1, true, true);
         me.acceptPicture = me.Video("oraccp", 510, 441, 33, 0);
         me.Video("rcomstar", 51, 84, 4, 0);
-        ((MercsScreen)me).Buttons(Buttons, -1, 7);
+        me.Buttons(Buttons, -1, 7);
         // The accept stays greyed out until the name is entered
         me.Menu.DisableButton(1);
         me.Menu.DisableButton(0);
@@ -217,7 +217,7 @@ public sealed class MercsContracts : MercsScreen
         me.Sample(60, 30, true, true);
         me.exitSound = me.Sample(56, 50, false, false);
         me.flip = me.Sample(52, 50, false, false);
-        ((MercsScreen)me).Buttons(Buttons, -1, 7);
+        me.Buttons(Buttons, -1, 7);
         me.next = ShellVideo.PlayInFreeSlot("ocbcn", 138, 391, Background);
         me.previous = ShellVideo.PlayInFreeSlot("ocbcp", 47, 389, Background);
         me.acceptPicture = ShellVideo.PlayInFreeSlot("ocbca", 409, 440, Background);
@@ -488,7 +488,7 @@ public sealed class MercsNews : MercsScreen
         var game = MercsGame.Current;
         var me = new MercsNews(shell);
         ((MercsScreen)me).Background(Background);
-        ((MercsScreen)me).Buttons(Buttons, -1, 7);
+        me.Buttons(Buttons, -1, 7);
         me.Menu.DisableButton(1);
         me.page = MercsText.Page(shell, MercsText.Expand(game.News), 11,
             MercsShell.Colors(17), 34, 67, 429, 378);
