@@ -21,7 +21,20 @@ namespace Demech2
         SetWeaponGroup,
         ToggleAms,
         AutoEject,
-        StarOrder
+        StarOrder,
+        // The names the pilot's side gives the same commands.
+        PowerOn = PowerUp,
+        PowerOff = PowerDown,
+        Masc = ToggleMasc,
+        PunchIn = PunchInAutoHeading,
+        ShutdownOverride = OverrideShutdown,
+        KeepTarget = ResetTargeting,
+        // Dropping the target is the one targeting command there is.
+        DropCheck = ResetTargeting,
+        SelectWeaponGroup = SetWeaponGroup,
+        SetAutoEject = AutoEject,
+        PorAutoEject = AutoEject,
+        OrderSquad = StarOrder
     }
 
     /// <summary>Sim inputs sampled by the cockpit.</summary>

@@ -682,22 +682,22 @@ public sealed class MechPilot : MonoBehaviour, ICockpitMech, IMechHost
     {
         switch (p_command)
         {
-            case PilotCommand.PowerUp:
+            case PilotCommand.PowerOn:
                 Sim.m_powerRequest = 1;
                 break;
-            case PilotCommand.PowerDown:
+            case PilotCommand.PowerOff:
                 Sim.m_powerRequest = -1;
                 break;
             case PilotCommand.Jettison:
                 Sim.m_jettisonAmmoRequested = true;
                 break;
-            case PilotCommand.ToggleMasc:
+            case PilotCommand.Masc:
                 Sim.m_toggleMascRequested = true;
                 break;
-            case PilotCommand.OverrideShutdown:
+            case PilotCommand.ShutdownOverride:
                 Sim.m_overrideShutdownRequested = true;
                 break;
-            case PilotCommand.PunchInAutoHeading:
+            case PilotCommand.PunchIn:
                 Sim.m_punchInRequested = true;
                 break;
             case PilotCommand.FeetToTorso:
@@ -706,17 +706,17 @@ public sealed class MechPilot : MonoBehaviour, ICockpitMech, IMechHost
             case PilotCommand.Eject:
                 Sim.EjectPlayer(true);
                 break;
-            case PilotCommand.ResetTargeting:
-                // Bit 4096 on the target id (TargetClass.None) drops the target.
+            case PilotCommand.KeepTarget:
+                // Bit 4096 on the target id marks the target as kept.
                 Sim.m_targetInfo.m_target |= 4096;
                 break;
-            case PilotCommand.SetWeaponGroup:
+            case PilotCommand.SelectWeaponGroup:
                 Mech.SetSelectedWeaponGroup(Sim, p_arg);
                 break;
             case PilotCommand.ToggleAms:
                 EditionMechWeapons.ToggleAms(Sim);
                 break;
-            case PilotCommand.AutoEject:
+            case PilotCommand.SetAutoEject:
                 // the mech's synced setting in a network match; the global
                 // setting otherwise
                 if (CombatSession.NetRules) Sim.m_autoEject = p_arg != 0;
@@ -724,7 +724,7 @@ public sealed class MechPilot : MonoBehaviour, ICockpitMech, IMechHost
                 break;
             // the squad radio orders: the low byte is the order, the high
             // byte its signed argument
-            case PilotCommand.StarOrder:
+            case PilotCommand.OrderSquad:
                 // For example, an argument of 0xFE05 runs order 5 with argument -2.
                 SquadRadio.RunOrderFor(this, p_arg & 0xff, (sbyte)(p_arg >> 8));
                 break;

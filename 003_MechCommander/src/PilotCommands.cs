@@ -43,7 +43,7 @@ public static class PilotCommands
     {
         // Under match rules the global flag is set here as well as being issued.
         if (CombatSession.NetRules) SimMain.g_autoEject = p_on;
-        Issue(PilotCommand.AutoEject, p_on ? 1 : 0);
+        Issue(PilotCommand.PorAutoEject, p_on ? 1 : 0);
     }
 
     /// <summary>Everything issued since the last drain; one microstep's remote copies.</summary>

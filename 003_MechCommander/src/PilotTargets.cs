@@ -15,7 +15,7 @@ public static class PilotTargets
 
     public static void Drop()
     {
-        PilotCommands.Issue(PilotCommand.ResetTargeting, 0);
+        PilotCommands.Issue(PilotCommand.DropCheck, 0);
     }
 
     /// The local mech's target index when it is of the asked kind, -1 otherwise.
