@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
+using Audio = Demech2.Audio;
+using SoundConfig = Demech2.Audio;
 
 /// <summary>
 /// Makes the next play start from a clean slate.
@@ -20,7 +22,8 @@ public static class GameReset
     nameof(GameFiles),
     nameof(AudioConfig),
     nameof(GraphicsConfig),
-    nameof(Demech2.Audio),
+    nameof(SoundConfig),
+    nameof(Audio),
     nameof(Demech2.SystemSettings),
     nameof(EnhancedView),
     nameof(DisplayBrightness),
