@@ -11,7 +11,7 @@ namespace Demech2
         // Flag 32 with the team's m_teamsReached bit is what objectives count as reached.
         TargetInspectable = 0x20,
         // Not fixed by the code; the same bits as in PlayerFlags.
-        Detected = 0x40,
+        Detected = 0x1000,
         NoRangeLimit = 0x80,
         TargetMasked = 0x100
     }
