@@ -1466,10 +1466,11 @@ namespace Demech2
             }
             if (!hasStarMate)
             {
-                // Items[ItemCount] is the hidden 8th row, "NOT AVAILABLE", which sits past the 7
-                // shown items. The page then shrinks to that row and exit.
-                p_page.Items[0] = p_page.Items[p_page.ItemCount].Copy();
-                p_page.Items[1] = p_page.Items[p_page.ItemCount - 1].Copy();
+                // Items[7] is the hidden 8th row, "NOT AVAILABLE", which sits past the 7 shown
+                // items. The page then shrinks to that row and exit; the page is a subpage of the
+                // command computer and a menu's root too, so this runs twice.
+                p_page.Items[0] = p_page.Items[7].Copy();
+                p_page.Items[1] = p_page.Items[6].Copy();
                 p_page.ItemCount = 2;
             }
             return true;

@@ -216,7 +216,6 @@ public sealed class WorldScene : MonoBehaviour
             AiScripts.LoadAIScripts(t_id => t_scriptPrj == null
                 ? null : PrjCache.Resource(t_scriptPrj, "AIT", t_id));
 
-            SimMenus.FirstMenu();
             if (GameplayOptions.NonStandard)
             {
                 Debug.Log("WorldScene: non-standard gameplay: "
@@ -265,6 +264,8 @@ public sealed class WorldScene : MonoBehaviour
                 t_driver = NetMatchDriver.Begin(gameObject, world);
             }
             StarOrders.FirstAI();
+            // The command pages are prepared once the star's slots are filled.
+            SimMenus.FirstMenu();
             List<Transform> t_targets = new List<Transform>();
             foreach (Player o_player in world.Players)
             {
