@@ -112,7 +112,23 @@ public sealed class MfdCockpit : Demech2.Cockpit
 
     public override bool RunGameKey(int p_action)
     {
-        // The panel has no keys beyond the game keys.
+        switch (p_action)
+        {
+            case 4:
+                // The rear view turns the head about and back; the "front" cheat keeps it ahead.
+                bool rear = InputMap.Get("head.yaw") == 0 && !Host.Cockpit.FrontViewForRear;
+                InputMap.Set("head.yaw", rear ? 180 * 65536 : 0);
+                return true;
+            case 5:
+                // The down view tilts the head as far down as a glance, and back.
+                InputMap.Set("head.pitch", InputMap.Get("head.pitch") == 0 ? 40 * 65536 : 0);
+                return true;
+            case 11:
+                // The track view watches the own mech from outside.
+                Eyepoint.SetViewMode(ViewMode.FixedWatchingTarget);
+                Eyepoint.CycleTrackedPlayer(false, true);
+                return true;
+        }
         return false;
     }
 
