@@ -31,6 +31,8 @@ namespace Demech2
         public ICockpitMech Mech { get; }
         public bool ShowObjectives { get; set; }
         public bool ShowHud { get; set; } = true;
+        /// <summary>The head's yaw and pitch, in 16.16 degrees, that a view key holds; zero for none.</summary>
+        public Vector2Int HeldLook { get; protected set; }
         /// <summary>Damage to the radar panel; 1 or more keeps infrared off.</summary>
         public int RadarDamage { get; protected set; }
 

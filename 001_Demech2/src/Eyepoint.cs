@@ -212,6 +212,12 @@ namespace Demech2
             {
                 InputMap.Set("head.pitch", 40 * 65536);
             }
+            else if (Cockpit.Current != null && Cockpit.Current.HeldLook != Vector2Int.zero)
+            {
+                // The rear and down views hold the head turned, whatever the look axes hold.
+                InputMap.Set("head.yaw", Cockpit.Current.HeldLook.x);
+                InputMap.Set("head.pitch", Cockpit.Current.HeldLook.y);
+            }
             else if (!m_glanceReleased)
             {
                 InputMap.Set("head.yaw", 0);

@@ -116,12 +116,15 @@ public sealed class MfdCockpit : Demech2.Cockpit
         {
             case 4:
                 // The rear view turns the head about and back; the "front" cheat keeps it ahead.
-                bool rear = InputMap.Get("head.yaw") == 0 && !Host.Cockpit.FrontViewForRear;
-                InputMap.Set("head.yaw", rear ? 180 * 65536 : 0);
+                HeldLook = HeldLook.x == 0 && !Host.Cockpit.FrontViewForRear ? new Vector2Int(180 * 65536, 0) : Vector2Int.zero;
+                InputMap.Set("head.yaw", HeldLook.x);
+                InputMap.Set("head.pitch", HeldLook.y);
                 return true;
             case 5:
                 // The down view tilts the head as far down as a glance, and back.
-                InputMap.Set("head.pitch", InputMap.Get("head.pitch") == 0 ? 40 * 65536 : 0);
+                HeldLook = HeldLook.y == 0 ? new Vector2Int(0, 40 * 65536) : Vector2Int.zero;
+                InputMap.Set("head.yaw", HeldLook.x);
+                InputMap.Set("head.pitch", HeldLook.y);
                 return true;
             case 11:
                 // The track view watches the own mech from outside.
