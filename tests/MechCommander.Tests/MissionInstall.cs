@@ -48,6 +48,91 @@ internal static class MissionInstall
 		return install;
 	}
 
+	/// <summary>An install like Build's whose mission is PLAYMSN: the player's star, PLAYSTAR, holds
+	/// the player and a mate (AI 2), both in ARMEDMK (TESTMK with one type-10 weapon on hardpoint 0, which TESTMECH's body holds); EN02STAR stands an
+	/// enemy under AI 2 that the mission marks seen (options 4096). The HUD fonts are the shell's. AIT 1 to 9 are one script that
+	/// sends an AI mech from the state its star's objective gives it to attack an enemy, and knows the shutdown state. INPUT.MAP binds W to
+	/// the throttle, D to the steer, F to fire and T to lock the nearest.</summary>
+	internal static string BuildPlay(string p_app)
+	{
+		// Four state blocks: idle (0) and rest (10), the states a star's objective hands out, with
+		// one rule each, attack (3) and shutdown (11) with none. The rule: message 4 on the enemy
+		// selector, a plain transition, state 3 on the target found.
+		byte[] script = new byte[18 + 2 * 12];
+		new short[] { 4, 0, 1, 10, 1, 3, 0, 11, 0 }.Select(BitConverter.GetBytes).SelectMany(b => b).ToArray().CopyTo(script, 0);
+		for (int at = 18; at < script.Length; at += 12)
+		{
+			new short[] { 4, 0x4201, 0 }.Select(BitConverter.GetBytes).SelectMany(b => b).ToArray().CopyTo(script, at);
+			BitConverter.GetBytes((short)3).CopyTo(script, at + 7);
+			BitConverter.GetBytes((short)37).CopyTo(script, at + 9);
+		}
+		string install = Mw2Install.Build(Path.Combine(p_app, "mw2"), MechWarriorGame.MW2,
+			("BWD", 14, new[] { ("PLAYMSN.BWD", PlayMission()),
+				("PLAYSTAR.BWD", Bwd(Gps(0, true, 0, 0, "ARMEDMK", "PLAYER"), Gps(0, false, 2, 0, "ARMEDMK", "MATE"))), ("EN02STAR.BWD", Bwd(Gps(1, true, 2, 4096, "TESTMK", "ENEMY"), EnemyTable())), ("TESTMECH.BWD", Mech(Chunk("POFO", 12, w => { w.Write((short)1); w.Write((short)0); }))) }),
+			("POLY", 1, new[] { ("BODY.WTB", Box()) }),
+			("MEK", 6, new[] { ("TESTMK.MEK", Config()), ("ARMEDMK.MEK", Armed(1000)) }),
+			("AIT", 15, Enumerable.Range(1, 9).Select(i => ("AI" + i + ".AIT", script)).ToArray()),
+			("FONT", 16, Enumerable.Range(1, 3).Select(i => ("HUD" + i + ".FNT", Mw2Install.Font())).ToArray()), Sounds);
+		File.WriteAllText(Path.Combine(p_app, "gamefolder.txt"), "last=Classic\r\n" + Mw2Install.Section(MechWarriorGame.MW2, install));
+		// Difficulty: splash and collision damage and heat tracking on, medium skill.
+		File.WriteAllBytes(Path.Combine(install, "MW2DIF.CFG"), new byte[] { 0, 0, 1, 1, 1, 1 });
+		File.WriteAllText(Path.Combine(install, "INPUT.MAP"), "drive.throttle.inc {\r\n+ keyboard w\r\n}\r\n"
+			+ "drive.steer.inc {\r\n+ keyboard d\r\n}\r\narms.fire {\r\n+ keyboard f\r\n}\r\nlock.nearest {\r\n+ keyboard t\r\n}\r\nhead.yaw.inc {\r\n+ keyboard l\r\n}\r\n");
+		return install;
+	}
+
+	/// <summary>TESTMSN with PLAYSTAR's units in place of its player, EN02STAR in place of EN01STAR.</summary>
+	private static byte[] PlayMission()
+	{
+		byte[] mission = Mission();
+		int gps = Find(mission, Encoding.ASCII.GetBytes("GPS"));
+		byte[] include = Chunk("INCL", 20, w => { w.Write((short)-1); w.Write(Field("PLAYSTAR", 10)); });
+		byte[] play = mission.Take(12).Concat(include).Concat(mission.Skip(12).Take(gps - 12)).Concat(mission.Skip(gps + 100)).ToArray();
+		Encoding.ASCII.GetBytes("EN02STAR").CopyTo(play, Find(play, Encoding.ASCII.GetBytes("EN01STAR")));
+		Encoding.ASCII.GetBytes("EN02STAR").CopyTo(play, Find(play, Encoding.ASCII.GetBytes("EN01STAR")));
+		BitConverter.GetBytes(play.Length).CopyTo(play, 4);
+		return play;
+	}
+
+	/// <summary>Star 1's table: TESTMSN's, destroying what PLAYSTAR places.</summary>
+	private static byte[] EnemyTable()
+	{
+		byte[] mission = Mission();
+		byte[] table = mission.Skip(Find(mission, Encoding.ASCII.GetBytes("MTBL"))).Take(189).ToArray();
+		BitConverter.GetBytes(1).CopyTo(table, 8);
+		Field("PLAYSTAR", 9).CopyTo(table, Find(table, Encoding.ASCII.GetBytes("EN01STAR")));
+		return table;
+	}
+
+	private static int Find(byte[] p_data, byte[] p_part)
+	{
+		for (int i = 0; i + p_part.Length <= p_data.Length; i++)
+			if (p_data.Skip(i).Take(p_part.Length).SequenceEqual(p_part)) return i;
+		return -1;
+	}
+
+	/// <summary>A unit of TESTMECH with p_config (TESTMK is MEK 1, ARMEDMK 2): team, leader, AI mode and options as given.</summary>
+	private static byte[] Gps(int p_team, bool p_leader, int p_ai, int p_options, string p_config, string p_name)
+	{
+		return Chunk("GPS", 100, w =>
+		{
+			w.Write((short)-1); w.Write((short)(p_config == "ARMEDMK" ? 2 : 1));
+			w.Write(new byte[] { (byte)p_team, (byte)(p_leader ? 1 : 0), (byte)p_ai, 0 });
+			w.Write(new byte[16]);
+			w.Write((short)6); w.Write((short)p_options);
+			w.Write(Field("TESTMECH", 9)); w.Write(Field(p_config, 9));
+			w.Write(Field(p_name, 22)); w.Write(Field("", 22));
+		});
+	}
+
+	/// <summary>TESTMK's config with one weapon of the id given, on hardpoint 0, without ammo.</summary>
+	private static byte[] Armed(int p_weapon)
+	{
+		byte[] data = Config().Concat(BitConverter.GetBytes(p_weapon)).Concat(new byte[4]).ToArray();
+		BitConverter.GetBytes(1).CopyTo(data, 16);
+		return data;
+	}
+
 	private static byte[] Mission()
 	{
 		return Bwd(

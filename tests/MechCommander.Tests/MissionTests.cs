@@ -116,3 +116,87 @@ public class MissionTests : IDisposable
 		Assert.Contains(File.ReadAllLines(saved), p_line => p_line.StartsWith("Lux"));
 	}
 }
+
+/// <summary>
+/// PLAYMSN (MissionInstall.BuildPlay) as the program plays it with the shipped tables: the
+/// player's keys steer, fire, lock and look; the AI mechs take their scripts; a star order
+/// reaches the mate.
+/// </summary>
+[Collection("PlayerHost")]
+public class MissionPlayTests : IDisposable
+{
+	private readonly ProgramRun run = new ProgramRun();
+
+	public MissionPlayTests()
+	{
+		MissionInstall.BuildPlay(run.App);
+		run.Start(WorldScene.Scene);
+		SimHandoff.Write("PLAYMSN");
+		Assert.True(run.Until(() => CombatSession.World != null && !SimLoop.Loading, 6000));
+		Assert.True(run.Until(() => SimMain.g_mechPoweredUp, 900));
+	}
+
+	public void Dispose() => run.Dispose();
+
+	[Fact]
+	public void SteerKeyHeldTurnsThePlayersMech()
+	{
+		int heading = SimMain.MechOf(0).m_heading;
+		run.Input("0 hold D 400");
+		run.Frames(400);
+		// Headings are 16.16 degrees: more than 10 degrees of turn.
+		int turned = Math.Abs(SimMain.MechOf(0).m_heading - heading) % (360 << 16);
+		Assert.True(turned > 10 << 16, "turned " + turned / 65536f + " degrees");
+	}
+
+	[Fact]
+	public void FiredWeaponHeatsTheMechAndDamagesTheEnemy()
+	{
+		Mech player = SimMain.MechOf(0), enemy = SimMain.MechOf(2);
+		// The shot pool's one slot of type 0, with a plain object to show (the mission places none).
+		Shots.g_shots[0].m_object = new SimShapeObject(new GameObject("Shot").transform, Vector3.zero, 0f);
+		Shots.g_shots[0].m_type = 0;
+		int armor = enemy.m_config.m_sections[1].m_armor[0];
+		run.Input("0 hold F 60");
+		Assert.True(run.Until(() => player.m_heat > 0, 60));
+		Assert.True(run.Until(() => enemy.m_config.m_sections[1].m_armor[0] < armor, 120));
+	}
+
+	[Fact]
+	public void EnemyAiTakesItsScriptAndMoves()
+	{
+		Mech enemy = SimMain.MechOf(2);
+		Vector3 start = enemy.ObjectPosition;
+		Assert.True(run.Until(() => enemy.m_aiState == Mech.c_aiStateAttack, 600));
+		Assert.True(run.Until(() => enemy.ObjectPosition != start, 900));
+	}
+
+	[Fact]
+	public void LockKeyLocksTheEnemyInView()
+	{
+		run.Input("0 key T");
+		run.Frames(12);
+		Assert.Equal(2 | Mech.c_aiTargetPlayer, SimMain.MechOf(0).m_targetInfo.m_target);
+	}
+
+	[Fact]
+	public void RearViewKeyTurnsTheViewAbout()
+	{
+		GameKeys.RunGameKey(4);
+		run.Frames(30);
+		Assert.Equal(180 << 16, InputMap.Get("head.yaw"));
+	}
+
+	[Fact]
+	public void StarOrderFromTheCommandMenuReachesTheMate()
+	{
+		Mech mate = SimMain.MechOf(1);
+		Assert.True(run.Until(() => mate.m_aiState == Mech.c_aiStateAttack, 600));
+		// Command point 2's page: status, the five orders, exit; its digit keys pick a row, and 5
+		// is Shutdown.
+		GameKeys.RunGameKey(67);
+		run.Input("4 key Digit5");
+		run.Frames(8);
+		Assert.True(run.Until(() => mate.m_aiState == Mech.c_aiStateShutdown, 120));
+	}
+}

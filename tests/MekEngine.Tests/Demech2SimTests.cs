@@ -154,6 +154,42 @@ namespace MekEngine.Tests
         }
 
         [Fact]
+        public void CommandPageOfAMateWithoutScriptOffersNoOrders()
+        {
+            World world = NewWorld(0);
+            Host.Cockpit = Fake.Of<ICockpitHost>();
+            AddMech(world, 0, 0, 0);
+            // Point 2 takes orders; point 3 is in AI state 12, so its page, prepared as the command
+            // computer's subpage and again as menu 8's root, shows only "NOT AVAILABLE" and exit.
+            for (int slot = 1; slot < 3; slot++)
+            {
+                Mech mate = AddMech(world, 0, slot * 3000, 2);
+                mate.m_player.m_slot = slot;
+                mate.m_aiState = slot == 1 ? Mech.c_aiStateAttack : Mech.c_aiStateDead;
+            }
+
+            // The menus' tables, as plain as FirstMenu reads them.
+            FieldInfo lance = typeof(SimTables).GetField("s_lanceMenu", BindingFlags.NonPublic | BindingFlags.Static);
+            FieldInfo credits = typeof(SimTables).GetField("s_creditPages", BindingFlags.NonPublic | BindingFlags.Static);
+            lance.SetValue(null, new LanceMenuFile { formations = new string[6], orders = new string[8], slotStates = new string[14], startingOrders = new int[8] });
+            credits.SetValue(null, new CreditPage[0]);
+            try
+            {
+                SimMenus.FirstMenu();
+                var definitions = (SimMenus.Definition[])typeof(SimMenus)
+                    .GetField("s_definitions", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                SimMenus.Page point3 = definitions[MenuId.Options].RootPage;
+                Assert.Equal(2, point3.ItemCount);
+                Assert.Equal("NOT AVAILABLE", point3.Items[0].Text);
+            }
+            finally
+            {
+                lance.SetValue(null, null);
+                credits.SetValue(null, null);
+            }
+        }
+
+        [Fact]
         public void ViewKeysWatchOwnMechThenCyclePlayers()
         {
             World world = NewWorld(1);
