@@ -80,7 +80,9 @@ public class MissionTests : IDisposable
 	[Fact]
 	public void ThrottleKeyHeldWalksThePlayersMech()
 	{
-		Assert.True(run.Until(() => SimMain.g_mechPoweredUp, 900));
+		// The mech's own power state: g_mechPoweredUp may still hold an earlier run's until the
+		// mission begins.
+		Assert.True(run.Until(() => SimMain.MechOf(0).PowerState == 2, 900));
 		Vector3 start = SimMain.MechOf(0).ObjectPosition;
 		run.Input("0 hold W 120");
 		run.Frames(120);
@@ -133,7 +135,8 @@ public class MissionPlayTests : IDisposable
 		run.Start(WorldScene.Scene);
 		SimHandoff.Write("PLAYMSN");
 		Assert.True(run.Until(() => CombatSession.World != null && !SimLoop.Loading, 6000));
-		Assert.True(run.Until(() => SimMain.g_mechPoweredUp, 900));
+		// The mech's own power state, as g_mechPoweredUp may still hold an earlier run's.
+		Assert.True(run.Until(() => SimMain.MechOf(0).PowerState == 2, 900));
 	}
 
 	public void Dispose() => run.Dispose();
@@ -174,7 +177,7 @@ public class MissionPlayTests : IDisposable
 	[Fact]
 	public void LockKeyLocksTheEnemyInView()
 	{
-		run.Input("0 key T");
+		run.Input("0 hold T 12");
 		run.Frames(12);
 		Assert.Equal(2 | Mech.c_aiTargetPlayer, SimMain.MechOf(0).m_targetInfo.m_target);
 	}
