@@ -8,8 +8,9 @@ using UnityEngine.InputSystem;
 /// <summary>Lockstep simulation (docs/gameplay-specs/lockstep-sim.md). Every pilot's input,
 /// single player included, is captured, routed and applied in whole-microstep bundles through
 /// SimLoop, in SimClock's time.  Which bundle a machine waits for is the mode's business, not
-/// a one-size scheme: the host waits for none (pilots who don't answer in time repeat their
-/// last input); joiners and replays run the bundles the host captured, in order.</summary>
+/// a one-size scheme: the host runs a step once every pilot still in the game has sent its
+/// input for it, so a faster machine never runs ahead of a slower one's input; joiners and
+/// replays run the bundles the host captured, in order.</summary>
 public static class Lockstep
 {
     /// <summary>
@@ -146,7 +147,7 @@ public static class Lockstep
                 // Until the mission has built, no step runs and the clock follows the step count
                 // so no debt builds up before the first step.
                 if (!Running) { SimClock.FollowSteps(); break; }
-                while (SimClock.StepDue && steps++ < MaxStepsPerFrame)
+                while (SimClock.StepDue && steps++ < MaxStepsPerFrame && InputsArrived(NextStep))
                     HostStep();
                 // Debt past the cap is dropped rather than caught up later.
                 SimClock.DropBacklog();
@@ -223,6 +224,21 @@ public static class Lockstep
         // Record clients are told before the bundle runs, so they echo it exactly as executed.
         BundleBuilt?.Invoke(bundle);
         Execute(bundle);
+    }
+
+    /// <summary>
+    /// Every remote pilot still in the game has sent its input for p_step; the first Delay steps
+    /// have none to wait for.
+    /// </summary>
+    static bool InputsArrived(int p_step)
+    {
+        if (p_step < Delay) return true;
+        for (int s = 0; s < SlotPlayers.Length; s++)
+        {
+            if (SlotPlayers[s] < 0 || s == LocalSlot || s_leftDone.Contains(s) || s_leftNow.Contains(s)) continue;
+            if (!s_pending.TryGetValue(s, out var steps) || !steps.ContainsKey(p_step)) return false;
+        }
+        return true;
     }
 
     /// <summary>

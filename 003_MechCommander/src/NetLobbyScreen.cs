@@ -53,7 +53,9 @@ public sealed class NetLobbyScreen : IShellScreen
     /// <summary>The match is over: its results, then the lobby again.</summary>
     public static void AfterMatch(ShellMain shell)
     {
-        if (NetMatch.Results != null) NetMatch.Results.Show(() => shell.Register(Open(shell)));
+        var results = NetMatch.Results;
+        NetMatch.Results = null;
+        if (results != null) results.Show(() => shell.Register(Open(shell)));
         else shell.Register(Open(shell));
     }
 
@@ -70,6 +72,8 @@ public sealed class NetLobbyScreen : IShellScreen
         var mouse = shell.Mouse;
         if (!mouse.LeftPressed || mouse.X < Left + Margin || mouse.X >= Left + Width - Margin || mouse.Y < Top + TitleHeight) return;
         int row = (mouse.Y - Top - TitleHeight) / RowHeight;
+        // The slot's chassis comes from the catalogue, which the shell opens on first use.
+        _ = shell.Prj;
         var me = new NetLobby.MatchSlot { ChassisKey = StarState.ChassisOf(MechWarriorGames.Current).FirstOrDefault().Name };
         int port = PlayerPrefs.GetInt("Net.Port", DefaultPort);
         try

@@ -31,7 +31,7 @@ public static class NetMatch
     public static NetLobby Lobby => NetLobby.Current;
 
     /// <summary>The last match's results, which the shell shows when it comes back.</summary>
-    public static NetResults Results { get; private set; }
+    public static NetResults Results { get; internal set; }
 
     /// <summary>A match is being played.</summary>
     public static bool Active => Lobby != null && Lobby.State == NetLobby.Phase.InMatch;
@@ -80,13 +80,19 @@ public static class NetMatch
         return player != null ? player.m_index : -1;
     }
 
-    /// <summary>The match is over here: the results go to the log and the shell, the lobby stands
-    /// again and the shell comes back.</summary>
-    public static void Return()
+    /// <summary>The match is over here: the host's end goes to every joiner, a joiner's going is
+    /// its leaving; the results (of p_lobby's match when the lobby has closed) go to the log and
+    /// the shell, the lobby stands again and the shell comes back.</summary>
+    public static void Return(NetLobby p_lobby = null)
     {
-        NetLobby lobby = Lobby;
+        NetLobby lobby = p_lobby ?? Lobby;
         if (lobby != null)
         {
+            if (lobby.Hosting)
+                lobby.Broadcast(new NetProtocol.Writer(NetProtocol.PeerMsg.End).U32((uint)Lockstep.NextStep)
+                    .U32((uint)CombatSession.Career.Winner).ToArray());
+            else
+                lobby.Send(new NetProtocol.Writer(NetProtocol.PeerMsg.Left).ToArray());
             NetResults results = Results = NetResults.Capture(lobby.Match, lobby.MatchTeamMode);
             if (results != null)
             {

@@ -23,6 +23,10 @@ public sealed class NetMatchDriver : MonoBehaviour
     private static int[] s_lastInput = Array.Empty<int>();
     /// <summary>Respawns to run after a step: the step and the slots.</summary>
     private static readonly List<(int Step, int Slots)> s_respawns = new List<(int, int)>();
+    /// <summary>The winner every machine names: the first win the host hears of; -1 until then.</summary>
+    private static int s_winner = -1;
+    /// <summary>A joiner: the step the host's match ended at, once heard; -1 until then.</summary>
+    private static int s_endStep = -1;
 
     private readonly HashSet<int> loaded = new HashSet<int>();
 
@@ -34,6 +38,7 @@ public sealed class NetMatchDriver : MonoBehaviour
         s_slotPlayers = Array.Empty<int>();
         s_lastInput = Array.Empty<int>();
         s_respawns.Clear();
+        s_winner = s_endStep = -1;
     }
 
     /// <summary>Every machine has built its world and the steps run.</summary>
@@ -85,6 +90,7 @@ public sealed class NetMatchDriver : MonoBehaviour
     {
         s_lobby = NetMatch.Lobby;
         s_respawns.Clear();
+        s_winner = s_endStep = -1;
         IList<NetLobby.MatchSlot> match = s_lobby.Match;
         s_slotPlayers = new int[match.Count];
         s_lastInput = new int[match.Count];
@@ -133,11 +139,18 @@ public sealed class NetMatchDriver : MonoBehaviour
         {
             Debug.LogWarning("NetMatchDriver: the match's connection is gone");
             s_lobby = null;
-            NetMatch.Return();
+            NetMatch.Return(lobby);
             return;
         }
         while (lobby.TryReceive(out int from, out NetProtocol.Reader r))
             Take(lobby, from, r);
+        // The host's match is over: it ends here too once this machine has run its steps.
+        if (s_endStep >= 0 && Lockstep.NextStep >= s_endStep)
+        {
+            s_endStep = -1;
+            NetMatch.Return();
+            return;
+        }
         if (!Begun && lobby.Hosting)
         {
             for (int slot = 0; slot < lobby.Match.Count; slot++)
@@ -183,6 +196,14 @@ public sealed class NetMatchDriver : MonoBehaviour
                 break;
             case NetProtocol.PeerMsg.Success:
                 int winner = (int)p_r.U32();
+                // The host keeps the first win it hears of and answers a later one with it; a
+                // joiner takes the host's word.
+                if (p_lobby.Hosting && s_winner >= 0)
+                {
+                    p_lobby.SendTo(p_from, new NetProtocol.Writer(NetProtocol.PeerMsg.Success).U32((uint)s_winner).ToArray());
+                    break;
+                }
+                s_winner = winner;
                 CombatSession.Career.Winner = winner;
                 if (p_lobby.Hosting)
                     for (int slot = 0; slot < p_lobby.Match.Count; slot++)
@@ -205,17 +226,34 @@ public sealed class NetMatchDriver : MonoBehaviour
             case NetProtocol.PeerMsg.SoccerEvent:
                 SoccerMatch.OnEvent(p_r);
                 break;
+            case NetProtocol.PeerMsg.End:
+                int end = (int)p_r.U32(), named = (int)p_r.U32();
+                if (!p_r.Ok || p_lobby.Hosting)
+                    break;
+                s_endStep = end;
+                s_winner = named;
+                CombatSession.Career.Winner = named;
+                break;
         }
     }
 
-    /// <summary>This machine's star won: the others hear whose.</summary>
+    /// <summary>This machine's star won: the others hear whose. A win the host already heard of
+    /// stands, this machine's own gives way to it.</summary>
     public static void SendSuccessMsg()
     {
         if (s_lobby == null)
             return;
+        if (s_winner >= 0)
+        {
+            CombatSession.Career.Winner = s_winner;
+            return;
+        }
         byte[] message = new NetProtocol.Writer(NetProtocol.PeerMsg.Success).U32((uint)SimMain.g_localPlayerId).ToArray();
         if (s_lobby.Hosting)
+        {
+            s_winner = SimMain.g_localPlayerId;
             s_lobby.Broadcast(message);
+        }
         else
             s_lobby.Send(message);
     }

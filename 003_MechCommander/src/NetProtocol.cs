@@ -25,6 +25,7 @@ public static class NetProtocol
         Respawn,            // host: step, slot mask; joiner: a request for its own slot
         SoccerBall,
         SoccerEvent,
+        End,                // host: the match is over: the step it ended at, the winner
     }
 
     /// <summary>The first kind the lobby hands on to the match.</summary>

@@ -173,7 +173,7 @@ public sealed class ShellMain : MonoBehaviour
             MercsShell.Boot(this);
             return;
         }
-        if (NetMatch.Lobby != null)
+        if (NetMatch.Lobby != null || NetMatch.Results != null)
         {
             NetLobbyScreen.AfterMatch(this);
             return;

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Demech2;
 using UnityEngine;
@@ -98,5 +100,145 @@ public class NetMatchTests : IDisposable
 		Assert.Equal(built, ran);
 		Assert.True(Until(() => { HostTakes(); return inputs.Count == 10; }));
 		Assert.Equal(new[] { 2, 3, 4, 5, 6, 7, 8, 9, 10, 11 }, new SortedSet<int>(inputs.Keys));
+	}
+}
+
+/// <summary>A match between two programs on this machine's loopback, each over its own install
+/// of two animated chassis and a match map: the host is played here, the joiner is the player
+/// in a process of its own. Each peer opens the lobby from the main menu and holds its throttle
+/// key; the host leaves the match.</summary>
+[Collection("PlayerHost")]
+public class NetMatchProgramTests : IDisposable
+{
+	private readonly ProgramRun run = new ProgramRun();
+	private readonly string joinerApp;
+	private readonly StringBuilder joinerLog = new StringBuilder();
+	private System.Diagnostics.Process joiner;
+
+	public NetMatchProgramTests() => joinerApp = Path.Combine(run.App, "joiner");
+
+	public void Dispose()
+	{
+		if (joiner != null && !joiner.HasExited)
+			joiner.Kill();
+		joiner?.Dispose();
+		NetLobby.Current?.Leave();
+		run.Dispose();
+	}
+
+	/// <summary>An install in p_app/mw2: chassis TESTMECH and TSTBMECH (the box with a motion
+	/// record and a reel task) with their stock configs, and TESTSCN1, a map taking in stars 0 and 1
+	/// and no objective table; W raises the throttle. The preferences name p_port and record movies.</summary>
+	private static string Install(string p_app, int p_port)
+	{
+		byte[] mech = MissionInstall.Mech(MissionInstall.Chunk("ANIM", 20, a => a.Write((short)-1)),
+			MissionInstall.Chunk("TSK", 24, t => { t.Write((short)3); t.Write(0); t.Write(MissionInstall.Field("1;0,1,0", 10)); }));
+		// 50 tons, 64 kph, no weapons; each section 20 points of armour front and back and 10 of structure.
+		byte[] config = new byte[24 + 8 * 40];
+		BitConverter.GetBytes(50).CopyTo(config, 0);
+		BitConverter.GetBytes(64).CopyTo(config, 4);
+		for (int i = 0; i < 8; i++)
+			foreach ((int at, int points) in new[] { (0, 20), (4, 20), (8, 10) })
+				BitConverter.GetBytes(points).CopyTo(config, 24 + i * 40 + at);
+		byte[] map = MissionInstall.Bwd(MissionInstall.Chunk("INCL", 20, w => { w.Write((short)-1); w.Write(MissionInstall.Field("EN00STAR", 10)); }),
+			MissionInstall.Chunk("INCL", 20, w => { w.Write((short)-1); w.Write(MissionInstall.Field("EN01STAR", 10)); }));
+		string install = Mw2Install.Build(Path.Combine(p_app, "mw2"), MechWarriorGame.MW2,
+			("BWD", 14, new[] { ("TESTSCN1.BWD", map), ("TESTMECH.BWD", mech), ("TSTBMECH.BWD", mech) }),
+			("POLY", 1, new[] { ("BODY.WTB", MissionInstall.Box()) }),
+			("MEK", 6, new[] { ("TES00STD.MEK", config), ("TST00STD.MEK", config) }));
+		File.WriteAllText(Path.Combine(install, "INPUT.MAP"), "drive.throttle.inc {\r\n+ keyboard w\r\n}\r\n");
+		File.WriteAllText(Path.Combine(p_app, "gamefolder.txt"), Mw2Install.Section(MechWarriorGame.MW2, install));
+		Directory.CreateDirectory(Path.Combine(p_app, "persistent"));
+		File.WriteAllText(Path.Combine(p_app, "persistent", "PlayerPrefs.json"),
+			"{\"Ints\":{\"Net.Port\":" + p_port + ",\"Gameplay.RecordMovies\":1},\"Strings\":{}}");
+		return install;
+	}
+
+	/// <summary>A click on a view position as an input script's line.</summary>
+	private static string Click(int p_frame, Vector2Int p_at)
+	{
+		Vector2 at = ShellView.Current.ToScreen(p_at.x, p_at.y);
+		return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} click {1} {2}", p_frame, at.x, at.y);
+	}
+
+	/// <summary>Runs the host's frames in wall time (the joiner runs its own meanwhile) until p_done holds.</summary>
+	private bool Until(Func<bool> p_done, int p_seconds = 60)
+	{
+		System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+		while (!p_done() && clock.Elapsed.TotalSeconds < p_seconds)
+			run.Frames(1);
+		return p_done();
+	}
+
+	private string JoinerLog()
+	{
+		lock (joinerLog)
+			return joinerLog.ToString();
+	}
+
+	/// <summary>The bundles of the movie a program recorded of the match.</summary>
+	private static List<byte[]> Bundles(string p_app)
+	{
+		using BinaryReader r = new BinaryReader(File.OpenRead(Assert.Single(Directory.GetFiles(Path.Combine(p_app, Lockstep.MovieFolderName)))));
+		r.ReadBytes(8);
+		r.ReadString(); r.ReadString(); r.ReadBoolean(); r.ReadInt32(); r.ReadInt32();
+		for (int i = r.ReadInt32(); i > 0; i--) r.ReadInt32();
+		r.ReadString(); r.ReadBoolean();
+		for (int i = r.ReadInt32(); i > 0; i--) { r.ReadUInt64(); r.ReadString(); r.ReadString(); r.ReadString(); r.ReadInt32(); r.ReadInt32(); }
+		List<byte[]> bundles = new List<byte[]>();
+		for (int i = r.ReadInt32(); i > 0; i--) bundles.Add(r.ReadBytes(r.ReadInt32()));
+		return bundles;
+	}
+
+	[Fact]
+	public void TwoProgramsPlayTheSameMatchFromEachPeersKeysAndShowTheSameResults()
+	{
+		int port;
+		using (Socket free = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+		{
+			free.Bind(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+			port = ((System.Net.IPEndPoint)free.LocalEndPoint).Port;
+		}
+		Install(run.App, port);
+		Install(joinerApp, port);
+		run.Start();
+		run.Frames(10);
+		// The joiner: MULTIPLAYER, then JOIN until the host is there; its throttle key held throughout.
+		StringBuilder steps = new StringBuilder("0 hold W 10000000\n" + Click(20, new Vector2Int(320, 163 + 72)) + "\n");
+		for (int at = 60; at < 3000; at += 40)
+			steps.Append(Click(at, NetLobbyScreen.RowCentre(1))).Append('\n');
+		File.WriteAllText(Path.Combine(joinerApp, "input.txt"), steps.ToString());
+		Mw2Install.Door(run, 2);	// MULTIPLAYER
+		Mw2Install.Click(run, NetLobbyScreen.RowCentre(0));	// HOST
+		Assert.Equal(port, NetLobby.Current.Port);
+		System.Diagnostics.ProcessStartInfo player = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+		foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "player.dll"), "--data", joinerApp, "--frames", "1000000", "--input", Path.Combine(joinerApp, "input.txt") })
+			player.ArgumentList.Add(arg);
+		joiner = System.Diagnostics.Process.Start(player);
+		joiner.OutputDataReceived += (_, line) => { lock (joinerLog) joinerLog.AppendLine(line.Data); };
+		joiner.ErrorDataReceived += (_, line) => { lock (joinerLog) joinerLog.AppendLine(line.Data); };
+		joiner.BeginOutputReadLine();
+		joiner.BeginErrorReadLine();
+		Assert.True(Until(() => NetLobby.Current.Slots.Count == 2), JoinerLog());
+		// Each slot brings the first chassis of its peer's catalogue.
+		Assert.All(NetLobby.Current.Slots, p_slot => Assert.Equal("TESTMECH", p_slot.ChassisKey));
+		Mw2Install.Click(run, NetLobbyScreen.RowCentre(2));	// START
+		Assert.True(Until(() => NetMatchDriver.Started, 120), JoinerLog());
+		Assert.Equal(2, CombatSession.Mechs.Count);
+		Vector3 hostStart = NetMatchDriver.SlotMech(0).Sim.ObjectPosition, joinerStart = NetMatchDriver.SlotMech(1).Sim.ObjectPosition;
+		// The host's own throttle key, while the joiner holds its own.
+		run.Input("0 hold W 10000000");
+		Assert.True(Until(() => NetMatchDriver.SlotMech(0).Sim.ObjectPosition != hostStart && NetMatchDriver.SlotMech(1).Sim.ObjectPosition != joinerStart && Lockstep.NextStep > 60), JoinerLog());
+		GameKeys.RunGameKey(89);	// exit_sim
+		Assert.True(Until(() => NetMatch.Results != null));
+		Assert.True(Until(() => JoinerLog().Contains("NetMatch: winner"), 60), JoinerLog());
+		// Both peers name the same winner and ran the same bundles.
+		Assert.Contains("NetMatch: winner " + NetMatch.Results.Winner, JoinerLog());
+		Assert.NotEqual("", NetMatch.Results.Winner);
+		Assert.True(Until(() => JoinerLog().Contains("Lockstep: movie of"), 30), JoinerLog());
+		List<byte[]> host = Bundles(run.App), joined = Bundles(joinerApp);
+		Assert.Equal(host.Count, joined.Count);
+		for (int i = 0; i < host.Count; i++)
+			Assert.Equal(host[i], joined[i]);
 	}
 }
