@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -230,15 +231,107 @@ public class NetMatchProgramTests : IDisposable
 		run.Input("0 hold W 10000000");
 		Assert.True(Until(() => NetMatchDriver.SlotMech(0).Sim.ObjectPosition != hostStart && NetMatchDriver.SlotMech(1).Sim.ObjectPosition != joinerStart && Lockstep.NextStep > 60), JoinerLog());
 		GameKeys.RunGameKey(89);	// exit_sim
-		Assert.True(Until(() => NetMatch.Results != null));
+		NetResults results = null;
+		Assert.True(Until(() => (results = NetMatch.Results) != null));
 		Assert.True(Until(() => JoinerLog().Contains("NetMatch: winner"), 60), JoinerLog());
 		// Both peers name the same winner and ran the same bundles.
-		Assert.Contains("NetMatch: winner " + NetMatch.Results.Winner, JoinerLog());
-		Assert.NotEqual("", NetMatch.Results.Winner);
+		Assert.Contains("NetMatch: winner " + results.Winner, JoinerLog());
+		Assert.NotEqual("", results.Winner);
 		Assert.True(Until(() => JoinerLog().Contains("Lockstep: movie of"), 30), JoinerLog());
 		List<byte[]> host = Bundles(run.App), joined = Bundles(joinerApp);
 		Assert.Equal(host.Count, joined.Count);
 		for (int i = 0; i < host.Count; i++)
 			Assert.Equal(host[i], joined[i]);
+	}
+}
+
+/// <summary>The game's host over Lockstep with a joiner played here, on a raw connection, that
+/// sends its input late, as a slower program does.</summary>
+public class NetMatchHostTests : IDisposable
+{
+	private readonly string app = Path.Combine(Path.GetTempPath(), "nethost-" + Guid.NewGuid().ToString("N"));
+	private readonly NetLobby host;
+	private readonly Socket joiner = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+	private readonly List<byte> got = new List<byte>();
+
+	public NetMatchHostTests()
+	{
+		PlayerHost.SetPaths(Path.Combine(app, "Data"), Path.Combine(app, "persistent"), Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
+		PlayerHost.SetScenes(new[] { "Match" }, p_name => { });
+		PlayerHost.LoadFirstScene("Match", typeof(NetLobby).Assembly, typeof(Demech2.Host).Assembly);
+		host = NetLobby.Host(new NetLobby.MatchSlot { Name = "Host" }, 0);
+		joiner.Connect(System.Net.IPAddress.Loopback, host.Port);
+		Send(new NetProtocol.Writer(NetProtocol.PeerMsg.Hello).U64(7).Str("Joiner").Str("").Str("").Str("")
+			.U8(1).U8(0).Bytes(new byte[0]).U16(0).U16(0).ToArray());
+	}
+
+	public void Dispose()
+	{
+		Lockstep.End();
+		host.Leave();
+		joiner.Dispose();
+		try { Directory.Delete(app, true); } catch (IOException) { }
+	}
+
+	private void Send(byte[] p_message) => joiner.Send(BitConverter.GetBytes(p_message.Length).Concat(p_message).ToArray());
+
+	/// <summary>The bundles the host sent the joiner since last asked.</summary>
+	private List<Bundle> Bundles()
+	{
+		byte[] buffer = new byte[65536];
+		while (joiner.Available > 0)
+			got.AddRange(buffer.Take(joiner.Receive(buffer)));
+		List<Bundle> bundles = new List<Bundle>();
+		while (got.Count >= 4 && got.Count >= 4 + BitConverter.ToInt32(got.ToArray(), 0))
+		{
+			byte[] message = got.Skip(4).Take(BitConverter.ToInt32(got.ToArray(), 0)).ToArray();
+			got.RemoveRange(0, 4 + message.Length);
+			NetProtocol.Reader r = new NetProtocol.Reader(message, 0, message.Length);
+			if ((NetProtocol.PeerMsg)r.U8() == NetProtocol.PeerMsg.Bundle)
+				bundles.Add(Bundle.Read(r));
+		}
+		return bundles;
+	}
+
+	private void Frames(int p_count)
+	{
+		for (int i = 0; i < p_count; i++)
+		{
+			PlayerHost.RunFrame();
+			// The world's SimLoop would run lockstep's frame.
+			Lockstep.Frame();
+			Thread.Sleep(1);
+		}
+	}
+
+	[Fact]
+	public void HostRunsNoStepBeforeTheJoinersInputForItArrives()
+	{
+		for (int i = 0; i < 200 && host.Slots.Count < 2; i++) { host.Poll(); Thread.Sleep(1); }
+		host.StartMatch("TEST", false);
+		GameObject holder = new GameObject("World");
+		SceneModel world = holder.AddComponent<SceneModel>();
+		world.Sim.m_players.Add(new Player { m_index = 0, m_name = "Host" });
+		world.Sim.m_players.Add(new Player { m_index = 1, m_name = "Joiner" });
+		NetMatchDriver.Prepare(world);
+		NetMatchDriver driver = NetMatchDriver.Begin(holder, world);
+		Send(new NetProtocol.Writer(NetProtocol.PeerMsg.Loaded).ToArray());
+		Frames(120);
+		Assert.True(driver.Begun);
+		// Two seconds of the host's clock: only the steps before the input delay ran.
+		Assert.Equal(new[] { 0, 1 }, Bundles().Select(p_bundle => p_bundle.Step));
+		// The joiner, late, sends its input for steps 2 to 5, each its own throttle.
+		for (int step = 2; step < 6; step++)
+		{
+			PilotInput input = new PilotInput();
+			input.AxisValues[2] = step * 100;
+			NetProtocol.Writer sending = new NetProtocol.Writer(NetProtocol.PeerMsg.Input).U32((uint)step);
+			input.Write(sending);
+			Send(sending.ToArray());
+		}
+		Frames(120);
+		List<Bundle> bundles = Bundles();
+		Assert.Equal(new[] { 2, 3, 4, 5 }, bundles.Select(p_bundle => p_bundle.Step));
+		Assert.Equal(new[] { 200, 300, 400, 500 }, bundles.Select(p_bundle => p_bundle.Inputs[1].AxisValues[2]));
 	}
 }
