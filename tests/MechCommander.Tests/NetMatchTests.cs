@@ -121,7 +121,10 @@ public class NetMatchProgramTests : IDisposable
 	public void Dispose()
 	{
 		if (joiner != null && !joiner.HasExited)
+		{
 			joiner.Kill();
+			joiner.WaitForExit();
+		}
 		joiner?.Dispose();
 		NetLobby.Current?.Leave();
 		run.Dispose();
