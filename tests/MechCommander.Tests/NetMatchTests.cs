@@ -149,7 +149,7 @@ public class NetMatchProgramTests : IDisposable
 		string install = Mw2Install.Build(Path.Combine(p_app, "mw2"), MechWarriorGame.MW2,
 			("BWD", 14, new[] { ("TESTSCN1.BWD", map), ("TESTMECH.BWD", mech), ("TSTBMECH.BWD", mech) }),
 			("POLY", 1, new[] { ("BODY.WTB", MissionInstall.Box()) }),
-			("MEK", 6, new[] { ("TES00STD.MEK", config), ("TST00STD.MEK", config) }));
+			("MEK", 6, new[] { ("TES00STD.MEK", config), ("TST00STD.MEK", config) }), MissionInstall.Sounds);
 		File.WriteAllText(Path.Combine(install, "INPUT.MAP"), "drive.throttle.inc {\r\n+ keyboard w\r\n}\r\n");
 		File.WriteAllText(Path.Combine(p_app, "gamefolder.txt"), Mw2Install.Section(MechWarriorGame.MW2, install));
 		Directory.CreateDirectory(Path.Combine(p_app, "persistent"));
