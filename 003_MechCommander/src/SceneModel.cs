@@ -156,6 +156,7 @@ public sealed class SceneModel : MonoBehaviour, ICockpitWorld
             world.Place(file);
         yield return LoadSteps.NextFrame;
         world.ReadSettings(files);
+        world.AddShotsAndEffects(files);
         world.BuildSim(files);
         yield return LoadSteps.NextFrame;
         world.BuildModels();
@@ -395,6 +396,28 @@ public sealed class SceneModel : MonoBehaviour, ICockpitWorld
         }
         if (lightObject >= 0)
             LightObjectNode = Statics.Find(s => s.Node.Id == lightObject && !s.Node.Alternate)?.Mesh;
+    }
+
+    /// <summary>
+    /// The shapes the shot and effect tables are cloned from: each BTHG record claims the next
+    /// shot record, each XPLO the next effect record, in file order. Their layout isn't in the
+    /// tree; ours is S16(8) the object, S16(10) the shot or effect type, and for XPLO S16(12)
+    /// the animation.
+    /// </summary>
+    private void AddShotsAndEffects(List<Source> p_files)
+    {
+        bool mercs = MWArchive.Instance.Version == MWArchive.ArchiveVersion.Mercenaries;
+        foreach (Source file in p_files)
+            foreach (BwdRecord record in file.Records)
+                if (record.Tag == "BTHG" || record.Tag == "XPLO")
+                {
+                    StaticEntry entry = Statics.Find(s => s.Node.File == file.Name && s.Node.Id == record.S16(8) && !s.Node.Alternate);
+                    WtbShape shape = entry != null && entry.Node.Poly > 0 ? WtbShape.Read(PrjCache.Resource(prj, "POLY", entry.Node.Poly), mercs) : null;
+                    if (record.Tag == "BTHG")
+                        ShotVisuals.AddBooyowThing(entry?.Mesh, shape, Vector3.one, Vector3.zero, record.S16(10));
+                    else
+                        EffectVisuals.AddXplode(entry?.Mesh, shape, Vector3.one, Vector3.zero, record.S16(12), record.S16(10));
+                }
     }
 
     /// <summary>

@@ -51,7 +51,8 @@ internal static class MissionInstall
 	/// <summary>An install like Build's whose mission is PLAYMSN: the player's star, PLAYSTAR, holds
 	/// the player and a mate (AI 2), both in ARMEDMK (TESTMK with one type-10 weapon on hardpoint 0, which TESTMECH's body holds); EN02STAR stands an
 	/// enemy under AI 2 that the mission marks seen (options 4096). The HUD fonts are the shell's. AIT 1 to 9 are one script that
-	/// sends an AI mech from the state its star's objective gives it to attack an enemy, and knows the shutdown state. INPUT.MAP binds W to
+	/// sends an AI mech from the state its star's objective gives it to attack an enemy, and knows the shutdown state. PLAYSTAR also places
+	/// the looks of shot and effect record 0 (ShotShapes). INPUT.MAP binds W to
 	/// the throttle, D to the steer, F to fire and T to lock the nearest.</summary>
 	internal static string BuildPlay(string p_app)
 	{
@@ -68,7 +69,7 @@ internal static class MissionInstall
 		}
 		string install = Mw2Install.Build(Path.Combine(p_app, "mw2"), MechWarriorGame.MW2,
 			("BWD", 14, new[] { ("PLAYMSN.BWD", PlayMission()),
-				("PLAYSTAR.BWD", Bwd(Gps(0, true, 0, 0, "ARMEDMK", "PLAYER"), Gps(0, false, 2, 0, "ARMEDMK", "MATE"))), ("EN02STAR.BWD", Bwd(Gps(1, true, 2, 4096, "TESTMK", "ENEMY"), EnemyTable())), ("TESTMECH.BWD", Mech(Chunk("POFO", 12, w => { w.Write((short)1); w.Write((short)0); }))) }),
+				("PLAYSTAR.BWD", Bwd(new[] { Gps(0, true, 0, 0, "ARMEDMK", "PLAYER"), Gps(0, false, 2, 0, "ARMEDMK", "MATE") }.Concat(ShotShapes()).ToArray())), ("EN02STAR.BWD", Bwd(Gps(1, true, 2, 4096, "TESTMK", "ENEMY"), EnemyTable())), ("TESTMECH.BWD", Mech(Chunk("POFO", 12, w => { w.Write((short)1); w.Write((short)0); }))) }),
 			("POLY", 1, new[] { ("BODY.WTB", Box()) }),
 			("MEK", 6, new[] { ("TESTMK.MEK", Config()), ("ARMEDMK.MEK", Armed(1000)) }),
 			("AIT", 15, Enumerable.Range(1, 9).Select(i => ("AI" + i + ".AIT", script)).ToArray()),
@@ -79,6 +80,22 @@ internal static class MissionInstall
 		File.WriteAllText(Path.Combine(install, "INPUT.MAP"), "drive.throttle.inc {\r\n+ keyboard w\r\n}\r\n"
 			+ "drive.steer.inc {\r\n+ keyboard d\r\n}\r\narms.fire {\r\n+ keyboard f\r\n}\r\nlock.nearest {\r\n+ keyboard t\r\n}\r\nhead.yaw.inc {\r\n+ keyboard l\r\n}\r\n");
 		return install;
+	}
+
+	/// <summary>The looks of shot and effect record 0, both of type 0: objects 1 and 2, BODY boxes that
+	/// take no hits (type 0x70) in a block, named by a BTHG and an XPLO record.</summary>
+	private static byte[][] ShotShapes()
+	{
+		byte[] Obj(short p_id) => Chunk("OBJ", 60, w =>
+		{
+			w.Write(p_id); w.Write((short)0); w.Write((short)0);
+			w.Write(Bytes(new int[9]));
+			w.Write((short)0); w.Write(0x70); w.Write(1);
+		});
+		return new[] {
+			Chunk("BLK", 32, w => { }), Obj(1), Obj(2), Chunk("ENDB", 8, w => { }),
+			Chunk("BTHG", 12, w => { w.Write((short)1); w.Write((short)0); }),
+			Chunk("XPLO", 16, w => { w.Write((short)2); w.Write((short)0); w.Write((short)0); }) };
 	}
 
 	/// <summary>TESTMSN with PLAYSTAR's units in place of its player, EN02STAR in place of EN01STAR.</summary>

@@ -122,7 +122,7 @@ public class MissionTests : IDisposable
 /// <summary>
 /// PLAYMSN (MissionInstall.BuildPlay) as the program plays it with the shipped tables: the
 /// player's keys steer, fire, lock and look; the AI mechs take their scripts; a star order
-/// reaches the mate.
+/// reaches the mate; shots and effects take the looks of the shapes the mission names.
 /// </summary>
 [Collection("PlayerHost")]
 public class MissionPlayTests : IDisposable
@@ -131,6 +131,9 @@ public class MissionPlayTests : IDisposable
 
 	public MissionPlayTests()
 	{
+		// Unity's default ECS world with its graphics system, which finishing a world's shapes waits for.
+		Unity.Entities.World.DefaultGameObjectInjectionWorld = new Unity.Entities.World("Default World");
+		Unity.Entities.World.DefaultGameObjectInjectionWorld.CreateSystemManaged<Unity.Rendering.EntitiesGraphicsSystem>();
 		MissionInstall.BuildPlay(run.App);
 		run.Start(WorldScene.Scene);
 		SimHandoff.Write("PLAYMSN");
@@ -139,7 +142,11 @@ public class MissionPlayTests : IDisposable
 		Assert.True(run.Until(() => SimMain.MechOf(0).PowerState == 2, 900));
 	}
 
-	public void Dispose() => run.Dispose();
+	public void Dispose()
+	{
+		run.Dispose();
+		Unity.Entities.World.DefaultGameObjectInjectionWorld?.Dispose();
+	}
 
 	[Fact]
 	public void SteerKeyHeldTurnsThePlayersMech()
@@ -156,13 +163,20 @@ public class MissionPlayTests : IDisposable
 	public void FiredWeaponHeatsTheMechAndDamagesTheEnemy()
 	{
 		Mech player = SimMain.MechOf(0), enemy = SimMain.MechOf(2);
-		// The shot pool's one slot of type 0, with a plain object to show (the mission places none).
-		Shots.g_shots[0].m_object = new SimShapeObject(new GameObject("Shot").transform, Vector3.zero, 0f);
-		Shots.g_shots[0].m_type = 0;
 		int armor = enemy.m_config.m_sections[1].m_armor[0];
 		run.Input("0 hold F 60");
 		Assert.True(run.Until(() => player.m_heat > 0, 60));
+		// The shot flies in the look of the shape the mission's BTHG record names.
 		Assert.True(run.Until(() => enemy.m_config.m_sections[1].m_armor[0] < armor, 120));
+	}
+
+	[Fact]
+	public void EffectRecordOfTheMissionHasItsShapesLook()
+	{
+		// PLAYSTAR's XPLO record: effect record 0 is of type 0, in its object's look. (The shipped
+		// blast kinds take no slot, so a blast shows none.)
+		Assert.Equal(0, Effects.g_effects[0].m_type);
+		Assert.NotNull(Effects.g_effects[0].m_object);
 	}
 
 	[Fact]
