@@ -14,6 +14,8 @@ public sealed class I76WorldViewer : MonoBehaviour
     private string error;
     private string status;
     private bool transpose;
+    // The file the current mission came from, as listed (its name's case kept).
+    private string loaded;
     private Vector2 scroll;
     private Rect panel = new Rect(10, 10, 220, 600);
 
@@ -51,7 +53,7 @@ public sealed class I76WorldViewer : MonoBehaviour
         {
             transpose = t;
             if (builder != null && builder.Mission != null)
-                Load(I76Files.Mission(builder.Mission.Name + ".MSN"));
+                Load(loaded);
         }
         if (I76Sky.Current != null) I76Sky.Current.Aces = GUILayout.Toggle(I76Sky.Current.Aces, "ACES tonemapping");
         if (status != null) GUILayout.Label(status);
@@ -66,6 +68,7 @@ public sealed class I76WorldViewer : MonoBehaviour
 
     private void Load(string path)
     {
+        loaded = path;
         builder.Transpose = transpose;
         Vector3? playerPosition;
         string result = builder.Load(path, out playerPosition, null);

@@ -61,7 +61,7 @@ public class ViewerTests : System.IDisposable
 	}
 
 	[Fact]
-	public void I76WorldViewerListsALowerCaseMission()
+	public void I76WorldViewerLoadsAndRebuildsALowerCaseMission()
 	{
 		string install = I76Install.Build(Path.Combine(run.App, "i76"), ("miss16/t01.msn", I76Install.Mission(Vector3.zero)));
 		File.WriteAllText(run.GameFolderTxt, "i76=" + install + "\r\n");
@@ -70,6 +70,12 @@ public class ViewerTests : System.IDisposable
 		// The list's first row, under the transpose toggle's.
 		run.Input("0 click 100 " + (Screen.height - (10 + 22 + 10)));
 		run.Frames(3);
+		GameObject first = GameObject.Find("I76 t01");
+		Assert.NotNull(first);
+		// The transpose toggle, now under the builder's message (no sky without compute shaders), rebuilds it from the same file.
+		run.Input("0 click 100 " + (Screen.height - (10 + 22 + 10)));
+		run.Frames(3);
+		Assert.True(first == null);
 		Assert.NotNull(GameObject.Find("I76 t01"));
 	}
 }
