@@ -133,7 +133,7 @@ public class Mw2ShellTests
 	}
 
 	[Fact]
-	public void GhostBearBriefingWithNoKnownMissionLaunchesNothing()
+	public void GblBriefingWithNoKnownMissionLaunchesNothing()
 	{
 		using var run = new ProgramRun();
 		Mw2Install.Play(run, MechWarriorGame.GBL, Mw2Install.Build(Path.Combine(run.App, "gbl"), MechWarriorGame.GBL));
