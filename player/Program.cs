@@ -52,6 +52,10 @@ namespace MekEngine.Player
             Directory.CreateDirectory(Application.persistentDataPath);
             PlayerHost.SetScenes(Scenes.Names, Scenes.Build);
             PlayerHost.SetPrefabs(Scenes.Prefab);
+            // Unity's default ECS world with its graphics system, as the Entities package makes at start.
+            Unity.Entities.World.DefaultGameObjectInjectionWorld?.Dispose();
+            Unity.Entities.World.DefaultGameObjectInjectionWorld = new Unity.Entities.World("Default World");
+            Unity.Entities.World.DefaultGameObjectInjectionWorld.CreateSystemManaged<Unity.Rendering.EntitiesGraphicsSystem>();
             PlayerHost.LoadFirstScene(p_scene,
                 typeof(Demech2.Host).Assembly, typeof(MWImporter.MWArchive).Assembly, typeof(ShellMain).Assembly);
         }

@@ -131,9 +131,6 @@ public class MissionPlayTests : IDisposable
 
 	public MissionPlayTests()
 	{
-		// Unity's default ECS world with its graphics system, which finishing a world's shapes waits for.
-		Unity.Entities.World.DefaultGameObjectInjectionWorld = new Unity.Entities.World("Default World");
-		Unity.Entities.World.DefaultGameObjectInjectionWorld.CreateSystemManaged<Unity.Rendering.EntitiesGraphicsSystem>();
 		MissionInstall.BuildPlay(run.App);
 		run.Start(WorldScene.Scene);
 		SimHandoff.Write("PLAYMSN");
@@ -145,7 +142,6 @@ public class MissionPlayTests : IDisposable
 	public void Dispose()
 	{
 		run.Dispose();
-		Unity.Entities.World.DefaultGameObjectInjectionWorld?.Dispose();
 	}
 
 	[Fact]
