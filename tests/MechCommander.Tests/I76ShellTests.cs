@@ -141,21 +141,7 @@ public class I76ShellTests : IDisposable
 	}
 
 	[Fact]
-	public void ScenarioStartsThePickedScenario()
-	{
-		Play(run, Build(Folder, ("miss16/s02.msn", Mission(Vector3.zero))));
-		Click(447, 311);	// MELEE
-		Click(490, 351);	// AUTO
-		Click(437, 379);	// SCENARIO
-		Click(100, 173);	// the second scenario, Mondo Burger
-		Click(299, 462);	// START
-		Assert.True(run.Until(() => Level()?.GetComponent<I76CombatWorld>()?.Player != null, 60));
-		Assert.Equal("s02.msn", I76WorldHandoff.Mission);
-		Assert.Equal(1, BitConverter.ToInt32(File.ReadAllBytes(Saved("user.mel")), 0));
-	}
-
-	[Fact]
-	public void WonScenarioIsRecordedInVictoryRecAndKeptAfterARestart()
+	public void PickedScenarioStartsAndItsWinIsRecordedInVictoryRecAndKeptAfterARestart()
 	{
 		byte[] cars = Ints(32, (0, 1), (8, 3), (12, 3));
 		Text(cars, 16, "valepre");
@@ -169,6 +155,8 @@ public class I76ShellTests : IDisposable
 		Click(100, 173);	// the second scenario, Mondo Burger
 		Click(299, 462);	// START
 		Assert.True(run.Until(() => Level()?.GetComponent<I76CombatWorld>()?.Player != null, 60));
+		Assert.Equal("s02.msn", I76WorldHandoff.Mission);
+		Assert.Equal(1, BitConverter.ToInt32(File.ReadAllBytes(Saved("user.mel")), 0));
 		Assert.True(run.Until(() => ShellMain.Instance?.CurrentScreen is I76AutoMelee, 600));
 		byte[] won = File.ReadAllBytes(Saved("victory.rec"));
 		Assert.Equal(0, BitConverter.ToInt32(won, 8));		// Mondo Burger's car, the first

@@ -270,7 +270,7 @@ public class MercsCareerTests
 	}
 
 	[Fact]
-	public void InstantActionMissionIsPlayedWithBothStars()
+	public void InstantActionIsPlayedWithBothStarsUntilTheEnemyStarIsBeaten()
 	{
 		using var run = Start(Registered());
 		ToOffice(run, 3);	// INSTANT ACTION
@@ -282,16 +282,6 @@ public class MercsCareerTests
 		// The player's star (team 0) and the enemy's (team 1), each read from its star file.
 		Assert.Equal(new[] { 0, 1 }, world.Players.Select(p => p.m_team).Distinct().OrderBy(t => t));
 		Assert.Equal(0, SimMain.g_localPlayerId);
-	}
-
-	[Fact]
-	public void InstantActionOnAnEmptyScenarioLastsUntilTheEnemyStarIsBeaten()
-	{
-		using var run = Start(Registered());
-		ToOffice(run, 3);	// INSTANT ACTION
-		Mw2Install.Keys(run, "Enter");	// no random mission settings saved yet
-		Mw2Install.Click(run, 500, 405);	// LAUNCH
-		Assert.True(run.Until(() => CombatSession.World != null && !SimLoop.Loading, 6000));
 		// The planet's scenario isn't in the install: the world holds the two stars alone, and
 		// the mission stays open while the enemy's star stands.
 		Assert.False(run.Until(() => MissionEnd.Resolved, 300));
