@@ -195,13 +195,13 @@ public static class NetHandoff
 	}
 
 	/// <summary>
-	/// What was laid for a star, or empty when nothing was. Outside a match, or
-	/// for a file that is not a star, returns null, so a solo campaign keeps its
-	/// own contents.
+	/// What was laid for a star, or empty when nothing was. Outside a match or a
+	/// match's replay, or for a file that is not a star, returns null, so a solo
+	/// campaign keeps its own contents.
 	/// </summary>
 	public static IReadOnlyList<GpSpec> Star(string p_name)
 	{
-		if (!NetMatch.Active) return null;
+		if (!NetMatch.Active && !Lockstep.ReplayNetRules) return null;
 		string name = StarName(p_name);
 		if (name == null) return null;
 		// A star name with no list gives an empty list, not null, so a match never falls back to

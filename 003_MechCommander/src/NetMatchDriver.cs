@@ -95,7 +95,12 @@ public sealed class NetMatchDriver : MonoBehaviour
         s_slotPlayers = new int[match.Count];
         s_lastInput = new int[match.Count];
         for (int slot = 0; slot < match.Count; slot++)
+        {
             s_slotPlayers[slot] = NetMatch.PlayerOf(p_world, match[slot]);
+            // Every slot's mech is flown from its pilot's input on each peer, as in a replay: the AI is off.
+            if (s_slotPlayers[slot] >= 0)
+                p_world.Players[s_slotPlayers[slot]].m_aiMode = 0;
+        }
         int local = SlotPlayer(s_lobby.LocalSlot) >= 0 ? s_lobby.LocalSlot : -1;
         Lockstep.Begin(s_lobby.Hosting ? Lockstep.Mode.Host : Lockstep.Mode.Joiner, s_slotPlayers, local, InputDelay);
     }

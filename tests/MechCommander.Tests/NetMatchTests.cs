@@ -107,7 +107,7 @@ public class NetMatchTests : IDisposable
 /// <summary>A match between two programs on this machine's loopback, each over its own install
 /// of two animated chassis and a match map: the host is played here, the joiner is the player
 /// in a process of its own. Each peer opens the lobby from the main menu and holds its throttle
-/// key; the host leaves the match.</summary>
+/// key, the joiner its steer key too; the host leaves the match.</summary>
 [Collection("PlayerHost")]
 public class NetMatchProgramTests : IDisposable
 {
@@ -132,7 +132,7 @@ public class NetMatchProgramTests : IDisposable
 
 	/// <summary>An install in p_app/mw2: chassis TESTMECH and TSTBMECH (the box with a motion
 	/// record and a reel task) with their stock configs, and TESTSCN1, a map taking in stars 0 and 1
-	/// and no objective table; W raises the throttle. The preferences name p_port and record movies.</summary>
+	/// and no objective table; W raises the throttle and D steers. The preferences name p_port and record movies.</summary>
 	private static string Install(string p_app, int p_port)
 	{
 		byte[] mech = MissionInstall.Mech(MissionInstall.Chunk("ANIM", 20, a => a.Write((short)-1)),
@@ -150,7 +150,7 @@ public class NetMatchProgramTests : IDisposable
 			("BWD", 14, new[] { ("TESTSCN1.BWD", map), ("TESTMECH.BWD", mech), ("TSTBMECH.BWD", mech) }),
 			("POLY", 1, new[] { ("BODY.WTB", MissionInstall.Box()) }),
 			("MEK", 6, new[] { ("TES00STD.MEK", config), ("TST00STD.MEK", config) }), MissionInstall.Sounds);
-		File.WriteAllText(Path.Combine(install, "INPUT.MAP"), "drive.throttle.inc {\r\n+ keyboard w\r\n}\r\n");
+		File.WriteAllText(Path.Combine(install, "INPUT.MAP"), "drive.throttle.inc {\r\n+ keyboard w\r\n}\r\ndrive.steer.inc {\r\n+ keyboard d\r\n}\r\n");
 		File.WriteAllText(Path.Combine(p_app, "gamefolder.txt"), Mw2Install.Section(MechWarriorGame.MW2, install));
 		Directory.CreateDirectory(Path.Combine(p_app, "persistent"));
 		File.WriteAllText(Path.Combine(p_app, "persistent", "PlayerPrefs.json"),
@@ -207,8 +207,8 @@ public class NetMatchProgramTests : IDisposable
 		Install(joinerApp, port);
 		run.Start();
 		run.Frames(10);
-		// The joiner: MULTIPLAYER, then JOIN until the host is there; its throttle key held throughout.
-		StringBuilder steps = new StringBuilder("0 hold W 10000000\n" + Click(20, new Vector2Int(320, 163 + 72)) + "\n");
+		// The joiner: MULTIPLAYER, then JOIN until the host is there; its throttle and steer keys held throughout.
+		StringBuilder steps = new StringBuilder("0 hold W 10000000\n0 hold D 10000000\n" + Click(20, new Vector2Int(320, 163 + 72)) + "\n");
 		for (int at = 60; at < 3000; at += 40)
 			steps.Append(Click(at, NetLobbyScreen.RowCentre(1))).Append('\n');
 		File.WriteAllText(Path.Combine(joinerApp, "input.txt"), steps.ToString());
@@ -230,9 +230,15 @@ public class NetMatchProgramTests : IDisposable
 		Assert.True(Until(() => NetMatchDriver.Started, 120), JoinerLog());
 		Assert.Equal(2, CombatSession.Mechs.Count);
 		Vector3 hostStart = NetMatchDriver.SlotMech(0).Sim.ObjectPosition, joinerStart = NetMatchDriver.SlotMech(1).Sim.ObjectPosition;
+		int joinerHeading = NetMatchDriver.SlotMech(1).Sim.HeadingFixed;
+		// Each step's mechs as the host shows them.
+		Dictionary<int, string> shown = new Dictionary<int, string>();
+		Lockstep.StepChecksum += (p_step, p_hash, p_parts) => shown[p_step] = Mechs();
 		// The host's own throttle key, while the joiner holds its own.
 		run.Input("0 hold W 10000000");
 		Assert.True(Until(() => NetMatchDriver.SlotMech(0).Sim.ObjectPosition != hostStart && NetMatchDriver.SlotMech(1).Sim.ObjectPosition != joinerStart && Lockstep.NextStep > 60), JoinerLog());
+		// The joiner's steer key turned its mech here too.
+		Assert.NotEqual(joinerHeading, NetMatchDriver.SlotMech(1).Sim.HeadingFixed);
 		GameKeys.RunGameKey(89);	// exit_sim
 		NetResults results = null;
 		Assert.True(Until(() => (results = NetMatch.Results) != null));
@@ -245,7 +251,22 @@ public class NetMatchProgramTests : IDisposable
 		Assert.Equal(host.Count, joined.Count);
 		for (int i = 0; i < host.Count; i++)
 			Assert.Equal(host[i], joined[i]);
+
+		// The joiner's movie, played here as the shell plays one, flies each slot from its input as
+		// every peer does: it shows each mech where the host showed it at every step.
+		Assert.True(Lockstep.LoadMovie(Assert.Single(Directory.GetFiles(Path.Combine(joinerApp, Lockstep.MovieFolderName))), out _));
+		Dictionary<int, string> replayed = new Dictionary<int, string>();
+		UnityEngine.SceneManagement.SceneManager.LoadScene(WorldScene.Scene);
+		run.Frames(1);
+		Lockstep.StepChecksum = (p_step, p_hash, p_parts) => replayed[p_step] = Mechs();
+		run.Until(() => replayed.Count >= host.Count, 6000);
+		foreach (KeyValuePair<int, string> step in shown)
+			Assert.Equal((step.Key, step.Value), (step.Key, replayed.GetValueOrDefault(step.Key)));
 	}
+
+	/// <summary>Each slot's mech: its position and heading.</summary>
+	private static string Mechs() => string.Join("; ", Lockstep.SlotPlayers.Select(p_player => CombatSession.MechOf(p_player).Sim)
+		.Select(p_mech => p_mech.ObjectPosition + " " + p_mech.HeadingFixed));
 }
 
 /// <summary>The game's host over Lockstep with a joiner played here, on a raw connection, that
