@@ -123,10 +123,19 @@ public sealed class GblDebriefScreen : IShellScreen
     {
         movies = null;
         GblPilot pilot = GblPilots.Current ?? new GblPilot();
+        // A clan's pilot of the roster is settled through a copy of his record, on his clan's trek.
+        PilotRecord clanPilot = PilotRoster.CurrentPilot;
+        if (clanPilot != null)
+        {
+            pilot = new GblPilot { Mission = clanPilot.Mission, Rank = clanPilot.Rank, Honor = clanPilot.Honor,
+                Kills = clanPilot.Kills, Hits = clanPilot.Hits, ShotsFired = clanPilot.ShotsFired };
+        }
+        PilotRoster.Mission[] trek = clanPilot != null ? PilotRoster.CampaignMissions[clanPilot.Clan] : null;
         campaign = combatSimulator ? 2 : 0;
         mission = pilot.Mission;
-        bool known = mission >= 0 && mission < GblShell.Missions.Length;
-        bool trial = campaign != 2 && known && GblShell.IsTrial(mission);
+        bool known = trek == null && mission >= 0 && mission < GblShell.Missions.Length;
+        bool trial = campaign != 2 && (trek != null ? mission >= 0 && mission < trek.Length && trek[mission].Trial
+            : known && GblShell.IsTrial(mission));
 
         // Both records are copied into zero-filled buffers of fixed size. A missing or short
         // handoff then reads as zeros and never indexes past the end.
@@ -417,8 +426,6 @@ public sealed class GblDebriefScreen : IShellScreen
                 // After any failed mission, a win that takes the pilot past mission 16 jumps
                 // straight to mission 22.
                 if (pilot.FailedMissions != 0 && pilot.Mission > 16) { pilot.Mission = 22; }
-                // A clan's pilot of the roster moves on along the trek.
-                if (PilotRoster.CurrentPilot != null) { PilotRoster.CurrentPilot.Mission++; PilotRoster.Save(); }
             }
             else if (outcome == 3)
             {
@@ -434,6 +441,16 @@ public sealed class GblDebriefScreen : IShellScreen
             }
             // Every campaign outcome is saved, including a loss.
             GblPilots.Save();
+            if (clanPilot != null)
+            {
+                clanPilot.Mission = pilot.Mission;
+                clanPilot.Rank = pilot.Rank;
+                clanPilot.Honor = pilot.Honor;
+                clanPilot.Kills = pilot.Kills;
+                clanPilot.Hits = pilot.Hits;
+                clanPilot.ShotsFired = pilot.ShotsFired;
+                PilotRoster.Save();
+            }
         }
     }
 

@@ -89,6 +89,37 @@ public class Mw2ShellTests
 	}
 
 	[Fact]
+	public void ClanPilotWinningHisTrialWithAKillIsPromotedAndKeepsHisHonorAndKills()
+	{
+		using var run = new ProgramRun();
+		byte[] roster = new byte[20 * 60];
+		int[] record = { 1, 1, 0, 4 };	// in use, active, the Wolf, mission 4: his first trial
+		for (int i = 0; i < record.Length; i++) BitConverter.GetBytes(record[i]).CopyTo(roster, i * 4);
+		Directory.CreateDirectory(Path.GetDirectoryName(Roster(run)));
+		File.WriteAllBytes(Roster(run), roster);
+		MissionInstall.BuildWith(run.App, new[] { "JENNSCN1" }, ("JENNBRF1.BWD", Mw2Install.Briefing("TRIAL")));
+		run.Start();
+		run.Frames(10);
+		Mw2Install.Door(run, 0);	// WOLF
+		Mw2Install.Door(run, 2);	// READY ROOM
+		Mw2Install.Door(run, 0);	// BRIEFING
+		run.Frames(5);
+		Mw2Install.Click(run, 320, 460);	// LAUNCH
+		Assert.Equal("jennSCN1", Launched(run));
+		Assert.True(run.Until(() => CombatSession.World != null && !SimLoop.Loading, 6000));
+		// The enemy, seen (a unit's options 4096), is killed by the player.
+		Demech2.SimMain.MechOf(1).PlayerFlags |= 4096;
+		Demech2.SimMain.MechOf(1).KillMech(0);
+		Assert.True(run.Until(() => ShellMain.Instance?.CurrentScreen is GblDebriefScreen, 1500));
+		// The roster's record: mission, rank, honor and kills.
+		byte[] saved = File.ReadAllBytes(Roster(run));
+		Assert.Equal(5, BitConverter.ToInt32(saved, 12));
+		Assert.True(BitConverter.ToInt32(saved, 16) > 0);
+		Assert.True(BitConverter.ToInt32(saved, 20) > 0);
+		Assert.Equal(1, BitConverter.ToInt32(saved, 24));
+	}
+
+	[Fact]
 	public void LostMissionIsBriefedAgain()
 	{
 		using var run = new ProgramRun();
