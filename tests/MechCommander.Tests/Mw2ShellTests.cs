@@ -43,6 +43,16 @@ public class Mw2ShellTests
 	/// <summary>The roster file the clans' pilots are kept in.</summary>
 	private static string Roster(ProgramRun p_run) => Path.Combine(p_run.App, "persistent", "Classic", "MW2REG.CFG");
 
+	/// <summary>A roster whose one pilot, in use and active, is the Wolf's, at p_mission of his trek.</summary>
+	private static void WolfPilotAt(ProgramRun p_run, int p_mission)
+	{
+		byte[] roster = new byte[20 * 60];
+		int[] record = { 1, 1, 0, p_mission };
+		for (int i = 0; i < record.Length; i++) BitConverter.GetBytes(record[i]).CopyTo(roster, i * 4);
+		Directory.CreateDirectory(Path.GetDirectoryName(Roster(p_run)));
+		File.WriteAllBytes(Roster(p_run), roster);
+	}
+
 	[Fact]
 	public void ClanPilotWinsHisMissionAndIsBriefedOnTheNextAfterARestartToo()
 	{
@@ -92,11 +102,7 @@ public class Mw2ShellTests
 	public void ClanPilotWinningHisTrialWithAKillIsPromotedAndKeepsHisHonorAndKills()
 	{
 		using var run = new ProgramRun();
-		byte[] roster = new byte[20 * 60];
-		int[] record = { 1, 1, 0, 4 };	// in use, active, the Wolf, mission 4: his first trial
-		for (int i = 0; i < record.Length; i++) BitConverter.GetBytes(record[i]).CopyTo(roster, i * 4);
-		Directory.CreateDirectory(Path.GetDirectoryName(Roster(run)));
-		File.WriteAllBytes(Roster(run), roster);
+		WolfPilotAt(run, 4);	// his first trial
 		MissionInstall.BuildWith(run.App, new[] { "JENNSCN1" }, ("JENNBRF1.BWD", Mw2Install.Briefing("TRIAL")));
 		run.Start();
 		run.Frames(10);
@@ -149,11 +155,7 @@ public class Mw2ShellTests
 	public void RetiredPilotIsLaunchedNowhere()
 	{
 		using var run = new ProgramRun();
-		byte[] roster = new byte[20 * 60];
-		int[] record = { 1, 1, 0, 16 };	// in use, active, the Wolf, mission 16: "Retired"
-		for (int i = 0; i < record.Length; i++) BitConverter.GetBytes(record[i]).CopyTo(roster, i * 4);
-		Directory.CreateDirectory(Path.GetDirectoryName(Roster(run)));
-		File.WriteAllBytes(Roster(run), roster);
+		WolfPilotAt(run, 16);	// "Retired"
 		Mw2Install.Play(run, MechWarriorGame.MW2, Mw2Install.Build(Path.Combine(run.App, "mw2"), MechWarriorGame.MW2));
 		Mw2Install.Door(run, 0);	// WOLF
 		Mw2Install.Door(run, 2);	// READY ROOM

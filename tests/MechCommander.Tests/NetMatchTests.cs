@@ -50,6 +50,17 @@ public class NetMatchTests : IDisposable
 		return false;
 	}
 
+	/// <summary>The match's world, a host and a joiner, and the game's driver begun on it.</summary>
+	internal static NetMatchDriver BeginDriver()
+	{
+		GameObject holder = new GameObject("World");
+		SceneModel world = holder.AddComponent<SceneModel>();
+		world.Sim.m_players.Add(new Player { m_index = 0, m_name = "Host" });
+		world.Sim.m_players.Add(new Player { m_index = 1, m_name = "Joiner" });
+		NetMatchDriver.Prepare(world);
+		return NetMatchDriver.Begin(holder, world);
+	}
+
 	[Fact]
 	public void JoinerStepsTheHostsBundles()
 	{
@@ -58,12 +69,7 @@ public class NetMatchTests : IDisposable
 		Assert.True(Until(() => joiner.State == NetLobby.Phase.InMatch));
 		Assert.Equal(1, joiner.LocalSlot);
 
-		GameObject holder = new GameObject("World");
-		SceneModel world = holder.AddComponent<SceneModel>();
-		world.Sim.m_players.Add(new Player { m_index = 0, m_name = "Host" });
-		world.Sim.m_players.Add(new Player { m_index = 1, m_name = "Joiner" });
-		NetMatchDriver.Prepare(world);
-		NetMatchDriver driver = NetMatchDriver.Begin(holder, world);
+		NetMatchDriver driver = BeginDriver();
 		List<int> ran = new List<int>();
 		Lockstep.StepChecksum += (p_step, p_hash, p_parts) => ran.Add(p_step);
 
@@ -333,12 +339,7 @@ public class NetMatchHostTests : IDisposable
 	{
 		for (int i = 0; i < 200 && host.Slots.Count < 2; i++) { host.Poll(); Thread.Sleep(1); }
 		host.StartMatch("TEST", false);
-		GameObject holder = new GameObject("World");
-		SceneModel world = holder.AddComponent<SceneModel>();
-		world.Sim.m_players.Add(new Player { m_index = 0, m_name = "Host" });
-		world.Sim.m_players.Add(new Player { m_index = 1, m_name = "Joiner" });
-		NetMatchDriver.Prepare(world);
-		NetMatchDriver driver = NetMatchDriver.Begin(holder, world);
+		NetMatchDriver driver = NetMatchTests.BeginDriver();
 		Send(new NetProtocol.Writer(NetProtocol.PeerMsg.Loaded).ToArray());
 		Frames(120);
 		Assert.True(driver.Begun);
