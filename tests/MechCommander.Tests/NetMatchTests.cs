@@ -260,6 +260,8 @@ public class NetMatchProgramTests : IDisposable
 
 		// The joiner's movie, played here as the shell plays one, flies each slot from its input as
 		// every peer does: it shows each mech where the host showed it at every step.
+		// Back in the shell, where movies are played from.
+		Assert.True(Until(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == ShellMain.Scene));
 		Assert.True(Lockstep.LoadMovie(Assert.Single(Directory.GetFiles(Path.Combine(joinerApp, Lockstep.MovieFolderName))), out _));
 		Dictionary<int, string> replayed = new Dictionary<int, string>();
 		UnityEngine.SceneManagement.SceneManager.LoadScene(WorldScene.Scene);
