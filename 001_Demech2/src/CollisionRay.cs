@@ -108,7 +108,7 @@ namespace Demech2
 		public void ClipRayToGround(long p_y)
 		{
 			// Scales the length by (p_y - y0) / dy so the endpoint lands at height p_y.
-			if (m_dy != 0) SetRayLength(Fixed.Div16L(Fixed.Mul16L(p_y - m_y0, m_length), m_dy));
+			if (m_dy != 0) SetRayLength(Fixed.Div16L(Fixed.Mul16L(p_y - m_y0, GetRayLength()), m_dy));
 		}
 
 		/// <summary>
