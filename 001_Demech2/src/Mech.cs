@@ -320,7 +320,7 @@ namespace Demech2
 			m_aiTarget = 0;
 			m_aiGoal = 0;
 			m_aiFlags = 0;
-			m_aiState = m_player.m_aiMode == 2 ? c_aiStateDead : c_aiStateIdle;
+			m_aiState = (PlayerFlags & 6) != 0 ? c_aiStateDead : c_aiStateIdle;
 			for (int index = 0; index < 3; index++) SetAIScript(index, -1, 0);
 			SetRule(0, null);
 			m_stackCount = 0;
@@ -1047,6 +1047,7 @@ namespace Demech2
 			{
 				m_stackStates[m_stackCount] = p_state;
 				m_stackTargets[m_stackCount] = U16(p_target);
+				m_stackCount++;
 			}
 		}
 
@@ -1188,9 +1189,9 @@ namespace Demech2
 
 		public void ReleaseAnchorNav()
 		{
-			// Only m_nav equal to 0 is released here, and the slot is then reset to 4096, meaning
-			// no anchor.
-			if (m_nav != 0) return;
+			// Only a held anchor (bit 4096 clear) is released here, and the slot is then reset to
+			// 4096, meaning no anchor.
+			if ((m_nav & 0x1000) != 0) return;
 			Teams.RemoveNavPoint(SimMain.g_world, m_player.m_index, m_nav);
 			m_nav = 4096;
 		}
@@ -1547,8 +1548,7 @@ namespace Demech2
 					m_torsoTwist.m_target = steer;
 					m_torsoTwist.m_value = steer - delta;
 				}
-				else if (m_maxTorsoTwist < m_torsoTwist.m_target) m_torsoTwist.m_target = m_maxTorsoTwist;
-				else if (-m_maxTorsoTwist > m_torsoTwist.m_target) m_torsoTwist.m_target = -m_maxTorsoTwist;
+				else m_torsoTwist.m_target = ClampMagnitude(steer, m_maxTorsoTwist);
 				m_torsoPitch.m_target = m_steering["torso.pitch"];
 			}
 			else
@@ -1641,12 +1641,12 @@ namespace Demech2
 						int dz = center.z - (int)m_positionZ;
 						// normalize targets position to the door's max distance
 						int normio = Fixed.Div16(m_topSpeed * (long)Clock.g_deltaTime, 6913688L);
-						if (InRadius.IsWithinRadius(dx, dy, dz, normio))
+						if (!InRadius.IsWithinRadius(dx, dy, dz, normio))
 						{
 							NormalizeVectorGuarded(ref dx, ref dy, ref dz);
-							dx = Fixed.Mul16(dx, normio);
-							dy = Fixed.Mul16(dy, normio);
-							dz = Fixed.Mul16(dz, normio);
+							dx = (int)m_positionX + Fixed.Mul16(dx, normio);
+							dy = (int)m_positionY + Fixed.Mul16(dy, normio);
+							dz = (int)m_positionZ + Fixed.Mul16(dz, normio);
 						}
 						else { dx = center.x; dy = center.y; dz = center.z; }
 						m_speed.m_target = dx;
@@ -2868,6 +2868,7 @@ namespace Demech2
 		public bool m_onGround;
 		public int m_recenterLastHeading;
 		public int m_powerState, m_stateTime;
+		private int m_lockTime;
 		public int m_powerRequest;
 		public bool m_jettisonAmmoRequested;
 		public bool m_toggleMascRequested;
@@ -3957,9 +3958,8 @@ namespace Demech2
 				p_x = (int)other.m_positionX + Fixed.Mul16(g_segmentNormal.x, combined);
 				p_y = (int)other.m_positionY + Fixed.Mul16(g_segmentNormal.y, combined);
 				p_z = (int)other.m_positionZ + Fixed.Mul16(g_segmentNormal.z, combined);
-				m_newVelocityZ = other.m_newVelocityZ;
 				int magnitude = ApproxLen.ApproximateVectorLength(m_newVelocityX - other.m_newVelocityX,
-					m_newVelocityY - other.m_newVelocityY, m_newVelocityZ);
+					m_newVelocityY - other.m_newVelocityY, m_newVelocityZ - other.m_newVelocityZ);
 				// Fast impacts rebound at half the closing speed, and slow ones get a fixed gentle
 				// push of 1.0.
 				if (magnitude > 131072) magnitude >>= 1;  //halve if moving into
@@ -5458,7 +5458,7 @@ namespace Demech2
 			}
 			if (Host.Weapons.InstantLock(this, target))
 			{
-				m_stateTime = 0;
+				m_lockTime = 0;
 				m_flags |= 32960;  // 0x8000 | 0x80 | 0x40
 				return;
 			}
@@ -5491,17 +5491,17 @@ namespace Demech2
 			if (within && Math.Abs(twst) < 16 * 65536 && Math.Abs(tpitch) < 16 * 65536)
 			{
 				m_flags |= 32768;
-				if ((m_flags & 64) == 0) { m_flags |= 64; m_stateTime = 362; }
-				else if (m_stateTime <= 0) { m_stateTime = 0; m_flags |= 128; }
-				else m_stateTime -= Clock.g_deltaTime;
+				if ((m_flags & 64) == 0) { m_flags |= 64; m_lockTime = 362; }
+				else if (m_lockTime <= 0) { m_lockTime = 0; m_flags |= 128; }
+				else m_lockTime -= Clock.g_deltaTime;
 			}
 			else
 			{
 				m_flags &= 32767;
 				if ((m_flags & 64) != 0)
 				{
-					m_stateTime += Clock.g_deltaTime;
-					if (m_stateTime >= 362) m_flags &= ~64;
+					m_lockTime += Clock.g_deltaTime;
+					if (m_lockTime >= 362) m_flags &= ~64;
 				}
 			}
 		}
