@@ -256,7 +256,7 @@ public sealed class PathTask : TimedCallback {
         PathTable.Point point = path.Points[segment];
         PathTable.Point next = path.Count - 1 == segment ? path.Points[0] : path.Points[segment + 1];
         // In loop mode the last point aims back at the first; otherwise it aims at the next point.
-        PathTable.Point aim = m_mode == 0 && path.Count - 1 == segment ? point : next;
+        PathTable.Point aim = m_mode == 0 && path.Count - 1 == segment ? path.Points[0] : next;
         long ratio = point.Duration != 0
             ? Fixed.Div16L((long)(elapsed - previous) << 16, (long)point.Duration << 16)
             : 0L;
