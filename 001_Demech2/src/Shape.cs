@@ -350,10 +350,12 @@ namespace Demech2 {
                 CollisionRay ray = p_ray;
                 if ( !TestShapeRay( shape, ref ray, boundDistance ) )
                     continue;
-                // Unlike TestSegmentCollision there is no distance < rayLength check here. Any hit
-                // that passes the bound test replaces the best one.
-                rayLength = ray.GetRayLength(); bestRay = ray; hitShape = shape;
-                g_segmentNormal = g_hitNormal;
+                // As in TestSegmentCollision, a hit replaces the best one only when it is nearer.
+                long distance = ray.GetRayLength();
+                if ( distance < rayLength ) {
+                    rayLength = distance; bestRay = ray; hitShape = shape;
+                    g_segmentNormal = g_hitNormal;
+                }
             }
             p_hit = hitShape;
             if ( hitShape == null )
