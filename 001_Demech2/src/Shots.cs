@@ -556,6 +556,10 @@ namespace Demech2
                 return false;
             }
             g_trackedShot = g_lastLocalMissile;
+            for (int i = 0; i < SlotCount; i++)
+            {
+                if (g_shots[i] != null) g_shots[i].m_tracked = false;
+            }
             shot.m_tracked = true;
             g_trackedPosition = shot.m_position.ToFloat();
             g_trackedHeading = Fixed.Heading(shot.m_velocity.X, shot.m_velocity.Z) / 65536f;
@@ -620,6 +624,7 @@ namespace Demech2
                     Effects.SpawnExplosion(p_owner, 3, center, center);
                     Effects.SpawnExplosion(p_owner, 523, center, center);
                 }
+                SimMain.g_lastHitShooter = p_owner; //credited by KillGameThing
                 KillGameThing(p_world, index);
             }
         }
