@@ -68,7 +68,7 @@ namespace Demech2
 
             // Removed and surrendered players are always dropped.
             int excludeFlags = (int)(PlayerFlags.TeamRemoved | PlayerFlags.Surrendered);
-            if (!p_aliveOnly)
+            if (p_aliveOnly)
             {
                 // Adding ZeroHealth here only filters players that carry that flag; whether such
                 // players appear in either mode depends on what the flag marks.
