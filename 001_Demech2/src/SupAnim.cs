@@ -52,6 +52,7 @@ namespace Demech2
 			steps = (p_slowFade ? 30 : 2) >> 1;
 			for (int i = 0; i < 768; i++) deltas[i] = target[i] / (double)steps;
 			step = steps;
+			Shown = false;
 			host.Realize(new byte[768]);
 		}
 
@@ -91,6 +92,7 @@ namespace Demech2
 			host.Realize(p_palette);
 			if (!host.HasShape) return;
 			g_supAnimFrameCount = host.ShapeFrameCount();
+			g_supAnimFrame = 0;
 			g_supAnimX = 351;
 			g_supAnimY = 0;
 			nextFrame = host.RealTime + c_framePeriod;
