@@ -267,15 +267,15 @@ namespace Demech2
 
 		static Node BuildQuadtreeChild(GroundShape p_shape, Node p_node, int p_quadrant, int p_depth)
 		{
-			// The midpoint is floored to a whole unit and the upper child starts one unit after
-			// it, so the children share no cell line.
+			// The midpoint is floored to a whole unit and the upper child starts one raw step after
+			// it, so the children share no cell line and leave no gap.
 			long midX = FloorUnit((p_node.MaxX + p_node.MinX) >> 1);
 			long midZ = FloorUnit((p_node.MaxZ + p_node.MinZ) >> 1);
 			// Bit 0 of the quadrant picks the upper X half and bit 1 the upper Z half (0 sw, 1 se,
 			// 2 nw, 3 ne).
-			long cMinX = (p_quadrant & 1) != 0 ? midX + 65536L : p_node.MinX;
+			long cMinX = (p_quadrant & 1) != 0 ? midX + 1L : p_node.MinX;
 			long cMaxX = (p_quadrant & 1) != 0 ? p_node.MaxX : midX;
-			long cMinZ = (p_quadrant & 2) != 0 ? midZ + 65536L : p_node.MinZ;
+			long cMinZ = (p_quadrant & 2) != 0 ? midZ + 1L : p_node.MinZ;
 			long cMaxZ = (p_quadrant & 2) != 0 ? p_node.MaxZ : midZ;
 			// Once a cell is one unit wide or less, a child would be empty or inverted and is left
 			// null.
@@ -302,6 +302,8 @@ namespace Demech2
 				if (overlapping.Count > LeafFaces && p_depth < 24)
 				{
 					Node cell = new Node { MinX = cMinX, MaxX = cMaxX, MinZ = cMinZ, MaxZ = cMaxZ };
+					long leafMin = yMin;
+					long leafMax = yMax;
 					yMin = long.MaxValue;
 					yMax = long.MinValue;
 					for (int q = 0; q < 4; q++)
@@ -316,14 +318,18 @@ namespace Demech2
 
 					cell.MaxY = yMax;
 					cell.MinY = yMin;
-					// With no child, yMin is still long.MaxValue; both are set to zero so the node
-					// never reads as holding geometry.
-					if (yMin == long.MaxValue) // no child overlaps (empty subtree)
+					// With no child, yMin is still long.MaxValue; the split is dropped and this cell
+					// stays a leaf that keeps its faces.
+					if (yMin == long.MaxValue) // every child collapsed
 					{
 						cell.MinY = cell.MaxY = 0L;
+						yMin = leafMin;
+						yMax = leafMax;
 					}
-
-					return cell;
+					else
+					{
+						return cell;
+					}
 				}
 
 				yMax = Math.Max(yMax, faceMax);
