@@ -61,9 +61,14 @@ namespace Demech2
 					task.m_nextTime = task.m_period + clock;
 					if (!task.Run(1, null, clock, task.m_period))
 					{
-						tasks.RemoveAt(i);
-						// Steps back so the entry shifted into slot i is not skipped.
-						i--;
+						int index = tasks.IndexOf(task);
+						if (index >= 0)
+						{
+							tasks.RemoveAt(index);
+							// Steps back so the entry shifted into slot i is not skipped.
+							if (index <= i)
+								i--;
+						}
 					}
 					else
 					{
