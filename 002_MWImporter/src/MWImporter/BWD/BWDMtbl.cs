@@ -74,7 +74,7 @@ namespace MWImporter.BWD
                 {
                     // Drops unused record slots, so recordList holds only the filled ones in their
                     // file order.
-                    if (Objectives[i].Records[j].Result != RecordNone)
+                    if (Objectives[i].Records[j].Result != RecordNone && Objectives[i].Records[j].Result != 242)
                         Objectives[i].recordList.Add(Objectives[i].Records[j]);
                 }
             }
