@@ -109,7 +109,7 @@ namespace MWImporter.BWD
             var x = int.Parse(taskParametrs[0]);
             var y = int.Parse(taskParametrs[1]);
             var z = int.Parse(taskParametrs[2]);
-            var time = float.Parse(taskParametrs[3]);
+            var time = float.Parse(taskParametrs[3], System.Globalization.CultureInfo.InvariantCulture);
 
             taskParameters["rotation"] = new Vector3(x, y, z);
             taskParameters["time"] = time;
