@@ -196,6 +196,7 @@ public sealed class CadetTrainingScreen : IShellScreen
         trainerTake = 0;
         trainerIdleCountdown = -1;
         trainingButtonsShown = false;
+        trainingExitVideo = -1;
         shell.Unregister( this );
         shell.PostMessage( message, ShellMessage.CadetTraining );
     }
