@@ -158,10 +158,11 @@ public sealed class CockpitCamera : MonoBehaviour, IEyepointHost
 				renderQueueType = CustomPass.RenderQueueType.All,
 			};
 			pass.targetColorBuffer = CustomPass.TargetBuffer.Camera;
-			pass.targetDepthBuffer = CustomPass.TargetBuffer.Camera;
+			pass.targetDepthBuffer = CustomPass.TargetBuffer.Custom;
+			pass.clearFlags = ClearFlag.Depth;
 			pass.overrideDepthState = true;
-			// LessEqual with depth write sorts the cockpit against itself only after the scene
-			// depth in that range; the cull below keeps the main pass from drawing it twice.
+			// The pass draws into its own cleared depth, so LessEqual with depth write sorts the
+			// cockpit against itself only; the cull below keeps the main pass from drawing it twice.
 			pass.depthCompareFunction = CompareFunction.LessEqual;
 			pass.depthWrite = true;
 			cockpitPass.customPasses.Add( pass );
