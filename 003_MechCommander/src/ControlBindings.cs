@@ -719,11 +719,26 @@ public static class ControlBindings
             // Strip the control's own modifier bit from the held set before testing. Without this,
             // a binding to Left Shift with mods 0 would fail while shift is down, and it is always
             // down while that key is held. The test passes when every bit the slot asks for is
-            // held. Extra held modifiers do not block it, so Ctrl+Shift held still fires a
-            // Ctrl-only slot.
+            // held, unless another slot on the same control asks for more of the held bits, so
+            // with Ctrl held a bare key yields to its Ctrl chord, as ControlPoller's siblings do.
             int required = mods & ~ModOfControl(control); // a held key cannot ask its own chord
-            if ((slot.mods & ~required) == 0)
+            if ((slot.mods & ~required) == 0 && !Yields(slot, required))
                 return true;
+        }
+
+        return false;
+    }
+
+    private static bool Yields(Binding p_slot, int p_held)
+    {
+        foreach (ActionBindings other in Current.Values)
+        {
+            foreach (Binding slot in other.slots)
+            {
+                if (slot != null && slot.path == p_slot.path && (slot.mods & ~p_held) == 0
+                    && (slot.mods & p_slot.mods) == p_slot.mods && slot.mods != p_slot.mods)
+                    return true;
+            }
         }
 
         return false;
