@@ -332,10 +332,9 @@ public sealed class I76ControlConfig : I76Pad
             var a = actions[i];
             if (a.Type == Unbound) continue;
             string device = DeviceWords[a.Type];
-            // This matches the rows whose names start with "th" or "st", which are rows 0-5.
-            // "shift_*" and "start_engine" start with "sh" and "s", not "st" or "th", so they
-            // don't match.
-            if (a.Type != Keyboard && (a.Name.StartsWith("th") || a.Name.StartsWith("st")))
+            // This matches only the whole-axis rows 0 and 3; their halves are written as their
+            // own blocks unless the axis row holds them.
+            if (a.Type != Keyboard && (i == Throttle || i == Steer))
             {
                 // A joystick or mouse throttle/steer is written as one axis block.
                 string low = a.Token.ToLowerInvariant();
@@ -346,10 +345,9 @@ public sealed class I76ControlConfig : I76Pad
                     : low.StartsWith("left") || low.StartsWith("righ") ? "Left/Right" : a.Token;
                 text.Append(a.Name.StartsWith("th") ? "throttle" : "steer").Append(" {\n");
                 text.Append($"   - {device,-10} {dev}\n").Append("}\n");
-                // This relies on the pair's next row holding the same axis: row 0 skips row 1, and
-                // row 3 skips row 4. If row 0 is unbound, row 1 can start its own block, and then
-                // row 2 is skipped.
-                i++;   // the pair's other row has nothing of its own
+                // A bound axis row's halves hold the same axis: row 0 skips rows 1-2, and row 3
+                // skips rows 4-5.
+                i += 2;   // the halves have nothing of their own
                 continue;
             }
             Block(text, a.Name, a);
@@ -454,6 +452,13 @@ public sealed class I76ControlConfig : I76Pad
         {
             BindAxis(at <= 2 ? 0 : 3, type, token);
             return;
+        }
+        // Any other pick on a half whose axis row holds a joystick or mouse axis takes the whole
+        // axis off first, so SaveMap writes the half's own block instead of that axis.
+        if (at >= 1 && at <= 5 && at != 3 && actions[at <= 2 ? 0 : 3].Type > Keyboard)
+        {
+            int axis = at <= 2 ? 0 : 3;
+            Clear(actions[axis]); Clear(actions[axis + 1]); Clear(actions[axis + 2]);
         }
         Bind(row, type, token);
     }
