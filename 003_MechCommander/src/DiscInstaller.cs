@@ -214,7 +214,7 @@ public static class DiscInstaller
     {
         try
         {
-            return new DriveInfo(Path.GetPathRoot(Path.GetFullPath(folder)))!.AvailableFreeSpace;
+            return new DriveInfo(DriveRoot(Path.GetFullPath(folder)))!.AvailableFreeSpace;
         }
         catch (Exception e) when (e is ArgumentException || e is IOException || e is UnauthorizedAccessException)
         {
