@@ -79,7 +79,8 @@ public static class DisplayBrightness
 	public static int GetFraction(int p_arg)
 	{
 		// Level as a 16.16 fraction of 15; level 15 is 1.0.
-		return Fixed.Mul16((long) Level << 16, Fixed.Div16(1, 15));
+		// Rounded up, so converting back with Mul16(value, 15) gives the same level.
+		return (int) ((((long) Level << 16) + 14) / 15);
 	}
 
 	[UsedImplicitly]
