@@ -362,7 +362,7 @@ public static class EditionMechDamage
             // Outside Mercs, every other copy of this heat-sink id in the section is removed too.
             if (t_id / 10 * 10 == 8000 && !t_mercs)
             {
-                for (int t_i = 0; t_i < t_section.m_slotCount - 1; t_i++)
+                for (int t_i = 0; t_i < t_section.m_slotCount; t_i++)
                 {
                     if (t_section.m_slots[t_i] == t_id)
                     {
@@ -376,6 +376,8 @@ public static class EditionMechDamage
                         t_i--;
                     }
                 }
+                // Returns before the trailing shift, because the hit slot was already removed above.
+                return;
             }
         }
         // Removes the hit slot by shifting later slots down and zeroing the last one.
