@@ -68,7 +68,7 @@ public static class EnhancedVision
     /// </summary>
     private static readonly Comparison<Queued> s_farthestFirst = (p_a, p_b) => p_a.Major != p_b.Major
         ? p_b.Major.CompareTo(p_a.Major) : p_b.Minor.CompareTo(p_a.Minor);
-    private static readonly Dictionary<WtbShape, ShotFaces> s_shotFaces = new Dictionary<WtbShape, ShotFaces>();
+    private static readonly Dictionary<(WtbShape, Vector3, Vector3), ShotFaces> s_shotFaces = new Dictionary<(WtbShape, Vector3, Vector3), ShotFaces>();
 
     /// Glitch rotation of one group about its pivot; identity when spin is off, the eye is within
     /// reach of the pivot or the group's tear is not active.
@@ -317,9 +317,10 @@ public static class EnhancedVision
     private static ShotFaces FacesOf(Shot p_shot)
     {
         ShotLook look = (ShotLook)p_shot.m_look;
-        // Shot geometry is built once per WtbShape and cached; the World and View buffers in the
-        // cached entry are overwritten for each shot that uses it.
-        if (s_shotFaces.TryGetValue(look.Shape, out ShotFaces existing)) return existing;
+        // Shot geometry is built once per WtbShape, scale and offset and cached; the World and View
+        // buffers in the cached entry are overwritten for each shot that uses it.
+        var key = (look.Shape, look.Scale, look.Offset);
+        if (s_shotFaces.TryGetValue(key, out ShotFaces existing)) return existing;
 
         var model = look.Shape; var vertices = new Vector3[model.Vertices.Length];
         for (int i = 0; i < vertices.Length; i++)
@@ -339,7 +340,7 @@ public static class EnhancedVision
         var made = new ShotFaces { Model = vertices, Normals = normals, Faces = faces,
             World = new Vector3[vertices.Length], WorldNormals = new Vector3[normals.Length],
             View = new Vector3[vertices.Length] };
-        s_shotFaces[model] = made;
+        s_shotFaces[key] = made;
         return made;
     }
 
