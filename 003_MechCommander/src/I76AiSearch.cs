@@ -175,6 +175,7 @@ public sealed class I76AiSearch
 		Expansions += expanded;
 		if (node != null && FlatDist2(node, p_gx, p_gz) >= GoalReach && !poolFull && open.Count > 0)
 		{
+			open.Add(node);
 			return 1;
 		}
 		// When the pool or the open set ran out, the route is built to the last node popped, which
@@ -611,7 +612,7 @@ public sealed class I76AiSearch
 					float x = p_in[from].X;
 					float z = p_in[from].Z;
 					bool blocked = false;
-					for (float t = 0f; t < inverse + 1f; t += inverse)
+					for (float t = inverse * LineStep; t <= 1f; t += inverse * LineStep)
 					{
 						x += stepX;
 						z += stepZ;
