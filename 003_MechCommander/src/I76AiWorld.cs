@@ -221,7 +221,7 @@ public sealed class I76AiWorld : MonoBehaviour
     public void ReplacePlayer(I76Combat pOld, I76Combat pNew)
     {
         Player = pNew;
-        pNew.Hit += OnHit;
+        if (pNew != null) pNew.Hit += OnHit;
         if (pOld != null)
             byCar.Remove(pOld);
         // The new player's driver is created fresh, so it starts with no recorded hits.
@@ -628,7 +628,7 @@ public sealed class I76AiWorld : MonoBehaviour
             float friendResidual = (pMuzzle + shot * friendT - (friend.Position + friend.Velocity * friendT)).magnitude;
             // A friend near the line blocks the shot. Exception: a friend within 8 units whose
             // line passes at least 2 units off still allows it.
-            if (friendResidual < 8f && (friendClose >= 64f || friendResidual >= 2f))
+            if (friendResidual < 8f && (friendClose >= 64f || friendResidual < 2f))
                 return false;
         }
         return true;
