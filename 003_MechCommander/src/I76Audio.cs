@@ -238,6 +238,14 @@ public sealed class I76TrackRun : IShellSong, System.IDisposable
 
         private void Update()
         {
+            // Rings that pass while a track still plays are missed, so the round waits for a later one.
+            if (period > 0f && source.isPlaying)
+            {
+                while (nextCheck <= Time.realtimeSinceStartup)
+                {
+                    nextCheck += period;
+                }
+            }
             // A track counts as finished only once it has stopped and its time is back at 0 or at
             // the clip's end. A pause keeps the time mid-clip, so a paused track is never skipped.
             if (!wanted || !started || source.isPlaying || source.time > 0f && source.time < source.clip.length)
