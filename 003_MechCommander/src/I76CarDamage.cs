@@ -524,7 +524,7 @@ public sealed class I76CarDamage
         // fraction, so it is then between 0 and 1 and not a percentage.
         if (parts < 0.9999f || destroyed > 0)
         {
-            return Mathf.Clamp(parts, 0, 100);
+            return parts == float.MaxValue ? 0f : Mathf.Clamp(parts, 0, 100);
         }
         float armor = float.MaxValue;
         float chassis = float.MaxValue;
