@@ -1297,12 +1297,14 @@ public sealed class I76Dash2D : MonoBehaviour
                 }
                 else
                 {
-                    // Columns are read in reverse so the view is mirrored left to right.
-                    background = camera[row * p_width + p_width - 1 - column];
+                    // Columns are read in reverse so the view is mirrored left to right. Rows are
+                    // read in reverse too, since they are written flipped below.
+                    background = camera[(p_height - 1 - row) * p_width + p_width - 1 - column];
                     background.a = MirrorWindow;
                 }
 
-                // Rows are written bottom-up to match the frame picture's row order.
+                // The frame picture's rows run top-down, so rows are written flipped into the
+                // texture's bottom-up order.
                 composed[(p_height - 1 - row) * p_width + column] = background;
             }
         }
