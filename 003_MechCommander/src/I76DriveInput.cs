@@ -210,7 +210,7 @@ public sealed class I76DriveInput
     private static readonly string[] SimActions =
     {
         "throttle_up", "throttle_down", "steer_left", "steer_right", "e_brake",
-        "shift_up", "shift_down", "reverse_direction",
+        "shift_up", "shift_down", "reverse_direction", "start_engine",
         "weapon_fire", "weapon_cycle", "weapon_link",
         "hardpoint1_fire", "hardpoint2_fire", "hardpoint3_fire", "hardpoint4_fire", "hardpoint5_fire",
         "special1", "special2", "special3",
