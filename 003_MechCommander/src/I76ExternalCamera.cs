@@ -266,6 +266,7 @@ public sealed class I76ExternalCamera
 
 		// Ordnance locks onto whatever round is newest at entry; a later round does not take over,
 		// and the hold then ends the view.
+		roundPose = new Pose(p_car.position, p_car.rotation);
 		round = kind == Kind.Ordnance ? LastRound?.Invoke() : null;
 		if(round != null)
 			{
