@@ -840,6 +840,10 @@ public sealed class I76GameMenu : MonoBehaviour
             return;
         }
         page = p_page;
+        if (p_page.Cursor >= p_page.Items.Length)
+        {
+            p_page.Cursor = 0;
+        }
         art = Art(p_page.Art);
         if (tick == null)
         {
@@ -1055,8 +1059,8 @@ public sealed class I76GameMenu : MonoBehaviour
 
     private void OnKey(int p_key)
     {
-        // Page.Cursor is never range-checked here; it starts at zero and every item list is
-        // non-empty, so it stays a valid index as long as pages keep at least one item.
+        // Page.Cursor is not range-checked here; OpenPage brings it back inside the item list, so
+        // it stays a valid index as long as pages keep at least one item.
         Item item = page.Items[page.Cursor];
         Func<Item, int, bool> fn = null;
         int message = p_key;
