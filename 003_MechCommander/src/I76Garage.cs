@@ -1293,7 +1293,7 @@ public sealed class I76Garage : IShellScreen
         int found = -1;
         for (int number = 1; number <= car.MostVariants && found < 0; number++)
             if (string.Equals(I76Vehicles.Load(car, number)?.Name, def.Variant, StringComparison.OrdinalIgnoreCase))
-                found = number - 1;
+                found = number;
         if (found >= 0)
         {
             Ask("Overwrite the current variant?", () => SaveAndLeave(found), null);
