@@ -93,7 +93,7 @@ public sealed class I76Hit {
             }
             // Kinds are spent in bit order, bullet first; the kind that empties health keeps its
             // leftover and later kinds keep all of theirs.
-            if (p_health < Amount[i]) {
+            if (p_health <= Amount[i]) {
                 Amount[i] -= p_health;
                 p_health = 0;
                 return true;
