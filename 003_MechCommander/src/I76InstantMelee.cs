@@ -406,7 +406,8 @@ public sealed class I76InstantMelee : IShellScreen
                 if(driverSel==drivers.Count)
                 {
                     driverSel=drivers.Count-1;
-                    carIndex=drivers[driverSel].Car;
+                    Show(drivers[driverSel]);
+                    youSelected=driverSel==0;
                     DrawVehicle();
                 }
             }
@@ -580,9 +581,8 @@ public sealed class I76InstantMelee : IShellScreen
             I76Catalog.Record part=weapons[i];
             if(part==null || part.Code=="null") continue;
             int at=headerSize+packed*17;
-            // Guards the record size; 4+13*17 = 225 fits, a fourteenth entry at 4+13*17+17 = 242
-            // would not.
-            if(at+17>record.Length) break;
+            // Stops before the variant name at 0x6A; 4+6*17 = 106, so at most six entries fit.
+            if(at+17>0x6A) break;
             BitConverter.GetBytes(i).CopyTo(record,at);
             I76Catalog.PutText(record,at+4,part.File,13);
             ++packed;
