@@ -383,8 +383,9 @@ public sealed class I76Radar : MonoBehaviour
             targetTimer = 5.0f;
         }
         targetTimer = Mathf.Max(0, targetTimer - Time.deltaTime);
-        // A target that left radar reach, died or is hidden by jamming is dropped each frame.
-        if (target != null && !Contacts().Contains(target)) { SetTarget(null); }
+        // A target that left radar reach, died or is hidden by jamming is dropped each frame;
+        // artillery picked by the nearest-enemy key is kept until it dies.
+        if (target != null && !Contacts().Contains(target) && (target.Dead || !ai.Artillery.Contains(target))) { SetTarget(null); }
     }
     I76Combat player;
     I76CombatWorld combat;
@@ -394,8 +395,8 @@ public sealed class I76Radar : MonoBehaviour
         if (texture == null || player == null || cockpit == null) { return; }
         if (Visible != null ? !Visible() : !cockpit.activeInHierarchy) { return; }
         bool off = userOff != null && userOff();
-        // Once switched off by the user, powered stays false; nothing shown sets it back.
-        if (off) { powered = false; }
+        // Powered follows the user's switch, so switching back on restores the radar.
+        powered = !off;
         Keys();
         if (!powered || off)
         {
