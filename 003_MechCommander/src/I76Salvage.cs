@@ -243,9 +243,9 @@ public sealed class I76Salvage : I76TripScreen
         {
             case 6: return 0;
             case 7: return 1;
-            case 8: return 4;
-            case 9: return 2;
-            case 10: return 3;
+            case 8: return 2;
+            case 9: return 3;
+            case 10: return 4;
             case 11: return 5;
         }
         return -1;
