@@ -276,9 +276,19 @@ public sealed class I76SelectRepairs
                 NoTime();
                 return;
             }
-            node.SavedStatus = node.Status;
-            node.Status = 3;
-            marked.Insert(node, null);
+            if (node.SavedStatus == 3)
+            {
+                // queued before this screen opened, so it goes back to the base...
+                node.SavedStatus = null;
+                node.Status = 3;
+                baseCost += I76Trip.RepairCost(node);
+            }
+            else
+            {
+                node.SavedStatus = node.Status;
+                node.Status = 3;
+                marked.Insert(node, null);
+            }
         }
         DrawPane(pane);
     }
