@@ -44,9 +44,9 @@ public sealed class I76SteeringWheel : MonoBehaviour
                         frames[f] = builder.TextureFrame(first, f);
                     }
 
-                    // The first frame is shown without clamping, so the simulation's frame must
-                    // already be in range here.
-                    Show(sim.SteeringWheelFrame);
+                    // The first frame is clamped like the later ones, since the simulation's frame
+                    // may fall outside 0 to 35.
+                    Show(Mathf.Clamp(sim.SteeringWheelFrame, 0, Frames - 1));
                     return;
                 }
             }
