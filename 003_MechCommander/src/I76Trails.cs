@@ -73,7 +73,7 @@ public sealed partial class I76Trails {
     private readonly Transform root;
     private readonly List<Trail> trails = new List<Trail>();
     private readonly Material[,] materials = new Material[7, 3];
-    private readonly Material[] tracerMaterials = new Material[2];
+    private readonly Material[] tracerMaterials = new Material[3];
     private uint holdrand = 1;
     private int serial;
 
