@@ -1831,12 +1831,11 @@ public static class I76Trip
             if (node == null || node.Record.Code == "null") { found.Add((StaleAt(found.Count), -1)); continue; }
             int id = HardpointByName(node.Record.Name, ref cursor);
             found.Add((id, node.Health));
-            matchedWeapons++;
+            matchedWeapons = found.Count;
         }
         weapons.Clear();
-        // Only the first matchedWeapons entries of found are copied. Placeholder entries for empty
-        // rows take up positions too, so with two empty rows ahead of three real weapons, the last
-        // two real weapons are left out of weapons.
+        // Entries of found are copied up to and including the last real weapon, so placeholder
+        // entries for empty rows ahead of real weapons do not push those weapons out.
         for (int i = 0; i < matchedWeapons && i < found.Count; i++)
         {
             if (found[i].Id != int.MinValue) { weapons[found[i].Id] = found[i].Health; }
