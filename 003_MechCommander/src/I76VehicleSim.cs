@@ -203,7 +203,7 @@ public sealed class I76VehicleSim
     }
     public void UpdateSteeringWheelTarget()
     {
-        float turn = -Steer;
+        float turn = Steer;
         // Frame 9 is straight ahead. A left turn runs up to 27 frames past it, a right turn down
         // to frame 0. For example, a full left turn (Steer -1) gives frame 36.
         SteeringWheelTarget = turn < 0f ? (int)(-turn * (SteeringWheelFrames - 9)) + SteeringWheelRest :
@@ -501,7 +501,7 @@ public sealed class I76VehicleSim
         uint flags = Flags & ~(Skidding | Airborne | Landed);
         float steerBefore = Steer;
         Steer = p_steer;
-        float longitude = LongitudinalAccel(p_throttle, false, flags, ref slipped);
+        float longitude = LongitudinalAccel(throttle, false, flags, ref slipped);
         float yaw = SteerYawRate(signed, ref slipped, ref spare);
         Steer = steerBefore;
         p_yaw = yaw;
