@@ -279,8 +279,8 @@ public static class I76Vehicles
         for (int slot = 0; slot < def.SlotCount && slot < 30; slot++)
         {
             string name = def.SlotName(slot);
-            // The first EMPTY slot ends the search even when a later slot has the type.
-            if (name == "EMPTY")
+            // An EMPTY slot of the type shows as Empty.
+            if (def.SlotType(slot) == type && name == "EMPTY")
             {
                 return "Empty";
             }
