@@ -77,6 +77,9 @@ public sealed class I76WorldBuilder
     private readonly List<Transform> groundParts = new List<Transform>();
     private readonly Dictionary<string, List<(Material, bool, bool)>> byFile = new Dictionary<string, List<(Material, bool, bool)>>(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<Material, Texture2D> written = new Dictionary<Material, Texture2D>();
+    // Every map LoadTexture made and every mesh built, so Clear can release them.
+    private readonly List<Texture2D> loadedMaps = new List<Texture2D>();
+    private readonly List<Mesh> builtMeshes = new List<Mesh>();
     private readonly Dictionary<Transform, DriveSurface> driveSurfaces = new Dictionary<Transform, DriveSurface>();
     public I76Mission Mission { get; private set; }
     public GameObject Root { get; private set; }
@@ -103,7 +106,20 @@ public sealed class I76WorldBuilder
           if (material != null)
             UnityEngine.Object.Destroy(material);
         materials.Clear();
+        foreach (Texture2D l_map in written.Values)
+          if (l_map != null)
+            UnityEngine.Object.Destroy(l_map);
+        written.Clear();
+        foreach (Texture2D l_map in loadedMaps)
+          if (l_map != null)
+            UnityEngine.Object.Destroy(l_map);
+        loadedMaps.Clear();
+        foreach (Mesh l_mesh in builtMeshes)
+          UnityEngine.Object.Destroy(l_mesh);
+        builtMeshes.Clear();
         animated.Clear();
+        autoplay.Clear();
+        byFile.Clear();
         geos.Clear();
       }
 
@@ -291,7 +307,9 @@ public sealed class I76WorldBuilder
       {
         byte[] l_pixels = I76Texture.Load(resources, p_file, palette, out int l_width, out int l_height, out UnityEngine.Color32[] l_palette, out int l_alphaTarget);
         if (l_pixels == null) return null;
-        return I76Texture.Create(l_pixels, l_width, l_height, l_palette, p_file, p_keyed, l_alphaTarget);
+        Texture2D l_loaded = I76Texture.Create(l_pixels, l_width, l_height, l_palette, p_file, p_keyed, l_alphaTarget);
+        if (l_loaded != null) loadedMaps.Add(l_loaded);
+        return l_loaded;
       }
 
     /// <summary>
@@ -586,6 +604,7 @@ public sealed class I76WorldBuilder
                 Mesh l_mesh = new Mesh { name = string.Format("Zone {0},{1}", l_zx, l_zg), indexFormat = IndexFormat.UInt32, vertices = l_vertices, uv = l_uvs, triangles = l_triangles };
                 l_mesh.RecalculateNormals();
                 l_mesh.RecalculateBounds();
+                builtMeshes.Add(l_mesh);
                 // The rendering layer mask 3 takes in the decal layer RoadDecalLayer, so road
                 // decals project onto terrain.
                 AddMesh(l_root, l_mesh.name, l_mesh, new[] { ground }).renderingLayerMask = 3;
@@ -617,6 +636,7 @@ public sealed class I76WorldBuilder
               }
         if (l_vertices.Count == 0) return;
         Mesh l_mesh = new Mesh { name = "Empty zones", indexFormat = IndexFormat.UInt32 };
+        builtMeshes.Add(l_mesh);
         l_mesh.SetVertices(l_vertices);
         l_mesh.SetUVs(0, l_uvs);
         l_mesh.SetTriangles(l_triangles, 0);
@@ -884,6 +904,7 @@ public sealed class I76WorldBuilder
                 l_quads.Add((l_centreOfQuad, Sub(l_slot), Sub(l_slotFar), l_v, l_decal, l_decalMaterial, l_slotFar == l_slot ? null : RoadDecal(l_textures[l_slotFar])));
               }
             Mesh l_mesh = new Mesh { name = string.Format("Road {0}", l_index), indexFormat = IndexFormat.UInt32 };
+            builtMeshes.Add(l_mesh);
             l_mesh.SetVertices(l_vertices); l_mesh.SetNormals(l_normalsList); l_mesh.SetUVs(0, l_uvs);
             l_mesh.subMeshCount = l_subSlots.Count;
             var l_materials = new List<Material>();
@@ -1183,6 +1204,7 @@ public sealed class I76WorldBuilder
           }
         if (vertices.Count == 0) return;
         Mesh mesh = new Mesh { name = geo.Name, indexFormat = IndexFormat.UInt32 };
+        builtMeshes.Add(mesh);
         mesh.SetVertices(vertices);
         mesh.SetNormals(normals);
         mesh.SetUVs(0, uvs);
