@@ -74,9 +74,9 @@ public sealed class MatroxSky
         lastClock = SimClock.RenderTicks;
 
         Color sky = PvrSky.Average(skyTexture);
-        // The background is black when a ground texture exists or on Glide; otherwise it is the
+        // The background is black when no ground texture exists or on Glide; otherwise it is the
         // ground average.
-        background = groundTexture != null || glide ? Color.black : PvrSky.Average(groundTexture);
+        background = groundTexture == null || glide ? Color.black : PvrSky.Average(groundTexture);
         Color ambient = skyTexture != null ? sky : background;
         // Pi times the Rec. 709 luminance of the linear ambient colour.
         UpperLux = Mathf.PI * (0.2126f * ambient.linear.r + 0.7152f * ambient.linear.g
