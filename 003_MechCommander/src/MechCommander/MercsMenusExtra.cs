@@ -606,8 +606,8 @@ public static class MercsMechLab
         // speed of 300 * 100 / 6000 = 5.
         v.WalkingSpeed = v.EngineRating * 100 / v.MaxMass;
         // Running speed is one and a half times walking speed, rounded half up: walking 5 gives
-        // (15 + 2) / 2 = 8.
-        v.RunningSpeed = (v.WalkingSpeed * 3 + 2) / 2;
+        // (15 + 1) / 2 = 8.
+        v.RunningSpeed = (v.WalkingSpeed * 3 + 1) / 2;
     }
 
     /// <summary>Caps the jump jets at the walking speed and weighs each by the mech's
@@ -650,7 +650,7 @@ public static class MercsMechLab
     {
         var v = mech.Variant;
         int total = 0;
-        foreach (var loc in v.Armor) total += loc.Front + loc.Rear;
+        foreach (var loc in v.Armor) total += loc.Front + (loc.Rear >= 0 ? loc.Rear : 0);
         // Ferro-fibrous packs more points into a tonne than ordinary armour,
         // and the Clans' more still
         double factor = v.FerroFibrous == 1
