@@ -1506,7 +1506,7 @@ public sealed class MechPilot : MonoBehaviour, ICockpitMech, IMechHost
             Sim.X().m_sensorsDamaged = true;
         }
 
-        bool l_mirrorFiring = !NetMatchDriver.FiresByEvent(this);
+        bool l_mirrorFiring = NetMatchDriver.FiresByEvent(this);
         // The loop stops at the shorter of the sent count and the local weapon list. Extra entries
         // on either side are ignored.
         for (int l_i = 0; l_i < l_weapCount && l_i < l_cfg.m_weapons.Length; l_i++)
