@@ -29,7 +29,8 @@ public sealed class MechViewer : MonoBehaviour
     /// <summary>True while the Install/DOS switch has put the DOS archive in
     /// place of the install's.</summary>
     private bool dos;
-    private List<KeyValuePair<string, int>> worlds, mechs;
+    private List<KeyValuePair<string, int>> worlds = new List<KeyValuePair<string, int>>(),
+        mechs = new List<KeyValuePair<string, int>>();
     /// <summary>Open-time defaults: a world key prefix and a mech name, picked
     /// when the archive has them.</summary>
     [SerializeField] private string startWorld = "AMY_", startMech = "TIMBRWLF.BWD";
