@@ -1014,7 +1014,7 @@ public static class MekFile
                 // positive weights scale by tonnage. Counts in the kinds grid are never reset
                 // between sections, so earlier sections' counts are added again for every later
                 // section.
-                if (kinds[k, 1] < 0) l_worth -= (ushort)(kinds[k, 1] * kinds[k, 2]);
+                if (kinds[k, 1] < 0) l_worth -= (ushort)(-kinds[k, 1] * kinds[k, 2]);
                 else l_worth += (ushort)(kinds[k, 1] * kinds[k, 2] * l_tons);
             }
 
