@@ -658,7 +658,9 @@ public sealed class MercsInstantAction : MercsScreen {
         // The search limit is the value of RowWidth, 200, which matches the length of the Variants
         // array.
         while (number < RowWidth
-            && !string.IsNullOrEmpty(point.Variants[number])) {
+            && (!string.IsNullOrEmpty(point.Variants[number])
+                || File.Exists(Path.Combine(GameFiles.MekFolder,
+                    String.Format("{0}{1:00}usr.mek", code, number))))) {
             number++;
         }
         if (number >= RowWidth) {
