@@ -212,7 +212,7 @@ public sealed class MercsInventory : MercsScreen {
         }
         list?.Dispose();
         list = new MercsItemList(Shell, categories[index], 0,
-            "", index == 3, false, MechLeft,
+            "", index == 3, index == 4, MechLeft,
             531, 90, 182, 242);
         if (shown >= 0 && pictures[shown] >= 0) {
             ShellVideo.SetFlags(pictures[shown], 32, 32);
