@@ -414,7 +414,7 @@ public class MissionTracker : UnityEngine.MonoBehaviour
                                 objective.condition = (int)RecordResult.Completed;
                                 // The target index points into table 0, whatever table this
                                 // objective belongs to.
-                                mtbls[0].Objectives[objective.TargetNumber].condition = (int)RecordResult.Failed;
+                                mtbls[0].Objectives[objective.TargetNumber].condition = (int)RecordResult.Completed;
                                 PlaySound(mtbl.SuccessAudioName);
                                 UnityEngine.Debug.Log(string.Format("Mission {0}, Objective {1} completed", starID, i));
                             }
@@ -446,7 +446,7 @@ public class MissionTracker : UnityEngine.MonoBehaviour
                             if (GetObjectiveActive(objective))
                             {
                                 objective.condition = (int)RecordResult.Completed;
-                                mtbls[0].Objectives[objective.TargetNumber].condition = (int)RecordResult.None;
+                                mtbls[0].Objectives[objective.TargetNumber].condition = (int)RecordResult.Success;
                                 PlaySound(objective.SuccessAudioName);
                                 UnityEngine.Debug.Log(string.Format("Mission {0}, Objective {1} completed", starID, i));
                             }
