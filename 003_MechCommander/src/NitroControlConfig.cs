@@ -457,7 +457,7 @@ public sealed class NitroControlConfig : NitroPad
             string word = DeviceWords[action.Type];
             // A non-key binding on a throttle or steer row is written as a single axis block named
             // throttle or steer.
-            if (action.Type != Keyboard && index <= SteerRight && (action.Name.StartsWith("th") || action.Name.StartsWith("st")))
+            if (action.Type != Keyboard && index <= SteerRight && actions[index <= ThrottleDown ? Throttle : Steer].Type != Unbound && (action.Name.StartsWith("th") || action.Name.StartsWith("st")))
             {
                 string axis = action.Token.ToLowerInvariant();
                 // Up and down tokens are written as "Down/Up", and left and right tokens as
