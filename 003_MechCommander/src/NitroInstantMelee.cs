@@ -564,6 +564,7 @@ public sealed class NitroInstantMelee : IShellScreen
                 driverSel = row;
                 Driver driver = drivers[row];
                 carIndex = driver.Car;
+                variant = driver.Variant;
                 LoadDef(carIndex, driver.Variant);
                 // With youSelected false, the next garage, launch or player click restores the
                 // player's card through SelectYou.
@@ -665,6 +666,7 @@ public sealed class NitroInstantMelee : IShellScreen
                     {
                         driverSel = drivers.Count - 2;
                         carIndex = drivers[driverSel].Car;
+                        variant = drivers[driverSel].Variant;
                         drivers.RemoveAt(drivers.Count - 1);
                         DrawAll();
                         return;
@@ -704,10 +706,11 @@ public sealed class NitroInstantMelee : IShellScreen
         {
             variant = pick;
             LoadDef(carIndex, variant);
-            // A variant pick always goes to the player's card, even when an opponent is shown.
-            drivers[0].Variant = variant;
-            drivers[0].Car = carIndex;
-            CopyDefTo(drivers[0]);
+            // A variant pick goes to the selected card, the player's or an opponent's.
+            Driver driver = drivers[driverSel];
+            driver.Variant = variant;
+            driver.Car = carIndex;
+            CopyDefTo(driver);
         }
         DrawAll();
     }
@@ -963,16 +966,15 @@ public sealed class NitroInstantMelee : IShellScreen
         List<I76Catalog.Record> weapons = CollectWeapons(def);
         Int32 written = 0;
         int at = 4;
-        // Weapon rows are 17 bytes from offset 4, up to 5 per record before the 106-byte body; the
+        // Weapon rows are 17 bytes from offset 4, up to 6 per record before the 106-byte body; the
         // row keeps its place in the weapon list, so skipped entries leave gaps in the indexes.
         for (int i = 0; i < weapons.Count; i++)
         {
             I76Catalog.Record weapon = weapons[i];
             if (weapon == null || weapon.Code == "null")
                 continue;
-            // The bound is the record length, so a sixth weapon row would land in the body's bytes
-            // at 106.
-            if (at + RowStep > record.Length)
+            // The bound is the body's offset, 106, so no weapon row lands in the body's bytes.
+            if (at + RowStep > 106)
                 break;
             BitConverter.GetBytes(i).CopyTo(record, at);
             I76Catalog.PutText(record, at + 4, weapon.File, 13);
