@@ -716,16 +716,16 @@ public sealed class NitroScenario : IShellScreen
                 break;
 
             case 3: //mapsScrollDown
-                // The scroll-down button never changes scroll; it only redraws.
+                // The scroll-down button advances one row while missions remain below the six shown.
+                if (Current != null && scroll < Math.Min(Current.Count, MaxMissions) - 6)
+                    scroll++;
                 DrawMissionList();
                 break;
 
             case 4: //tab9_buttons1 - carNum = tab9_scrollBarDone + (mouseAt - tab9_win.yTop) / buttonSpacing
                 Mission sub = CurrentMission;
-                // This also adds the mission-list scroll, so the car index shifts whenever the
-                // list is scrolled.
-                int car = (mouse.Y - 308) / RowStep + scroll;
-                if (sub == null || car >= sub.CarCount || car - scroll > 5 || car >= MaxCars)
+                int car = (mouse.Y - 308) / RowStep;
+                if (sub == null || car >= sub.CarCount || car > 5 || car >= MaxCars)
                     break;
                 // These may be -1 for an unset entry. ReloadVariants turns car -1 into car 0 and
                 // clamps variant -1 to 1.
@@ -1101,7 +1101,6 @@ public sealed class NitroScenario : IShellScreen
 
                 case 3: //slctscen_checkForAgreement, agreed - exitInfoSpCars() copied variantNumber
                     form.click?.Start();
-                    deleted = false;
                     result = selected;
                     Finish();
                     return true;
