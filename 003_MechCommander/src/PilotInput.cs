@@ -93,7 +93,7 @@ public sealed class PilotInput
         }
         if (VoiceBus.Transmitting) result.ButtonBits |= 1ul << VoiceBit;
         // One microstep's pilot commands, for the remote replicas.
-        result.Commands.AddRange(PilotCommands.Drain());
+        if (p_take) result.Commands.AddRange(PilotCommands.Drain());
         return result;
     }
     /// <summary>Another device's state on the same layout.</summary>
