@@ -97,10 +97,10 @@ public static class SharedVolume
 
         // The adjustments the layer touched - composed anew from the rest
         s_types.Clear();
-        // The touched types are gathered before the layer goes so they can be recomposed from the
-        // layers that remain.
-        if (p_profile != null)
-            foreach (VolumeComponent component in p_profile.components)
+        // Every type in the shared profile is gathered, as a destroyed layer's components can't be
+        // read, so each can be recomposed from the layers that remain.
+        if (s_profile != null)
+            foreach (VolumeComponent component in s_profile.components)
                 if (component != null)
                     s_types.Add(component.GetType());
 
