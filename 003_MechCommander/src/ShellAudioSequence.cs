@@ -369,8 +369,14 @@ public sealed class ShellAudioSequence : IShellSong, IDisposable
         /// </summary>
         public void Pause()
         {
+            // Not yet playing (perhaps still loading): drop the request, so loading doesn't start it.
+            if (!running)
+            {
+                wanted = false;
+                return;
+            }
             // Pausing twice would overwrite pausedAt and lose the time already spent paused.
-            if (!running || !double.IsNaN(pausedAt))
+            if (!double.IsNaN(pausedAt))
             {
                 return;
             }
