@@ -119,6 +119,7 @@ public sealed class ShellPage : IDisposable
 		// before any spaces are skipped.
 		if (text[p] != '\\')
 		{
+			SkipSpaces(text, ref pos, end);
 			word = "";
 			return Token.Word;
 		}
@@ -191,7 +192,7 @@ public sealed class ShellPage : IDisposable
 		bool wide = large;
 		large = false;
 		// An empty line still takes up vertical space, because top has already moved down.
-		if (line.Length == 0) { return 0; }
+		if (line.Length == 0) { line = word ?? ""; return word == null ? 0 : font.TextWidth(word); }
 		if (wide && LargeFont != null)
 		{
 			glyphs.Add(new TypedGlyph(line, left, top, LargeColors ?? colors, LargeFont));
@@ -311,9 +312,29 @@ public sealed class ShellPage : IDisposable
 			}
 		}
 		int finalWidth = font.TextWidth(word);
-		if (word.Length > 0) { lineWidth += AppendWord(ref line, word, finalWidth); }
+		bool finalWrapped = false;
+		if (word.Length > 0)
+		{
+			string last = word;
+			word = "";
+			for (int i = 0; i < spaces; i++) { word += "\\t"; }
+			spaces = 0;
+			if (link != -1) { word += "\\a"; }
+			word += last;
+			if (offset != -1) { lineWidth -= offset; offset = -1; }
+			if (lineWidth + font.TextWidth(word) > width)
+			{
+				lineWidth = FlushLine(ref line, word);
+				finalWrapped = true;
+			}
+			else
+			{
+				lineWidth += AppendWord(ref line, word, finalWidth);
+			}
+			finalWidth = font.TextWidth(word);
+		}
 		FlushLine(ref line, null);
-		AddLink(ref link, false, lineWidth, finalWidth);
+		AddLink(ref link, finalWrapped, lineWidth, finalWidth);
 		return -1;
 	}
 
