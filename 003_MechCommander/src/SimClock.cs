@@ -16,12 +16,14 @@ public static class SimClock
     public const int StepTicks = 18;
 
     /// <summary>
-    /// Negative means no origin yet; the first Advance adopts its wall time as tick 0.
+    /// Negative means no origin yet; the next Advance adopts its wall time as the target's
+    /// position (tick 0 after a restart).
     /// </summary>
     static double s_origin = -1;
     static double s_target;
     static double s_lastTarget;
-    // Ticks published and then taken back by DropBacklog. They were never
+    // Ticks published and then taken back by DropBacklog, less any position the
+    // target was rebased to by JumpTo, SetCurrent or EndNet. Dropped ticks were never
     // simulated, so the wall-clock target must not count them either.
     static double s_dropped;
     // How fast a net-driven clock runs against wall time; 1.0 is real time.
@@ -131,7 +133,7 @@ public static class SimClock
     /// </summary>
     public static void Advance(double p_now)
     {
-        // The first call fixes the origin, so it publishes 0 ticks and a zero FrameDelta.
+        // The first call after a restart or rebase fixes the origin, so it publishes a zero FrameDelta.
         if (s_origin < 0)
             s_origin = p_now;
 
@@ -172,6 +174,9 @@ public static class SimClock
         Current = p_tick;
         // The last target moves too, so the next FrameDelta does not count the jump.
         s_target = s_lastTarget = p_tick;
+        // The next local Advance takes its wall time as the new origin and carries on from here.
+        s_origin = -1;
+        s_dropped = -p_tick;
         ++Generation;
     }
 
@@ -184,6 +189,8 @@ public static class SimClock
         NetDriven = Held = false;
         Rate = 1.0;
         s_lastNow = -1;
+        s_origin = -1;
+        s_dropped = -s_target;
     }
 
     /// <summary>
@@ -194,6 +201,8 @@ public static class SimClock
     {
         Current = p_tick;
         s_target = s_lastTarget = (double)p_tick;
+        s_origin = -1;
+        s_dropped = -p_tick;
         // Delta is set as if a full step had just run, which JumpTo does not do.
         Delta = StepTicks;
         ++Generation;
