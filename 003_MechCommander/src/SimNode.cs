@@ -178,7 +178,7 @@ public sealed class SimNode
     {
         SimPose pose = World;
         Parent = null;
-        rootFramed = false;
+        rootFramed = Transform != null && Transform.parent != SimShapeObject.Root;
         Position = pose.Translation;
         Array.Copy(pose.RotationQ30(), Rotation, 9);
         Scale = pose.ColumnLengths();
