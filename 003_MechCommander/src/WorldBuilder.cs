@@ -47,9 +47,9 @@ public static class WorldBuilder
 		int phase = p_phase;
 		Func<List<int>> readTree = () =>
 		{
-			// A name that starts with a digit is taken as a resource id; int.Parse throws on
-			// something like "12ab", which faults the task and triggers the main-thread retry.
-			int id = name.Length > 0 && char.IsDigit(name[0]) ? int.Parse(name) : PrjCache.FindResourceIdByName(prj, 14, name);
+			// A name that starts with a digit and parses as a number is taken as a resource id;
+			// anything else, such as "12ab", is looked up by name.
+			int id = name.Length > 0 && char.IsDigit(name[0]) && int.TryParse(name, out int parsed) ? parsed : PrjCache.FindResourceIdByName(prj, 14, name);
 			List<int> list = mercs ? MercsIncludes(prj, name)
 				: id >= 0 ? BwdStream.Includes(prj, id) : new List<int>();
 			// Writes the captured phase from the worker thread; if the read faults, phase goes
@@ -86,7 +86,7 @@ public static class WorldBuilder
 			cockpitTree = cockpitName != null ? LocalTree(cockpitPrj, cockpitName) : new List<int>();
 			local.Textures = LocalHolder();
 			yield return ScenarioTextures.Load(cockpitPrj, cockpitTree,
-				cockpitName != null ? cockpitName.Substring(0, 4) : prefix,
+				cockpitName != null ? (cockpitName.Length >= 4 ? cockpitName.Substring(0, 4) : cockpitName) : prefix,
 				local.Textures, WorldEnvironment.PhasePalettes[paletteSlot], local);
 		}
 		HudArt.LoadPalette(cockpitPrj, cockpitTree, (int)WorldEnvironment.PhasePalettes[paletteSlot]);
