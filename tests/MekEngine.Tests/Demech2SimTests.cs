@@ -205,5 +205,75 @@ namespace MekEngine.Tests
             GameKeys.RunGameKey(13);
             Assert.Equal(1, Eyepoint.CameraPlayer);
         }
+
+        [Fact]
+        public void AnAiMechSpawnsIdleAndPopsAStateQueuedBehindAPush()
+        {
+            string assets = Path.Combine(Path.GetTempPath(), "demech2-tests", "StreamingAssets");
+            Directory.CreateDirectory(Path.Combine(assets, "Tables"));
+            string pick = "{\"leader\":1,\"follower\":1}";
+            File.WriteAllText(Path.Combine(assets, "Tables", "ScriptPicks.json"),
+                "{\"picks\":[" + string.Join(",", Enumerable.Repeat(pick, 16)) + "]}");
+            PlayerHost.SetPaths(Path.GetTempPath(), Path.GetTempPath(), assets);
+            // One AIT brain that lists every state the star orders use, with no rules.
+            int[] states = Enum.GetValues(typeof(AIState)).Cast<int>().ToArray();
+            byte[] brain = new[] { states.Length }.Concat(states.SelectMany(s => new[] { s, 0 }))
+                .SelectMany(w => BitConverter.GetBytes((ushort)w)).ToArray();
+            AiScripts.LoadAIScripts(id => brain);
+
+            World world = NewWorld(-1);
+            Mech mech = AddMech(world, 0, 0, (int)AIMode.Goals);
+            mech.FirstMech();
+            Assert.Equal((int)AIState.Idle, mech.m_aiState);
+
+            mech.SetAIState((int)AIState.RunAttack, 0, true);
+            mech.QueueAIState((int)AIState.Wait, 0);
+            mech.AiTransitionPop();
+            Assert.Equal((int)AIState.Wait, mech.m_aiState);
+        }
+
+        sealed class OneGuidedLauncher : WeaponRules
+        {
+            // A guided launcher that locks between 1,000 and 100,000 units.
+            public override WeaponDef[] Defs { get; } = new[]
+            {
+                WeaponDef.Create(0, 0, -1, -1, 0, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 1000, 100000, 0, 0, 0, "SRM")
+            };
+        }
+
+        [Fact]
+        public void GuidedLockDuringTheOverheatAlertDoesNotShutTheMechDown()
+        {
+            World world = NewWorld(-1);
+            Mech mech = AddMech(world, 0, 0);
+            AddMech(world, 1, 10000);
+            WeaponRules rules = Host.Weapons;
+            Host.Weapons = new OneGuidedLauncher();
+            try
+            {
+                mech.FirstMech();
+                mech.PowerState = 2;
+                mech.m_config = new MechConfig { m_weaponCount = 1 };
+                mech.m_config.m_weapons[0].m_type = 0;
+                mech.m_selectedWeapon = 0;
+                mech.m_targetInfo.m_target = 0x201;
+                mech.m_targetInfo.m_position = new Vector3Int(10000, 0, 0);
+                Clock.g_currentClock = 5000;
+                Clock.g_deltaTime = 6;
+                // Heat 90 starts the overheat alert's 1086-tick countdown.
+                mech.m_heat = 90 << 16;
+                mech.CalculateHeat();
+
+                mech.UpdateWeaponLock();
+                mech.CalculateHeat();
+                Assert.Equal(2, mech.PowerState);
+                Assert.Equal(64, mech.m_flags & 64);     // lock countdown started
+            }
+            finally
+            {
+                Host.Weapons = rules;
+                Clock.g_currentClock = Clock.g_deltaTime = 0;
+            }
+        }
     }
 }
