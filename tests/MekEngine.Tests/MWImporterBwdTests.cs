@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using MWImporter;
 using MWImporter.BWD;
@@ -74,6 +75,56 @@ namespace MekEngine.Tests
             Assert.Contains(container.gp, root.Children);
             Assert.Equal("WAR", container.musi.trackName);
             Assert.Equal(BWDStar.Star.Faction.Clan_Jade_Falcon, container.faction);
+        }
+
+        private static BwdLoadState LoadBwd(byte[] file)
+        {
+            using var dir = new MWImporterPrj();
+            BwdLoadState.Current.Reset();
+            MWArchive.Instance.Open(dir.Write(0,
+                ("POLY", 1, new[] { ("BOX.WTB", new byte[] { 0 }) }),
+                ("BWD", 14, new[] { ("test.bwd", file) })));
+            MWArchive.Instance.Load<MWBWDFile>("BWD/TEST.BWD");
+            return BwdLoadState.Current;
+        }
+
+        [Fact]
+        public void SpinnerTimeIsReadWithAPointWhateverTheCulture()
+        {
+            var text = Encoding.ASCII.GetBytes("1;0,90,0,2.5");
+            var file = Bwd(Chunk("BLK", 32), Obj(1), Chunk("TSK", 14 + text.Length, b => text.CopyTo(b, 14)), Chunk("ENDB", 8));
+            var culture = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = comma;
+            try
+            {
+                Assert.Equal(2.5f, LoadBwd(file).tasks[0].GetParam<float>("time"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void ObjectiveKeepsOnlyItsFilledActivationRecords()
+        {
+            // A mission table with one objective: slot 0 asks for objective 0 completed ('C'), the
+            // other slots hold the no-entry values 255 and 242.
+            var file = Bwd(Chunk("MTBL", 189, b =>
+            {
+                BitConverter.GetBytes(-1).CopyTo(b, 12);
+                BitConverter.GetBytes((short)-1).CopyTo(b, 16);
+                BitConverter.GetBytes((short)-1).CopyTo(b, 27);
+                b[48] = (byte)'C';
+                for (var i = 1; i < 8; i++)
+                    b[48 + i * 4] = (byte)(i < 4 ? 255 : 242);
+            }));
+
+            var record = Assert.Single(LoadBwd(file).missionTables[0].Objectives[0].recordList);
+            Assert.Equal((byte)'C', record.Result);
         }
     }
 }
