@@ -793,7 +793,7 @@ public sealed class NitroGarage : IShellScreen {
         // can match.
         for (int n = 0; n < car.MostVariants && found < 0; n++)
             if (car.BaseVariants < n && string.Equals(NitroVehicles.Def(car, n + 1)?.Variant, def.Variant, StringComparison.OrdinalIgnoreCase))
-                found = n;
+                found = n + 1;
         if (found >= 0) Ask("Overwrite the current variant?", () => SaveAndLeave(found));
         else Ask("Wanna save the new variant?", () => {
             car.MostVariants++;
