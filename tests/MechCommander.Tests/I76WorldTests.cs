@@ -230,4 +230,31 @@ public class I76WorldTests : IDisposable
 		}
 		return data.ToArray();
 	}
+
+	// ---- the level's menu and keys ----
+
+	[Fact]
+	public void AbortPageLeftOnItsLastRowTakesKeysAfterLosingARow()
+	{
+		Play(new Vector3(0, 0, 200), Vector3.zero, 90f);
+		// The menu: Abort Mission, up to its last row (Cancel) and back; Play Options, No Salv.
+		// Manag. ticked, which leaves the abort page four rows, Done; Abort Mission again, a key,
+		// then Escape back to the main menu and to the road.
+		Mw2Install.Keys(run, "Escape", "Enter", "UpArrow", "Enter", "DownArrow", "Enter", "DownArrow", "RightArrow", "Enter",
+			"UpArrow", "Enter", "DownArrow", "Escape", "Escape");
+		Assert.NotEqual(0, I76Settings.PlayOptions & 2);
+		Assert.False(I76GameMenu.Holding);
+	}
+
+	[Fact]
+	public void EngineStartKeyStopsTheRunningEngine()
+	{
+		string map = Path.Combine(run.App, "persistent", "I76", "input.map");
+		Directory.CreateDirectory(Path.GetDirectoryName(map));
+		File.WriteAllText(map, "start_engine {\n   + keyboard E\n}\n");
+		I76VehicleSim car = Play(new Vector3(0, 0, 200), Vector3.zero, 90f).GetComponent<I76CombatWorld>().Player.Body.Sim;
+		Assert.NotEqual(0u, car.Flags & I76VehicleSim.EngineOn);
+		Mw2Install.Keys(run, "E");
+		Assert.Equal(0u, car.Flags & I76VehicleSim.EngineOn);
+	}
 }
