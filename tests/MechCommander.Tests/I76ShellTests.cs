@@ -208,4 +208,31 @@ public class I76ShellTests : IDisposable
 		string map = File.ReadAllText(Saved("input.map"));
 		Assert.Matches(@"throttle_up \{\n   \+ keyboard\s+Q\n", map);
 	}
+
+	// ---- the garage's overwrite ----
+
+	[Fact]
+	public void GarageRenameToAnAddedVariantsNameOverwritesThatVariant()
+	{
+		// i76car.def: the car's three variants and one added, valepre4, named testcarnew.
+		byte[] cars = Ints(32, (0, 1), (8, 4), (12, 3));
+		Text(cars, 16, "valepre");
+		byte[] added = Vcf();
+		Text(added, 8, "testcarnew");
+		Directory.CreateDirectory(Saved("addon"));
+		File.WriteAllBytes(Saved("i76car.def"), cars);
+		File.WriteAllBytes(Saved("addon/valepre4.vcf"), added);
+		Play(run, Build(Folder));
+		Click(447, 311);	// MELEE
+		Click(490, 351);	// AUTO
+		Click(531, 379);	// INSTANT
+		Click(536, 428);	// GARAGE
+		Click(334, 26);		// the variant's name
+		Mw2Install.Keys(run, "N", "E", "W", "Enter");
+		Click(400, 460);	// DONE
+		Mw2Install.Keys(run, "Enter");	// Yes, overwrite
+		Assert.IsType<I76InstantMelee>(Screen);
+		Assert.False(File.Exists(Saved("addon/valepre3.vcf")));
+		Assert.NotEqual(added, File.ReadAllBytes(Saved("addon/valepre4.vcf")));
+	}
 }
