@@ -620,9 +620,8 @@ public sealed class I76InstantMelee : IShellScreen
         for(int i=0;i<slots;++i)
         {
             string name=def.SlotName(i);
-            // An empty slot seen before a matching one ends the search with the shared placeholder
-            // record, even if a later slot has the wanted type.
-            if(name=="EMPTY") return EmptyRecord;
+            // An EMPTY slot of the type gives the shared placeholder record.
+            if(def.SlotType(i)==type && name=="EMPTY") return EmptyRecord;
             if(def.SlotType(i)!=type) continue;
             foreach(I76Catalog.Record part in Catalog(t => t==type)) if(part.Name==name) return part;
         }
