@@ -325,9 +325,8 @@ public static class NitroVehicles
         for (int slot = 0; slot < def.SlotCount && slot < 30; slot++)
         {
             string name = def.SlotName(slot);
-            // The scan ends at the first slot named exactly "EMPTY", whatever its type. Only slots
-            // before it can match.
-            if (name == "EMPTY") return "Empty";
+            // An EMPTY slot of the type shows as Empty.
+            if (def.SlotType(slot) == type && name == "EMPTY") return "Empty";
             if (def.SlotType(slot) == type) return name;
         }
         // "" when no slot of the type is found.
