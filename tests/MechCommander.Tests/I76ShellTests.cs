@@ -235,4 +235,27 @@ public class I76ShellTests : IDisposable
 		Assert.False(File.Exists(Saved("addon/valepre3.vcf")));
 		Assert.NotEqual(added, File.ReadAllBytes(Saved("addon/valepre4.vcf")));
 	}
+
+	[Fact]
+	public void MakePickedAfterTheSelectedOpponentIsRemovedIsThePlayersCar()
+	{
+		// i76car.def: valepre, then vastryd with its one variant an add-on file.
+		byte[] cars = Ints(60, (0, 2), (8, 3), (12, 3), (36, 1), (40, 1));
+		Text(cars, 16, "valepre");
+		Text(cars, 44, "vastryd");
+		Directory.CreateDirectory(Saved("addon"));
+		File.WriteAllBytes(Saved("i76car.def"), cars);
+		File.WriteAllBytes(Saved("addon/vastryd1.vcf"), Vcf());
+		Play(run, Build(Folder, Arena()));
+		Click(447, 311);	// MELEE
+		Click(490, 351);	// AUTO
+		Click(531, 379);	// INSTANT
+		Click(50, 345);		// the opponent's row
+		Click(158, 295);	// minus: the opponent goes, the player is selected again
+		Click(615, 407);	// the make
+		Click(306, 192);	// its second row, vastryd
+		Click(299, 462);	// GO
+		Assert.Equal("vastryd1.vcf", I76WorldHandoff.VcfName);
+		Assert.Equal(1, BitConverter.ToInt32(File.ReadAllBytes(Saved("user.mel")), 4));
+	}
 }
