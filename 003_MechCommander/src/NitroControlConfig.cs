@@ -574,6 +574,16 @@ public sealed class NitroControlConfig : NitroPad
                 Clear(action);
 
         int rowIndex = Array.IndexOf(actions, row);
+        // A pick on a pair half whose axis row holds a stick or mouse axis takes that axis off the
+        // whole pair first, so SaveMap writes the half's own block instead of the axis.
+        if (rowIndex >= ThrottleUp && rowIndex <= SteerRight && rowIndex != Steer
+            && actions[rowIndex <= ThrottleDown ? Throttle : Steer].Type > Keyboard)
+        {
+            int axis = rowIndex <= ThrottleDown ? Throttle : Steer;
+            Clear(actions[axis]);
+            Clear(actions[axis + ThrottleUp]);
+            Clear(actions[axis + ThrottleDown]);
+        }
         // A token containing "/" or a known stick axis, picked on a pair-half row, binds the whole
         // pair to the axis.
         if ((token.Contains("/") || (type == Joystick && Array.Exists(I76Joystick.AxisTokens, t => t.Equals(token, StringComparison.OrdinalIgnoreCase))))
