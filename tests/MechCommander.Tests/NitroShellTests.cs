@@ -125,4 +125,36 @@ public class NitroShellTests : IDisposable
 		Click(355, 441);	// Done
 		Assert.Contains("\"Nitro.Difficulty\": " + (difficulty + 1) % 3, File.ReadAllText(Saved("PlayerPrefs.json")));
 	}
+
+	[Fact]
+	public void ScenarioListScrollsToTheSeventhMission()
+	{
+		var missions = new StringBuilder("CHAR Taurus\r\nMISS 7\r\n");
+		for (int i = 1; i <= 7; i++) missions.Append($"Mission {i},p0{i}.msn,0,0\r\n");
+		Assert.True(Play(run, Build(Folder, ("addon/SCENARIO.DAT", Encoding.ASCII.GetBytes(missions.ToString())))));
+		Click(199, 311);	// SINGLE PLAYER SCENARIOS
+		Click(88, 351);		// TAURUS
+		Assert.True(run.Until(() => Screen is NitroScenario, 10));
+		Click(18, 259);		// the mission list's scroll down
+		Click(100, 244);	// the sixth row shown, now the seventh mission
+		Click(300, 462);	// into its area
+		Assert.True(Launched());
+		Assert.Equal("p07.msn", I76WorldHandoff.Mission);
+	}
+
+	[Fact]
+	public void ControlConfigurationKeepsAKeyBesideAButtonOnTheOtherHalf()
+	{
+		Assert.True(Play(run, Build(Folder)));
+		Click(71, 40);		// OPTIONS
+		Click(230, 214);	// Control Configuration
+		Click(240, 70);		// the throttle_down row waits for a key
+		Mw2Install.Keys(run, "Z");
+		Click(240, 55);		// the throttle_up row waits ...
+		Click(240, 55);		// ... and takes the left mouse button
+		Click(400, 460);	// save
+		string map = File.ReadAllText(Saved("Nitro/input.map"));
+		Assert.Matches(@"throttle_up \{\n\s+\+ Mouse\s+LeftBtn\n", map);
+		Assert.Matches(@"throttle_down \{\n\s+\+ keyboard\s+Z\n", map);
+	}
 }
