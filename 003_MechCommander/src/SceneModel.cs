@@ -221,8 +221,8 @@ public sealed class SceneModel : MonoBehaviour, ICockpitWorld
     private List<Source> ReadFiles(string p_name)
     {
         List<Source> files = new List<Source>();
-        string name = p_name.Length > 0 && char.IsDigit(p_name[0])
-            ? prj.GetResourceName("BWD", int.Parse(p_name)) : p_name;
+        string name = p_name.Length > 0 && char.IsDigit(p_name[0]) && int.TryParse(p_name, out int id)
+            ? prj.GetResourceName("BWD", id) : p_name;
         AddFile(-1, name, files, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
         if (files.Count == 0)
             problems.Add("no mission " + p_name);
