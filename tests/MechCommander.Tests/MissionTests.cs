@@ -117,6 +117,30 @@ public class MissionTests : IDisposable
 		string saved = Assert.Single(Directory.GetFiles(Path.Combine(run.App, MissionLighting.Folder), "TEST.ini", SearchOption.AllDirectories));
 		Assert.Contains(File.ReadAllLines(saved), p_line => p_line.StartsWith("Lux"));
 	}
+
+	[Fact]
+	public void HeatSinkHitTakesOnlyItsOwnSlots()
+	{
+		// Outside Mercenaries a heat sink hit takes every slot of its id in the section, and no
+		// other: the slot after it stays.
+		MechSection section = SimMain.MechOf(1).m_config.m_sections[1];
+		section.m_slots[0] = 8000;
+		section.m_slots[1] = 7850;
+		section.m_slots[2] = 8000;
+		section.m_slotCount = 3;
+		EditionMechDamage.DestroyCriticalSlotTitanium(SimMain.MechOf(1), 0, 2, 0, false);
+		Assert.Equal(1, section.m_slotCount);
+		Assert.Equal(7850, section.m_slots[0]);
+	}
+
+	[Fact]
+	public void MissionWhoseNameStartsWithADigitIsPlayed()
+	{
+		MissionInstall.BuildWith(run.App, new[] { "1TESTMSN" });
+		run.Start(WorldScene.Scene);
+		SimHandoff.Write("1TESTMSN");
+		Assert.True(run.Until(() => GameObject.Find("World 1TESTMSN") != null && !SimLoop.Loading, 6000));
+	}
 }
 
 /// <summary>
