@@ -824,14 +824,13 @@ public sealed class NitroInstantMelee : IShellScreen
     }
 
     /// The catalog entry of the first slot of the given type, by the slot's name; an EMPTY slot
-    /// before it answers the empty record.
+    /// of the type answers the empty record.
     private static I76Catalog.Record FindPartOfType(NitroShellDef def, int type)
     {
-        // The first EMPTY slot, of any type, ends the search with the empty record.
         for (int s = 0; s < def.SlotCount && s < MaxSlots; s++)
         {
             String slot = def.SlotName(s);
-            if (slot == "EMPTY")
+            if (def.SlotType(s) == type && slot == "EMPTY")
                 return EmptyRecord;
             if (def.SlotType(s) != type)
                 continue;
@@ -1019,7 +1018,7 @@ public sealed class NitroInstantMelee : IShellScreen
             Array.Copy(data, at + 106, body, 0, body.Length);
             int count = BitConverter.ToInt32(data, at);
             List<(Int32 index, String file)> weapons = new List<(Int32, String)>();
-            // The row bound is the record size, not the 106-byte body offset, so a count above 5
+            // The row bound is the record size, not the 106-byte body offset, so a count above 6
             // reads body bytes as rows.
             for (int w = 0; w < count && 4 + (w + 1) * 17 <= RecordSize; w++)
                 weapons.Add((BitConverter.ToInt32(data, at + 4 + w * 17),
