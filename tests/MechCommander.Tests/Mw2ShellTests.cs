@@ -227,4 +227,19 @@ public class Mw2ShellTests
 		Mw2Install.Click(run, 40, 300);	// the exit
 		Assert.IsType<ShellRoom>(ShellMain.Instance.CurrentScreen);
 	}
+
+	[Fact]
+	public void ArchivePageKeepsEveryWordWithinItsBox()
+	{
+		using var run = new ProgramRun();
+		string folder = Mw2Install.Build(Path.Combine(run.App, "mw2"), MechWarriorGame.MW2);
+		// The box is 454 wide: a leading space, a word wider than the box, and a last word that
+		// no longer fits beside a 72-letter one.
+		string text = " " + new string('W', 80) + " " + new string('X', 72) + " LAST\0";
+		Mw2Install.Database(Path.Combine(folder, "ARCHWO.MW2"), (1, Encoding.ASCII.GetBytes(text)));
+		Mw2Install.Play(run, MechWarriorGame.MW2, folder);
+		Mw2Install.Door(run, 0);	// WOLF
+		Mw2Install.Door(run, 1);	// ARCHIVE
+		Assert.Equal(new[] { 81 * 6, 73 * 6, 4 * 6 }, Mw2Install.Lines());
+	}
 }
