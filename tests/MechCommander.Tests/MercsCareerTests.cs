@@ -302,4 +302,16 @@ public class MercsCareerTests
 		Assert.Equal("Tester TST-1 #1", copy.Variant.VariantName);
 		Assert.Equal("tst00usr", StarState.PlayerStar.Mechs[0].Variant);
 	}
+
+	[Fact]
+	public void MechLabCopyTakesANameNoSavedVariantHas()
+	{
+		using var run = Start(Registered());
+		// Saved variants 00 and 01 of the chassis, on a point never browsed.
+		File.WriteAllBytes(Path.Combine(GameFiles.MekFolder, "tst00usr.mek"), Mek());
+		ToOffice(run, 3);	// INSTANT ACTION
+		Mw2Install.Keys(run, "Enter");	// no random mission settings saved yet
+		Mw2Install.Click(run, 60, 450);	// MECH LAB
+		Assert.Equal("tst02usr.mek", MercsCustomize.InstantMech.File);
+	}
 }
