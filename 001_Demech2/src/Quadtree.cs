@@ -53,15 +53,15 @@ namespace Demech2
 			long minX, maxX, minZ, maxZ;
 			if ((p_quadrant & 1) != 0)
 			{
-				// The upper half starts one unit (65536) past the midpoint so the halves don't
-				// share the midpoint edge.
-				minX = (p_node.MaxX + p_node.MinX) / 2 + 65536L;
+				// The upper half starts one raw step past the midpoint so the halves don't
+				// share the midpoint edge and leave no gap.
+				minX = (p_node.MaxX + p_node.MinX) / 2 + 1L;
 				maxX = p_node.MaxX;
 			}
 			else { minX = p_node.MinX; maxX = (p_node.MaxX + p_node.MinX) / 2; }
 			if ((p_quadrant & 2) != 0)
 			{
-				minZ = (p_node.MaxZ + p_node.MinZ) / 2 + 65536L;
+				minZ = (p_node.MaxZ + p_node.MinZ) / 2 + 1L;
 				maxZ = p_node.MaxZ;
 			}
 			else { minZ = p_node.MinZ; maxZ = (p_node.MaxZ + p_node.MinZ) / 2; }
