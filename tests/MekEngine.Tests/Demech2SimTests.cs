@@ -275,5 +275,62 @@ namespace MekEngine.Tests
                 Clock.g_currentClock = Clock.g_deltaTime = 0;
             }
         }
+
+        // A flat square floor, as a map's static terrain mesh gives it.
+        sealed class Floor : TerrainHeight
+        {
+            public Floor(long p_y, long p_size)
+            {
+                GroundShape shape = new GroundShape { Kind = 5 };
+                List<FixVec> corners = new List<FixVec>
+                {
+                    FixVec.FromUnits(0, p_y, 0), FixVec.FromUnits(0, p_y, p_size),
+                    FixVec.FromUnits(p_size, p_y, p_size), FixVec.FromUnits(p_size, p_y, 0)
+                };
+                BuildQuadtreeFrom(shape, corners, new List<int> { 0, 1, 2, 0, 2, 3 });
+                AddShape(shape);
+            }
+
+            protected override WorldPose GetNodePose(object p_node) => default;
+        }
+
+        [Fact]
+        public void FloorHeightHoldsJustPastItsMiddle()
+        {
+            TerrainHeight floor = new Floor(5, 100);
+            // Half a unit past the floor's middle line, where its quadtree splits.
+            Assert.Equal(5L << 16, floor.GetTerrainHeight(new FixVec((50L << 16) + 32768, 0, 10L << 16)));
+        }
+
+        sealed class Counted : TimedCallback
+        {
+            public int Runs;
+            public Func<bool> Due = () => true;
+
+            public override bool Run(int p_event, string p_data, int p_clock, int p_period)
+            {
+                if (p_event != 1) return true;
+                Runs++;
+                return Due();
+            }
+        }
+
+        [Fact]
+        public void ATaskEndingAfterAddingAnotherLeavesTheRestRunning()
+        {
+            Clock.g_currentClock = 0;
+            TimedCallbackList list = new TimedCallbackList();
+            Counted kept = new Counted(), added = new Counted(), ending = new Counted();
+            ending.Due = () => { list.CreateDetachedTask(added, 1, null); return false; };
+            list.CreateDetachedTask(ending, 1, null);
+            list.CreateDetachedTask(kept, 1, null);
+
+            list.RunTimedCallbacks();
+            Clock.g_currentClock = 10;
+            list.RunTimedCallbacks();
+            Assert.Equal(1, ending.Runs);
+            Assert.Equal(2, kept.Runs);
+            Assert.Equal(1, added.Runs);
+        }
     }
 }
