@@ -183,12 +183,12 @@ public sealed class I76WorldScene : MonoBehaviour
     /// spawn point, SpawnLoc_GetOngoing's cyclic search (_code_27120): L3-3/I76_melee_3.lua
     /// lists two spawns for its three surviving packs, and the way up drives past the third.
     /// Scene loaders both: the shell front-end loads pristine, and the world build can draw
-    /// two clips -- a crowded spawn row wrecks its opponents before Start (I76BrWrecked /
-    /// the 26512 report). A point already taken is skipped (taken_spawn_placement).</summary>
+    /// two clips -- a crowded spawn row wrecks its opponents before Start (I76BrWrecked).
+    /// A point already taken is skipped (taken_spawn_placement).</summary>
     private static void PlaceOpponents(I76Mission p_mission, I76Part p_player, int p_count,
                                        Dictionary<I76Part, int> p_at)
     {
-        // UNITY_IMPROVEMENTS.md #25: the builder places after the objects are read, so one
+        // The builder places after the objects are read, so one
         // pass collects the spawn points and a second places them.
         var l_spawns = new List<I76Part>();
         foreach (var (l_part, l_type) in p_mission.Objects)
@@ -338,7 +338,7 @@ public sealed class I76WorldScene : MonoBehaviour
 
         // The world's floor is h = 0 (I76_DUMP.md, the SimAlt wall), and BuildVehicle's
         // at is the .vcf's xyz verbatim, zero in every .vcf on file -- every car was
-        // dropped whole into the floor (FUSION_BRINGUP.md item 42). The player's car
+        // dropped whole into the floor. The player's car
         // stands on the ground height at its placement; a trip mission's car stays on
         // the floor.
         Vector3 l_placedAt = l_car.transform.position;
@@ -437,7 +437,7 @@ public sealed class I76WorldScene : MonoBehaviour
         if (l_eye == null)
             Debug.LogWarning("I76WorldScene: " + I76WorldHandoff.VcfName + "'s .vdf has no VLOC eye; the camera at the car's origin");
 
-        // Its own root (FUSION_BRINGUP.md item 43, supercede-in-co): the wheel
+        // Its own root (supercede-in-co): the wheel
         // reads a Vec3d the handling SVG may shear, and the sway must survive the
         // player's car being torn down and rebuilt on a respawn.
         rig = new GameObject("Cockpit rig").transform;
@@ -818,7 +818,7 @@ public sealed class I76WorldScene : MonoBehaviour
         // The inside or outside state from before the death is applied again to the new cockpit
         // set.
         ShowCockpit(insideView);
-        // The eye itself snaps with the rebuild (FUSION_DEBT.md, Respawn split): one
+        // The eye itself snaps with the rebuild: one
         // frame's prev-to-cur slerp off the respawn rotation was the whole kick.
         rigPrevPosition = rigCurPosition = playerBody.Sim.Position;
         rigPrevRotation = rigCurRotation = playerBody.Sim.Rotation;
@@ -1285,7 +1285,7 @@ public sealed class I76WorldScene : MonoBehaviour
         return false;
     }
 
-    /// <summary>Each structure's panel-store centre and radius — its sphere's centre on the bounding box, radius the farthest node point along those centred axes (Dyna_DoBoundGrab, CreateDynaBoundBox) — over its own vertices (archilltxt-180); FindMdVmdObjectsWithPdname merged its layers per street (UNITY_BUGS.md #59).</summary>
+    /// <summary>Each structure's panel-store centre and radius — its sphere's centre on the bounding box, radius the farthest node point along those centred axes (Dyna_DoBoundGrab, CreateDynaBoundBox) — over its own vertices (archilltxt-180); FindMdVmdObjectsWithPdname merged its layers per street.</summary>
     private readonly List<(Transform p_anchor, Vector3 p_centre, float p_radius)> structBounds = new List<(Transform, Vector3, float)>();
     private void FindStructBounds()
     {
