@@ -1,5 +1,3 @@
-using DmMath = UnityEngine.Mathf;
-
 namespace Demech2
 {
     /// <summary>

@@ -1,4 +1,3 @@
-using DmMath = UnityEngine.Mathf;
 using UnityEngine;
 
 namespace Demech2

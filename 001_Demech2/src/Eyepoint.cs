@@ -1,4 +1,3 @@
-using DmMath = UnityEngine.Mathf;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -84,7 +83,7 @@ namespace Demech2
         public static float VerticalFov(float p_fovX)
         {
             return 2.0f
-                   * DmMath.Atan(3.0f / 4.0f / p_fovX)
+                   * Mathf.Atan(3.0f / 4.0f / p_fovX)
                    * Mathf.Rad2Deg;
         }
 
