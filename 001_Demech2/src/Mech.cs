@@ -1632,21 +1632,21 @@ namespace Demech2
 				if (objective != null && objective.m_type == c_aiTargetNav
 					&& objective.m_targetCount > 0 && (objective.m_targets[0] & 0xff00) == c_aiTargetNav)
 				{
-					int wayp = objective.m_targets[0] & 0xff;
-					if (wayp < SimMain.g_world.m_navs.Count)
+					int nav = objective.m_targets[0] & 0xff;
+					if (nav < SimMain.g_world.m_navs.Count)
 					{
-						Vector3Int center = SimMain.g_world.m_navs[wayp].m_position;
+						Vector3Int center = SimMain.g_world.m_navs[nav].m_position;
 						int dx = center.x - (int)m_positionX;
 						int dy = center.y - (int)m_positionY;
 						int dz = center.z - (int)m_positionZ;
 						// normalize targets position to the door's max distance
-						int normio = Fixed.Div16(m_topSpeed * (long)Clock.g_deltaTime, 6913688L);
-						if (!InRadius.IsWithinRadius(dx, dy, dz, normio))
+						int step = Fixed.Div16(m_topSpeed * (long)Clock.g_deltaTime, 6913688L);
+						if (!InRadius.IsWithinRadius(dx, dy, dz, step))
 						{
 							NormalizeVectorGuarded(ref dx, ref dy, ref dz);
-							dx = (int)m_positionX + Fixed.Mul16(dx, normio);
-							dy = (int)m_positionY + Fixed.Mul16(dy, normio);
-							dz = (int)m_positionZ + Fixed.Mul16(dz, normio);
+							dx = (int)m_positionX + Fixed.Mul16(dx, step);
+							dy = (int)m_positionY + Fixed.Mul16(dy, step);
+							dz = (int)m_positionZ + Fixed.Mul16(dz, step);
 						}
 						else { dx = center.x; dy = center.y; dz = center.z; }
 						m_speed.m_target = dx;
@@ -3023,9 +3023,9 @@ namespace Demech2
 						mult = Fixed.Div16(mult, div);
 						int norm = Fixed.Div16((m_jumpThrust - Fixed.Mul16(mult, blend)), topSpeed)
 							+ Fixed.Mul16(mult, speed);
-						int lldt = -Fixed.Mul16(norm, speed);
-						dragX = Fixed.MulDiv64(lldt, velX, speed);
-						dragZ = Fixed.MulDiv64(lldt, velZ, speed);
+						int drag = -Fixed.Mul16(norm, speed);
+						dragX = Fixed.MulDiv64(drag, velX, speed);
+						dragZ = Fixed.MulDiv64(drag, velZ, speed);
 					}
 				}
 				// jetting
@@ -3086,13 +3086,13 @@ namespace Demech2
 					dx = newX - (int)m_positionX; dy = newY - (int)m_positionY; dz = newZ - (int)m_positionZ;
 					velX = m_velocityX; velY = m_velocityY; velZ = m_velocityZ;
 					int coll = m_collisionTicks;
-					Shape obj2 = null;
+					Shape retryHit = null;
 					int retryX = 0, retryY = 0, retryZ = 0;
 					// The move is retried toward the contact point. A second hit on a different
 					// shape cancels the move, and the doubled velocity pushes away.
-					if (MoveMechWithCollisions(ref obj2, ref objPlayer, dx, dy, dz, ref retryX, ref retryY, ref retryZ) != 0)
+					if (MoveMechWithCollisions(ref retryHit, ref objPlayer, dx, dy, dz, ref retryX, ref retryY, ref retryZ) != 0)
 					{
-						if ((object)obj2 != obj)
+						if ((object)retryHit != obj)
 						{
 							newX = (int)m_positionX;
 							newY = (int)m_positionY;
@@ -3340,14 +3340,14 @@ namespace Demech2
 			else if ((anim == null || (anim.m_animFlags & 4u) == 0u) && isMoving)
 			{
 				// turn slower at higher speed
-				int local = m_speed.m_value / 10000;
-				if (local != 0 || (IsPilot && m_mobility > 0))
+				int speedLevel = m_speed.m_value / 10000;
+				if (speedLevel != 0 || (IsPilot && m_mobility > 0))
 				{
-					if (local > 80) local = 80;
-					int local2 = m_steering["turn"] / 1024 * 90;
+					if (speedLevel > 80) speedLevel = 80;
+					int turnDegrees = m_steering["turn"] / 1024 * 90;
 					// The turn rate scales by the cosine of the speed, capped at 80, so faster
 					// mechs turn less.
-					m_turnRate.m_target = (int)((long)local2 * Fixed.Cos(local << 16) / 65536L);
+					m_turnRate.m_target = (int)((long)turnDegrees * Fixed.Cos(speedLevel << 16) / 65536L);
 				}
 				else m_turnRate.m_target = 0;
 			}
@@ -5464,31 +5464,31 @@ namespace Demech2
 			}
 			Vector3Int delta = ObjectPosition - m_targetInfo.m_position;
 			bool within;
-			int twst, tpitch;
+			int yawError, pitchError;
 			// Locking needs the target between short and long range.
 			if (IsWithinRadius(delta, slotType.m_shortRange)
 				|| !IsWithinRadius(delta, slotType.m_longRange))
 			{
 				within = false;
-				twst = tpitch = 0x110000;
+				yawError = pitchError = 0x110000;
 				m_flags &= 32767;
 			}
 			else
 			{
 				within = true;
 				int heading = ((m_heading % 23592960) + 23592960) % 23592960;
-				int ptwst = m_torsoTwist.m_value % 23592960;
-				int ttwst = m_targetInfo.m_heading - heading;
-				if (ttwst > 11796480) ttwst -= 23592960;
-				else if (ttwst < -11796480) ttwst += 23592960;
-				twst = ttwst - ptwst;
-				if (twst > 11796480) twst -= 23592960;
-				else if (twst < -11796480) twst += 23592960;
-				tpitch = (m_targetInfo.m_pitch + m_torsoPitch.m_value) % 23592960;
+				int torsoTwist = m_torsoTwist.m_value % 23592960;
+				int bearing = m_targetInfo.m_heading - heading;
+				if (bearing > 11796480) bearing -= 23592960;
+				else if (bearing < -11796480) bearing += 23592960;
+				yawError = bearing - torsoTwist;
+				if (yawError > 11796480) yawError -= 23592960;
+				else if (yawError < -11796480) yawError += 23592960;
+				pitchError = (m_targetInfo.m_pitch + m_torsoPitch.m_value) % 23592960;
 			}
 			// The target must stay within 16 degrees for 2 seconds (362 ticks) before lock flag
 			// 128 is set. Losing aim lets the timer run back.
-			if (within && Math.Abs(twst) < 16 * 65536 && Math.Abs(tpitch) < 16 * 65536)
+			if (within && Math.Abs(yawError) < 16 * 65536 && Math.Abs(pitchError) < 16 * 65536)
 			{
 				m_flags |= 32768;
 				if ((m_flags & 64) == 0) { m_flags |= 64; m_lockTime = 362; }
