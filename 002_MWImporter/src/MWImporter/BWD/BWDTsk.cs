@@ -105,11 +105,11 @@ namespace MWImporter.BWD
         //00,00,00,00.0
         private void SpinnerParams(string taskParams)
         {
-            var taskParametrs = taskParams.Split(',');
-            var x = int.Parse(taskParametrs[0]);
-            var y = int.Parse(taskParametrs[1]);
-            var z = int.Parse(taskParametrs[2]);
-            var time = float.Parse(taskParametrs[3], System.Globalization.CultureInfo.InvariantCulture);
+            var fields = taskParams.Split(',');
+            var x = int.Parse(fields[0]);
+            var y = int.Parse(fields[1]);
+            var z = int.Parse(fields[2]);
+            var time = float.Parse(fields[3], System.Globalization.CultureInfo.InvariantCulture);
 
             taskParameters["rotation"] = new Vector3(x, y, z);
             taskParameters["time"] = time;
@@ -118,12 +118,12 @@ namespace MWImporter.BWD
         //255,255,255,255,255...
         private void ColorSpinParams(string taskParams)
         {
-            var taskParametrs = taskParams.Split(',');
+            var fields = taskParams.Split(',');
 
-            var values = new int[taskParametrs.Length];
+            var values = new int[fields.Length];
 
-            for (var i = 0; i < taskParametrs.Length; i++)
-                values[i] = int.Parse(taskParametrs[i]);
+            for (var i = 0; i < fields.Length; i++)
+                values[i] = int.Parse(fields[i]);
 
             taskParameters["colors"] = values;
         }
@@ -131,39 +131,39 @@ namespace MWImporter.BWD
         //0000,1000,0000
         private void FlyCircleParams(string taskParams)
         {
-            var taskParametrs = taskParams.Split(',');
+            var fields = taskParams.Split(',');
 
             // The radius is stored in hundredths, so 1500 becomes 15.0.
-            taskParameters["radius"] = int.Parse(taskParametrs[0]) / 100.0f;
-            taskParameters["interval"] = int.Parse(taskParametrs[1]);
-            taskParameters["enabled"] = int.Parse(taskParametrs[2]) != 0;
+            taskParameters["radius"] = int.Parse(fields[0]) / 100.0f;
+            taskParameters["interval"] = int.Parse(fields[1]);
+            taskParameters["enabled"] = int.Parse(fields[2]) != 0;
             // The fourth sign field is optional and defaults to 0.
-            taskParameters["sign"] = taskParametrs.Length > 3 ? int.Parse(taskParametrs[3]) : 0;
+            taskParameters["sign"] = fields.Length > 3 ? int.Parse(fields[3]) : 0;
         }
 
         //0000,1000,0000
         //00,00,0000
         private void AnimatorParams(string taskParams)
         {
-            var taskParametrs = taskParams.Split(',');
-            var isEnabled = int.Parse(taskParametrs[1]);
+            var fields = taskParams.Split(',');
+            var isEnabled = int.Parse(fields[1]);
 
-            taskParameters["interval"] = int.Parse(taskParametrs[0]);
+            taskParameters["interval"] = int.Parse(fields[0]);
             taskParameters["enabled"] = isEnabled != 0;
             // A flag of 128 marks the master animator, which also counts as enabled.
             taskParameters["isMaster"] = (isEnabled == 128) ? true : false;
-            taskParameters["track"] = int.Parse(taskParametrs[2]);
+            taskParameters["track"] = int.Parse(fields[2]);
         }
 
         //0000,000000,0000
         private void AmbientSoundParams(string taskParams)
         {
-            var taskParametrs = taskParams.Split(',');
+            var fields = taskParams.Split(',');
 
-            taskParameters["radius"] = float.Parse(taskParametrs[0]);
-            taskParameters["file"] = taskParametrs[1];
+            taskParameters["radius"] = float.Parse(fields[0]);
+            taskParameters["file"] = fields[1];
             // The enabled flag is optional and defaults to 0.
-            taskParameters["enabled"] = taskParametrs.Length > 2 ? int.Parse(taskParametrs[2]) : 0;
+            taskParameters["enabled"] = fields.Length > 2 ? int.Parse(fields[2]) : 0;
         }
 
         private void PathParams(string taskParams)
