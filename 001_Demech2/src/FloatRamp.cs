@@ -20,19 +20,19 @@ namespace Demech2
 		}
 		public long UpdateFloatRamp()
 		{
-			long num = m_target - m_value;
-			if (num != 0L)
+			long gap = m_target - m_value;
+			if (gap != 0L)
 			{
 				// The duration is 16.16, so the elapsed ticks are divided by a fixed-point
 				// duration.
-				long num2 = Fixed.Div16L(num * (Clock.g_currentClock - m_time), m_duration);
-				if ((num < 0L && num2 <= num) || (num > 0L && num2 >= num))
+				long step = Fixed.Div16L(gap * (Clock.g_currentClock - m_time), m_duration);
+				if ((gap < 0L && step <= gap) || (gap > 0L && step >= gap))
 				{
 					m_value = m_target;
 				}
 				else
 				{
-					m_value += num2;
+					m_value += step;
 				}
 			}
 			m_time = Clock.g_currentClock;

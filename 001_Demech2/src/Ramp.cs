@@ -24,20 +24,20 @@ namespace Demech2
 		}
 		public int UpdateRamp()
 		{
-			int num = m_target - m_value;
-			if (num != 0)
+			int gap = m_target - m_value;
+			if (gap != 0)
 			{
 				// The step is the remaining gap scaled by elapsed ticks over the whole duration,
 				// so the approach eases out rather than running at a constant rate.
-				int num2 = (int)((long)(Clock.g_currentClock - m_time) * (long)num / m_duration);
+				int step = (int)((long)(Clock.g_currentClock - m_time) * (long)gap / m_duration);
 				// Overshoot snaps to the target so it is hit exactly.
-				if ((num < 0 && num2 <= num) || (num > 0 && num2 >= num))
+				if ((gap < 0 && step <= gap) || (gap > 0 && step >= gap))
 				{
 					m_value = m_target;
 				}
 				else
 				{
-					m_value += num2;
+					m_value += step;
 				}
 			}
 			m_time = Clock.g_currentClock;

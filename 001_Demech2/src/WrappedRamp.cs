@@ -22,27 +22,27 @@ namespace Demech2
 		}
 		public long UpdateWrappedRamp()
 		{
-			long num = m_period / 2;
-			long num2 = m_target - m_value;
+			long halfPeriod = m_period / 2;
+			long gap = m_target - m_value;
 			// The difference is folded into [-period/2, period/2] so the ramp never goes the long
 			// way around the circle.
-			num2 %= m_period;
-			if (num2 > num)
+			gap %= m_period;
+			if (gap > halfPeriod)
 			{
-				num2 -= m_period;
+				gap -= m_period;
 			}
-			else if (num2 < -num)
+			else if (gap < -halfPeriod)
 			{
-				num2 += m_period;
+				gap += m_period;
 			}
-			long num3 = Fixed.Div16L(num2 * (Clock.g_currentClock - m_time), m_duration);
-			if ((num2 < 0L && num3 <= num2) || (num2 > 0L && num3 >= num2))
+			long step = Fixed.Div16L(gap * (Clock.g_currentClock - m_time), m_duration);
+			if ((gap < 0L && step <= gap) || (gap > 0L && step >= gap))
 			{
 				m_value = m_target;
 			}
 			else
 			{
-				m_value += num3;
+				m_value += step;
 			}
 			// % keeps the sign, so the value may stay negative within (-period, period).
 			m_value %= m_period;
