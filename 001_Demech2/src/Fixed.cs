@@ -55,9 +55,9 @@ namespace Demech2
 		{
 			// Splitting into whole and fraction parts avoids overflowing the 64-bit product when
 			// both operands are large.
-			long num = p_a >> 16;
-			long num2 = p_a & 0xFFFF;
-			return num * p_b + (num2 * p_b >> 16);
+			long whole = p_a >> 16;
+			long fraction = p_a & 0xFFFF;
+			return whole * p_b + (fraction * p_b >> 16);
 		}
 		public static long Div16L(long p_a, long p_b)
 		{
@@ -101,16 +101,16 @@ namespace Demech2
 			}
 			// The double estimate can be off by one for large inputs. The two loops correct it to
 			// the exact integer floor root.
-			long num = (long)global::System.Math.Sqrt(p_value);
-			while (num * num > p_value)
+			long root = (long)global::System.Math.Sqrt(p_value);
+			while (root * root > p_value)
 			{
-				num--;
+				root--;
 			}
-			while ((num + 1) * (num + 1) <= p_value)
+			while ((root + 1) * (root + 1) <= p_value)
 			{
-				num++;
+				root++;
 			}
-			return num;
+			return root;
 		}
 		public static long Sqrt16(long p_value)
 		{
@@ -120,24 +120,24 @@ namespace Demech2
 		}
 		public static long ApproxLength(long p_x, long p_y, long p_z)
 		{
-			long num = global::System.Math.Abs(p_x);
-			long num2 = global::System.Math.Abs(p_y);
-			long num3 = global::System.Math.Abs(p_z);
-			if (num < num2)
+			long x = global::System.Math.Abs(p_x);
+			long y = global::System.Math.Abs(p_y);
+			long z = global::System.Math.Abs(p_z);
+			if (x < y)
 			{
-				long num4 = num2;
-				num2 = num;
-				num = num4;
+				long swap = y;
+				y = x;
+				x = swap;
 			}
-			if (num < num3)
+			if (x < z)
 			{
-				long num4 = num3;
-				num3 = num;
-				num = num4;
+				long swap = z;
+				z = x;
+				x = swap;
 			}
 			// This is a cheap length, max + (mid + min) / 4, and it overestimates. For (3,4,0) it
 			// gives 4 + 3/4 = 4.75 against the true 5.
-			return (num * 4 + num2 + num3) / 4;
+			return (x * 4 + y + z) / 4;
 		}
 		public static long Length16(long p_x, long p_y, long p_z)
 		{
@@ -145,59 +145,59 @@ namespace Demech2
 		}
 		static int[] BuildSine()
 		{
-			int[] array = new int[4097];
+			int[] table = new int[4097];
 			for (int i = 0; i <= 1024; i++)
 			{
 				// Each step covers a quarter turn over 1024 steps, in Q30 radians. The inner loop
 				// sums 12 Taylor terms.
-				long num = 1686629713L * i / 1024;
-				long num2 = num * num >> 30;
-				long num3 = num;
-				long num4 = num;
+				long angle = 1686629713L * i / 1024;
+				long angleSquared = angle * angle >> 30;
+				long term = angle;
+				long sum = angle;
 				for (int j = 1; j < 12; j++)
 				{
-					num3 = -(num3 * num2 >> 30) / (2 * j * (2 * j + 1));
-					num4 += num3;
+					term = -(term * angleSquared >> 30) / (2 * j * (2 * j + 1));
+					sum += term;
 				}
 				// Rounding can push the peak past 1.0, so it is clamped to exactly One in Q30.
-				if (num4 > 1073741824L)
+				if (sum > 1073741824L)
 				{
-					num4 = 1073741824L;
+					sum = 1073741824L;
 				}
-				array[i] = (int)num4;
+				table[i] = (int)sum;
 			}
 			for (int k = 1; k < 1024; k++)
 			{
 				// The rest of the table comes from mirroring the first quarter and then negating
 				// the first half. This keeps sin(180 - a) = sin(a) and sin(a + 180) = -sin(a)
 				// exact.
-				array[1024 + k] = array[1024 - k];
+				table[1024 + k] = table[1024 - k];
 			}
 			for (int l = 0; l < 2048; l++)
 			{
-				array[2048 + l] = -array[l];
+				table[2048 + l] = -table[l];
 			}
 			// The sentinel entry lets interpolation read index + 1 at the last step.
-			array[4096] = array[0];
-			return array;
+			table[4096] = table[0];
+			return table;
 		}
 		public static int Sin(long p_angle)
 		{
 			// C# % keeps the sign of the dividend, so negative angles need adding back into [0,
 			// 360).
-			long num = p_angle % 23592960;
-			if (num < 0L)
+			long angle = p_angle % 23592960;
+			if (angle < 0L)
 			{
-				num += 23592960L;
+				angle += 23592960L;
 			}
-			long num2 = num * 4096;
-			int num3 = (int)(num2 / 23592960);
-			long num4 = num2 % 23592960;
-			long num5 = s_sin[num3];
-			long num6 = s_sin[num3 + 1];
+			long scaled = angle * 4096;
+			int index = (int)(scaled / 23592960);
+			long fraction = scaled % 23592960;
+			long low = s_sin[index];
+			long high = s_sin[index + 1];
 			// This interpolates linearly between table steps, then rounds Q30 down to 16.16 by
 			// adding half of 2^14 before the shift.
-			return (int)(num5 + (num6 - num5) * num4 / 23592960 + 8192 >> 14);
+			return (int)(low + (high - low) * fraction / 23592960 + 8192 >> 14);
 		}
 		public static int Cos(long p_angle)
 		{
@@ -213,14 +213,14 @@ namespace Demech2
 			{
 				return 0;
 			}
-			long num = 0L;
+			long result = 0L;
 			if (p_x < 0L)
 			{
 				p_x = -p_x;
 				p_y = -p_y;
 				// Reflecting into the right half-plane adds 180 degrees, with the accumulator in
 				// 24-bit-fraction degrees.
-				num = 3019898880L;
+				result = 3019898880L;
 			}
 			// Both components are normalised into [2^29, 2^30) so the shifts keep precision and
 			// the adds cannot overflow.
@@ -234,31 +234,31 @@ namespace Demech2
 				p_x <<= 1;
 				p_y <<= 1;
 			}
-			long num2 = 0L;
+			long turned = 0L;
 			for (int i = 0; i < s_atan.Length; i++)
 			{
-				long num3 = p_x;
+				long previousX = p_x;
 				if (p_y > 0L)
 				{
 					p_x += p_y >> i;
-					p_y -= num3 >> i;
-					num2 += s_atan[i];
+					p_y -= previousX >> i;
+					turned += s_atan[i];
 				}
 				else
 				{
 					p_x -= p_y >> i;
-					p_y += num3 >> i;
-					num2 -= s_atan[i];
+					p_y += previousX >> i;
+					turned -= s_atan[i];
 				}
 			}
-			num += num2;
+			result += turned;
 			// Folds the result back into (-180, 180].
-			if (num > 3019898880L)
+			if (result > 3019898880L)
 			{
-				num -= 6039797760L;
+				result -= 6039797760L;
 			}
 			// Drops 8 fraction bits, with rounding, to return 16.16.
-			return (int)(num + 128 >> 8);
+			return (int)(result + 128 >> 8);
 		}
 		/// <summary>
 		/// Returns the heading of (x, z) measured from +z toward +x. A zero vector returns 45
@@ -299,30 +299,30 @@ namespace Demech2
 				return -5898240;
 			}
 			// cos = sqrt(1 - r^2), computed in Q32 so its root comes out in 16.16.
-			long p_x = Sqrt(4294967296L - p_ratio * p_ratio);
-			return Atan2(p_ratio, p_x);
+			long cosine = Sqrt(4294967296L - p_ratio * p_ratio);
+			return Atan2(p_ratio, cosine);
 		}
 		public static Quaternion Rotation(long p_x, long p_y, long p_z)
 		{
-			Quaternion quaternion = new Quaternion((float)Sin(p_x / 2) / 65536f, 0f, 0f, (float)Cos(p_x / 2) / 65536f);
-			Quaternion quaternion2 = new Quaternion(0f, (float)Sin(p_y / 2) / 65536f, 0f, (float)Cos(p_y / 2) / 65536f);
-			Quaternion quaternion3 = new Quaternion(0f, 0f, (float)Sin(p_z / 2) / 65536f, (float)Cos(p_z / 2) / 65536f);
+			Quaternion aboutX = new Quaternion((float)Sin(p_x / 2) / 65536f, 0f, 0f, (float)Cos(p_x / 2) / 65536f);
+			Quaternion aboutY = new Quaternion(0f, (float)Sin(p_y / 2) / 65536f, 0f, (float)Cos(p_y / 2) / 65536f);
+			Quaternion aboutZ = new Quaternion(0f, 0f, (float)Sin(p_z / 2) / 65536f, (float)Cos(p_z / 2) / 65536f);
 			// The Y * X * Z order is the same one SimRotation.Euler multiplies in.
-			return (quaternion2 * quaternion * quaternion3).normalized;
+			return (aboutY * aboutX * aboutZ).normalized;
 		}
 		public static int Wrap180(long p_angle)
 		{
 			// Folds the angle into [-180, 180] degrees. Both ends are kept as they are.
-			long num = p_angle % 23592960;
-			if (num > 11796480)
+			long angle = p_angle % 23592960;
+			if (angle > 11796480)
 			{
-				num -= 23592960;
+				angle -= 23592960;
 			}
-			else if (num < -11796480)
+			else if (angle < -11796480)
 			{
-				num += 23592960;
+				angle += 23592960;
 			}
-			return (int)num;
+			return (int)angle;
 		}
 	}
 }
