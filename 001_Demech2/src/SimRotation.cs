@@ -27,42 +27,42 @@ namespace Demech2
 		}
 		public static long[] Euler(long p_x, long p_y, long p_z)
 		{
-			long num = Q(Fixed.Sin(p_x));
-			long num2 = Q(Fixed.Cos(p_x));
-			long num3 = Q(Fixed.Sin(p_y));
-			long num4 = Q(Fixed.Cos(p_y));
-			long num5 = Q(Fixed.Sin(p_z));
-			long num6 = Q(Fixed.Cos(p_z));
-			long[] array = new long[]
+			long sinX = Q(Fixed.Sin(p_x));
+			long cosX = Q(Fixed.Cos(p_x));
+			long sinY = Q(Fixed.Sin(p_y));
+			long cosY = Q(Fixed.Cos(p_y));
+			long sinZ = Q(Fixed.Sin(p_z));
+			long cosZ = Q(Fixed.Cos(p_z));
+			long[] aboutY = new long[]
 			{
-				num4, 0L, num3, 0L, One, 0L, -num3, 0L, num4
+				cosY, 0L, sinY, 0L, One, 0L, -sinY, 0L, cosY
 			};
-			long[] b = new long[]
+			long[] aboutX = new long[]
 			{
 				One, 0L, 0L,
-				0L, num2, -num,
-				0L, num, num2
+				0L, cosX, -sinX,
+				0L, sinX, cosX
 			};
-			long[] b2 = new long[]
+			long[] aboutZ = new long[]
 			{
-				num6, -num5, 0L,
-				num5, num6, 0L,
+				cosZ, -sinZ, 0L,
+				sinZ, cosZ, 0L,
 				0L, 0L, One
 			};
 			// The product is Y * X * Z, the same order Fixed.Rotation uses.
-			return Multiply(Multiply(array, b), b2);
+			return Multiply(Multiply(aboutY, aboutX), aboutZ);
 		}
 		public static long[] Multiply(long[] a, long[] b)
 		{
-			long[] array = new long[9];
+			long[] product = new long[9];
 			for (int i = 0; i < 3; i++)
 			{
 				for (int j = 0; j < 3; j++)
 				{
-					array[i * 3 + j] = M(a[i * 3], b[j]) + M(a[i * 3 + 1], b[3 + j]) + M(a[i * 3 + 2], b[6 + j]);
+					product[i * 3 + j] = M(a[i * 3], b[j]) + M(a[i * 3 + 1], b[3 + j]) + M(a[i * 3 + 2], b[6 + j]);
 				}
 			}
-			return array;
+			return product;
 		}
 		public static long[] Transpose(long[] a)
 		{
@@ -70,33 +70,33 @@ namespace Demech2
 		}
 		public static long[] FromQuaternion(Quaternion p_q)
 		{
-			double num = p_q.x;
-			double num2 = p_q.y;
-			double num3 = p_q.z;
-			double num4 = p_q.w;
-			double num5 = num * num + num2 * num2 + num3 * num3 + num4 * num4;
+			double x = p_q.x;
+			double y = p_q.y;
+			double z = p_q.z;
+			double w = p_q.w;
+			double lengthSquared = x * x + y * y + z * z + w * w;
 			// A zero quaternion gives s = 0 and so the identity matrix.
-			double num6 = ((num5 > 0.0) ? (2.0 / num5) : 0.0);
-			double[] array = new double[]
+			double s = ((lengthSquared > 0.0) ? (2.0 / lengthSquared) : 0.0);
+			double[] matrix = new double[]
 			{
-				1.0 - num6 * (num2 * num2 + num3 * num3), num6 * (num * num2 - num3 * num4), num6 * (num * num3 + num2 * num4), num6 * (num * num2 + num3 * num4), 1.0 - num6 * (num * num + num3 * num3), num6 * (num2 * num3 - num * num4), num6 * (num * num3 - num2 * num4), num6 * (num2 * num3 + num * num4), 1.0 - num6 * (num * num + num2 * num2)
+				1.0 - s * (y * y + z * z), s * (x * y - z * w), s * (x * z + y * w), s * (x * y + z * w), 1.0 - s * (x * x + z * z), s * (y * z - x * w), s * (x * z - y * w), s * (y * z + x * w), 1.0 - s * (x * x + y * y)
 			};
-			long[] array2 = new long[9];
+			long[] rotation = new long[9];
 			for (int i = 0; i < 9; i++)
 			{
-				array2[i] = (long)global::System.Math.Round(array[i] * 1073741824.0);
+				rotation[i] = (long)global::System.Math.Round(matrix[i] * 1073741824.0);
 			}
-			return array2;
+			return rotation;
 		}
 		public static Quaternion ToQuaternion(long[] p_r)
 		{
 			// Column 2 is taken as forward and column 1 as up. A zero forward column gives
 			// identity.
-			Vector3 p_forward = new Vector3(p_r[2], p_r[5], p_r[8]) / 1.0737418E+09f;
-			Vector3 p_upwards = new Vector3(p_r[1], p_r[4], p_r[7]) / 1.0737418E+09f;
-			if (!(p_forward == Vector3.zero))
+			Vector3 forward = new Vector3(p_r[2], p_r[5], p_r[8]) / 1.0737418E+09f;
+			Vector3 upwards = new Vector3(p_r[1], p_r[4], p_r[7]) / 1.0737418E+09f;
+			if (!(forward == Vector3.zero))
 			{
-				return Quaternion.LookRotation(p_forward, p_upwards);
+				return Quaternion.LookRotation(forward, upwards);
 			}
 			return Quaternion.identity;
 		}
