@@ -63,14 +63,14 @@ public static class BorrowedDoll
 		{
 			return list;
 		}
-		foreach (var (mechWarriorGame, gameEdition, text) in GameFiles.SavedInstalls())
+		foreach (var (mechWarriorGame, gameEdition, folder) in GameFiles.SavedInstalls())
 		{
 			if (mechWarriorGame == MechWarriorGames.Current && !GameEditions.IsTitanium(gameEdition) && gameEdition != GameEdition.Mw2MwiiTitaniumEdition)
 			{
-				string text2 = GameFiles.LocateIn(text, gameEdition, "MW2.PRJ");
-				if (text2 != null)
+				string prj = GameFiles.LocateIn(folder, gameEdition, "MW2.PRJ");
+				if (prj != null)
 				{
-					list.Add((gameEdition, text2));
+					list.Add((gameEdition, prj));
 				}
 			}
 		}
@@ -99,12 +99,12 @@ public static class BorrowedDoll
 		foreach (var item in Installs())
 		{
 			string prj = item.Prj;
-			var item2 = (prj, p_chassis, HudArt.ArtResolution);
-			if (!s_dolls.TryGetValue(item2, out var value))
+			var key = (prj, p_chassis, HudArt.ArtResolution);
+			if (!s_dolls.TryGetValue(key, out var value))
 			{
 				MWImporter.PrjFile prjFile = Open(prj);
 				value = ((prjFile != null) ? Read(prjFile, p_chassis) : null);
-				s_dolls[item2] = value;
+				s_dolls[key] = value;
 			}
 			if (value != null)
 			{
@@ -126,7 +126,7 @@ public static class BorrowedDoll
 		}
 		catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is MWImporter.MWArchiveLoadException)
 		{
-			Debug.LogWarning((object)("BorrowedDoll: could not open " + p_path + ": " + ex.Message));
+			Debug.LogWarning("BorrowedDoll: could not open " + p_path + ": " + ex.Message);
 			value = null;
 		}
 		s_prjs[p_path] = value;
@@ -135,67 +135,63 @@ public static class BorrowedDoll
 
 	private static Doll Read(MWImporter.PrjFile p_prj, string p_chassis)
 	{
-		int p_bwd = MechModel.FindBwd(p_prj, p_chassis);
-		byte[] array = ((p_bwd >= 0) ? FindHud(p_prj, p_bwd, 0) : null);
+		int bwd = MechModel.FindBwd(p_prj, p_chassis);
+		byte[] hud = ((bwd >= 0) ? FindHud(p_prj, bwd, 0) : null);
 		// 292 bytes covers the 15 rectangles read below: the last ends at (13 + 14*4)*4 + 16 =
 		// 292.
-		if (array == null || array.Length < 292)
+		if (hud == null || hud.Length < 292)
 		{
 			return null;
 		}
 		// Resource id of the base shape; the detail art follows at base + resolution.
-		int num = BitConverter.ToInt32(array, 40);
+		int baseId = BitConverter.ToInt32(hud, 40);
 		// Only 15 of the 16 entries are filled, and the last stays default.
-		Pane[] array2 = new Pane[16];
+		Pane[] panes = new Pane[16];
 		for (int i = 0; i < 15; i++)
 		{
 			// Each rectangle is four ints starting at int index 13; for example, i = 1 gives byte
 			// offset 68.
-			int num2 = (13 + i * 4) * 4;
-			int num3 = BitConverter.ToInt32(array, num2);
-			int num4 = BitConverter.ToInt32(array, num2 + 4);
-			int num5 = BitConverter.ToInt32(array, num2 + 8);
-			int num6 = BitConverter.ToInt32(array, num2 + 12);
+			int at = (13 + i * 4) * 4;
+			int x0 = BitConverter.ToInt32(hud, at);
+			int y0 = BitConverter.ToInt32(hud, at + 4);
+			int x1 = BitConverter.ToInt32(hud, at + 8);
+			int y1 = BitConverter.ToInt32(hud, at + 12);
 			// Any value outside 0 to 100 zeroes the whole rectangle instead of clamping it.
-			if (num3 < 0 || num3 > 100 || num4 < 0 || num4 > 100 || num5 < 0 || num5 > 100 || num6 < 0 || num6 > 100)
+			if (x0 < 0 || x0 > 100 || y0 < 0 || y0 > 100 || x1 < 0 || x1 > 100 || y1 < 0 || y1 > 100)
 			{
-				int num7 = 0;
-				num6 = num7;
-				num5 = num7;
-				num4 = num7;
-				num3 = num7;
+				x0 = y0 = x1 = y1 = 0;
 			}
-			array2[i] = new Pane(num3, num4, num5, num6);
+			panes[i] = new Pane(x0, y0, x1, y1);
 		}
-		HudArt.Shape shape = Decode(p_prj, num);
-		if (shape == null)
+		HudArt.Shape baseShape = Decode(p_prj, baseId);
+		if (baseShape == null)
 		{
 			return null;
 		}
-		HudArt.Shape shape2 = null;
+		HudArt.Shape art = null;
 		int artResolution = HudArt.ArtResolution;
 		// Searches outward from the loaded resolution, higher first, staying within 0 to 2; with
 		// resolution 1 it tries +1, +0, +2, then +0.
-		for (int j = 0; j <= 2 && shape2 == null; j++)
+		for (int j = 0; j <= 2 && art == null; j++)
 		{
 			if (artResolution + j <= 2)
 			{
-				shape2 = Decode(p_prj, num + artResolution + j);
+				art = Decode(p_prj, baseId + artResolution + j);
 			}
-			if (shape2 == null && artResolution - j >= 0)
+			if (art == null && artResolution - j >= 0)
 			{
-				shape2 = Decode(p_prj, num + artResolution - j);
+				art = Decode(p_prj, baseId + artResolution - j);
 			}
 		}
-		if (shape2 == null)
+		if (art == null)
 		{
 			return null;
 		}
 		return new Doll
 		{
-			Base = shape,
-			Art = shape2,
-			Parts = array2
+			Base = baseShape,
+			Art = art,
+			Parts = panes
 		};
 	}
 
@@ -214,26 +210,26 @@ public static class BorrowedDoll
 			case "VPTF":
 			case "INCL":
 			{
-				int num3 = Resolve(p_prj, item.Ref(8), 14, "BWD");
-				if (num3 < 0)
+				int included = Resolve(p_prj, item.Ref(8), 14, "BWD");
+				if (included < 0)
 				{
 					// An include that does not resolve is skipped, so later records still get
 					// searched.
 					continue;
 				}
-				byte[] array2 = FindHud(p_prj, num3, p_depth + 1);
-				if (array2 != null)
+				byte[] hud = FindHud(p_prj, included, p_depth + 1);
+				if (hud != null)
 				{
-					return array2;
+					return hud;
 				}
 				break;
 			}
 			case "HUDF":
 			{
-				int num = Resolve(p_prj, item.Ref(8), 4, "HUD");
-				if (num >= 0)
+				int hudId = Resolve(p_prj, item.Ref(8), 4, "HUD");
+				if (hudId >= 0)
 				{
-					return p_prj.ReadPrjResource("HUD", num);
+					return p_prj.ReadPrjResource("HUD", hudId);
 				}
 				// The first HUD record decides the outcome; a HUD that fails to resolve ends the
 				// search at this level.
