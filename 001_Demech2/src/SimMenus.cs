@@ -502,7 +502,7 @@ namespace Demech2
             }
 
             Pane target = p_menu.Target;
-            int item2 = page.Selected;
+            int selected = page.Selected;
             int numberOfDots = -1;
             for (int iter = 0; iter < page.ItemCount; iter++)
             {
@@ -547,7 +547,7 @@ namespace Demech2
                             // as Enter on it.
                             if (numberOfDots != -1)
                             {
-                                item2 = numberOfDots;
+                                selected = numberOfDots;
                                 cursor = 13;
                             }
                         }
@@ -556,11 +556,11 @@ namespace Demech2
                         {
                             if (jump <= subpageItem)
                             {
-                                item2 = jump - 1;
+                                selected = jump - 1;
                             }
                             else
                             {
-                                item2 = jump;
+                                selected = jump;
                                 s_menuKey++;
                                 if (s_menuKey > 57)
                                 {
@@ -574,14 +574,14 @@ namespace Demech2
                     // the ref: 3 opens the selected item's subpage, 4 accepts and 5 cancels, and
                     // both 4 and 5 pop the page at the end of this method. move becomes +1 or -1
                     // for Tab or the item axis.
-                    ApplyMenuKey(cursor, page.Items[item2].Type, ref page.State, ref move);
+                    ApplyMenuKey(cursor, page.Items[selected].Type, ref page.State, ref move);
                     if (move != 0)
                     {
                         // ItemCount is added before the modulo so that a move of -1 from row 0
                         // wraps to the last row and never goes negative.
-                        item2 = (page.ItemCount + item2 + move) % page.ItemCount;
+                        selected = (page.ItemCount + selected + move) % page.ItemCount;
                     }
-                    if (page.Selected != item2 && p_menu.MoveSound != -1)
+                    if (page.Selected != selected && p_menu.MoveSound != -1)
                     {
                         EffectSound.PlayMenuSound(Host.Anim.MapSoundId(p_menu.MoveSound));
                     }
@@ -594,9 +594,9 @@ namespace Demech2
             // Header rows (type 3) can't hold the selection, so it steps once more in the last
             // direction, or forward when there was no move. Only one extra step is taken, so two
             // adjacent header rows can still end up selected.
-            if (page.Items[item2].Type == 3)
+            if (page.Items[selected].Type == 3)
             {
-                item2 = (page.ItemCount + item2 + move) % page.ItemCount;
+                selected = (page.ItemCount + selected + move) % page.ItemCount;
                 // A digit that landed on a header is moved to the next row the same way, so the
                 // control check "s_menuKey - 49" still matches the row actually selected.
                 if (s_menuKey >= 48 && s_menuKey <= 57)
@@ -606,7 +606,7 @@ namespace Demech2
                     {
                         s_menuKey = 48;
                     }
-                    ApplyMenuKey(cursor, page.Items[item2].Type, ref page.State, ref move);
+                    ApplyMenuKey(cursor, page.Items[selected].Type, ref page.State, ref move);
                     if (move == 0)
                     {
                         move = 1;
@@ -614,7 +614,7 @@ namespace Demech2
                 }
             }
 
-            page.Selected = item2;
+            page.Selected = selected;
 
             int[] colors = Art.g_textColors;
             // Slot 14 of the shared text palette is overwritten per row for highlight colouring
@@ -650,7 +650,7 @@ namespace Demech2
 
             for (int row = 0; row < page.ItemCount; row++)
             {
-                colors[14] = item2 == row ? p_menu.HighlightColor : p_menu.Color;
+                colors[14] = selected == row ? p_menu.HighlightColor : p_menu.Color;
                 Item rowItem = page.Items[row];
                 // Without StickyDots the accept or exit row is pushed down to the menu's last
                 // line. The gap is (LineCount - row - 1) line heights. Example: LineCount 6 and
@@ -665,7 +665,7 @@ namespace Demech2
                 item = p_menu.TextOriginY;
 
                 HudShape? cursorShape = p_menu.CursorShapeId != -1 ? Art.Shape11(p_menu.CursorShapeId + Art.g_artResolution) : null;
-                if (item2 == row && cursorShape != null)
+                if (selected == row && cursorShape != null)
                 {
                     p_hud.Shape(target, cursorShape, 0, p_menu.CursorX, cursorY, -1);
                 }
@@ -690,7 +690,7 @@ namespace Demech2
                 // beyond 8 levels.
                 case 3: // HandleKey
                     page.State = 2;
-                    Page? subpage = page.Items[item2].Subpage;
+                    Page? subpage = page.Items[selected].Subpage;
                     if (subpage != null)
                     {
                         PushMenuPage(p_menu, subpage);

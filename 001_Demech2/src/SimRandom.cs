@@ -52,14 +52,14 @@ namespace Demech2
 			}
 			for (int j = 0; j < Count; j++)
 			{
-				int num = 0;
+				int sum = 0;
 				for (int k = 0; k < 30; k++)
 				{
-					num += Rand();
+					sum += Rand();
 				}
 				// The sum of 30 draws is roughly normal with mean 491505. The value is centred,
 				// since 983010 is 2 times that mean, and then scaled to a fixed spread.
-				result.NormalRandomInts[j] = (int)((2L * (long)num - 983010) * 2546602337L * 1024 / 263874737602560L);
+				result.NormalRandomInts[j] = (int)((2L * sum - 983010) * 2546602337L * 1024 / 263874737602560L);
 			}
 			return result;
 		}
