@@ -192,19 +192,19 @@ public sealed class CheatCodes : MonoBehaviour
 		{
 			return;
 		}
-		DifficultyCfg g_difficulty = SimMain.g_difficulty;
+		DifficultyCfg difficulty = SimMain.g_difficulty;
 		switch (p_code)
 		{
 		case "blorb":
-			g_difficulty.m_invulnerable = !g_difficulty.m_invulnerable;
-			Say(g_difficulty.m_invulnerable ? "Invulnerability ON" : "Invulnerability OFF");
+			difficulty.m_invulnerable = !difficulty.m_invulnerable;
+			Say(difficulty.m_invulnerable ? "Invulnerability ON" : "Invulnerability OFF");
 			break;
 		// Unlike the single toggles, this forces each setting on, so a second use does not undo
 		// it.
 		case "lemmy":
-			g_difficulty.m_invulnerable = true;
-			g_difficulty.m_unlimitedAmmo = true;
-			g_difficulty.m_heatTracking = false;
+			difficulty.m_invulnerable = true;
+			difficulty.m_unlimitedAmmo = true;
+			difficulty.m_heatTracking = false;
 			if (PlayerSteering.Local != null)
 			{
 				PlayerSteering.Local["grant_jump_jets"] = 1;
@@ -213,12 +213,12 @@ public sealed class CheatCodes : MonoBehaviour
 			Say("Invulnerable, Lot's o' Ammo, No Heat, & Jets");
 			break;
 		case "cia":
-			g_difficulty.m_unlimitedAmmo = !g_difficulty.m_unlimitedAmmo;
-			Say(g_difficulty.m_unlimitedAmmo ? "Unlimited Ammo ON" : "Unlimited Ammo OFF");
+			difficulty.m_unlimitedAmmo = !difficulty.m_unlimitedAmmo;
+			Say(difficulty.m_unlimitedAmmo ? "Unlimited Ammo ON" : "Unlimited Ammo OFF");
 			break;
 		case "coldmiser":
-			g_difficulty.m_heatTracking = !g_difficulty.m_heatTracking;
-			Say(g_difficulty.m_heatTracking ? "Heat tracking ON" : "Heat tracking OFF");
+			difficulty.m_heatTracking = !difficulty.m_heatTracking;
+			Say(difficulty.m_heatTracking ? "Heat tracking ON" : "Heat tracking OFF");
 			break;
 		case "dei":
 			Say("F E I F");

@@ -10,13 +10,11 @@ public class ClassTemplate : MonoBehaviour
 
 	private void LateUpdate()
 	{
-		Renderer[] componentsInChildren = GetComponentsInChildren<Renderer>(includeInactive: true);
-		foreach (Renderer renderer in componentsInChildren)
+		foreach (Renderer renderer in GetComponentsInChildren<Renderer>(includeInactive: true))
 		{
 			renderer.forceRenderingOff = true;
 		}
-		ShapeBands[] componentsInChildren2 = GetComponentsInChildren<ShapeBands>(includeInactive: true);
-		foreach (ShapeBands shapeBands in componentsInChildren2)
+		foreach (ShapeBands shapeBands in GetComponentsInChildren<ShapeBands>(includeInactive: true))
 		{
 			shapeBands.Suppressed = true;
 		}

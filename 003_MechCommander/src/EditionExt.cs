@@ -190,13 +190,13 @@ public static class EditionMechAi
     /// <summary>AI firing with lead aim: computes the lead point, rolls the fire timer, picks a weapon or weapon group when the aim is close enough, sets the fire input and steers the torso; returns true when the fire input is set.</summary>
     public static bool RunAIWeaponsLeading(this Mech p_mech, int p_heading)
     {
-        int iyaw = p_heading;
-        int ipitch = p_mech.m_targetInfo.m_pitch;
-        p_mech.ComputeLeadPoint(ref iyaw, ref ipitch);
-        int yawError = iyaw - p_mech.TorsoTwist;
+        int aimYaw = p_heading;
+        int aimPitch = p_mech.m_targetInfo.m_pitch;
+        p_mech.ComputeLeadPoint(ref aimYaw, ref aimPitch);
+        int yawError = aimYaw - p_mech.TorsoTwist;
         // Pitch is wrapped by 23592960 (one full turn here); C# % keeps the sign of the sum, so
         // the result can be negative.
-        int pitchError = (p_mech.TorsoPitch + ipitch) % 23592960;
+        int pitchError = (p_mech.TorsoPitch + aimPitch) % 23592960;
         bool result = false;
         bool guided = false;
         int aimJitter = 0;
@@ -237,9 +237,9 @@ public static class EditionMechAi
         }
         // Jitter only offsets the aim on a shot that was actually fired.
         if (!result) aimJitter = 0;
-        p_mech.m_steering["torso.yaw"] = p_mech.AimTorsoPan(iyaw, aimJitter) * 11520;
+        p_mech.m_steering["torso.yaw"] = p_mech.AimTorsoPan(aimYaw, aimJitter) * 11520;
         // Pitch is rounded down to steps of 3840 before adding twice the jitter, then negated.
-        p_mech.m_steering["torso.pitch"] = -Mech.AddClamped(ipitch / 3840, aimJitter * 2, true) * 3840;
+        p_mech.m_steering["torso.pitch"] = -Mech.AddClamped(aimPitch / 3840, aimJitter * 2, true) * 3840;
         return result;
     }
 

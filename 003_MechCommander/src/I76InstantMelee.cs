@@ -106,14 +106,14 @@ public sealed class I76InstantMelee : IShellScreen
             Debug.LogWarning("I76InstantMelee: "+p_path+": "+ex.Message);
             return "";
         }
-        int frl=-1;
+        int wrldAt=-1;
         // Scans for the "WRLD" tag, needing 8 bytes from the match; the arena name is read at a
         // fixed offset past it, at most 31 characters, stopping at the first zero byte.
-        for(int i=0;i+8<=data.Length;++i) if(data[i]=='W' && data[i+1]=='R' && data[i+2]=='L' && data[i+3]=='D') { frl=i; break; }
-        int name=frl+8+302;
+        for(int i=0;i+8<=data.Length;++i) if(data[i]=='W' && data[i+1]=='R' && data[i+2]=='L' && data[i+3]=='D') { wrldAt=i; break; }
+        int name=wrldAt+8+302;
         // A missing tag or an offset past the end gives an empty name, and the arena is still
         // listed.
-        if(frl<0 || name>=data.Length) return "";
+        if(wrldAt<0 || name>=data.Length) return "";
         int end=name;
         while(end<data.Length && end-name<31 && data[end]!=0) end++;
         return System.Text.Encoding.ASCII.GetString(data,name,end-name);

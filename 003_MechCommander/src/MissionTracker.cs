@@ -98,8 +98,8 @@ public class MissionTracker : UnityEngine.MonoBehaviour
     private bool previousGoTime;
     private UnityEngine.AudioSource audio;
     private bool missionFinished;
-    private int count1;
-    private int count2;
+    private int mandatoryTotal;
+    private int mandatoryDone;
 
     private void Awake()
     {
@@ -178,7 +178,7 @@ public class MissionTracker : UnityEngine.MonoBehaviour
         if (!missionFinished)
         {
             CheckMissionEnd();
-            descriptionDisplay.text += string.Format("##################\n{0} of {1} mandatory objectives completes\n", count2, count1);
+            descriptionDisplay.text += string.Format("##################\n{0} of {1} mandatory objectives completes\n", mandatoryDone, mandatoryTotal);
         }
         else
         {
@@ -658,22 +658,22 @@ public class MissionTracker : UnityEngine.MonoBehaviour
     }
 
     /// <summary>
-    /// Counts mandatory objectives in table 0 from index 1 on, so index 0 is never counted. count1
-    /// is the total and count2 is the number done. The mission ends when all are done or any one
+    /// Counts mandatory objectives in table 0 from index 1 on, so index 0 is never counted. mandatoryTotal
+    /// is the total and mandatoryDone is the number done. The mission ends when all are done or any one
     /// has failed.
     /// </summary>
     private void CheckMissionEnd()
     {
         bool somethingFailed = false;
-        count1 = 0;
-        count2 = 0;
+        mandatoryTotal = 0;
+        mandatoryDone = 0;
         for (int i = 1; i < mtbls[0].Objectives.Length; i++)
         {
             string color;
             MWImporter.BWD.BWDMtbl.MissionObjective obj = mtbls[0].Objectives[i];
             if (obj.Critical == (int)Critical.Mandatory)
             {
-                count1++;
+                mandatoryTotal++;
                 if (obj.condition == (int)RecordResult.None)
                 {
                     color = "yellow";
@@ -686,7 +686,7 @@ public class MissionTracker : UnityEngine.MonoBehaviour
                 else
                 {
                     color = "green";
-                    count2++;
+                    mandatoryDone++;
                 }
 
                 // Each mandatory objective is shown as its coloured index number, for example
@@ -699,7 +699,7 @@ public class MissionTracker : UnityEngine.MonoBehaviour
 
         // With no mandatory objectives, 0 == 0, so the mission finishes on the first frame after
         // goTime.
-        if (count1 == count2 || somethingFailed)
+        if (mandatoryTotal == mandatoryDone || somethingFailed)
         {
             FinishMission();
         }
