@@ -514,7 +514,7 @@ namespace Demech2
 					break;
 				case c_objDestroyEntity:
 					for (entityIndex = 0; entityIndex < objective.m_targetCount; entityIndex++) {
-						// A target counts as alive while its state is non-zero. conditionMet stays
+						// A target counts as destroyed while its state is non-zero. conditionMet stays
 						// true while every target is alive, and conditionFailed becomes true only
 						// when every target is down.
 						bool targetDestroyed = GetObjectiveTargetState(p_world, objective.m_targets[entityIndex]) != c_objInactive;

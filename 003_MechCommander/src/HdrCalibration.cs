@@ -58,8 +58,9 @@ public sealed class HdrCalibration: MonoBehaviour
 		HDAdditionalCameraData data = gameObject.AddComponent<HDAdditionalCameraData>();
 		data.clearColorMode = HDAdditionalCameraData.ClearColorMode.Color;
 		data.backgroundColorHDR = Color.black;
-		// Volume mask 1 keeps scene volumes off the pattern, and the frame-setting overrides below
-		// turn off effects that would alter the measured brightness.
+		// Volume mask 1 keeps the default layer's volumes, with the tonemapping the calibration
+		// previews, and keeps the map volume (layer 31) off the pattern; the frame-setting
+		// overrides below turn off effects that would alter the measured brightness.
 		data.volumeLayerMask = 1;
 		data.customRenderingSettings = true;
 		foreach (FrameSettingsField field in new[]{ FrameSettingsField.Bloom, FrameSettingsField.MotionBlur, FrameSettingsField.AtmosphericScattering,
