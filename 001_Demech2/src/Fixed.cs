@@ -178,26 +178,26 @@ namespace Demech2
 				table[2048 + l] = -table[l];
 			}
 			// The sentinel entry lets interpolation read index + 1 at the last step.
-			table[4096] = table[0];
+			table[TableSteps] = table[0];
 			return table;
 		}
 		public static int Sin(long p_angle)
 		{
 			// C# % keeps the sign of the dividend, so negative angles need adding back into [0,
 			// 360).
-			long angle = p_angle % 23592960;
+			long angle = p_angle % Deg360;
 			if (angle < 0L)
 			{
-				angle += 23592960L;
+				angle += Deg360;
 			}
-			long scaled = angle * 4096;
-			int index = (int)(scaled / 23592960);
-			long fraction = scaled % 23592960;
+			long scaled = angle * TableSteps;
+			int index = (int)(scaled / Deg360);
+			long fraction = scaled % Deg360;
 			long low = s_sin[index];
 			long high = s_sin[index + 1];
 			// This interpolates linearly between table steps, then rounds Q30 down to 16.16 by
 			// adding half of 2^14 before the shift.
-			return (int)(low + (high - low) * fraction / 23592960 + 8192 >> 14);
+			return (int)(low + (high - low) * fraction / Deg360 + 8192 >> 14);
 		}
 		public static int Cos(long p_angle)
 		{
@@ -274,7 +274,7 @@ namespace Demech2
 				}
 				if (p_z < 0L)
 				{
-					return 11796480;
+					return Deg180;
 				}
 				return 0;
 			}
@@ -290,11 +290,11 @@ namespace Demech2
 		}
 		public static int Asin(long p_ratio)
 		{
-			if (p_ratio >= 65536)
+			if (p_ratio >= One)
 			{
 				return 5898240;
 			}
-			if (p_ratio <= -65536)
+			if (p_ratio <= -One)
 			{
 				return -5898240;
 			}
@@ -313,14 +313,14 @@ namespace Demech2
 		public static int Wrap180(long p_angle)
 		{
 			// Folds the angle into [-180, 180] degrees. Both ends are kept as they are.
-			long angle = p_angle % 23592960;
-			if (angle > 11796480)
+			long angle = p_angle % Deg360;
+			if (angle > Deg180)
 			{
-				angle -= 23592960;
+				angle -= Deg360;
 			}
-			else if (angle < -11796480)
+			else if (angle < -Deg180)
 			{
-				angle += 23592960;
+				angle += Deg360;
 			}
 			return (int)angle;
 		}
