@@ -696,7 +696,7 @@ namespace Demech2
 				break;
 			case c_aiStateFlee:
 				// turn away from the target
-				m_targetInfo.m_heading = (m_targetInfo.m_heading + 11796480) % 23592960;
+				m_targetInfo.m_heading = (m_targetInfo.m_heading + Fixed.Deg180) % Fixed.Deg360;
 				if (!AvoidObstacles())
 				{
 					m_steering["drive.throttle"] = 1024;
@@ -863,9 +863,9 @@ namespace Demech2
 		{
 			int heading = ((IsPilot && m_autopilot != 0)
 				? Host.Mechs.Route(this) : m_targetInfo).m_heading - m_heading;
-			// This wraps into ±180 degrees, where 11796480 is 180 and 23592960 is 360 in 16.16.
-			if (heading > 11796480) heading -= 23592960;
-			else if (heading < -11796480) heading += 23592960;
+			// This wraps into ±180 degrees.
+			if (heading > Fixed.Deg180) heading -= Fixed.Deg360;
+			else if (heading < -Fixed.Deg180) heading += Fixed.Deg360;
 			return heading;
 		}
 
@@ -1366,7 +1366,7 @@ namespace Demech2
 		{
 			// The angle is measured from the torso facing. A target between 90 and 270 degrees is
 			// behind the mech and is not visible when p_ahead is set.
-			int angle = (m_heading + TorsoTwist - m_targetInfo.m_heading + 23592960) % 23592960;
+			int angle = (m_heading + TorsoTwist - m_targetInfo.m_heading + Fixed.Deg360) % Fixed.Deg360;
 			if (p_ahead && (angle < 270 * 65536 && angle > 90 * 65536)) return false;
 			return HasLineToTarget((int)m_positionY);
 		}
@@ -1470,7 +1470,7 @@ namespace Demech2
 			PlayerTargetInfo nav = Host.Mechs.Route(this);
 			// The sum is offset by 360 degrees before the modulo so that a negative twist still
 			// gives a positive heading.
-			nav.m_heading = (m_heading + 23592960 + m_torsoTwist.m_value) % 23592960;
+			nav.m_heading = (m_heading + Fixed.Deg360 + m_torsoTwist.m_value) % Fixed.Deg360;
 		}
 
 		public int m_nextManeuver;
@@ -1538,13 +1538,13 @@ namespace Demech2
 				if ((m_flags & 4) != 0 && (m_flags & 8) == 0)
 					 m_steering["drive.throttle"] = 0;
 				int steer = m_steering["torso.yaw"];
-				if (m_maxTorsoTwist >= 23592960)
+				if (m_maxTorsoTwist >= Fixed.Deg360)
 				{
 					// With unlimited twist, the ramp value is shifted to within 180 degrees of the
 					// new target so that the ramp takes the short way round.
 					int delta = steer - m_torsoTwist.m_value;
-					while (delta > 11796480) delta -= 23592960;
-					while (delta < -11796480) delta += 23592960;
+					while (delta > Fixed.Deg180) delta -= Fixed.Deg360;
+					while (delta < -Fixed.Deg180) delta += Fixed.Deg360;
 					m_torsoTwist.m_target = steer;
 					m_torsoTwist.m_value = steer - delta;
 				}
@@ -2586,8 +2586,8 @@ namespace Demech2
 		{
 			FixVec delta = p_shape.FxCenter - FixVec.FromUnits(p_x, p_y, p_z);
 			int angle = Fixed.Heading(delta.X, delta.Z) - m_heading;
-			if (angle > 11796480) angle -= 23592960;
-			else if (angle < -11796480) angle += 23592960;
+			if (angle > Fixed.Deg180) angle -= Fixed.Deg360;
+			else if (angle < -Fixed.Deg180) angle += Fixed.Deg360;
 			// An obstacle to the left (negative angle) sends the mech right (+1), and one to the
 			// right sends it left.
 			if (angle < 0) return 1;
@@ -2600,7 +2600,7 @@ namespace Demech2
 			// unchanged.
 			int save = m_targetInfo.m_target;
 			SetTarget(p_target);
-			int value = (GetTargetBearing() + 23592960) % 23592960;
+			int value = (GetTargetBearing() + Fixed.Deg360) % Fixed.Deg360;
 			SetTarget(save);
 			return value;
 		}
@@ -2824,8 +2824,8 @@ namespace Demech2
 
 		public static int WrapTwist(int p_delta)
 		{
-			while (p_delta > 11796480) p_delta -= 23592960;
-			while (p_delta < -11796480) p_delta += 23592960;
+			while (p_delta > Fixed.Deg180) p_delta -= Fixed.Deg360;
+			while (p_delta < -Fixed.Deg180) p_delta += Fixed.Deg360;
 			return p_delta;
 		}
 
@@ -3204,7 +3204,7 @@ namespace Demech2
 				m_positionZ = newZ;
 				// Turn rate is per second, and 181 ticks make one second.
 				m_heading += m_turnRate.m_value * td / 181;
-				m_heading %= 23592960;
+				m_heading %= Fixed.Deg360;
 				m_velocityX = velX;
 				m_velocityY = velY;
 				m_velocityZ = velZ;
@@ -3617,8 +3617,8 @@ namespace Demech2
 			int delta = Wrap(m_recenterLastHeading);
 			// Unwraps the heading against the previous one so the difference does not jump by 360
 			// across ±180.
-			if (heading >> 16 > 90 && delta >> 16 < -90) heading = -(23592960 - heading);
-			else if (delta >> 16 > 90 && heading >> 16 < -90) heading += 23592960;
+			if (heading >> 16 > 90 && delta >> 16 < -90) heading = -(Fixed.Deg360 - heading);
+			else if (delta >> 16 > 90 && heading >> 16 < -90) heading += Fixed.Deg360;
 			int value = heading - delta;
 			// The feet recentre when the twist is within 4 degrees. Otherwise the legs turn toward
 			// the torso at 55 degrees per second and the twist is reduced by the heading change.
@@ -3643,8 +3643,8 @@ namespace Demech2
 
 		public static int Wrap(int p_angle)
 		{
-			if (p_angle >> 16 > 180) return -(23592960 - p_angle);
-			else if (p_angle >> 16 < -180) return p_angle + 23592960;
+			if (p_angle >> 16 > 180) return -(Fixed.Deg360 - p_angle);
+			else if (p_angle >> 16 < -180) return p_angle + Fixed.Deg360;
 			return p_angle;
 		}
 
@@ -4115,8 +4115,8 @@ namespace Demech2
 			// side hit: compute which side of the mech was hit
 			int direction = Fixed.Heading(-g_segmentNormal.x, -g_segmentNormal.z);
 			int offAngle = direction - m_heading - m_torsoTwist.m_value;
-			if (offAngle < -11796480) offAngle += 23592960;
-			else if (offAngle > 11796480) offAngle -= 23592960;
+			if (offAngle < -Fixed.Deg180) offAngle += Fixed.Deg360;
+			else if (offAngle > Fixed.Deg180) offAngle -= Fixed.Deg360;
 			if (offAngle > 0)
 			{
 				if (offAngle < 45 * 65536 || offAngle > 135 * 65536) ApplyDamage(attacker, p_damage, 2);
@@ -5476,15 +5476,15 @@ namespace Demech2
 			else
 			{
 				within = true;
-				int heading = ((m_heading % 23592960) + 23592960) % 23592960;
-				int torsoTwist = m_torsoTwist.m_value % 23592960;
+				int heading = ((m_heading % Fixed.Deg360) + Fixed.Deg360) % Fixed.Deg360;
+				int torsoTwist = m_torsoTwist.m_value % Fixed.Deg360;
 				int bearing = m_targetInfo.m_heading - heading;
-				if (bearing > 11796480) bearing -= 23592960;
-				else if (bearing < -11796480) bearing += 23592960;
+				if (bearing > Fixed.Deg180) bearing -= Fixed.Deg360;
+				else if (bearing < -Fixed.Deg180) bearing += Fixed.Deg360;
 				yawError = bearing - torsoTwist;
-				if (yawError > 11796480) yawError -= 23592960;
-				else if (yawError < -11796480) yawError += 23592960;
-				pitchError = (m_targetInfo.m_pitch + m_torsoPitch.m_value) % 23592960;
+				if (yawError > Fixed.Deg180) yawError -= Fixed.Deg360;
+				else if (yawError < -Fixed.Deg180) yawError += Fixed.Deg360;
+				pitchError = (m_targetInfo.m_pitch + m_torsoPitch.m_value) % Fixed.Deg360;
 			}
 			// The target must stay within 16 degrees for 2 seconds (362 ticks) before lock flag
 			// 128 is set. Losing aim lets the timer run back.
