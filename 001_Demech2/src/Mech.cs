@@ -595,7 +595,7 @@ namespace Demech2
 				if ((p_target & 0x2000) != 0) return -1;
 				p_previous &= 0xff;
 			}
-			if ((p_target & 0x200) != 0)
+			if ((p_target & c_aiTargetPlayer) != 0)
 			{
 				if ((p_target & 0x4000) != 0)
 				{
@@ -774,13 +774,13 @@ namespace Demech2
 			int range;
 			switch (p_target & 0xf00)
 			{
-			case 0x100: // waypoint, get radius
+			case c_aiTargetNav: // waypoint, get radius
 				int value = p_target & 0xff;
 				range = value < SimMain.g_world.m_navs.Count
 					? SimMain.g_world.m_navs[value].m_radius : 0;
 				break;
-			case 0x200: // player
-			case 0x400: // gamething
+			case c_aiTargetPlayer: // player
+			case c_aiTargetThing: // gamething
 				range = 10000;
 				break;
 			default: // home base or anything else
@@ -882,21 +882,21 @@ namespace Demech2
 			bool found = false;
 			switch (type)
 			{
-			case 0x200: // player
+			case c_aiTargetPlayer: // player
 				if (index < SimMain.PlayerCount)
 				{
 					flags = SimMain.PlayerOf(index).m_flags;
 					found = true;
 				}
 				break;
-			case 0x400: // gamething
+			case c_aiTargetThing: // gamething
 				if (index < SimMain.g_world.m_gameThings.Count)
 				{
 					flags = SimMain.g_world.m_gameThings[index].m_flags;
 					found = true;
 				}
 				break;
-			case 0x100: // nav
+			case c_aiTargetNav: // nav
 				if (index < SimMain.g_world.m_navs.Count)
 				{
 					flags = SimMain.g_world.m_navs[index].m_flags;
@@ -1000,7 +1000,7 @@ namespace Demech2
 					if (result != -1)
 					{
 						SimMain.g_world.m_navs[result].m_flags |= 1;
-						SimMain.g_world.m_navs[result].m_owner = m_player.m_index | 512;
+						SimMain.g_world.m_navs[result].m_owner = m_player.m_index | c_aiTargetPlayer;
 						m_nav = result | c_aiTargetNav;
 					}
 				}
@@ -1095,13 +1095,13 @@ namespace Demech2
 		/// </summary>
 		public void ShiftNavIds(int p_index, bool p_target)
 		{
-			if ((m_aiTarget & 0x100) != 0 && (m_aiTarget & 0xff) > p_index)
+			if ((m_aiTarget & c_aiTargetNav) != 0 && (m_aiTarget & 0xff) > p_index)
 				m_aiTarget--;
-			if ((m_aiGoal & 0x100) != 0 && (m_aiGoal & 0xff) > p_index)
+			if ((m_aiGoal & c_aiTargetNav) != 0 && (m_aiGoal & 0xff) > p_index)
 				m_aiGoal--;
-			if (p_target && (m_targetInfo.m_target & 0x100) != 0 && (m_targetInfo.m_target & 0xff) > p_index)
+			if (p_target && (m_targetInfo.m_target & c_aiTargetNav) != 0 && (m_targetInfo.m_target & 0xff) > p_index)
 				m_targetInfo.m_target--;
-			if ((m_nav & 0x100) != 0 && (m_nav & 0xff) > p_index)
+			if ((m_nav & c_aiTargetNav) != 0 && (m_nav & 0xff) > p_index)
 				m_nav--;
 		}
 
@@ -1218,7 +1218,7 @@ namespace Demech2
 			int player = -1;
 			while ((player = NextTarget(p_targets, player)) != -1)
 			{
-				if ((player & 0x200) == 0) continue;
+				if ((player & c_aiTargetPlayer) == 0) continue;
 				if (S16(p_target) == player)
 				{
 					// leave self out of order
@@ -1959,7 +1959,7 @@ namespace Demech2
 						maneuver = c_maneuverAvoid;
 						break;
 					}
-					if ((m_aiGoal & 0x200) == 0)
+					if ((m_aiGoal & c_aiTargetPlayer) == 0)
 					{
 						// only attack players
 						maneuver = c_maneuverStupid;
@@ -2103,7 +2103,7 @@ namespace Demech2
 			{
 			case c_maneuverBehind:
 				ReleaseNavPoints();
-				if ((m_aiGoal & 0x200) != 0)
+				if ((m_aiGoal & c_aiTargetPlayer) != 0)
 				{
 					Mech mech = MechAt(m_aiGoal & 0xff);
 					if (mech != null)
@@ -2159,7 +2159,7 @@ namespace Demech2
 			int result = Teams.AddNavPoint(SimMain.g_world, m_player.m_index, x, z, y);
 			if (result == -1) return;
 			SimMain.g_world.m_navs[result].m_flags |= 1;
-			SimMain.g_world.m_navs[result].m_owner = m_player.m_index | 512;
+			SimMain.g_world.m_navs[result].m_owner = m_player.m_index | c_aiTargetPlayer;
 			AdvanceNavTarget(c_aiTargetNav);
 		}
 
@@ -2446,7 +2446,7 @@ namespace Demech2
 
 		public bool IsBelowHiddenTarget()
 		{
-			if ((m_targetInfo.m_target & 0xf00) != 0x200) return false;
+			if ((m_targetInfo.m_target & 0xf00) != c_aiTargetPlayer) return false;
 			if (HasLineToTarget((int)m_positionY)) return false;
 			return m_targetInfo.m_position.y - 800 > m_positionY && !(m_jumpFuel < 0);
 		}
@@ -2668,10 +2668,10 @@ namespace Demech2
 			int index = p_target & 0xff;
 			switch (p_target & 0xf00)
 			{
-			case 0x200:
+			case c_aiTargetPlayer:
 				Mech mech = MechAt(index);
 				return mech == null ? null : mech.m_host.RootShape;
-			case 0x400:
+			case c_aiTargetThing:
 				return Host.World.ThingShape(index);
 			default:
 				return null;
@@ -2686,12 +2686,12 @@ namespace Demech2
 			if (WeaponDef.Of(p_slot.m_type).m_guided == 0 && p_slot.m_type != 21) return;
 			int target;
 			if (m_player.m_aiMode == 2) target = m_targetInfo.m_target;
-			else if ((m_aiGoal & 0x200) != 0) target = m_aiGoal;
+			else if ((m_aiGoal & c_aiTargetPlayer) != 0) target = m_aiGoal;
 			else target = m_targetInfo.m_target;
 			int kind = target & 0xf00;
 			int index = target & 0xff;
 			Mech victim = MechAt(index);
-			if (index == 0 || kind != 0x200 || victim == null || victim.m_nextManeuver == c_maneuverAjmpin) return;
+			if (index == 0 || kind != c_aiTargetPlayer || victim == null || victim.m_nextManeuver == c_maneuverAjmpin) return;
 			Mech dodger = m_player.m_aiMode == 2 ? victim : null;
 			int aimX, aimY, targetX, targetY;
 			float depth;
@@ -2737,7 +2737,7 @@ namespace Demech2
 			Mech duelist = MechAt(m_aiGoal & 0xff);
 			if (duelist == null) return 0;
 			// Rounds the heading to the nearest of 8 sectors of 45 degrees around the duelist.
-			int place = (Fixed.Div16(duelist.GetHeadingTo(m_player.m_index | 512), 2949120L) + 32768) >> 16;
+			int place = (Fixed.Div16(duelist.GetHeadingTo(m_player.m_index | c_aiTargetPlayer), 2949120L) + 32768) >> 16;
 			if (place >= 8) place = 0;
 			// Front sectors move to the flanks or rear sides. Side and rear sectors take the first
 			// free slot on their side, falling back to the edge slot.
@@ -5450,7 +5450,7 @@ namespace Demech2
 			int target = m_targetInfo.m_target;
 			// nonguided weapon or no lockable target: drop the lock
 			if (m_selectedWeapon == -1 || target == 0 || (target & 0x1000) != 0
-				|| (target & 0x100) != 0 || slotType.m_guided == 0)
+				|| (target & c_aiTargetNav) != 0 || slotType.m_guided == 0)
 			{
 				m_flags &= 32767;
 				m_flags &= 65471;
