@@ -2287,7 +2287,7 @@ namespace Demech2
 			SetTarget(p_target);
 			// Ramming continues even while avoiding an obstacle if that obstacle is the target
 			// itself.
-			if (!AvoidObstacles() || (object)GetTargetShape(p_target) == m_avoidShape)
+			if (!AvoidObstacles() || GetTargetShape(p_target) == m_avoidShape)
 			{
 				SteerToTarget();
 				m_steering["drive.throttle"] = GetApproachThrottle(0);
@@ -3092,7 +3092,7 @@ namespace Demech2
 					// shape cancels the move, and the doubled velocity pushes away.
 					if (MoveMechWithCollisions(ref retryHit, ref objPlayer, dx, dy, dz, ref retryX, ref retryY, ref retryZ) != 0)
 					{
-						if ((object)retryHit != obj)
+						if (retryHit != obj)
 						{
 							newX = (int)m_positionX;
 							newY = (int)m_positionY;
@@ -5124,7 +5124,7 @@ namespace Demech2
 					if (Clock.g_currentClock - slot.m_time < def.m_recycle) break;
 					// Auto-repeat continues only while the trigger is still held and the shots are
 					// not driven by network events.
-					if (!Host.Net.FiresByEvent(this) && ((m_selectedWeapon >= 0 && (object)weapons[m_selectedWeapon] == slot)
+					if (!Host.Net.FiresByEvent(this) && ((m_selectedWeapon >= 0 && weapons[m_selectedWeapon] == slot)
 						|| m_steering.Pressed("arms.fire.group") || m_steering.Pressed("arms.fire.group1")
 						|| m_steering.Pressed("arms.fire.group2") || m_steering.Pressed("arms.fire.group3")
 						|| Host.Weapons.ExtraFireHeld(this)))

@@ -37,7 +37,7 @@ public sealed class MercsRegistration : MercsScreen
         var me = new MercsRegistration(shell);
         var game = MercsGame.Current;
         me.accept = me.Sample(56, 50, false, false);
-        ((MercsScreen)me).Background(Background);
+        me.Background(Background);
         var nocontacts = me.Sample(79, 50, false, false);
         me.Sample(62, 1, true, true);
         me.acceptPicture = me.Video("oraccp", 510, 441, 33, 0);
@@ -212,7 +212,7 @@ public sealed class MercsContracts : MercsScreen
     {
         var game = MercsGame.Current;
         var me = new MercsContracts(shell);
-        ((MercsScreen)me).Background(Background);
+        me.Background(Background);
         me.Sample(72, 50, false, true);
         me.Sample(60, 30, true, true);
         me.exitSound = me.Sample(56, 50, false, false);
@@ -487,7 +487,7 @@ public sealed class MercsNews : MercsScreen
     {
         var game = MercsGame.Current;
         var me = new MercsNews(shell);
-        ((MercsScreen)me).Background(Background);
+        me.Background(Background);
         me.Buttons(Buttons, -1, 7);
         me.Menu.DisableButton(1);
         me.page = MercsText.Page(shell, MercsText.Expand(game.News), 11,
