@@ -355,27 +355,27 @@ public static class Effects
                 break;
             case 11:
             {
-                int p_count;
+                int count;
                 if ((impactFlags & 0x1000) != 0)
                 {
-                    p_count = 16;
+                    count = 16;
                 }
                 else if ((impactFlags & 0x100) != 0)
                 {
-                    p_count = 4;
+                    count = 4;
                 }
                 else if ((impactFlags & 0x200) != 0)
                 {
-                    p_count = 4;
+                    count = 4;
                 }
                 else
                 {
-                    p_count = 8;
+                    count = 8;
                 }
 
                 // Debris spawns no slot of its own here; it reuses idle type 11 slots that already
                 // hold an object, and returns before the sound and camera steps.
-                ScatterDebris(p_at, p_count);
+                ScatterDebris(p_at, count);
                 return;
             }
         }
@@ -484,8 +484,8 @@ public static class Effects
 
         // Sound is positional only from the cockpit view, and flag 0x4000 forces it flat
         // regardless.
-        bool p_3dSound = Eyepoint.g_inCockpitView && !flatSound;
-        EffectSound.PlaySoundAt(toEye, localInfo.SoundId, p_3dSound, g_explosionSound);
+        bool sound3d = Eyepoint.g_inCockpitView && !flatSound;
+        EffectSound.PlaySoundAt(toEye, localInfo.SoundId, sound3d, g_explosionSound);
     }
 
     public static void ScatterDebris(FixVec p_at, int p_count)
@@ -624,7 +624,7 @@ public static class Effects
     {
         // The blast lasts twice the type 22 duration, and the palette fade runs for the same
         // number of steps.
-        int p_flashSteps = Info[22].m_duration * 2;
+        int flashSteps = Info[22].m_duration * 2;
         // The fallback maximum is 400000 units in 16.16 fixed point, used when neither a fixed
         // radius nor a type 22 object is found.
         g_nukeMaxRadius = 26214400000L;
@@ -646,9 +646,9 @@ public static class Effects
         }
 
         g_nukePosition = FixVec.FromUnits(p_at);
-        g_nukeTimeLeft = p_flashSteps;
+        g_nukeTimeLeft = flashSteps;
         g_nukeRadius = 0L;
-        ScreenFlash.StartPaletteFade(18, p_flashSteps, 2);
+        ScreenFlash.StartPaletteFade(18, flashSteps, 2);
         SpawnExplosion(-2, 22, g_nukePosition, g_nukePosition);
     }
 

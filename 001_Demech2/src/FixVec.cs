@@ -136,8 +136,8 @@ namespace Demech2
 		{
 			if (p_obj is FixVec)
 			{
-				FixVec p_other = (FixVec)p_obj;
-				return Equals(p_other);
+				FixVec other = (FixVec)p_obj;
+				return Equals(other);
 			}
 			return false;
 		}

@@ -233,7 +233,7 @@ public static class ControlPoller
 
     static bool Pressed(InputMap.InputSource p_input, int p_mods, bool p_frame = false)
     {
-        InputControl p_control = p_input.Control as InputControl;
+        InputControl control = p_input.Control as InputControl;
         // The per-frame path checks only this frame's tap, while the other path also sees taps
         // gathered in Tapped.
         if (!p_input.FrameDown && !(p_frame ? p_input.FrameTapped : p_input.Tapped))
@@ -243,14 +243,14 @@ public static class ControlPoller
 
         // Wheel inputs have no control of their own and pass on their tap alone; any other input
         // without a control is never pressed.
-        if (p_control == null)
+        if (control == null)
         {
             if (p_input.Path != "<Mouse>/scroll/up" && p_input.Path != "<Mouse>/scroll/down")
             {
                 return false;
             }
         }
-        else if (p_control.device is Keyboard
+        else if (control.device is Keyboard
                  && CheatCodes.Entering)
         {
             return false;
@@ -258,9 +258,9 @@ public static class ControlPoller
 
         // The held modifiers, minus the modifier bit of this control itself, so a modifier key
         // never counts as its own modifier.
-        int p_drop = p_mods & ~ControlBindings.ModOfControl(p_control);
+        int drop = p_mods & ~ControlBindings.ModOfControl(control);
         // Every modifier the bind asks for must be among the remaining held ones.
-        if ((p_input.Mods & ~p_drop) != 0)
+        if ((p_input.Mods & ~drop) != 0)
         {
             return false;
         }
@@ -272,7 +272,7 @@ public static class ControlPoller
             // For example, with Ctrl held, a plain bind yields to a Ctrl bind on the same sibling
             // set, while a Ctrl+Shift bind is not met and does not take over.
             if (candidate != p_input
-                && (candidate.Mods & ~p_drop) == 0
+                && (candidate.Mods & ~drop) == 0
                 && (candidate.Mods & p_input.Mods) == p_input.Mods
                 && candidate.Mods != p_input.Mods)
             {

@@ -210,11 +210,11 @@ public static class HudArt
     /// missing or malformed.</summary>
     public static Shape ShapeOf(int p_id)
     {
-        PrjFile p_prj = Prj;
-        if (p_prj == null || p_id < 1) return null;
+        PrjFile prj = Prj;
+        if (prj == null || p_id < 1) return null;
         if (!s_shapes.TryGetValue(p_id, out Shape shape))
         {
-            byte[] data = PrjCache.Resource(p_prj, "SHP", p_id);
+            byte[] data = PrjCache.Resource(prj, "SHP", p_id);
             // At least 16 bytes are required, and the frame count at offset 4 must fit its
             // 8-byte-per-frame table.
             if (data != null && data.Length >= 16)
@@ -232,10 +232,10 @@ public static class HudArt
     /// <summary>VFX font by resource id, cached; null when missing.</summary>
     public static VfxFont FontOf(int p_id)
     {
-        PrjFile p_prj = Prj;
-        if (p_prj == null) return null;
+        PrjFile prj = Prj;
+        if (prj == null) return null;
         if (!s_fonts.TryGetValue(p_id, out VfxFont font))
-            s_fonts[p_id] = font = PrjCache.Resource(p_prj, "FONT", p_id) is { Length: >= 1040 } data ? new VfxFont(data) : null;
+            s_fonts[p_id] = font = PrjCache.Resource(prj, "FONT", p_id) is { Length: >= 1040 } data ? new VfxFont(data) : null;
         return font;
     }
 

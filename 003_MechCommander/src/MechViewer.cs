@@ -395,12 +395,12 @@ public sealed class MechViewer : MonoBehaviour
         // that cache.
         if (!MissionData.bwdContainer.ContainsKey(name))
             MWArchive.Instance.Load<MWBWDFile>("BWD/" + name);
-        var p_model = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Prefabs/MechLoader"));
-        p_model.name = "player " + name;
-        AssetScope.Mark(p_model, AssetSource.Local);
-        p_model.GetComponent<MechLoad>().Load(name);
-        p_model.AddComponent<GPSParams>().faction = p_faction;
-        return p_model;
+        var model = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Prefabs/MechLoader"));
+        model.name = "player " + name;
+        AssetScope.Mark(model, AssetSource.Local);
+        model.GetComponent<MechLoad>().Load(name);
+        model.AddComponent<GPSParams>().faction = p_faction;
+        return model;
     }
 
     /// <summary>Adds the BWD's cockpit object (type 160) to p_model under its

@@ -45,13 +45,13 @@ public sealed class ViewHiddenTwin : MonoBehaviour
 			twin.shadow = Make( p_source, mesh, p_source.gameObject.layer,
 								ShadowCastingMode.ShadowsOnly, "View-hidden shadow" );
 
-			int p_hidden = HiddenLayer;
+			int hidden = HiddenLayer;
 
 			// NameToLayer gives -1 when the project has no such layer, and then only the shadow
 			// twin is made.
-			if ( p_hidden >= 0 )
+			if ( hidden >= 0 )
 			{
-				twin.reflected = Make( p_source, mesh, p_hidden,
+				twin.reflected = Make( p_source, mesh, hidden,
 									   ShadowCastingMode.Off, "View-hidden reflection" );
 			}
 		}
