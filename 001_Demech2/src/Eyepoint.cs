@@ -101,10 +101,9 @@ namespace Demech2
             g_fovX = 1.0f;
             g_trackDistance = 0.0f;
             g_trackTurn = 180.0f;
-            int none = -1;
-            g_ordinanceReturnMode = none;
-            g_lostViewMode = none;
-            g_viewMode = none;
+            g_ordinanceReturnMode = -1;
+            g_lostViewMode = -1;
+            g_viewMode = -1;
             g_trackedPlayer = g_cameraPlayer = SimMain.g_localPlayerId;
             g_spectating = false;
             g_requestedViewMode = c_viewCockpit;

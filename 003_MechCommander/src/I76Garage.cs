@@ -542,10 +542,9 @@ public sealed class I76Garage : IShellScreen
     {
         // Statics outlive a scene when domain reload is off. Resetting them at subsystem
         // registration makes each play session start with the lists scrolled to the top.
-        int zero = 0;
-        tireFirst = zero;
-        weaponFirst = zero;
-        arrowScroll = zero;
+        tireFirst = 0;
+        weaponFirst = 0;
+        arrowScroll = 0;
     }
 
     /// <summary>What a hit reads as: -3 the up arrow, -2 the down arrow, -1 off the list,
