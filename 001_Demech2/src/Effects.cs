@@ -97,7 +97,7 @@ public static class Effects
         }
     }
 
-    public static readonly Effect[] g_effects = new Effect[256];
+    public static readonly Effect[] g_effects = new Effect[c_slotCount];
 
     public const int c_impactMech = 256;
 
@@ -133,7 +133,7 @@ public static class Effects
 
     public static void FirstEffects()
     {
-        for (int i = 0; i < 256; i++)
+        for (int i = 0; i < c_slotCount; i++)
         {
             g_effects[i] = new Effect();
             ResetEffectSlot(i);
@@ -162,7 +162,7 @@ public static class Effects
     /// </summary>
     private static int Claim(int p_type)
     {
-        for (int i = g_nextEffectRecord; i < 256; i++)
+        for (int i = g_nextEffectRecord; i < c_slotCount; i++)
         {
             Effect effect = g_effects[i];
             if (effect.m_type == -1 && effect.m_object == null)
@@ -388,7 +388,7 @@ public static class Effects
         {
             int crowded = 0;
             int slot = -1;
-            for (int i = 0; i < 256; i++)
+            for (int i = 0; i < c_slotCount; i++)
             {
                 Effect effect = g_effects[i];
                 if (effect.m_type != p_type)
@@ -494,10 +494,10 @@ public static class Effects
         // A count of 0 means no limit: every eligible debris slot is thrown.
         if (p_count == 0)
         {
-            p_count = 256;
+            p_count = c_slotCount;
         }
 
-        for (int i = 0; i < 256; i++)
+        for (int i = 0; i < c_slotCount; i++)
         {
             if (thrown >= p_count)
             {
@@ -536,7 +536,7 @@ public static class Effects
             HeatMechsNearFires();
         }
 
-        for (int i = 0; i < 256; i++)
+        for (int i = 0; i < c_slotCount; i++)
         {
             Effect effect = g_effects[i];
             if (!effect.m_active)

@@ -126,7 +126,7 @@ public static class EffectVisuals
             FirstEffects();
 
         // Records past 256 are dropped without advancing g_nextEffectRecord.
-        if (g_nextEffectRecord < 0 || g_nextEffectRecord >= 256)
+        if (g_nextEffectRecord < 0 || g_nextEffectRecord >= c_slotCount)
             return;
 
         // Out-of-range types fall back to 3; the range is 0 to 35 with TiFx and 0 to 31 without.
