@@ -34,7 +34,7 @@ namespace Demech2
 			{
 				Target = p_target;
 				Value = p_value;
-				Duration = (float)(p_seconds * 181.0);
+				Duration = (float)(p_seconds * Clock.TicksPerSecond);
 				Time = p_realClock;
 			}
 
@@ -126,7 +126,7 @@ namespace Demech2
 			{
 				Position = p_position,
 				Angles = p_angles,
-				m_duration = (int)(p_seconds * 181.0),
+				m_duration = (int)(p_seconds * Clock.TicksPerSecond),
 			};
 			g_cameraShakeKeyCount++;
 		}

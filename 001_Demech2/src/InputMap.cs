@@ -705,11 +705,11 @@ namespace Demech2
             if (Held(axis.PlusHeld))
             {
                 // Fixed rate per clock unit: FreeSpinRate / 181 of the half-revolution each unit.
-                value += (long)FreeSpinRate * p_deltaTime / 181;
+                value += (long)FreeSpinRate * p_deltaTime / Clock.TicksPerSecond;
             }
             if (Held(axis.MinusHeld))
             {
-                value -= (long)FreeSpinRate * p_deltaTime / 181;
+                value -= (long)FreeSpinRate * p_deltaTime / Clock.TicksPerSecond;
             }
             foreach (AnalogBinding binding in analogBindings)
             {
@@ -726,7 +726,7 @@ namespace Demech2
                     continue;
                 }
                 value += (long)Host.Input.AxisValue(binding.Input) * binding.Sign * FreeSpinRate / 65536
-                    * p_deltaTime / 181;
+                    * p_deltaTime / Clock.TicksPerSecond;
             }
 
             // The wrap: shifts by whole revolutions.

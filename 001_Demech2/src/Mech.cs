@@ -682,7 +682,7 @@ namespace Demech2
 				}
 				// 181 ticks make one second, so the state timer is pushed one second ahead for the
 				// moving states.
-				g_aiStateTime += 181;
+				g_aiStateTime += Clock.TicksPerSecond;
 				break;
 			case c_aiStateFollow:
 				SweepTorso();
@@ -692,7 +692,7 @@ namespace Demech2
 					SteerToTarget();
 				}
 				PlaceFormationNav();
-				g_aiStateTime += 181;
+				g_aiStateTime += Clock.TicksPerSecond;
 				break;
 			case c_aiStateFlee:
 				// turn away from the target
@@ -702,7 +702,7 @@ namespace Demech2
 					m_steering["drive.throttle"] = 1024;
 					SteerToTarget();
 				}
-				g_aiStateTime += 181;
+				g_aiStateTime += Clock.TicksPerSecond;
 				break;
 			default:
 				if (m_player.m_aiMode == 2) m_steering["drive.throttle"] = 819;
@@ -2031,7 +2031,7 @@ namespace Demech2
 			{
 			case c_maneuverStupid:
 				// This maneuver lasts 8 to 12 seconds.
-				m_maneuverEnd = (SimRandom.RandomIntBelow(5) + 8) * 181 + Clock.g_currentClock;
+				m_maneuverEnd = (SimRandom.RandomIntBelow(5) + 8) * Clock.TicksPerSecond + Clock.g_currentClock;
 				break;
 			case c_maneuverBehind:
 				m_maneuverEnd = Clock.g_currentClock + 3620;
@@ -2062,7 +2062,7 @@ namespace Demech2
 				m_controlsJets = true;
 				break;
 			case c_maneuverWbackp:
-				m_maneuverEnd = (SimRandom.RandomIntBelow(11) + 10) * 181 + Clock.g_currentClock;  // 10-20 seconds
+				m_maneuverEnd = (SimRandom.RandomIntBelow(11) + 10) * Clock.TicksPerSecond + Clock.g_currentClock;  // 10-20 seconds
 				m_steering["reverse"] = 1;
 				break;
 			case c_maneuverWchick:
@@ -2342,7 +2342,7 @@ namespace Demech2
 					m_maneuverParam = 1;
 					if (CanJump(20) && SimRandom.RandomIntBelow(4) == 0)
 						m_nextManeuver = c_maneuverAdfa;
-					m_maneuverTimer = Clock.g_currentClock + 181;
+					m_maneuverTimer = Clock.g_currentClock + Clock.TicksPerSecond;
 				}
 				break;
 			case 1: // hovering
@@ -2916,7 +2916,7 @@ namespace Demech2
 		public static Vector3Int g_segmentNormal;
 
 		// respawned mechs are spared collision damage for this long
-		public const int RespawnGraceTicks = 2 * 181;
+		public const int RespawnGraceTicks = 2 * Clock.TicksPerSecond;
 		public bool m_separating;
 		public int m_collisionGraceUntil;
 		public bool m_awaitHostPowerUp;
@@ -3203,7 +3203,7 @@ namespace Demech2
 				m_positionY = newY;
 				m_positionZ = newZ;
 				// Turn rate is per second, and 181 ticks make one second.
-				m_heading += m_turnRate.m_value * td / 181;
+				m_heading += m_turnRate.m_value * td / Clock.TicksPerSecond;
 				m_heading %= Fixed.Deg360;
 				m_velocityX = velX;
 				m_velocityY = velY;
@@ -3364,7 +3364,7 @@ namespace Demech2
 				if (!usingJets && anim != null && (anim.m_animFlags & 2u) != 0u) // running
 				{
 					if (m_mascEngaged && IsPilot
-						&& Clock.g_currentClock - m_lastMascRoll > 181)
+						&& Clock.g_currentClock - m_lastMascRoll > Clock.TicksPerSecond)
 					{
 						m_lastMascRoll = Clock.g_currentClock;
 						// MASC fails with a chance of 1 in 60 per second while running.
@@ -4756,7 +4756,7 @@ namespace Demech2
 			else if ((m_flags & 4) != 0)
 			{
 				// The mech powers back up after 4 seconds shut down once heat is below 65.
-				if (PowerState == 3 && Clock.g_currentClock - m_stateTime > 181 * 4)
+				if (PowerState == 3 && Clock.g_currentClock - m_stateTime > Clock.TicksPerSecond * 4)
 				{
 					m_flags &= ~4;
 					PowerState = 0; // power up
@@ -4771,7 +4771,7 @@ namespace Demech2
 			else
 			{
 				if (SimMain.g_criticalHeatWarned
-					&& Clock.g_currentClock - SimMain.g_criticalHeatWarningTime > 181 * 4
+					&& Clock.g_currentClock - SimMain.g_criticalHeatWarningTime > Clock.TicksPerSecond * 4
 					&& IsLocal && Host.Mechs.HeatWarningRearms(fixed_))
 					SimMain.g_criticalHeatWarned = false;
 				m_flags &= ~4096;

@@ -19,7 +19,7 @@ namespace Demech2
 			m_value = p_value;
 			// The duration is stored in clock ticks, at 181 per second. A duration of zero seconds
 			// makes the division in UpdateRamp throw.
-			m_duration = (int)(p_seconds * 181.0);
+			m_duration = (int)(p_seconds * Clock.TicksPerSecond);
 			m_time = Clock.g_currentClock;
 		}
 		public int UpdateRamp()
