@@ -238,26 +238,7 @@ public sealed class ShellPage : IDisposable
 			{
 				case Token.Word:
 					wordWidth = font.TextWidth(word);
-					string moved = word;
-					word = "";
-					// Each pending tab becomes a "\t" before the word, so the glyph can move to
-					// the same tab stops.
-					for (int i = 0; i < spaces; i++) { word += "\\t"; }
-					spaces = 0;
-					if (link != -1) { word += "\\a"; }
-					word += moved;
-					// A \b or \g offset is taken off the running width once, before the wrap check
-					// for the next word.
-					if (offset != -1) { lineWidth -= offset; offset = -1; }
-					if (lineWidth + font.TextWidth(word) > width)
-					{
-						lineWidth = FlushLine(ref line, word);
-						wrapped = true;
-					}
-					else
-					{
-						lineWidth += AppendWord(ref line, word, wordWidth);
-					}
+					wrapped = PlaceWord(ref line, ref word, ref lineWidth, ref spaces, link, ref offset, wordWidth);
 					AddLink(ref link, wrapped, lineWidth, font.TextWidth(word));
 					// Returns the start of this word, so a word that overflows the box begins the
 					// next page.
@@ -315,27 +296,38 @@ public sealed class ShellPage : IDisposable
 		bool finalWrapped = false;
 		if (word.Length > 0)
 		{
-			string last = word;
-			word = "";
-			for (int i = 0; i < spaces; i++) { word += "\\t"; }
-			spaces = 0;
-			if (link != -1) { word += "\\a"; }
-			word += last;
-			if (offset != -1) { lineWidth -= offset; offset = -1; }
-			if (lineWidth + font.TextWidth(word) > width)
-			{
-				lineWidth = FlushLine(ref line, word);
-				finalWrapped = true;
-			}
-			else
-			{
-				lineWidth += AppendWord(ref line, word, finalWidth);
-			}
+			finalWrapped = PlaceWord(ref line, ref word, ref lineWidth, ref spaces, link, ref offset, finalWidth);
 			finalWidth = font.TextWidth(word);
 		}
 		FlushLine(ref line, null);
 		AddLink(ref link, finalWrapped, lineWidth, finalWidth);
 		return -1;
+	}
+
+	/// <summary>
+	/// Puts the pending tabs and link mark before the word, then adds it to the line, or starts
+	/// the next line with it when it doesn't fit; it returns whether the word wrapped.
+	/// </summary>
+	private bool PlaceWord(ref string line, ref string word, ref int lineWidth, ref int spaces, int link, ref int offset, int wordWidth)
+	{
+		string moved = word;
+		word = "";
+		// Each pending tab becomes a "\t" before the word, so the glyph can move to the same tab
+		// stops.
+		for (int i = 0; i < spaces; i++) { word += "\\t"; }
+		spaces = 0;
+		if (link != -1) { word += "\\a"; }
+		word += moved;
+		// A \b or \g offset is taken off the running width once, before the wrap check for the
+		// next word.
+		if (offset != -1) { lineWidth -= offset; offset = -1; }
+		if (lineWidth + font.TextWidth(word) > width)
+		{
+			lineWidth = FlushLine(ref line, word);
+			return true;
+		}
+		lineWidth += AppendWord(ref line, word, wordWidth);
+		return false;
 	}
 
 	private void AddLink(ref int link, bool wrapped, int lineWidth, int wordWidth)
