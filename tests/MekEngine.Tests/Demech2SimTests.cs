@@ -55,6 +55,22 @@ namespace MekEngine.Tests
             return world;
         }
 
+        // Every script pick names script 1, and every script is one AIT brain that lists every
+        // state the star orders use, with no rules.
+        static void LoadBrainOfEveryState()
+        {
+            string assets = Path.Combine(Path.GetTempPath(), "demech2-tests", "StreamingAssets");
+            Directory.CreateDirectory(Path.Combine(assets, "Tables"));
+            string pick = "{\"leader\":1,\"follower\":1}";
+            File.WriteAllText(Path.Combine(assets, "Tables", "ScriptPicks.json"),
+                "{\"picks\":[" + string.Join(",", Enumerable.Repeat(pick, 16)) + "]}");
+            PlayerHost.SetPaths(Path.GetTempPath(), Path.GetTempPath(), assets);
+            int[] states = Enum.GetValues(typeof(AIState)).Cast<int>().ToArray();
+            byte[] brain = new[] { states.Length }.Concat(states.SelectMany(s => new[] { s, 0 }))
+                .SelectMany(w => BitConverter.GetBytes((ushort)w)).ToArray();
+            AiScripts.LoadAIScripts(id => brain);
+        }
+
         static Mech AddMech(World p_world, int p_team, int p_x, int p_aiMode = 1)
         {
             Player player = new Player
@@ -118,17 +134,7 @@ namespace MekEngine.Tests
         [Fact]
         public void DestroyObjectiveSendsAWaitingMemberToAttack()
         {
-            string assets = Path.Combine(Path.GetTempPath(), "demech2-tests", "StreamingAssets");
-            Directory.CreateDirectory(Path.Combine(assets, "Tables"));
-            string pick = "{\"leader\":1,\"follower\":1}";
-            File.WriteAllText(Path.Combine(assets, "Tables", "ScriptPicks.json"),
-                "{\"picks\":[" + string.Join(",", Enumerable.Repeat(pick, 16)) + "]}");
-            PlayerHost.SetPaths(Path.GetTempPath(), Path.GetTempPath(), assets);
-            // One AIT brain that lists every state the star orders use, with no rules.
-            int[] states = Enum.GetValues(typeof(AIState)).Cast<int>().ToArray();
-            byte[] brain = new[] { states.Length }.Concat(states.SelectMany(s => new[] { s, 0 }))
-                .SelectMany(w => BitConverter.GetBytes((ushort)w)).ToArray();
-            AiScripts.LoadAIScripts(id => brain);
+            LoadBrainOfEveryState();
 
             World world = NewWorld(-1);
             AddMech(world, 0, 0, (int)AIMode.Goals);     // player 0 leads the star
@@ -209,17 +215,7 @@ namespace MekEngine.Tests
         [Fact]
         public void AnAiMechSpawnsIdleAndPopsAStateQueuedBehindAPush()
         {
-            string assets = Path.Combine(Path.GetTempPath(), "demech2-tests", "StreamingAssets");
-            Directory.CreateDirectory(Path.Combine(assets, "Tables"));
-            string pick = "{\"leader\":1,\"follower\":1}";
-            File.WriteAllText(Path.Combine(assets, "Tables", "ScriptPicks.json"),
-                "{\"picks\":[" + string.Join(",", Enumerable.Repeat(pick, 16)) + "]}");
-            PlayerHost.SetPaths(Path.GetTempPath(), Path.GetTempPath(), assets);
-            // One AIT brain that lists every state the star orders use, with no rules.
-            int[] states = Enum.GetValues(typeof(AIState)).Cast<int>().ToArray();
-            byte[] brain = new[] { states.Length }.Concat(states.SelectMany(s => new[] { s, 0 }))
-                .SelectMany(w => BitConverter.GetBytes((ushort)w)).ToArray();
-            AiScripts.LoadAIScripts(id => brain);
+            LoadBrainOfEveryState();
 
             World world = NewWorld(-1);
             Mech mech = AddMech(world, 0, 0, (int)AIMode.Goals);
