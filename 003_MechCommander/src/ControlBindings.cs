@@ -735,13 +735,21 @@ public static class ControlBindings
         {
             foreach (Binding slot in other.slots)
             {
-                if (slot != null && slot.path == p_slot.path && (slot.mods & ~p_held) == 0
-                    && (slot.mods & p_slot.mods) == p_slot.mods && slot.mods != p_slot.mods)
+                if (slot != null && slot.path == p_slot.path && YieldsTo(p_slot.mods, slot.mods, p_held))
                     return true;
             }
         }
 
         return false;
+    }
+
+    /// <summary>
+    /// True when a bind asking for p_mods gives way to a sibling asking for p_other: the sibling
+    /// adds a modifier to the chord, and every bit it asks for is among the held ones.
+    /// </summary>
+    public static bool YieldsTo(int p_mods, int p_other, int p_held)
+    {
+        return (p_other & ~p_held) == 0 && (p_other & p_mods) == p_mods && p_other != p_mods;
     }
 
     private static Action ActionForChannel(string p_channel)

@@ -271,10 +271,7 @@ public static class ControlPoller
         {
             // For example, with Ctrl held, a plain bind yields to a Ctrl bind on the same sibling
             // set, while a Ctrl+Shift bind is not met and does not take over.
-            if (candidate != p_input
-                && (candidate.Mods & ~drop) == 0
-                && (candidate.Mods & p_input.Mods) == p_input.Mods
-                && candidate.Mods != p_input.Mods)
+            if (candidate != p_input && ControlBindings.YieldsTo(p_input.Mods, candidate.Mods, drop))
             {
                 return false;
             }
