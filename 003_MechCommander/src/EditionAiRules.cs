@@ -157,13 +157,14 @@ public sealed class EditionAiRules : AiRules {
         if (!EditionAi.GblAi || !p_mech.X().m_gblGroupFire)
             return false;
         int ammo = 0, heat = 0;
-        // Every pass checks the same p_slot and p_def, so the sums become that slot's ammo and
-        // heat multiplied by the weapon count.
+        // The sums run over the ready, loaded weapons of the selected weapon's group, the ones a
+        // group trigger fires.
         for (int i = 0; i < p_mech.m_config.m_weaponCount; i++) {
-            if (p_slot.m_state != 1 || p_slot.m_ammo == 0)
+            WeaponSlot slot = p_mech.m_config.m_weapons[i];
+            if (slot.m_group != p_slot.m_group || slot.m_state != 1 || slot.m_ammo == 0)
                 continue;
-            ammo += p_slot.m_ammo;
-            heat += p_def.m_heatFx;
+            ammo += slot.m_ammo;
+            heat += WeaponDef.Of(slot.m_type).m_heatFx;
         }
         // + binds tighter than >>, so this is (m_heat + heat) >> 16 < 65. The random check means
         // weapons with a longer recycle fire less often. For example, a recycle of 270 gives a

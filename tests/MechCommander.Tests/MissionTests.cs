@@ -134,6 +134,26 @@ public class MissionTests : IDisposable
 	}
 
 	[Fact]
+	public void GroupFireAiCountsTheHeatOfTheGroupsReadyWeaponsOnly()
+	{
+		// A Ghost Bear's group-fire mech: one ready weapon and one recycling, its heat two
+		// weapons' worth short of the limit.
+		MechWarriorGames.Current = MechWarriorGame.GBL;
+		Mech mech = SimMain.MechOf(1);
+		mech.X().m_gblGroupFire = true;
+		mech.m_config = new MechConfig { m_weaponCount = 2 };
+		foreach (WeaponSlot slot in new[] { mech.m_config.m_weapons[0], mech.m_config.m_weapons[1] })
+			(slot.m_type, slot.m_ammo, slot.m_state) = (10, 1, 1);
+		mech.m_config.m_weapons[1].m_state = 0;
+		WeaponDef def = WeaponDef.Of(10);
+		mech.m_heat = (65 << 16) - 2 * def.m_heatFx;
+		bool fire = false;
+		for (int i = 0; i < 100 && !fire; i++)
+			Host.Ai.DecideFire(mech, mech.m_config.m_weapons[0], def, ref fire);
+		Assert.True(fire);
+	}
+
+	[Fact]
 	public void MissionWhoseNameStartsWithADigitIsPlayed()
 	{
 		MissionInstall.BuildWith(run.App, new[] { "1TESTMSN" });
