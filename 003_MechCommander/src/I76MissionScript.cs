@@ -193,7 +193,7 @@ public sealed class I76MissionScript : MonoBehaviour
                 continue;
             // Rate 1 fires every step; a higher rate fires on about one roll in (2*rate - 2), so
             // rate 3 gives odds of 1 in 4. A rate of 0 gives a modulo of -2 and fires on about
-            // half the rolls, while rate 2 divides by zero.
+            // half the rolls, as rate 2 does.
             if (state.ArtilleryRate == 1 || UnityEngine.Random.Range(0, 32768) % (state.ArtilleryRate * 2 - 2) == 0)
                 ai.FireArtillery(car, player);
         }
