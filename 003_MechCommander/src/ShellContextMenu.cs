@@ -174,7 +174,7 @@ public sealed class ShellContextMenu : MonoBehaviour
 		var help = Add(root, "&Help");
 		Add(help, "&Technical Help", TechnicalHelp);
 		AddSeparator(help);
-		Add(help, "The &First Circuit", Graphics);
+		Add(help, "The &First Circuit", Keshik);
 	}
 
 	/// <summary>The device names behind the Microphone items: entry i belongs to id

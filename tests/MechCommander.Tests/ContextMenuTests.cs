@@ -107,6 +107,16 @@ public class ContextMenuTests
 	}
 
 	[Fact]
+	public void MercsFirstCircuitOpensNoGraphics()
+	{
+		using var run = new ProgramRun();
+		Mw2Install.Play(run, MechWarriorGame.Mercs, Mw2Install.Build(Path.Combine(run.App, "mercs"), MechWarriorGame.Mercs));
+		Mw2Install.RightClick(run);
+		Mw2Install.Keys(run, "H", "F");	// Help, The First Circuit
+		Assert.Null(ShellDialog.Current);
+	}
+
+	[Fact]
 	public void CockpitKeyBoundIsSaved()
 	{
 		using var run = Mw2();
