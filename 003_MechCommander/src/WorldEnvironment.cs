@@ -843,13 +843,13 @@ public sealed class WorldEnvironment : MonoBehaviour
     /// <summary>The light intensity that is 1.0 here.</summary>
     float WhiteLightLux => domeWhiteLightLux;
 
-    /// <summary>Aims a directional light along the game's to-light vector and sets its
+    /// <summary>Aims a directional light against the game's to-light vector and sets its
     /// color and lux -- at its color's brightest channel; infrared passes there.</summary>
     void SetLight(Light p_light, SkyGroundSettings.LightSlot p_slot, bool p_infrared)
     {
         Color color = p_infrared ? SkyGroundSettings.InfraredRamp(p_slot.Color, false) : p_slot.Color;
         float max = color.maxColorComponent;
-        p_light.transform.rotation = Quaternion.LookRotation(p_slot.Vector);
+        p_light.transform.rotation = Quaternion.LookRotation(-p_slot.Vector);
         // The colour is normalised to its brightest channel, which goes into the intensity. (1,
         // 0.5, 0.25) becomes colour (1, 0.5, 0.25) at WhiteLightLux * 1.
         p_light.color = max > 0f ? color / max : Color.white;
