@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 /// <summary>One rig's weapons. The hardpoints are the vehicle's own HLOC
@@ -107,7 +108,6 @@ public sealed class I76Combat : MonoBehaviour
         I76Lights.AddLobj(Body.transform, vdf);
 
         List<int> hardpointIds = new List<int>();         // every HLOC's own id
-        List<I76Weapon> turrets = new List<I76Weapon>();  // handguns
 
         foreach ((string chunkType, int offset, int size) in I76Catalog.Chunks(vdf))
         {
@@ -410,7 +410,7 @@ public sealed class I76Combat : MonoBehaviour
 
     /// <summary>Run once per tick after the triggers are set: keep the
     /// selection sane, group, point the turrets and the lock-ons, let every
-    /// bay count its shots down.</summary>
+    /// bay and handgun count its shots down.</summary>
     internal void Step(float p_dt)
     {
         UpdateLights();
@@ -431,6 +431,9 @@ public sealed class I76Combat : MonoBehaviour
             if (IsPlayer && slot.IsLockOn && slot.LockTimer < LockTime)
                 slot.Trigger = false;
         }
+        // A handgun fires on its own hardpoint's key only.
+        foreach (I76Weapon turret in turrets)
+            turret.Trigger = alive && fireSlot[turret.Slot] && turret.HealthFraction > 0f;
         // Triggers are one-tick requests, cleared before any early return so a dead rig does not
         // keep them.
         fireSelected = false;
@@ -455,7 +458,7 @@ public sealed class I76Combat : MonoBehaviour
             Linked.Clear();
 
         I76VehicleSim sim = Body.Sim;
-        foreach (I76Weapon weapon in Slots)
+        foreach (I76Weapon weapon in Slots.Concat(turrets))
         {
             if (weapon == null)
                 continue;
@@ -747,6 +750,9 @@ public sealed class I76Combat : MonoBehaviour
     }
 
     public readonly List<I76Weapon> Slots = new List<I76Weapon>();
+
+    /// <summary>Handguns: no bay in <see cref="Slots"/>, each fires on its own hardpoint's key.</summary>
+    private readonly List<I76Weapon> turrets = new List<I76Weapon>();
 
     /// <summary>Indices into <see cref="Slots"/> that fire with the selection.</summary>
     public readonly List<int> Linked = new List<int>();

@@ -196,4 +196,27 @@ internal static class I76Install
 		zfs.AddRange(contents);
 		File.WriteAllBytes(p_path, zfs.ToArray());
 	}
+
+	/// <summary>Rewrites p_folder's archive as Build writes it, but car.vdf has one hardpoint (HLOC id 1,
+	/// a metre up) and handgun.gdf is a handgun (class 1, sub 1, ordnance 18) of ten rounds, two a
+	/// second. Returns a car that mounts the handgun there.</summary>
+	internal static byte[] Handgun(string p_folder)
+	{
+		byte[] gdfc = Floats(164, (70, 2f), (78, 2f), (86, 100f));
+		foreach ((int at, int value) in new[] { (16, 1), (20, 1), (48, 100), (90, 18), (94, 10) })
+			BitConverter.GetBytes(value).CopyTo(gdfc, at);
+		byte[] hloc = Ints(76, (16, 1), (24, 6));
+		Vec(hloc, 64, Vector3.up);
+		byte[] wepn = new byte[17];
+		BitConverter.GetBytes(1).CopyTo(wepn, 0);
+		Text(wepn, 4, "handgun.gdf");
+		byte[] vcf = Vcf();
+		WriteZfs(Path.Combine(p_folder, "I76.ZFS"), new Dictionary<string, byte[]>
+		{
+			["aicar.vcf"] = vcf, ["car.vdf"] = Concat(new[] { Vdf(), Chunk("HLOC", hloc) }),
+			["tire.wdf"] = Chunk("WDFC", Floats(60, (44, 20f), (48, 1f))), ["compnent.cdf"] = Components(),
+			["handgun.gdf"] = Chunk("GDFC", gdfc),
+		});
+		return Concat(new[] { vcf, Chunk("WEPN", wepn) });
+	}
 }

@@ -161,6 +161,21 @@ public class I76WorldTests : IDisposable
 		Assert.Equal(Part(I76Component.Part.Brakes).Max, Part(I76Component.Part.Brakes).Health);
 	}
 
+	[Fact]
+	public void HandgunFiresOnItsHardpointKey()
+	{
+		string map = Path.Combine(run.App, "persistent", "I76", "input.map");
+		Directory.CreateDirectory(Path.GetDirectoryName(map));
+		File.WriteAllText(map, "hardpoint1_fire {\n   + keyboard H\n}\n");
+		File.WriteAllBytes(Path.Combine(install, "miss16", Mission), I76Install.Mission(new Vector3(0, 0, 200)));
+		I76WorldScene.Launch(0, Mission, I76Install.Handgun(install), "player", "TESTER");
+		run.Frames(3);
+		var fired = new List<int>();
+		Level().GetComponent<I76CombatWorld>().Player.HandgunFired += fired.Add;
+		Mw2Install.Keys(run, "H");
+		Assert.Equal(new[] { 1 }, fired);
+	}
+
 	/// <summary>The FSM chunk of a script that waits two seconds, then wins.</summary>
 	internal static byte[] WinAfterTwoSeconds() => Chunk("FSM\0", Script(new[] { 0, 2, 1, 0 }, new[] { 0, 4 },
 		(13, new[] { 0 }), (28, new[] { 0, 1 }), (1, new[] { 2 }), (0, new int[0]),
