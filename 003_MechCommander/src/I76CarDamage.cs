@@ -521,10 +521,10 @@ public sealed class I76CarDamage
         }
 
         // Any worn or wrecked engine, suspension or brakes sets the result to the weakest
-        // fraction, so it is then between 0 and 1 and not a percentage.
+        // fraction as a percentage.
         if (parts < 0.9999f || destroyed > 0)
         {
-            return parts == float.MaxValue ? 0f : Mathf.Clamp(parts, 0, 100);
+            return parts == float.MaxValue ? 0f : Mathf.Clamp(parts * 100f, 0, 100);
         }
         float armor = float.MaxValue;
         float chassis = float.MaxValue;

@@ -176,6 +176,14 @@ public class I76WorldTests : IDisposable
 		Assert.Equal(new[] { 1 }, fired);
 	}
 
+	[Fact]
+	public void HalfWornEngineLeavesTheCarAtHalfHealth()
+	{
+		I76CarDamage damage = Play(new Vector3(0, 0, 200), Vector3.zero, 90f).GetComponent<I76CombatWorld>().Player.Damage;
+		damage.Components.Find(c => c.Kind == I76Component.Part.Engine).Health /= 2;
+		Assert.Equal(50f, damage.HealthPercent(), 2);
+	}
+
 	/// <summary>The FSM chunk of a script that waits two seconds, then wins.</summary>
 	internal static byte[] WinAfterTwoSeconds() => Chunk("FSM\0", Script(new[] { 0, 2, 1, 0 }, new[] { 0, 4 },
 		(13, new[] { 0 }), (28, new[] { 0, 1 }), (1, new[] { 2 }), (0, new int[0]),
