@@ -171,7 +171,7 @@ public sealed class I76VehicleDef
         Put(body, 54, AxleFile(0, tires.Count > 0 ? tires[0] : null), 13);
         Put(body, 67, AxleFile(1, rear), 13);
         Put(body, 80, AxleFile(2, rear), 13);
-        for (int i = 0; i < 8; i++) BitConverter.GetBytes(Defense[i]).CopyTo(body, 93 + i * 4);
+        for (int i = 0; i < 8; i++) BitConverter.GetBytes(Defense[DefenseFromFile[i]]).CopyTo(body, 93 + i * 4);
         BitConverter.GetBytes(Pool).CopyTo(body, 125);
         Chunk(data, "VCFC", body);
 

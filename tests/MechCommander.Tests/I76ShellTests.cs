@@ -115,6 +115,30 @@ public class I76ShellTests : IDisposable
 		Assert.IsType<I76InstantMelee>(Screen);
 	}
 
+	/// <summary>GARAGE on the instant melee's car, renamed and saved as a new variant: the saved file.</summary>
+	private byte[] GarageSavedAsNew()
+	{
+		Click(536, 428);	// GARAGE
+		Click(334, 26);		// the variant's name
+		Mw2Install.Keys(run, "N", "E", "W", "Enter");
+		Click(400, 460);	// DONE
+		Mw2Install.Keys(run, "Enter");	// Yes, save the new variant
+		return File.ReadAllBytes(Saved("addon/valepre4.vcf"));
+	}
+
+	[Fact]
+	public void GarageSaveKeepsEveryDefenceOnItsOwnSide()
+	{
+		// Variant 1 as an add-on file, a different value on every defence.
+		byte[] car = Vcf();
+		for (int i = 0; i < 8; i++)
+			BitConverter.GetBytes(101 + i).CopyTo(car, 8 + 93 + i * 4);
+		Directory.CreateDirectory(Saved("addon"));
+		File.WriteAllBytes(Saved("addon/valepre1.vcf"), car);
+		InstantMelee();
+		Assert.Equal(I76VehicleDef.Read(car).Defense, I76VehicleDef.Read(GarageSavedAsNew()).Defense);
+	}
+
 	[Fact]
 	public void PartsCatalogOpensFromTheGarageAndGoesBackToIt()
 	{
