@@ -205,10 +205,9 @@ public sealed class I76VehicleDef
         // rather than an empty field.
         if (tire == null || pair == 1 && shaft.Length == 0) return "null";
         var rim = tire.File ?? "";
-        // Assigning tire.File changes the shared catalog record, so every car holding that tire
-        // sees the rewritten name. With a stored name under 7 characters the stored name is
-        // written unchanged.
-        return tire.File = shaft.Length < 7
+        // The tire's record is only read, as the catalog shares it with every car. With a stored
+        // name under 7 characters the stored name is written unchanged.
+        return shaft.Length < 7
             ? shaft
             : shaft[..7] + (rim.Length > 7 ? rim[7..] : "");
     }

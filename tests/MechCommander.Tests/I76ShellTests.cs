@@ -126,6 +126,15 @@ public class I76ShellTests : IDisposable
 		return File.ReadAllBytes(Saved("addon/valepre4.vcf"));
 	}
 
+	/// <summary>A car file's front, middle and rear axle names.</summary>
+	private static string[] Axles(byte[] p_vcf)
+	{
+		foreach ((string tag, int at, _) in I76Catalog.Chunks(p_vcf))
+			if (tag == "VCFC")
+				return new[] { I76Catalog.Text(p_vcf, at + 54, 13), I76Catalog.Text(p_vcf, at + 67, 13), I76Catalog.Text(p_vcf, at + 80, 13) };
+		return null;
+	}
+
 	[Fact]
 	public void GarageSaveKeepsEveryDefenceOnItsOwnSide()
 	{
@@ -137,6 +146,15 @@ public class I76ShellTests : IDisposable
 		File.WriteAllBytes(Saved("addon/valepre1.vcf"), car);
 		InstantMelee();
 		Assert.Equal(I76VehicleDef.Read(car).Defense, I76VehicleDef.Read(GarageSavedAsNew()).Defense);
+	}
+
+	[Fact]
+	public void GarageSaveKeepsTheAxlesAndLeavesTheCatalogsTireAlone()
+	{
+		InstantMelee();
+		I76Catalog.Record tire = I76Catalog.ByFile(I76Catalog.Wheel, "tire.wdf");
+		Assert.Equal(new[] { "tire.wdf", "null", "tire.wdf" }, Axles(GarageSavedAsNew()));
+		Assert.Equal("tire.wdf", tire.File);
 	}
 
 	[Fact]
