@@ -18,20 +18,26 @@ internal static class I76Install
 	{
 		Directory.CreateDirectory(Path.Combine(p_folder, "miss16"));
 		Directory.CreateDirectory(Path.Combine(p_folder, "smk"));
-		byte[] vcf = Vcf();
-		WriteZfs(Path.Combine(p_folder, "I76.ZFS"), new Dictionary<string, byte[]>
-		{
-			// The AI car, the trip's first car and the first car of the melee lists.
-			["aicar.vcf"] = vcf, ["vppt01.vcf"] = vcf, ["valepre1.vcf"] = vcf,
-			["car.vdf"] = Vdf(), ["tire.wdf"] = Chunk("WDFC", Floats(60, (44, 20f), (48, 1f))),
-			["compnent.cdf"] = Components(),
-		});
+		WriteZfs(Path.Combine(p_folder, "I76.ZFS"), Archive());
 		// The fonts I76Shell reads, items 66 and 68 to 71.
 		byte[] font = Mw2Install.Font();
 		Mw2Install.Database(Path.Combine(p_folder, "DATABASE.MW2"), (66, font), (68, font), (69, font), (70, font), (71, font));
 		foreach ((string path, byte[] data) in p_files)
 			File.WriteAllBytes(Path.Combine(p_folder, path), data);
 		return p_folder;
+	}
+
+	/// <summary>The archive's files by name.</summary>
+	private static Dictionary<string, byte[]> Archive()
+	{
+		byte[] vcf = Vcf();
+		return new Dictionary<string, byte[]>
+		{
+			// The AI car, the trip's first car and the first car of the melee lists.
+			["aicar.vcf"] = vcf, ["vppt01.vcf"] = vcf, ["valepre1.vcf"] = vcf,
+			["car.vdf"] = Vdf(), ["tire.wdf"] = Chunk("WDFC", Floats(60, (44, 20f), (48, 1f))),
+			["compnent.cdf"] = Components(),
+		};
 	}
 
 	/// <summary>Starts the program on an app whose gamefolder.txt names p_folder, the one install,
@@ -210,13 +216,10 @@ internal static class I76Install
 		byte[] wepn = new byte[17];
 		BitConverter.GetBytes(1).CopyTo(wepn, 0);
 		Text(wepn, 4, "handgun.gdf");
-		byte[] vcf = Vcf();
-		WriteZfs(Path.Combine(p_folder, "I76.ZFS"), new Dictionary<string, byte[]>
-		{
-			["aicar.vcf"] = vcf, ["car.vdf"] = Concat(new[] { Vdf(), Chunk("HLOC", hloc) }),
-			["tire.wdf"] = Chunk("WDFC", Floats(60, (44, 20f), (48, 1f))), ["compnent.cdf"] = Components(),
-			["handgun.gdf"] = Chunk("GDFC", gdfc),
-		});
-		return Concat(new[] { vcf, Chunk("WEPN", wepn) });
+		Dictionary<string, byte[]> archive = Archive();
+		archive["car.vdf"] = Concat(new[] { Vdf(), Chunk("HLOC", hloc) });
+		archive["handgun.gdf"] = Chunk("GDFC", gdfc);
+		WriteZfs(Path.Combine(p_folder, "I76.ZFS"), archive);
+		return Concat(new[] { Vcf(), Chunk("WEPN", wepn) });
 	}
 }

@@ -105,24 +105,20 @@ public class I76ShellTests : IDisposable
 	public void GarageSavesARenamedVariantAsANewOne()
 	{
 		InstantMelee();
+		Assert.Equal("testcarnew", I76VehicleDef.Read(GarageRenamedNewAndSaved()).Variant);
+		Assert.IsType<I76InstantMelee>(Screen);
+	}
+
+	/// <summary>GARAGE on the instant melee's car, renamed NEW and saved with a Yes: the saved
+	/// valepre4.vcf.</summary>
+	private byte[] GarageRenamedNewAndSaved()
+	{
 		Click(536, 428);	// GARAGE
 		Assert.IsType<I76Garage>(Screen);
 		Click(334, 26);		// the variant's name
 		Mw2Install.Keys(run, "N", "E", "W", "Enter");
 		Click(400, 460);	// DONE
-		Mw2Install.Keys(run, "Enter");	// Yes, save the new variant
-		Assert.Equal("testcarnew", I76VehicleDef.Read(File.ReadAllBytes(Saved("addon/valepre4.vcf"))).Variant);
-		Assert.IsType<I76InstantMelee>(Screen);
-	}
-
-	/// <summary>GARAGE on the instant melee's car, renamed and saved as a new variant: the saved file.</summary>
-	private byte[] GarageSavedAsNew()
-	{
-		Click(536, 428);	// GARAGE
-		Click(334, 26);		// the variant's name
-		Mw2Install.Keys(run, "N", "E", "W", "Enter");
-		Click(400, 460);	// DONE
-		Mw2Install.Keys(run, "Enter");	// Yes, save the new variant
+		Mw2Install.Keys(run, "Enter");	// Yes, save (as the new variant, or over it)
 		return File.ReadAllBytes(Saved("addon/valepre4.vcf"));
 	}
 
@@ -145,7 +141,7 @@ public class I76ShellTests : IDisposable
 		Directory.CreateDirectory(Saved("addon"));
 		File.WriteAllBytes(Saved("addon/valepre1.vcf"), car);
 		InstantMelee();
-		Assert.Equal(I76VehicleDef.Read(car).Defense, I76VehicleDef.Read(GarageSavedAsNew()).Defense);
+		Assert.Equal(I76VehicleDef.Read(car).Defense, I76VehicleDef.Read(GarageRenamedNewAndSaved()).Defense);
 	}
 
 	[Fact]
@@ -153,7 +149,7 @@ public class I76ShellTests : IDisposable
 	{
 		InstantMelee();
 		I76Catalog.Record tire = I76Catalog.ByFile(I76Catalog.Wheel, "tire.wdf");
-		Assert.Equal(new[] { "tire.wdf", "null", "tire.wdf" }, Axles(GarageSavedAsNew()));
+		Assert.Equal(new[] { "tire.wdf", "null", "tire.wdf" }, Axles(GarageRenamedNewAndSaved()));
 		Assert.Equal("tire.wdf", tire.File);
 	}
 
@@ -268,14 +264,10 @@ public class I76ShellTests : IDisposable
 		Click(447, 311);	// MELEE
 		Click(490, 351);	// AUTO
 		Click(531, 379);	// INSTANT
-		Click(536, 428);	// GARAGE
-		Click(334, 26);		// the variant's name
-		Mw2Install.Keys(run, "N", "E", "W", "Enter");
-		Click(400, 460);	// DONE
-		Mw2Install.Keys(run, "Enter");	// Yes, overwrite
+		byte[] saved = GarageRenamedNewAndSaved();	// over valepre4
 		Assert.IsType<I76InstantMelee>(Screen);
 		Assert.False(File.Exists(Saved("addon/valepre3.vcf")));
-		Assert.NotEqual(added, File.ReadAllBytes(Saved("addon/valepre4.vcf")));
+		Assert.NotEqual(added, saved);
 	}
 
 	[Fact]

@@ -25,13 +25,14 @@ public class I76WorldTests : IDisposable
 
 	public void Dispose() => run.Dispose();
 
-	/// <summary>Writes the mission, launches it and runs the load frames.</summary>
-	private I76WorldScene Play(Vector3 p_player, Vector3 p_ai, float p_aiHeading, byte[] p_script = null)
+	/// <summary>Writes the mission, launches it with p_car (the install's car when null) and runs
+	/// the load frames.</summary>
+	private I76WorldScene Play(Vector3 p_player, Vector3 p_ai, float p_aiHeading, byte[] p_script = null, byte[] p_car = null)
 	{
 		byte[] script = p_script != null ? Chunk("FSM\0", p_script) : new byte[0];
 		File.WriteAllBytes(Path.Combine(install, "miss16", Mission),
 			I76Install.Mission(p_player, Object("aicar", p_ai, p_aiHeading, 1 << 16), Road(), script));
-		I76WorldScene.Launch(0, Mission, Vcf(), "player", "TESTER");
+		I76WorldScene.Launch(0, Mission, p_car ?? Vcf(), "player", "TESTER");
 		run.Frames(3);
 		return Level();
 	}
@@ -167,11 +168,9 @@ public class I76WorldTests : IDisposable
 		string map = Path.Combine(run.App, "persistent", "I76", "input.map");
 		Directory.CreateDirectory(Path.GetDirectoryName(map));
 		File.WriteAllText(map, "hardpoint1_fire {\n   + keyboard H\n}\n");
-		File.WriteAllBytes(Path.Combine(install, "miss16", Mission), I76Install.Mission(new Vector3(0, 0, 200)));
-		I76WorldScene.Launch(0, Mission, I76Install.Handgun(install), "player", "TESTER");
-		run.Frames(3);
+		I76WorldScene scene = Play(new Vector3(0, 0, 200), Vector3.zero, 90f, null, I76Install.Handgun(install));
 		var fired = new List<int>();
-		Level().GetComponent<I76CombatWorld>().Player.HandgunFired += fired.Add;
+		scene.GetComponent<I76CombatWorld>().Player.HandgunFired += fired.Add;
 		Mw2Install.Keys(run, "H");
 		Assert.Equal(new[] { 1 }, fired);
 	}
